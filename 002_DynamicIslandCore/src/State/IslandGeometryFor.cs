@@ -1,0 +1,55 @@
+using DynamicIsland.Core.Animation;
+
+namespace DynamicIsland.Core.State;
+
+public static class IslandGeometryFor
+{
+    public static IslandGeometry Shape(IslandShape shape) => shape switch
+    {
+        IslandShape.Hidden => IslandGeometry.Hidden,
+        IslandShape.Idle => IslandGeometry.Idle,
+        IslandShape.Compact => IslandGeometry.Alert,
+        IslandShape.Expanded => IslandGeometry.Music,
+        _ => IslandGeometry.Idle,
+    };
+
+    public static IslandGeometry CompactWith(bool robotEnabled)
+    {
+        var geometry = IslandGeometry.Idle;
+        // IslandGeometry is mutated on a local copy; with robot disabled its scale is 0.
+        geometry.RobotScale = robotEnabled ? 1 : 0;
+        return geometry;
+    }
+
+    public static IslandGeometry ClockWith(bool robotEnabled)
+    {
+        var geometry = IslandGeometry.Clock;
+        geometry.RobotScale = robotEnabled ? 1 : 0;
+        return geometry;
+    }
+
+    public static IslandGeometry ScaledForShape(IslandGeometry geometry, IslandShape shape, double widthScale, double densityWidthScale)
+    {
+        // Expanded geometry is returned unscaled.
+        if (shape == IslandShape.Expanded)
+        {
+            return geometry;
+        }
+
+        // Density only widens; height follows widthScale alone. NaN, infinite or non-positive
+        // scales count as 1, e.g. 1.2 and 0.9 give width 1.08 and height 1.2.
+        var width = Sanitize(widthScale) * Sanitize(densityWidthScale);
+        var height = Sanitize(widthScale);
+        if (Math.Abs(width - 1) < 0.0001 && Math.Abs(height - 1) < 0.0001)
+        {
+            return geometry;
+        }
+
+        // Rounded to one decimal and kept at least 1 so a tiny scale never yields a zero size.
+        geometry.Width = Math.Max(1, Math.Round(geometry.Width * width, 1));
+        geometry.Height = Math.Max(1, Math.Round(geometry.Height * height, 1));
+        return geometry;
+    }
+
+    private static double Sanitize(double scale) => double.IsNaN(scale) || double.IsInfinity(scale) || scale <= 0 ? 1 : scale;
+}
