@@ -123,7 +123,7 @@ public sealed record AgentAnswer(
                     var action = AgentAction.FromJson(item);
                     // Actions the model wrote that read as None are dropped one by one, so one bad
                     // entry does not lose the rest.
-                    if (action.Kind != AgentActionKind.None) actions.Add(action);
+                    if (action.Kind != AgentActionKind.Unknown) actions.Add(action);
                 }
             }
 

@@ -26,8 +26,6 @@ public enum AgentStepState
     Failed
 }
 
-public readonly record struct AgentStep(string Text, AgentStepState State, string Detail, string Data);
-
 /// <summary>
 /// Status sebuah giliran agen, supaya UI bisa menampilkannya.
 /// </summary>

@@ -42,7 +42,7 @@ public sealed class MochiFaceMotion
     public MochiGesture Gesture => _gesture;
     public double Speaking => _speaking;
     public bool PointerRested => (_time - _lookAt) > PointerRestSeconds;
-    public MochiGazePattern Pattern { get; set; } = MochiGazePattern.Idle;
+    public MochiGazePattern Pattern { get; set; } = MochiGazePattern.Free;
     public bool Drowsy { get; set; }
     /// <summary>
     /// Puts the timers and outputs back to their field defaults. The Random instance is not
@@ -161,9 +161,9 @@ public sealed class MochiFaceMotion
 
     private (double X, double Y) OwnLook()
     {
-        // Non-idle patterns are pure functions of time. Idle picks a random glance that is held
+        // Patterns other than Free are pure functions of time. Free picks a random glance that is held
         // for 1–3.2 s.
-        if (Pattern != MochiGazePattern.Idle) return PatternLook();
+        if (Pattern != MochiGazePattern.Free) return PatternLook();
         if (_time >= _nextGlanceAt)
         {
             _glanceX = (_random.NextDouble() * 2 - 1) * 0.8;

@@ -1,57 +1,5 @@
 namespace DynamicIsland.Core.Settings;
 
-public enum MochiPaletteChoice
-{
-    Pink = 0,
-    Mint,
-    Sky,
-    Lemon,
-    Lavender
-}
-
-public enum IslandSizeChoice
-{
-    Small = 0,
-    Medium,
-    Large
-}
-
-public enum IslandHomePage
-{
-    Music = 0,
-    Chat,
-    Notifications
-}
-
-public enum BatteryCheckInterval
-{
-    Seconds30 = 0,
-    Minute1,
-    Minutes5
-}
-
-public enum IslandDensity
-{
-    Compact = 0,
-    Comfortable,
-}
-
-public enum TaskbarStyleMode
-{
-    DarkPill = 0,
-    AccentOutline,
-    Clean,
-    Transparent,
-    Auto
-}
-
-public enum IslandObstructionMode
-{
-    Off = 0,
-    ClickThrough,
-    Hide
-}
-
 public sealed record IslandSettings
 {
     public const string DefaultAccentColor = "#58A6FF"; // app default: calm cool blue
@@ -59,7 +7,7 @@ public sealed record IslandSettings
     public const string PurpleAccentColor = "#B18CFF";  // violet accent preset
     public const string LegacyGoldAccentColor = "#E9C46A";
 
-    public MochiPaletteChoice MochiPalette { get; init; } = MochiPaletteChoice.Pink;
+    public MochiPaletteChoice MochiPalette { get; init; } = MochiPaletteChoice.Black;
     public bool MochiEnabled { get; init; } = true;
     public IslandSizeChoice IslandSize { get; init; } = IslandSizeChoice.Medium;
     public bool SpringAnimation { get; init; } = true;
@@ -77,7 +25,7 @@ public sealed record IslandSettings
     public IslandDensity Density { get; init; } = IslandDensity.Comfortable;
     public bool ShowLevelOverlay { get; init; } = true;
     public bool AllowLevelDrag { get; init; } = true;
-    public TaskbarStyleMode TaskbarStyle { get; init; } = TaskbarStyleMode.DarkPill;
+    public TaskbarStyleMode TaskbarStyle { get; init; } = TaskbarStyleMode.Default;
     public IslandObstructionMode ObstructionMode { get; init; } = IslandObstructionMode.ClickThrough;
     public int ObstructionZoneDip { get; init; } = 34;
 
@@ -123,13 +71,13 @@ public sealed record IslandSettings
     /// </summary>
     public IslandSettings Normalized() => this with
     {
-        MochiPalette = Enum.IsDefined(MochiPalette) ? MochiPalette : MochiPaletteChoice.Pink,
+        MochiPalette = Enum.IsDefined(MochiPalette) ? MochiPalette : MochiPaletteChoice.Black,
         IslandSize = Enum.IsDefined(IslandSize) ? IslandSize : IslandSizeChoice.Medium,
         HomePage = Enum.IsDefined(HomePage) ? HomePage : IslandHomePage.Music,
         BatteryInterval = Enum.IsDefined(BatteryInterval) ? BatteryInterval : BatteryCheckInterval.Minute1,
         AccentColor = NormalizeAccent(AccentColor),
         Density = Enum.IsDefined(Density) ? Density : IslandDensity.Comfortable,
-        TaskbarStyle = Enum.IsDefined(TaskbarStyle) ? TaskbarStyle : TaskbarStyleMode.DarkPill,
+        TaskbarStyle = Enum.IsDefined(TaskbarStyle) ? TaskbarStyle : TaskbarStyleMode.Default,
         ObstructionMode = Enum.IsDefined(ObstructionMode) ? ObstructionMode : IslandObstructionMode.ClickThrough,
         ClipboardCapacity = Math.Clamp(ClipboardCapacity, MinClipboardCapacity, MaxClipboardCapacity),
         ChatServerUrl = NormalizeUrl(ChatServerUrl),

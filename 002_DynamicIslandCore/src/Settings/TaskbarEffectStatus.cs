@@ -11,7 +11,7 @@ public readonly record struct TaskbarEffectStatus(
     bool PlatformSupported)
 {
     /// <summary>
-    /// The checks run in priority order. Platform support is checked first, then Stock mode, then
+    /// The checks run in priority order. Platform support is checked first, then Default mode, then
     /// energy saver, and only after that does IsActive decide the text.
     /// </summary>
     public string Describe()
@@ -20,7 +20,7 @@ public readonly record struct TaskbarEffectStatus(
         {
             return "Hanya tersedia di Windows 11.";
         }
-        if (Mode == TaskbarStyleMode.Stock)
+        if (Mode == TaskbarStyleMode.Default)
         {
             return "Taskbar memakai tampilan bawaan Windows.";
         }

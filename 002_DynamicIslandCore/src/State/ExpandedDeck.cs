@@ -136,7 +136,7 @@ public sealed class ExpandedDeck
         _hasSelection = false;
         _explicitSelection = false;
         // Clears all selection flags so the next ApplyHomePage can take effect again.
-        Current = _available.Count > 0 ? _available[0] : IslandPage.Empty;
+        Current = _available.Count > 0 ? _available[0] : PrimaryOrder[0];
     }
 
     // Halaman prioritas yang di-derive dari island state (mis. media aktif → Music).

@@ -15,17 +15,13 @@ public static class IslandGeometryFor
 
     public static IslandGeometry CompactWith(bool robotEnabled)
     {
-        var geometry = IslandGeometry.Idle;
-        // IslandGeometry is mutated on a local copy; with robot disabled its scale is 0.
-        geometry.RobotScale = robotEnabled ? 1 : 0;
-        return geometry;
+        // IslandGeometry is copied with the new scale; with robot disabled its scale is 0.
+        return IslandGeometry.Idle with { RobotScale = robotEnabled ? 1 : 0 };
     }
 
     public static IslandGeometry ClockWith(bool robotEnabled)
     {
-        var geometry = IslandGeometry.Clock;
-        geometry.RobotScale = robotEnabled ? 1 : 0;
-        return geometry;
+        return IslandGeometry.Clock with { RobotScale = robotEnabled ? 1 : 0 };
     }
 
     public static IslandGeometry ScaledForShape(IslandGeometry geometry, IslandShape shape, double widthScale, double densityWidthScale)
@@ -46,9 +42,11 @@ public static class IslandGeometryFor
         }
 
         // Rounded to one decimal and kept at least 1 so a tiny scale never yields a zero size.
-        geometry.Width = Math.Max(1, Math.Round(geometry.Width * width, 1));
-        geometry.Height = Math.Max(1, Math.Round(geometry.Height * height, 1));
-        return geometry;
+        return geometry with
+        {
+            Width = Math.Max(1, Math.Round(geometry.Width * width, 1)),
+            Height = Math.Max(1, Math.Round(geometry.Height * height, 1)),
+        };
     }
 
     private static double Sanitize(double scale) => double.IsNaN(scale) || double.IsInfinity(scale) || scale <= 0 ? 1 : scale;
