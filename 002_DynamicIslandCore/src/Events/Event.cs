@@ -24,6 +24,8 @@ public enum IslandEventKind
     AssistantThinking,
     AssistantReply,
     AssistantError,
+    /// <summary>A running countdown's remaining time changed; the finished countdown stays TimerFinished.</summary>
+    TimerUpdated,
 }
 
 /// <summary>

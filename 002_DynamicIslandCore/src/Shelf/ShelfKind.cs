@@ -13,4 +13,6 @@ public enum ShelfKind
     Url,
     /// <summary>PowerShell script.</summary>
     Script,
+    /// <summary>The pinned teleprompter script; clicking it opens the editor.</summary>
+    Teleprompter,
 }
