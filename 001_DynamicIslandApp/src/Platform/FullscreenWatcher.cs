@@ -250,7 +250,7 @@ public sealed class FullscreenWatcher : IDisposable
         ref bool? notificationFullscreen,
         out FullscreenScan scan)
     {
-        scan = FullscreenScan.Pass;
+        scan = FullscreenScan.Ignore;
 
         if (!NativeMethods.IsWindowVisible(hwnd)
             || !NativeMethods.GetWindowRect(hwnd, out var rect)
@@ -283,7 +283,7 @@ public sealed class FullscreenWatcher : IDisposable
             IsMinimized: NativeMethods.IsIconic(hwnd),
             IsCloaked: IsCloaked(hwnd),
             HasToolWindowStyle: HasExStyle(hwnd, NativeMethods.WS_EX_TOOLWINDOW),
-            HasAppWindowStyle: HasExStyle(hwnd, 0x20),
+            HasAppWindowStyle: HasExStyle(hwnd, NativeMethods.WS_EX_APPWINDOW),
             HasCaptionBar: HasCaptionBar(hwnd),
             HasBorder: true,
             CoversMonitor: coversMonitor);
