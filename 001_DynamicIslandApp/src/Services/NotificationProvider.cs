@@ -319,7 +319,7 @@ public sealed class NotificationProvider : IDisposable
         {
             Kind = IslandEventKind.Notification,
             Source = EventSource.Notification,
-            Priority = EventPriority.Normal,
+            Priority = EventPriority.UserInteraction,
             Title = title,
             Detail = string.IsNullOrWhiteSpace(detail) ? app : detail,
             Glyph = "\uEA8F",

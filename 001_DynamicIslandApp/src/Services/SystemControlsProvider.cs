@@ -4,7 +4,6 @@ using System.IO;
 using System.Security;
 using System.Windows;
 using DynamicIsland.App.Interop;
-using DynamicIsland.App.Streams;
 using DynamicIsland.Core.Controls;
 using Microsoft.Win32;
 

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Windows.Threading;
 using DynamicIsland.Core.Teleprompter;
-using DynamicIsland.App.Streams;
 
 namespace DynamicIsland.App.Services;
 
@@ -36,7 +35,7 @@ public sealed class TeleprompterHost : IDisposable
     public string Script => _script;
     public bool HasScript => !TeleprompterScript.IsEmpty(_script);
     public TeleprompterState State => _player.State;
-    public bool IsActive => _player.State is TeleprompterState.Playing or TeleprompterState.Countdown;
+    public bool IsActive => _player.State is TeleprompterState.Running or TeleprompterState.CountingDown;
     public int WordCount => TeleprompterScript.CountWords(_script);
     public TimeSpan EstimatedDuration => TeleprompterScript.EstimateDuration(_script, _player.Settings);
 
@@ -133,7 +132,7 @@ public sealed class TeleprompterHost : IDisposable
         var scroll = _player.Tick(delta);
         // When the player stops itself at the end, the timer stops too, and Changed fires even
         // though no scroll was reported.
-        if (_player.State == TeleprompterState.Stopped)
+        if (_player.State == TeleprompterState.Idle)
         {
             // Pemutar berhenti sendiri: hentikan detak.
             StopTimer();

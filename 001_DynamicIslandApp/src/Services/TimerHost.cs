@@ -64,8 +64,8 @@ public sealed class TimerHost : IDisposable
                 _bus.Publish(new IslandEvent
                 {
                     Kind = IslandEventKind.TimerUpdated,
-                    Source = EventSource.Timer,
-                    Priority = EventPriority.Low,
+                    Source = EventSource.System,
+                    Priority = EventPriority.Passive,
                     Title = $"Timer {CountdownTimer.Format(remaining)}",
                     Detail = "Berjalan · Ctrl+Alt+Shift+T untuk batalkan",
                     Glyph = "\uE823",
@@ -84,16 +84,16 @@ public sealed class TimerHost : IDisposable
         // Reset to -1 so the next countdown publishes its first second even if it equals the last
         // one shown.
         _lastPublishedSecond = -1;
-        Publish(IslandEventKind.TimerUpdated, "Waktu habis", "Timer selesai", "\uE823", "#F05B5B",
-            EventPriority.Critical, TimeSpan.FromSeconds(6));
+        Publish(IslandEventKind.TimerFinished, "Waktu habis", "Timer selesai", "\uE823", "#F05B5B",
+            EventPriority.SystemAlert, TimeSpan.FromSeconds(6));
     }
 
     private void Publish(IslandEventKind kind, string title, string detail, string glyph, string accent,
-        EventPriority priority = EventPriority.Low, TimeSpan? duration = null)
+        EventPriority priority = EventPriority.Passive, TimeSpan? duration = null)
         => _bus.Publish(new IslandEvent
         {
             Kind = kind,
-            Source = EventSource.Timer,
+            Source = EventSource.System,
             Priority = priority,
             Title = title,
             Detail = detail,
