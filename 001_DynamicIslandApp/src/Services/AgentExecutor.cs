@@ -9,13 +9,6 @@ using DynamicIsland.Core.Providers;
 
 namespace DynamicIsland.App.Services;
 
-/// <summary>Outcome of one agent action, fed back to the model.</summary>
-public readonly record struct AgentActionResult(bool Ok, string Detail, string Data = "")
-{
-    public static AgentActionResult Success(string detail, string data = "") => new(true, detail, data);
-    public static AgentActionResult Failure(string detail) => new(false, detail, "");
-}
-
 /// <summary>
 /// Executes validated agent actions against the running shell. Actions that
 /// need confirmation ask first unless they are already allowed.
@@ -57,7 +50,7 @@ public sealed class AgentExecutor
         _isAllowed = isAllowed ?? AgentPermissionStore.Allows;
     }
 
-    public AgentActionResult Execute(AgentAction action)
+    public AgentActionOutcome Execute(AgentAction action)
     {
         // Confirmation is skipped when the action does not need it or is already allowed. The
         // dialog only appears when both of those checks fail. A "No" answer stops the action
@@ -65,7 +58,7 @@ public sealed class AgentExecutor
         if (action.NeedsConfirmation && !_isAllowed(action) && !_confirm(action))
         {
             Log.Info($"[AGENT] {action.Kind} dibatalkan pengguna");
-            return AgentActionResult.Failure("dibatalkan pengguna");
+            return AgentActionOutcome.Failure("dibatalkan pengguna");
         }
 
         try
@@ -78,11 +71,11 @@ public sealed class AgentExecutor
                 AgentActionKind.SystemInfo => SystemInfo(),
                 AgentActionKind.OpenApp => OpenApp(action),
                 AgentActionKind.Media => Media(action),
-                AgentActionKind.SetVolume => SetVolume(action),
-                AgentActionKind.SetBrightness => SetBrightness(action),
-                AgentActionKind.SetMute => SetMute(action),
-                AgentActionKind.SetDarkMode => SetToggle(SystemToggleKind.ThemeDark, action),
-                AgentActionKind.SetNightLight => SetToggle(SystemToggleKind.NightLight, action),
+                AgentActionKind.Volume => SetVolume(action),
+                AgentActionKind.Brightness => SetBrightness(action),
+                AgentActionKind.Mute => SetMute(action),
+                AgentActionKind.DarkMode => SetToggle(SystemToggleKind.DarkMode, action),
+                AgentActionKind.NightLight => SetToggle(SystemToggleKind.NightLight, action),
                 AgentActionKind.Timer => Timer(action),
                 AgentActionKind.OpenPage => OpenPage(action),
                 AgentActionKind.OpenFolder => OpenFolder(action),
@@ -90,13 +83,13 @@ public sealed class AgentExecutor
                 AgentActionKind.PlayMusic => PlayMusic(action),
                 AgentActionKind.CopyText => CopyText(action),
                 AgentActionKind.Lock => Lock(),
-                _ => AgentActionResult.Failure("aksi tidak dikenal"),
+                _ => AgentActionOutcome.Failure("aksi tidak dikenal"),
             };
         }
         catch (Exception error)
         {
             Log.Warn($"[AGENT] aksi {action.Kind} gagal: {error.Message}");
-            return AgentActionResult.Failure("gagal: " + error.Message);
+            return AgentActionOutcome.Failure("gagal: " + error.Message);
         }
     }
 
@@ -111,13 +104,13 @@ public sealed class AgentExecutor
             MessageBoxImage.Question,
             MessageBoxResult.No) == MessageBoxResult.Yes;
 
-    private AgentActionResult FindApps(AgentAction action)
+    private AgentActionOutcome FindApps(AgentAction action)
     {
         var launcher = _launcher();
         var catalog = launcher?.Catalog;
         if (catalog is null)
         {
-            return AgentActionResult.Failure("katalog aplikasi belum siap");
+            return AgentActionOutcome.Failure("katalog aplikasi belum siap");
         }
 
         // An empty catalog is treated as "still scanning". Refresh is started, and Success is
@@ -126,7 +119,7 @@ public sealed class AgentExecutor
         if (catalog.Count == 0)
         {
             launcher!.Refresh();
-            return AgentActionResult.Success(
+            return AgentActionOutcome.Success(
                 "katalog aplikasi masih dipindai",
                 "Tidak ada aplikasi yang bisa diperiksa saat ini. Minta pengguna membuka Launcher sekali.");
         }
@@ -141,20 +134,20 @@ public sealed class AgentExecutor
             .ToList();
         if (matches.Count == 0)
         {
-            return AgentActionResult.Success("tidak ada aplikasi yang cocok", "Tidak ada aplikasi yang cocok dengan \"" + action.Target + "\".");
+            return AgentActionOutcome.Success("tidak ada aplikasi yang cocok", "Tidak ada aplikasi yang cocok dengan \"" + action.Target + "\".");
         }
 
         var names = string.Join(", ", matches.Select(m => m.CleanName));
         var detailed = string.Join("\n", matches.Select(m => $"- {m.CleanName} (target: {m.Target})"));
-        return AgentActionResult.Success($"{matches.Count} aplikasi cocok: {names}", "Aplikasi yang cocok dengan \"" + action.Target + "\":\n" + detailed);
+        return AgentActionOutcome.Success($"{matches.Count} aplikasi cocok: {names}", "Aplikasi yang cocok dengan \"" + action.Target + "\":\n" + detailed);
     }
 
-    private AgentActionResult SystemInfo()
+    private AgentActionOutcome SystemInfo()
     {
         var providers = _providers();
         if (providers is null)
         {
-            return AgentActionResult.Failure("provider sistem belum aktif");
+            return AgentActionOutcome.Failure("provider sistem belum aktif");
         }
 
         var battery = providers.Battery;
@@ -172,7 +165,7 @@ public sealed class AgentExecutor
             $"Notifikasi tersimpan: {providers.NotificationEntries.Count}",
         };
         // The battery line goes in the short detail, and the full report goes in Data.
-        return AgentActionResult.Success(lines[0], string.Join("\n", lines));
+        return AgentActionOutcome.Success(lines[0], string.Join("\n", lines));
     }
 
     private static string DescribeBattery(BatterySnapshot battery)
@@ -192,12 +185,12 @@ public sealed class AgentExecutor
     /// Opens an installed app found by fuzzy name through
     /// <see cref="LauncherService.Launch"/>, the same path as the launcher UI.
     /// </summary>
-    private AgentActionResult OpenApp(AgentAction action)
+    private AgentActionOutcome OpenApp(AgentAction action)
     {
         var launcher = _launcher();
         if (launcher is null)
         {
-            return AgentActionResult.Failure("launcher belum siap");
+            return AgentActionOutcome.Failure("launcher belum siap");
         }
 
         var catalog = launcher.Catalog;
@@ -205,19 +198,19 @@ public sealed class AgentExecutor
         if (catalog.Count == 0)
         {
             launcher.Refresh();
-            return AgentActionResult.Failure("katalog aplikasi masih dipindai; minta pengguna mencoba lagi sebentar");
+            return AgentActionOutcome.Failure("katalog aplikasi masih dipindai; minta pengguna mencoba lagi sebentar");
         }
 
         var entry = BestMatch(catalog, action.Target);
         if (entry is null)
         {
-            return AgentActionResult.Failure("aplikasi \"" + action.Target + "\" tidak ditemukan di Start Menu");
+            return AgentActionOutcome.Failure("aplikasi \"" + action.Target + "\" tidak ditemukan di Start Menu");
         }
 
         var opened = launcher.Launch(entry);
         return opened
-            ? AgentActionResult.Success(entry.CleanName + " dibuka")
-            : AgentActionResult.Failure(entry.CleanName + " gagal dibuka");
+            ? AgentActionOutcome.Success(entry.CleanName + " dibuka")
+            : AgentActionOutcome.Failure(entry.CleanName + " gagal dibuka");
     }
 
     /// <summary>
@@ -273,12 +266,12 @@ public sealed class AgentExecutor
     /// Media control through the same provider the music card uses. Without a
     /// media session the global media keys are sent instead.
     /// </summary>
-    private AgentActionResult Media(AgentAction action)
+    private AgentActionOutcome Media(AgentAction action)
     {
         var providers = _providers();
         if (providers is null)
         {
-            return AgentActionResult.Failure("provider media belum aktif");
+            return AgentActionOutcome.Failure("provider media belum aktif");
         }
 
         // Without a registered session, the provider commands have no target, so a global key is
@@ -293,22 +286,22 @@ public sealed class AgentExecutor
             };
             NativeMethods.keybd_event(virtualKey, 0, 0, UIntPtr.Zero);
             NativeMethods.keybd_event(virtualKey, 0, 2, UIntPtr.Zero);
-            return AgentActionResult.Success("tombol media global dikirim; belum ada pemutar yang terdaftar di sistem");
+            return AgentActionOutcome.Success("tombol media global dikirim; belum ada pemutar yang terdaftar di sistem");
         }
 
         switch (action.Command)
         {
             case "next":
                 RunMediaCommand(providers.NextAsync, "berikutnya");
-                return AgentActionResult.Success("lagu berikutnya");
+                return AgentActionOutcome.Success("lagu berikutnya");
             case "previous":
                 RunMediaCommand(providers.PreviousAsync, "sebelumnya");
-                return AgentActionResult.Success("lagu sebelumnya");
+                return AgentActionOutcome.Success("lagu sebelumnya");
             default:
                 RunMediaCommand(providers.PlayPauseAsync, "putar/jeda");
                 // The reported outcome is read before the asynchronous command takes effect. If
                 // music was playing, the reply is "paused", and the reverse.
-                return AgentActionResult.Success(providers.Media.IsPlaying ? "musik dijeda" : "musik diputar");
+                return AgentActionOutcome.Success(providers.Media.IsPlaying ? "musik dijeda" : "musik diputar");
         }
     }
 
@@ -323,7 +316,7 @@ public sealed class AgentExecutor
         });
     }
 
-    private AgentActionResult SetVolume(AgentAction action)
+    private AgentActionOutcome SetVolume(AgentAction action)
     {
         var providers = _providers();
         // The volume provider is fetched separately, because a ProviderHost can exist without
@@ -331,82 +324,82 @@ public sealed class AgentExecutor
         var volume = providers?.GetVolumeProvider();
         if (volume is null)
         {
-            return AgentActionResult.Failure("kontrol volume tidak tersedia di mesin ini");
+            return AgentActionOutcome.Failure("kontrol volume tidak tersedia di mesin ini");
         }
 
         if (!volume.Current.IsAvailable)
         {
-            return AgentActionResult.Failure("volume tidak bisa dibaca mesin ini (tidak ada perangkat keluaran?)");
+            return AgentActionOutcome.Failure("volume tidak bisa dibaca mesin ini (tidak ada perangkat keluaran?)");
         }
 
         // The level is passed through unchanged, so any clamping to 0–100 has to happen when the
         // action is validated or in the provider.
         providers!.SetVolume(action.Level);
-        return AgentActionResult.Success($"volume disetel ke {action.Level}%");
+        return AgentActionOutcome.Success($"volume disetel ke {action.Level}%");
     }
 
-    private AgentActionResult SetBrightness(AgentAction action)
+    private AgentActionOutcome SetBrightness(AgentAction action)
     {
         var providers = _providers();
         if (providers is null)
         {
-            return AgentActionResult.Failure("provider sistem belum aktif");
+            return AgentActionOutcome.Failure("provider sistem belum aktif");
         }
 
         if (!providers.Brightness.IsAvailable)
         {
-            return AgentActionResult.Failure("kecerahan tidak bisa diatur di mesin ini (monitor tidak mendukung WMI/DDC?)");
+            return AgentActionOutcome.Failure("kecerahan tidak bisa diatur di mesin ini (monitor tidak mendukung WMI/DDC?)");
         }
 
         providers.SetBrightness(action.Level);
-        return AgentActionResult.Success($"kecerahan disetel ke {action.Level}%");
+        return AgentActionOutcome.Success($"kecerahan disetel ke {action.Level}%");
     }
 
-    private AgentActionResult SetMute(AgentAction action)
+    private AgentActionOutcome SetMute(AgentAction action)
     {
         var providers = _providers();
         var volume = providers?.GetVolumeProvider();
         if (volume is null)
         {
-            return AgentActionResult.Failure("kontrol volume tidak tersedia di mesin ini");
+            return AgentActionOutcome.Failure("kontrol volume tidak tersedia di mesin ini");
         }
 
         if (!volume.Current.IsAvailable)
         {
-            return AgentActionResult.Failure("volume tidak bisa dibaca mesin ini (tidak ada perangkat keluaran?)");
+            return AgentActionOutcome.Failure("volume tidak bisa dibaca mesin ini (tidak ada perangkat keluaran?)");
         }
 
         // Mute is a toggle rather than a set. Comparing with the current state first keeps a
         // repeated "mute" request from unmuting.
         if (volume.Current.IsMuted == action.On)
         {
-            return AgentActionResult.Success(action.On ? "suara sudah bisu" : "suara sudah menyala");
+            return AgentActionOutcome.Success(action.On ? "suara sudah bisu" : "suara sudah menyala");
         }
 
         // The checked state can still change before this call, for example if the user presses a
         // mute key. In that case the toggle lands on the opposite state.
         providers!.ToggleMute();
-        return AgentActionResult.Success(action.On ? "suara dibisukan" : "suara dinyalakan");
+        return AgentActionOutcome.Success(action.On ? "suara dibisukan" : "suara dinyalakan");
     }
 
-    private AgentActionResult SetToggle(SystemToggleKind kind, AgentAction action)
+    private AgentActionOutcome SetToggle(SystemToggleKind kind, AgentAction action)
     {
         var controls = _controls();
         if (controls is null)
         {
-            return AgentActionResult.Failure("kontrol sistem belum aktif");
+            return AgentActionOutcome.Failure("kontrol sistem belum aktif");
         }
 
         var current = controls.IsOn(kind);
         var label = kind switch
         {
-            SystemToggleKind.ThemeDark => "mode gelap",
+            SystemToggleKind.DarkMode => "mode gelap",
             SystemToggleKind.NightLight => "cahaya malam",
             _ => kind.ToString(),
         };
         if (current is null)
         {
-            return AgentActionResult.Failure(label + " tidak bisa dibaca di mesin ini");
+            return AgentActionOutcome.Failure(label + " tidak bisa dibaca di mesin ini");
         }
 
         // Like mute, the switch is a toggle. Checking the current state first keeps it idempotent.
@@ -414,33 +407,33 @@ public sealed class AgentExecutor
         // result.
         if (current == action.On)
         {
-            return AgentActionResult.Success(label + " sudah " + (action.On ? "aktif" : "nonaktif"));
+            return AgentActionOutcome.Success(label + " sudah " + (action.On ? "aktif" : "nonaktif"));
         }
 
         return controls.Toggle(kind)
-            ? AgentActionResult.Success(label + " " + (action.On ? "diaktifkan" : "dimatikan"))
-            : AgentActionResult.Failure(label + " gagal diubah");
+            ? AgentActionOutcome.Success(label + " " + (action.On ? "diaktifkan" : "dimatikan"))
+            : AgentActionOutcome.Failure(label + " gagal diubah");
     }
 
-    private AgentActionResult Timer(AgentAction action)
+    private AgentActionOutcome Timer(AgentAction action)
     {
         // Only "cancel" is special. Any other command starts a timer.
         if (action.Command == "cancel")
         {
             return _cancelTimer()
-                ? AgentActionResult.Success("timer dibatalkan")
-                : AgentActionResult.Failure("tidak ada timer yang berjalan");
+                ? AgentActionOutcome.Success("timer dibatalkan")
+                : AgentActionOutcome.Failure("tidak ada timer yang berjalan");
         }
 
         // Minutes is taken as given. Range checking, such as for zero or negative values, is left
         // to validation and the timer callback.
         var duration = TimeSpan.FromMinutes(action.Minutes);
         return _startTimer(duration)
-            ? AgentActionResult.Success($"timer {action.Minutes} menit dimulai")
-            : AgentActionResult.Failure("timer gagal dimulai");
+            ? AgentActionOutcome.Success($"timer {action.Minutes} menit dimulai")
+            : AgentActionOutcome.Failure("timer gagal dimulai");
     }
 
-    private AgentActionResult OpenPage(AgentAction action)
+    private AgentActionOutcome OpenPage(AgentAction action)
     {
         // Indonesian and English names map to one internal page key. Anything unlisted maps to an
         // empty string and is rejected with the list of valid names.
@@ -460,16 +453,16 @@ public sealed class AgentExecutor
         };
         if (page.Length == 0)
         {
-            return AgentActionResult.Failure("halaman \"" + action.Page + "\" tidak dikenal. Yang ada: musik, clipboard, notifikasi, pengaturan, teleprompter, kontrol, perangkat, widget, shelf, lirik");
+            return AgentActionOutcome.Failure("halaman \"" + action.Page + "\" tidak dikenal. Yang ada: musik, clipboard, notifikasi, pengaturan, teleprompter, kontrol, perangkat, widget, shelf, lirik");
         }
 
-        return _showPage(page) ? AgentActionResult.Success("halaman " + page + " dibuka") : AgentActionResult.Failure("halaman " + page + " tidak bisa dibuka sekarang");
+        return _showPage(page) ? AgentActionOutcome.Success("halaman " + page + " dibuka") : AgentActionOutcome.Failure("halaman " + page + " tidak bisa dibuka sekarang");
     }
 
     /// <summary>
     /// Opens a local folder in Explorer; network paths are refused.
     /// </summary>
-    private static AgentActionResult OpenFolder(AgentAction action)
+    private static AgentActionOutcome OpenFolder(AgentAction action)
     {
         // An explicit Path wins, and Target is the fallback. ResolveFolderPath returns an empty
         // string for a refused network path, which is why an empty result is reported that way.
@@ -477,26 +470,26 @@ public sealed class AgentExecutor
         var path = AgentAction.ResolveFolderPath(raw);
         if (path.Length == 0)
         {
-            return AgentActionResult.Failure("folder jaringan tidak diizinkan; sebutkan folder lokal di komputer ini");
+            return AgentActionOutcome.Failure("folder jaringan tidak diizinkan; sebutkan folder lokal di komputer ini");
         }
 
         if (!Directory.Exists(path))
         {
-            return AgentActionResult.Failure("folder tidak ditemukan: " + path);
+            return AgentActionOutcome.Failure("folder tidak ditemukan: " + path);
         }
 
         // The path is wrapped in quotes so that folders with spaces reach Explorer as a single
         // argument.
         var explorer = new ProcessStartInfo { FileName = "explorer.exe", Arguments = "\"" + path + "\"", UseShellExecute = true };
         Process.Start(explorer);
-        return AgentActionResult.Success("folder dibuka: " + path);
+        return AgentActionOutcome.Success("folder dibuka: " + path);
     }
 
     /// <summary>
     /// Opens a YouTube search for the requested song in the browser, then tries
     /// to start playback with the media play/pause command.
     /// </summary>
-    private AgentActionResult PlayMusic(AgentAction action)
+    private AgentActionOutcome PlayMusic(AgentAction action)
     {
         // Target is preferred, and Text is the fallback when Target is blank.
         var query = action.Target.Trim();
@@ -507,7 +500,7 @@ public sealed class AgentExecutor
 
         if (query.Length == 0)
         {
-            return AgentActionResult.Failure("judul lagu tidak disebutkan");
+            return AgentActionOutcome.Failure("judul lagu tidak disebutkan");
         }
 
         // The query is escaped, so spaces, "&" and "#" in a song title stay inside the
@@ -518,7 +511,7 @@ public sealed class AgentExecutor
         // This is not awaited, so the reply returns as soon as the browser is launched. The method
         // catches its own exceptions, so nothing escapes unobserved.
         _ = PlayAfterBrowserStartAsync(query);
-        return AgentActionResult.Success("pencarian \"" + query + "\" dibuka di YouTube. Jika lagunya belum berjalan, klik video pertama; aku belum menemukan pemutar yang bisa kukendalikan");
+        return AgentActionOutcome.Success("pencarian \"" + query + "\" dibuka di YouTube. Jika lagunya belum berjalan, klik video pertama; aku belum menemukan pemutar yang bisa kukendalikan");
     }
 
     private async Task PlayAfterBrowserStartAsync(string query)
@@ -552,21 +545,21 @@ public sealed class AgentExecutor
         }
     }
 
-    private static AgentActionResult OpenUrl(AgentAction action)
+    private static AgentActionOutcome OpenUrl(AgentAction action)
     {
         // Only URLs that pass IsSafeUrl reach ShellExecute. Any other scheme could start an
         // arbitrary handler.
         if (!AgentAction.IsSafeUrl(action.Url))
         {
-            return AgentActionResult.Failure("tautan bukan http atau https");
+            return AgentActionOutcome.Failure("tautan bukan http atau https");
         }
 
         var browser = new ProcessStartInfo { FileName = action.Url, UseShellExecute = true };
         Process.Start(browser);
-        return AgentActionResult.Success("tautan dibuka di browser");
+        return AgentActionOutcome.Success("tautan dibuka di browser");
     }
 
-    private static AgentActionResult CopyText(AgentAction action)
+    private static AgentActionOutcome CopyText(AgentAction action)
     {
         // This makes at most two attempts. A COMException on the first, typically the clipboard
         // being held open by another process, triggers a 60 ms wait. The filter lets a second
@@ -576,7 +569,7 @@ public sealed class AgentExecutor
             try
             {
                 Clipboard.SetText(action.Text);
-                return AgentActionResult.Success("teks disalin ke clipboard");
+                return AgentActionOutcome.Success("teks disalin ke clipboard");
             }
             catch (System.Runtime.InteropServices.COMException) when (attempt == 0)
             {
@@ -584,11 +577,11 @@ public sealed class AgentExecutor
             }
         }
 
-        return AgentActionResult.Failure("clipboard sedang dipakai aplikasi lain");
+        return AgentActionOutcome.Failure("clipboard sedang dipakai aplikasi lain");
     }
 
-    private static AgentActionResult Lock() =>
+    private static AgentActionOutcome Lock() =>
         NativeMethods.LockWorkStation()
-            ? AgentActionResult.Success("layar dikunci")
-            : AgentActionResult.Failure("layar gagal dikunci");
+            ? AgentActionOutcome.Success("layar dikunci")
+            : AgentActionOutcome.Failure("layar gagal dikunci");
 }

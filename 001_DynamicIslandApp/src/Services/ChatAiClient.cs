@@ -201,10 +201,9 @@ public sealed class ChatAiClient : IDisposable
         switch (evt.Event)
         {
             case "delta":
-                var delta = default(ChatAiWire.Delta);
                 // Deltas that cannot be parsed or have empty text are dropped, so onDelta only
                 // ever receives non-empty pieces.
-                if (ChatAiWire.TryReadDelta(evt.Data, ref delta) && delta.Text.Length > 0)
+                if (ChatAiWire.TryReadDelta(evt.Data, out var delta) && delta.Text.Length > 0)
                 {
                     text.Append(delta.Text);
                     onDelta(delta.Text);

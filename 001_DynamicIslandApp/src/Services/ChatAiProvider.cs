@@ -634,9 +634,9 @@ public sealed class ChatAiProvider : IDisposable
 
         _bus.Publish(new IslandEvent
         {
-            Kind = IslandEventKind.Toast,
-            Source = EventSource.ChatAi,
-            Priority = EventPriority.Low,
+            Kind = IslandEventKind.AssistantReply,
+            Source = EventSource.Assistant,
+            Priority = EventPriority.Passive,
             Title = "Mochi",
             Detail = ChatAiMessage.Normalize(text, 80),
             Glyph = "\uE8BD",

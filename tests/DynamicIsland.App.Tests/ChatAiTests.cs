@@ -1,0 +1,84 @@
+using DynamicIsland.App.Services;
+using DynamicIsland.Core.ChatAi;
+using DynamicIsland.Core.Events;
+
+namespace DynamicIsland.App.Tests;
+
+public sealed class ChatAiTests
+{
+    [Fact]
+    public async Task Answer_is_streamed_from_the_server_into_the_conversation()
+    {
+        using var server = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",
+            "event: delta\ndata: {\"text\":\"Halo \"}\n\n" +
+            "event: ping\ndata: {}\n\n" +
+            "event: delta\ndata: {\"text\":\"juga\"}\n\n" +
+            "event: done\ndata: {}\n\n"));
+        var bus = new RecordingBus();
+        using var provider = new ChatAiProvider(bus);
+        provider.Configure(server.BaseUri, "rahasia");
+
+        var sent = await provider.SendAsync("halo mochi");
+
+        Assert.True(sent);
+        Assert.Equal(ChatAiState.Ready, provider.State);
+        Assert.Equal("Halo juga", provider.Messages[^1].Text);
+        Assert.Equal("/api/ai/chat", server.Paths.Single());
+        Assert.Equal("Bearer rahasia", server.Authorizations.Single());
+        Assert.Contains(bus.Events, e => e.Kind == IslandEventKind.AssistantReply);
+    }
+
+    [Fact]
+    public async Task Server_error_ends_in_error_state_with_its_message()
+    {
+        using var server = new LocalServer(context =>
+            LocalServer.WriteAsync(context, 503, "application/json", "{\"error\":\"Server sibuk\"}"));
+        using var provider = new ChatAiProvider(new RecordingBus());
+        provider.Configure(server.BaseUri, "");
+
+        var sent = await provider.SendAsync("halo");
+
+        Assert.False(sent);
+        Assert.Equal(ChatAiState.Error, provider.State);
+        Assert.Equal("Server sibuk", provider.Messages[^1].Text);
+    }
+
+    [Fact]
+    public async Task Error_event_mid_stream_without_text_fails_the_send()
+    {
+        using var server = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",
+            "event: error\ndata: {\"error\":\"Model tidak tersedia\"}\n\n"));
+        using var provider = new ChatAiProvider(new RecordingBus());
+        provider.Configure(server.BaseUri, "");
+
+        Assert.False(await provider.SendAsync("halo"));
+        Assert.Equal("Model tidak tersedia", provider.Messages[^1].Text);
+    }
+
+    [Fact]
+    public async Task Agent_request_goes_through_the_gateway_when_it_is_configured()
+    {
+        using var server = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",
+            "data: {\"choices\":[{\"delta\":{\"content\":\"{\\\"say\\\":\\\"siap\\\"}\"}}]}\n\n" +
+            "data: [DONE]\n\n"));
+        using var provider = new ChatAiProvider(new RecordingBus());
+        provider.ConfigureGateway(server.BaseUri, "kunci", "model-x");
+
+        var result = await provider.AskAgentAsync("halo");
+
+        Assert.True(result.Ok, result.Error);
+        Assert.Equal("{\"say\":\"siap\"}", result.Text);
+        Assert.EndsWith("/chat/completions", server.Paths.Single());
+    }
+
+    [Fact]
+    public async Task Agent_request_without_any_server_fails_with_a_hint()
+    {
+        using var provider = new ChatAiProvider(new RecordingBus());
+
+        var result = await provider.AskAgentAsync("halo");
+
+        Assert.False(result.Ok);
+        Assert.Contains("Pengaturan", result.Error);
+    }
+}
