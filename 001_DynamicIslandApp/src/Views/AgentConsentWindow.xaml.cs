@@ -33,7 +33,7 @@ public partial class AgentConsentWindow : Window
         {
             ScopeHint.Text = action.Kind == AgentActionKind.OpenUrl
                 ? "Dengan “Selalu izinkan”, situs ini tidak akan ditanyakan lagi."
-                : action.Kind == AgentActionKind.OpenPath
+                : action.Kind == AgentActionKind.OpenFolder
                     ? "Dengan “Selalu izinkan”, folder ini tidak akan ditanyakan lagi."
                     : "Dengan “Selalu izinkan”, aksi ini tidak akan ditanyakan lagi.";
         }
@@ -46,9 +46,9 @@ public partial class AgentConsentWindow : Window
     }
 
     /// <summary>
-    /// Starts as Denied, so any way of closing without a button press returns Denied.
+    /// Starts as Deny, so any way of closing without a button press returns Deny.
     /// </summary>
-    public AgentConsentDecision Decision { get; private set; } = AgentConsentDecision.Denied;
+    public AgentConsentDecision Decision { get; private set; } = AgentConsentDecision.Deny;
 
     public static AgentConsentDecision Ask(Window owner, AgentAction action)
     {
@@ -63,15 +63,15 @@ public partial class AgentConsentWindow : Window
         return window.Decision;
     }
 
-    private void OnDeny(object sender, RoutedEventArgs e) => Close(AgentConsentDecision.Denied);
+    private void OnDeny(object sender, RoutedEventArgs e) => Close(AgentConsentDecision.Deny);
 
-    private void OnAllow(object sender, RoutedEventArgs e) => Close(AgentConsentDecision.AllowedOnce);
+    private void OnAllow(object sender, RoutedEventArgs e) => Close(AgentConsentDecision.AllowOnce);
 
-    private void OnAlways(object sender, RoutedEventArgs e) => Close(AgentConsentDecision.AlwaysAllowed);
+    private void OnAlways(object sender, RoutedEventArgs e) => Close(AgentConsentDecision.AllowAlways);
 
     /// <summary>
     /// _decided is set before Close so OnClosed keeps the chosen result instead of resetting it to
-    /// Denied.
+    /// Deny.
     /// </summary>
     private void Close(AgentConsentDecision decision)
     {
@@ -81,13 +81,13 @@ public partial class AgentConsentWindow : Window
     }
 
     /// <summary>
-    /// Closing by any path other than the three buttons counts as Denied.
+    /// Closing by any path other than the three buttons counts as Deny.
     /// </summary>
     protected override void OnClosed(EventArgs e)
     {
         if (!_decided)
         {
-            Decision = AgentConsentDecision.Denied;
+            Decision = AgentConsentDecision.Deny;
         }
         base.OnClosed(e);
     }

@@ -37,10 +37,10 @@ public sealed class MochiFaceView
     private readonly TranslateTransform _eyesTranslate = new(0, 0);
     private readonly ScaleTransform _eyesScale = new(1.0, 1.0);
     private readonly MochiFaceMotion _motion = new(null);
-    private MochiPalette _palette = MochiPalette.Purple;
-    private MochiMood _mood = MochiMood.Smile;
-    private MochiMood _targetMood = MochiMood.Smile;
-    private MochiMood _fromMood = MochiMood.Smile;
+    private MochiPalette _palette = MochiPalette.Black;
+    private MochiMood _mood = MochiMood.Happy;
+    private MochiMood _targetMood = MochiMood.Happy;
+    private MochiMood _fromMood = MochiMood.Happy;
     private double _morph = 1;
     private double _width;
     private long _lastFrame;
@@ -112,7 +112,7 @@ public sealed class MochiFaceView
         _timer.Tick += (_, _) => OnFrame();
         ApplyPalette();
         // The initial smile is drawn fully settled, at progress 1.
-        DrawExpression(MochiMood.Smile, MochiMood.Smile, 1);
+        DrawExpression(MochiMood.Happy, MochiMood.Happy, 1);
     }
 
     public FrameworkElement Element => _root;
@@ -387,7 +387,7 @@ public sealed class MochiFaceView
     {
         switch (eye.Kind)
         {
-            case EyeShape.Dot:
+            case EyeShape.Circle:
             {
                 var center = eye.Segments[0][0];
                 var dot = new Ellipse { Width = eye.Size * 2, Height = eye.Size * 2, Fill = brush };
@@ -449,7 +449,7 @@ public sealed class MochiFaceView
         }
 
         // Three or more points draw a curved smile; fewer draw a straight line.
-        var kind = mouth.Count >= 3 ? EyeShape.Smile : EyeShape.Line;
+        var kind = mouth.Count >= 3 ? EyeShape.Curve : EyeShape.Line;
         _face.Children.Add(new Path
         {
             Data = MochiPortrait.CreateEyeGeometry(mouth, kind),
@@ -496,7 +496,6 @@ public sealed class MochiFaceView
 
         _disposed = true;
         _timer.Stop();
-        _timer.Tick -= (_, _) => { };
     }
 
     private static SolidColorBrush Brush(string hex)

@@ -66,7 +66,7 @@ public static class MochiPortrait
     {
         switch (eye.Kind)
         {
-            case EyeShape.Dot:
+            case EyeShape.Circle:
                 // Dot and heart eyes use only the first point of the first segment as a centre;
                 // any other points are ignored.
                 var d = eye.Segments[0][0];
@@ -101,9 +101,9 @@ public static class MochiPortrait
             canvas.Children.Add(ring);
             return;
         }
-        // Three or more points make a cat mouth, which BuildGeometry draws from the first three
+        // Three or more points make a curved mouth, which BuildGeometry draws from the first three
         // points only; fewer points draw as a polyline.
-        var kind = mouth.Count >= 3 ? EyeShape.CatMouth : EyeShape.Line;
+        var kind = mouth.Count >= 3 ? EyeShape.Curve : EyeShape.Line;
         canvas.Children.Add(new Path { Data = BuildGeometry(mouth, kind), Stroke = brush, StrokeThickness = thickness, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round, StrokeLineJoin = PenLineJoin.Round, Fill = Brushes.Transparent });
     }
 
@@ -112,7 +112,7 @@ public static class MochiPortrait
         // The first point is the start; the loop from index 1 draws to each later point, and a
         // single point gives a figure with no segments.
         var figure = new PathFigure { StartPoint = new Point(points[0][0], points[0][1]), IsClosed = false, IsFilled = false };
-        if (kind == EyeShape.CatMouth && points.Count >= 3)
+        if (kind == EyeShape.Curve && points.Count >= 3)
         {
             figure.Segments.Add(new QuadraticBezierSegment(new Point(points[1][0], points[1][1]), new Point(points[2][0], points[2][1]), true));
         }

@@ -13,7 +13,7 @@ namespace DynamicIsland.App.Views;
 
 /// <summary>
 /// WPF renderer for Mochi (robot). The UI thread draws the chosen mood's shape table, runs the
-/// breathing/blinking loops, the autonomous motion channels (look/nod/wag/bounce), and brief
+/// breathing/blinking loops, the autonomous motion channels (sway/pulse/jitter/shake), and brief
 /// automatic reactions. It exposes mood/palette/reaction/enable seams; all policy (when to emote,
 /// randomization, auto/palette/custom, reduced motion) stays with the host.
 /// </summary>
@@ -86,8 +86,8 @@ public sealed class MochiView : IMochiView
             Data = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z"),
         };
 
-        _vignettePath = MochiBody3D.CreateVignette(MochiPalette.Auto);
-        _rimPath = MochiBody3D.CreateRimLight(MochiPalette.Auto);
+        _vignettePath = MochiBody3D.CreateVignette(MochiPalette.Black);
+        _rimPath = MochiBody3D.CreateRimLight(MochiPalette.Black);
 
         _outlinePath = new Path
         {
@@ -149,7 +149,7 @@ public sealed class MochiView : IMochiView
 
         ApplyPalette();
         // Draw the base mood's face.
-        ApplyMood(MochiMood.Normal);
+        ApplyMood(MochiMood.Happy);
         if (_breathing) _breathTimer.Start();
     }
 
@@ -324,14 +324,14 @@ public sealed class MochiView : IMochiView
     /// The parameterless overload redraws the current Mood, or the sleeping lids during a blink.
     /// Palette and blink changes use it.
     /// </summary>
-    private void DrawFace() => DrawFace(MochiCatalog.For(_blinking ? MochiMood.Sleeping : Mood));
+    private void DrawFace() => DrawFace(MochiCatalog.For(_blinking ? MochiMood.Sleepy : Mood));
 
     private void DrawFace(MochiMoodSpec spec)
     {
         // The face is rebuilt from scratch on every draw. Nothing is kept between moods.
         _faceLayer.Children.Clear();
         // Blink: while blinking the sleeping face's closed lids are drawn instead.
-        if (_blinking) spec = MochiCatalog.For(MochiMood.Sleeping);
+        if (_blinking) spec = MochiCatalog.For(MochiMood.Sleepy);
 
         MochiColors c = MochiColors.For(_palette);
         var face = Brush(c.Eyes);
@@ -344,7 +344,7 @@ public sealed class MochiView : IMochiView
     {
         switch (eye.Kind)
         {
-            case EyeShape.Dot:
+            case EyeShape.Circle:
                 {
                     // Dots and hearts read only the first point of the first segment, so Segments
                     // must hold at least one point. Size is the radius.
@@ -362,9 +362,9 @@ public sealed class MochiView : IMochiView
                     _faceLayer.Children.Add(CreateHeart(p[0], p[1], eye.Size, Brush(colors.Heart)));
                     break;
                 }
-            case EyeShape.Arc:
+            case EyeShape.Polyline:
             case EyeShape.Line:
-            case EyeShape.Smile:
+            case EyeShape.Curve:
                 foreach (IReadOnlyList<double[]> seg in eye.Segments)
                 {
                     // For strokes, Size is the line thickness, not a radius.
@@ -410,7 +410,7 @@ public sealed class MochiView : IMochiView
 
         // A mouth with three or more points is drawn as one quadratic curve. With fewer points it
         // is drawn as straight segments.
-        EyeShape kind = mouth.Count >= 3 ? EyeShape.Smile : EyeShape.Arc;
+        EyeShape kind = mouth.Count >= 3 ? EyeShape.Curve : EyeShape.Polyline;
         PathFigure fig = BuildFigure(mouth, kind);
         var geo = new PathGeometry();
         geo.Figures.Add(fig);
@@ -436,7 +436,7 @@ public sealed class MochiView : IMochiView
         };
         // A smile uses only the first three points (start, control, end). Any further points are
         // ignored.
-        if (kind == EyeShape.Smile && points.Count >= 3)
+        if (kind == EyeShape.Curve && points.Count >= 3)
         {
             fig.Segments.Add(new QuadraticBezierSegment(
                 new Point(points[1][0], points[1][1]),
@@ -532,12 +532,13 @@ public sealed class MochiView : IMochiView
         _blinkTimer.Interval = NextBlinkInterval(); // re-randomize between blinks
     }
 
-    /// <summary>Random interval between blinks — slower for the elephant.</summary>
+    /// <summary>Random interval between blinks — slower for a sleepy face.</summary>
     private TimeSpan NextBlinkInterval()
     {
-        // Blink waits are uniform: 3.5–6.5 s for the elephant and 1.9–4.6 s for every other mood.
+        // Blink waits are uniform: 3.5–6.5 s for Sleepy (the drowsy wait of MochiFaceMotion) and
+        // 1.9–4.6 s for every other mood.
         // The current Mood is read each time, so a reaction also affects the next wait.
-        return TimeSpan.FromSeconds(Mood == MochiMood.Elephant
+        return TimeSpan.FromSeconds(Mood == MochiMood.Sleepy
             ? 3.5 + (_blinkRandom.NextDouble() * 3.0)
             : 1.9 + (_blinkRandom.NextDouble() * 2.7));
     }
@@ -561,7 +562,7 @@ public sealed class MochiView : IMochiView
     }
 
     /// <summary>
-    /// Per-tick Motion evaluator: wag tilts side to side, nod pulses the face scale, look slowly
+    /// Per-tick Motion evaluator: jitter tilts side to side, pulse scales the face, sway slowly
     /// tilts, shake hops the face up and down. Driven directly off the breath tick for zero
     /// extra timers. Only the face layer's motion transforms change.
     /// </summary>
@@ -570,25 +571,25 @@ public sealed class MochiView : IMochiView
         MochiMotion motion = MochiCatalog.For(Mood).Motion;
         // A mood without motion snaps the face back to its neutral transforms on every tick.
         if (motion == MochiMotion.None) { ResetMotion(); return; }
-        // Motion advances 0.08 per breath tick (125 ms). Wag moves 1.32 rad per tick, a sway of
-        // about 0.6 s at ±2.4°. Nod moves 0.632 rad per tick, a pulse of about 1.24 s with scale
-        // between 0.93 and 1.07. Look moves 0.456 rad per tick, a tilt of about 1.7 s at ±5°.
+        // Motion advances 0.08 per breath tick (125 ms). Jitter moves 1.32 rad per tick, a sway of
+        // about 0.6 s at ±2.4°. Pulse moves 0.632 rad per tick, a pulse of about 1.24 s with scale
+        // between 0.93 and 1.07. Sway moves 0.456 rad per tick, a tilt of about 1.7 s at ±5°.
         // Shake moves 1.68 rad per tick, a hop of about 0.47 s at ±0.9 px.
         _motionPhase += 0.08;
         double t = _motionPhase;
         switch (motion)
         {
-            case MochiMotion.Wag:
+            case MochiMotion.Jitter:
                 _motionRotate.Angle = Math.Sin(t * 16.5) * 2.4;
                 break;
-            case MochiMotion.Nod:
+            case MochiMotion.Pulse:
                 {
                     double nod = 1.0 + Math.Sin(t * 7.9) * 0.07;
                     _motionScale.ScaleX = nod;
                     _motionScale.ScaleY = nod;
                     break;
                 }
-            case MochiMotion.Look:
+            case MochiMotion.Sway:
                 _motionRotate.Angle = Math.Sin(t * 5.7) * 5.0;
                 break;
             case MochiMotion.Shake:

@@ -114,9 +114,9 @@ public partial class SettingsWindow : Window
             HomeMusic.IsChecked = s.HomePage == IslandHomePage.Music;
             HomeChat.IsChecked = s.HomePage == IslandHomePage.Chat;
             HomeNotifications.IsChecked = s.HomePage == IslandHomePage.Notifications;
-            Battery30.IsChecked = s.BatteryInterval == BatteryCheckInterval.ThirtySeconds;
-            Battery1.IsChecked = s.BatteryInterval == BatteryCheckInterval.OneMinute;
-            Battery5.IsChecked = s.BatteryInterval == BatteryCheckInterval.FiveMinutes;
+            Battery30.IsChecked = s.BatteryInterval == BatteryCheckInterval.Seconds30;
+            Battery1.IsChecked = s.BatteryInterval == BatteryCheckInterval.Minute1;
+            Battery5.IsChecked = s.BatteryInterval == BatteryCheckInterval.Minutes5;
             BuildAccentSwatches(s.AccentColor);
             MochiToggle.IsChecked = s.MochiEnabled;
             ReducedMotionToggle.IsChecked = s.ReducedMotion;
@@ -532,10 +532,10 @@ public partial class SettingsWindow : Window
             : IslandHomePage.Music;
 
     private BatteryCheckInterval ReadBatteryInterval() => Battery30.IsChecked == true
-        ? BatteryCheckInterval.ThirtySeconds
+        ? BatteryCheckInterval.Seconds30
         : Battery5.IsChecked == true
-            ? BatteryCheckInterval.FiveMinutes
-            : BatteryCheckInterval.OneMinute;
+            ? BatteryCheckInterval.Minutes5
+            : BatteryCheckInterval.Minute1;
 
     private void BuildAccentSwatches(string activeHex)
     {

@@ -224,7 +224,7 @@ public partial class TeleprompterReaderWindow : Window
         _scrollTranslate!.Y = -player.ScrollOffset;
         ScrollHost.RenderTransform = _scrollTranslate;
 
-        bool countingDown = player.State == TeleprompterState.Countdown;
+        bool countingDown = player.State == TeleprompterState.CountingDown;
         CountdownText.Text = countingDown ? player.CountdownLabel : string.Empty;
         CountdownText.Visibility = countingDown ? Visibility.Visible : Visibility.Collapsed;
 
