@@ -29,9 +29,9 @@ public partial class OverlayWindow
 
     private void SmallLayerVisibility(IslandShape shape)
     {
-        // The question shape reuses the compact layers, so the clock, pet, alert and media views
+        // The alert peek reuses the resting-pill layers, so the clock, pet, alert and media views
         // stay visible while it is shown.
-        bool small = shape is IslandShape.Small or IslandShape.Question;
+        bool small = shape is IslandShape.Idle or IslandShape.Compact;
         ClockLayer.Visibility = small && _smallView == SmallView.Clock ? Visibility.Visible : Visibility.Collapsed;
         PetLayer.Visibility = small && _smallView == SmallView.Pet ? Visibility.Visible : Visibility.Collapsed;
         AlertLayer.Visibility = small && _smallView == SmallView.Alert ? Visibility.Visible : Visibility.Collapsed;
@@ -45,12 +45,12 @@ public partial class OverlayWindow
         IslandGeometry baseGeometry = shape switch
         {
             IslandShape.Hidden => IslandGeometry.Hidden,
-            IslandShape.Small => _smallView == SmallView.Media
+            IslandShape.Idle => _smallView == SmallView.Media
                 ? IslandGeometry.MediaCompact
                 : _smallView == SmallView.Clock
                     ? IslandGeometryFor.ClockWith(_robotEnabled)
                     : IslandGeometryFor.CompactWith(_robotEnabled),
-            IslandShape.Question => IslandGeometry.Alert with { RobotScale = _robotEnabled ? 1 : 0 },
+            IslandShape.Compact => IslandGeometry.Alert with { RobotScale = _robotEnabled ? 1 : 0 },
             IslandShape.Expanded => GeometryForPage(_deck.Current),
             _ => IslandGeometry.Idle
         };
@@ -72,10 +72,6 @@ public partial class OverlayWindow
         IslandPage.ChatAi => IslandGeometry.ChatAi,
         IslandPage.Notifications => IslandGeometry.Notifications,
         IslandPage.Settings => IslandGeometry.Settings,
-        IslandPage.Updates => IslandGeometry.Controls with { Height = 222 },
-        IslandPage.Hands => IslandGeometry.Controls with { Height = 326 },
-        IslandPage.Voice => IslandGeometry.Controls with { Height = 246 },
-        IslandPage.Shortcuts => IslandGeometry.Controls with { Height = 266 },
         _ => IslandGeometry.TextPanel
     };
 
@@ -193,7 +189,7 @@ public partial class OverlayWindow
     {
         IslandGeometry target = TargetGeometryFor(shape);
         // Snapping happens under reduced motion or when spring animation is off.
-        _morph.SetTarget(target, skipMorph: _reducedMotion || !_springAnimation);
+        _morph.SetTarget(target, reducedMotion: _reducedMotion || !_springAnimation);
         UpdateLayerVisibility(shape);
         GrowWindowToFit(target);
         UpdatePageMochiSize(target.Height);
@@ -373,7 +369,7 @@ public partial class OverlayWindow
         // The halo hugs the chat silhouette as it animates.
         if (_chatGlow is not null && ChatPage.Visibility == Visibility.Visible)
         {
-            _chatGlow.SetGeometry(_morph.Current.Width, _morph.Current.Height, NetchRadiusForGlow());
+            _chatGlow.SetGeometry(_morph.Current.Width, _morph.Current.Height, NotchRadiusForGlow());
         }
 
         // At rest, the settled target may still be larger than the window, for example after a
@@ -409,7 +405,7 @@ public partial class OverlayWindow
 
         // Only an island attached at the top center gets a flare. Every other attachment draws a
         // plain rounded pill.
-        double flare = _attachment == NotchAttachment.TopCenter
+        double flare = _attachment == NotchAttachment.Attached
             ? NotchShape.EffectiveFlare(width, height, geometry.Flare)
             : 0;
         double totalWidth = IslandShapeGeometry.TotalWidth(width, flare);
@@ -706,7 +702,7 @@ public partial class OverlayWindow
         // Residue shorter than half a DIP is hidden instead of drawn as a degenerate shape.
         if (residueH > 0.5)
         {
-            Geometry residueGeometry = IslandShapeGeometry.Create(residueWidth, residueH, NotchShape.RadiusFor(residueH), NotchShape.FlareFor(residueH), NotchAttachment.TopCenter);
+            Geometry residueGeometry = IslandShapeGeometry.Create(residueWidth, residueH, NotchShape.RadiusFor(residueH), NotchShape.FlareFor(residueH), NotchAttachment.Attached);
             // The residue is shifted left by half its total width, flare included, so it is
             // centered on the anchor.
             var residueTransform = new TranslateTransform(residueCenterX - IslandShapeGeometry.TotalWidth(residueWidth, NotchShape.FlareFor(residueH)) / 2, 0);

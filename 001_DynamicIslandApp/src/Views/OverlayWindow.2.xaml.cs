@@ -11,11 +11,9 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using DynamicIsland.App.Services;
 using DynamicIsland.Core;
-using DynamicIsland.Core.Interaction;
 using DynamicIsland.Core.Settings;
 using DynamicIsland.Core.State;
 using DynamicIsland.Core.Music;
-using DynamicIsland.App.Native;
 using System.Collections.Generic;
 
 
@@ -338,8 +336,8 @@ public partial class OverlayWindow : Window
             if (tip is "Putar/Jeda" or "Sebelumnya" or "Berikutnya")
             {
                 button.IsEnabled = enabled;
-                // A disabled button is dimmed by reusing the NavStaggerMax value as its opacity.
-                button.Opacity = enabled ? 1 : NavStaggerMax;
+                // A disabled button is dimmed to the same opacity as the other unavailable controls.
+                button.Opacity = enabled ? 1 : 0.35;
             }
         }
 
@@ -349,7 +347,7 @@ public partial class OverlayWindow : Window
             if (tip is "Putar/Jeda" or "Sebelumnya" or "Berikutnya")
             {
                 button.IsEnabled = enabled;
-                button.Opacity = enabled ? 1 : NavStaggerMax;
+                button.Opacity = enabled ? 1 : 0.35;
             }
         }
 
@@ -447,7 +445,7 @@ public partial class OverlayWindow : Window
         var media = _providers?.Media ?? Core.Providers.MediaSnapshot.Empty;
         // ConfigureAwait(true) resumes on the UI thread, which is required because the
         // continuation touches ListBox items.
-        var doc = await LobLyricsClient().FetchAsync(
+        var doc = await EnsureLyricsClient().FetchAsync(
             media.SourceApp, media.Artist, media.Title, media.Duration).ConfigureAwait(true);
 
         // The track may have changed while the fetch was running. Only the response for the
@@ -469,7 +467,7 @@ public partial class OverlayWindow : Window
         }
     }
 
-    private LyricsClient LobLyricsClient()
+    private LyricsClient EnsureLyricsClient()
     {
         return _lyricsClient ?? (_lyricsClient = new LyricsClient());
     }
@@ -709,7 +707,7 @@ public partial class OverlayWindow : Window
     {
         // Paging only works while the expanded dashboard is applied and more than one page can be
         // navigated to.
-        if (_lastAppliedShape != IslandShape.Dashboard || !_deck.CanNavigate)
+        if (_lastAppliedShape != IslandShape.Expanded || !_deck.CanNavigate)
         {
             return false;
         }
@@ -726,7 +724,7 @@ public partial class OverlayWindow : Window
 
     public bool SelectPage(IslandPage page)
     {
-        if (_lastAppliedShape != IslandShape.Dashboard)
+        if (_lastAppliedShape != IslandShape.Expanded)
         {
             return false;
         }
@@ -771,20 +769,20 @@ public partial class OverlayWindow : Window
         _holdCollapsedUntilPointerLeaves = false;
         // When the dashboard is already showing another page, only the page content is swapped.
         // The shape and layout steps are skipped.
-        if (_lastAppliedShape == IslandShape.Dashboard && _shownPage != page)
+        if (_lastAppliedShape == IslandShape.Expanded && _shownPage != page)
         {
             ApplyPageChange();
             _state.Expand();
             return;
         }
 
-        _lastAppliedShape = IslandShape.Dashboard;
+        _lastAppliedShape = IslandShape.Expanded;
         ShowOnly(page);
         AcceptsKeyboardInput = PageNeedsTextInput(page);
         PopulateCurrentPage();
-        UpdateLayerVisibility(IslandShape.Dashboard);
+        UpdateLayerVisibility(IslandShape.Expanded);
         UpdatePageDots();
-        SetTargetForShape(IslandShape.Dashboard);
+        SetTargetForShape(IslandShape.Expanded);
         WarmPageLayout();
         StartRenderLoop();
         FadeInPageContent();
@@ -841,12 +839,12 @@ public partial class OverlayWindow : Window
         _holdCollapsedUntilPointerLeaves = false;
         _deck.SetAvailable(BuildAvailablePages());
         _deck.Select(page);
-        _lastAppliedShape = IslandShape.Dashboard;
-        UpdateLayerVisibility(IslandShape.Dashboard);
+        _lastAppliedShape = IslandShape.Expanded;
+        UpdateLayerVisibility(IslandShape.Expanded);
         ShowOnly(page);
         PopulateCurrentPage();
         UpdatePageDots();
-        SetTargetForShape(IslandShape.Dashboard);
+        SetTargetForShape(IslandShape.Expanded);
         StartRenderLoop();
         _state.Expand();
     }

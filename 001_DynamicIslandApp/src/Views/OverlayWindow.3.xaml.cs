@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.IO;
-using System.Management;
 using System.Media;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,8 +12,6 @@ using DynamicIsland.Core.Settings;
 using DynamicIsland.Core.State;
 using DynamicIsland.Core.Events;
 using DynamicIsland.Core.Chat;
-using DynamicIsland.Core.AI;
-using DynamicIsland.Core.Input;
 using DynamicIsland.Core.Providers;
 using DynamicIsland.Core.Robot;
 using DynamicIsland.Core.Shelf;
@@ -28,24 +25,23 @@ namespace DynamicIsland.App.Views;
 
 public partial class OverlayWindow
 {
-    /// <summary>#10 — ekspresi mochi mengikuti konteks konten; saat collapsed selalu Muak.</summary>
+    /// <summary>#10 — ekspresi mochi mengikuti konteks konten; saat tersembunyi selalu Sleepy.</summary>
     private void ApplyExpressionFor(IslandEvent? evt, IslandShape shape)
     {
-        // Collapsed always wins over event and shape. The event-based mood is used only when an
+        // Hidden always wins over event and shape. The event-based mood is used only when an
         // event exists; otherwise the mood follows the shape.
-        var mood = shape == IslandShape.Collapsed
-            ? MochiMood.Muak
+        var mood = shape == IslandShape.Hidden
+            ? MochiMood.Sleepy
             : evt is not null
                 ? MochiMoodMapper.FromEvent(evt)
                 : MochiMoodMapper.FromShape(shape);
         _mochi?.SetMood(mood);
         var eyeColor = mood switch
         {
-            MochiMood.Muak => Color.FromArgb(0xB0, 0xF5, 0xF1, 0xE8),
-            MochiMood.Nyaris => Color.FromArgb(0xC0, 0xF5, 0xF1, 0xE8),
-            MochiMood.Terkejut => Color.FromRgb(0xF5, 0xA5, 0x24),
-            MochiMood.Fokus => Color.FromRgb(0xF5, 0x48, 0x4D),
-            MochiMood.Sakit => Color.FromRgb(0xF5, 0xF1, 0xE8),
+            MochiMood.Sleepy => Color.FromArgb(0xB0, 0xF5, 0xF1, 0xE8),
+            MochiMood.Surprised => Color.FromRgb(0xF5, 0xA5, 0x24),
+            MochiMood.Thinking => Color.FromRgb(0xF5, 0x48, 0x4D),
+            MochiMood.Sad => Color.FromRgb(0xF5, 0xF1, 0xE8),
             _ => Colors.White
         };
         // One brush is shared by both eyes so they always show the same color for a mood.
@@ -53,7 +49,7 @@ public partial class OverlayWindow
         if (PetEyeL is not null) PetEyeL.Background = eyeBrush;
         if (PetEyeR is not null) PetEyeR.Background = eyeBrush;
         // #18 — bernapas kecuali saat collapsed.
-        _mochi?.SetBreathing(shape != IslandShape.Collapsed);
+        _mochi?.SetBreathing(shape != IslandShape.Hidden);
     }
 
     private void ApplyAccent(IslandEvent? evt)
@@ -184,10 +180,10 @@ public partial class OverlayWindow
         if (ReferenceEquals(_chatServer, chat) && _chatHandler is not null) return;
         DetachChat();
         _chatServer = chat;
-        chat.MessageArrived += OnMessageArrived;
-        chat.ConnectionChanged += OnConnectionChanged;
+        chat.MessageArrived += ChatServer_MessageReceived;
+        chat.ConnectionChanged += ChatServer_ConnectionChanged;
         // Stores the exact delegates that were subscribed, so DetachChat removes the same pair.
-        _chatHandler = (OnMessageArrived, OnConnectionChanged);
+        _chatHandler = (ChatServer_MessageReceived, ChatServer_ConnectionChanged);
     }
 
     private void DetachChat()
@@ -207,18 +203,18 @@ public partial class OverlayWindow
     private void OnServerChatMessage(ChatMessage message)
     {
         // Server chat messages are dropped entirely while collapsed; they are not queued.
-        if (_lastAppliedShape == IslandShape.Collapsed) return;
+        if (_lastAppliedShape == IslandShape.Hidden) return;
         AddServerNotification(message);
         if (_lastAppliedShape == IslandShape.Expanded && NotificationsPage.Visibility == Visibility.Visible)
             UpdateNotificationsPage();
         // The alert appears only in compact shape. In expanded shape the message already shows on
         // the notifications page.
-        if (!MessageAlertEnabled || _lastAppliedShape != IslandShape.Compact) return;
+        if (!MessageAlertEnabled || _lastAppliedShape != IslandShape.Idle) return;
         ShowAlert(
             message.PlatformLabel + " · " + message.Author,
             message.Text,
             message.Platform == ChatPlatform.Discord ? Color.FromRgb(0x58, 0x65, 0xF2) : Color.FromRgb(0x22, 0x9E, 0xD9),
-            closeOnPointerLeave: true);
+            autoHide: true);
     }
 
     public event EventHandler<IslandSettings>? SettingsChanged;
@@ -240,11 +236,11 @@ public partial class OverlayWindow
         _blinkEyes = _settings.BlinkEyes;
         _islandSize = _settings.IslandSize;
         _density = _settings.Density;
-        _mochiPalette = _settings.MochiPalette == MochiPaletteChoice.LightSide ? MochiPalette.LightSide : MochiPalette.Mono;
+        _mochiPalette = _settings.MochiPalette == MochiPaletteChoice.Cream ? MochiPalette.Cream : MochiPalette.Black;
         MessageAlertEnabled = _settings.MessageAlert;
         NotificationSoundEnabled = _settings.NotificationSound;
         HomePage = IslandSettings.PageFor(_settings.HomePage);
-        BatteryIntervalSeconds = IslandSettings.SecondsFor(_settings.BatteryInterval);
+        _batteryIntervalSeconds = IslandSettings.SecondsFor(_settings.BatteryInterval);
         ChatAiEnabled = _settings.ChatAiEnabled;
         ObstructionMode = _settings.ObstructionMode;
         ObstructionZoneDip = _settings.ObstructionZoneDip;
@@ -557,7 +553,7 @@ public partial class OverlayWindow
         // stays as it is until it is saved.
         if (_teleEditing)
         {
-            _teleCountRefresh();
+            RefreshTeleCount();
             return;
         }
         if (string.IsNullOrWhiteSpace(_teleScript))
@@ -576,7 +572,7 @@ public partial class OverlayWindow
         TeleStartLabel.Text = _teleprompterPlaying ? "Jeda" : TeleScroll.VerticalOffset > 0 ? "Lanjut" : "Mulai";
     }
 
-    private void _teleCountRefresh()
+    private void RefreshTeleCount()
     {
         TeleCount.Text = $"{TeleWordCount(TeleEdit.Text)} kata";
     }
@@ -651,7 +647,7 @@ public partial class OverlayWindow
 
     private void TeleEdit_TextChanged(object sender, TextChangedEventArgs e)
     {
-        if (_teleEditing) _teleCountRefresh();
+        if (_teleEditing) RefreshTeleCount();
     }
 
     private void TeleLayar_Click(object sender, RoutedEventArgs e)

@@ -199,12 +199,12 @@ public partial class OverlayWindow : Window
         if (_screen == null) return "screen=null";
         var (islandLeft, _, islandW, _) = IslandBoxPixels();
         var cursor = System.Windows.Forms.Cursor.Position;
-        return FormattableString.Invariant(
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"screenTop={_screen.Bounds.Top} screenBottom={_screen.Bounds.Bottom} " +
             $"scale={DeviceScale():F2} zoneDip={_obstructionZoneDip} " +
             $"zonePx={ObstructionZone.ClampZoneDip(_obstructionZoneDip) * DeviceScale():F1} " +
             $"mode={_obstructionMode} visible={IsVisible} " +
-            $"inZone={ObstructionZone.IsCursorInZone(cursor.X, cursor.Y, _screen.Bounds.Top, islandLeft, islandW, ObstructionZone.ClampZoneDip(_obstructionZoneDip) * DeviceScale(), PetGazeShiftY)} " +
+            $"inZone={ObstructionZone.IsCursorInZone(cursor.X, cursor.Y, _screen.Bounds.Top, islandLeft, islandW, ObstructionZone.ClampZoneDip(_obstructionZoneDip) * DeviceScale(), ObstructionZone.WidthMultiplier)} " +
             $"last={_lastObstructionActive?.ToString() ?? "null"}");
     }
 
@@ -231,7 +231,7 @@ public partial class OverlayWindow : Window
             var inZone = ObstructionZone.IsCursorInZone(
                 cursor.X, cursor.Y, _screen.Bounds.Top,
                 islandLeft, islandW,
-                zonePx, PetGazeShiftY);
+                zonePx, ObstructionZone.WidthMultiplier);
             active = inZone;
         }
         // Reacts only to a change. A null last value never equals true or false, so clearing it
@@ -307,9 +307,9 @@ public partial class OverlayWindow : Window
     {
         return new TransitionSample(
             Height: _morph.Current.Height,
-            PillLeftDip: IslandSurface.Margin.Left,
-            ExpandedOpacity: ExpandedLayer.Opacity,
-            TargetExpandedHeight: TargetGeometryFor(IslandShape.Expanded).Height);
+            MarginLeft: IslandSurface.Margin.Left,
+            ContentOpacity: ExpandedLayer.Opacity,
+            TargetHeight: TargetGeometryFor(IslandShape.Expanded).Height);
     }
 
     internal IReadOnlyList<(double Height, double DeltaSeconds)> FrameTrace => _frameTrace;
@@ -470,18 +470,18 @@ public partial class OverlayWindow : Window
     public void ShowPetForVerification()
     {
         ShowSmallView(SmallView.Pet);
-        _lastAppliedShape = IslandShape.Pet;
-        UpdateLayerVisibility(IslandShape.Pet);
-        SetTargetForShape(IslandShape.Pet);
+        _lastAppliedShape = IslandShape.Idle;
+        UpdateLayerVisibility(IslandShape.Idle);
+        SetTargetForShape(IslandShape.Idle);
         StartRenderLoop();
     }
 
     public void ShowClockForVerification()
     {
         ShowSmallView(SmallView.Clock);
-        _lastAppliedShape = IslandShape.Pet;
-        UpdateLayerVisibility(IslandShape.Pet);
-        SetTargetForShape(IslandShape.Pet);
+        _lastAppliedShape = IslandShape.Idle;
+        UpdateLayerVisibility(IslandShape.Idle);
+        SetTargetForShape(IslandShape.Idle);
         StartRenderLoop();
     }
 
@@ -490,7 +490,7 @@ public partial class OverlayWindow : Window
         _smallView = SmallView.Pet;
         _lowBattery = visible;
         ShowSmallView(SmallView.Pet);
-        SmallLayerVisibility(IslandShape.Pet);
+        SmallLayerVisibility(IslandShape.Idle);
         PetBatt.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
         if (visible)
         {

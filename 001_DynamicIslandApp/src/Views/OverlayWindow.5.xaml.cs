@@ -10,25 +10,10 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using DynamicIsland.App.Avatar;
-using DynamicIsland.App.Behavior;
-using DynamicIsland.App.Config;
-using DynamicIsland.App.Controls;
-using DynamicIsland.App.History;
-using DynamicIsland.App.Mochi;
 using DynamicIsland.App.Services;
 using WinForms = System.Windows.Forms;
-using DynamicIsland.App.Terminal;
-using DynamicIsland.Core.Notifications;
 using DynamicIsland.Core.State;
-using DynamicIsland.Core.Device;
-using DynamicIsland.App.Modules.Devices;
-using DynamicIsland.Core.Media;
 using DynamicIsland.Core.Chat;
-using DynamicIsland.Core.Configuration;
-using DynamicIsland.Core.Accessors;
-using DynamicIsland.Core.Queue;
-using LiquidMorph;
 using DynamicIsland.App.Interop;
 using WinBrushes = System.Windows.Media.Brushes;
 using WinColor = System.Windows.Media.Color;
@@ -38,10 +23,6 @@ using WinPanel = System.Windows.Controls.Panel;
 using WinPoint = System.Windows.Point;
 using WinTextBox = System.Windows.Controls.TextBox;
 using WinUserControl = System.Windows.Controls.UserControl;
-using DynamicIsland.App.Composition;
-using DynamicIsland.App.Private;
-using DynamicIsland.Agent.Voice;
-using DynamicIsland.Core.Face;
 
 namespace DynamicIsland.App.Views;
 
@@ -91,7 +72,7 @@ public sealed partial class OverlayWindow
         Log.Info("Chat server: " + (connected ? "tersambung" : "terputus"));
         // Only refresh when the island is in the notifications shape and that page is actually
         // showing; otherwise the page is rebuilt the next time it opens.
-        if (_lastAppliedShape == IslandShape.Notifications
+        if (_lastAppliedShape == IslandShape.Expanded
             && NotificationsPage.Visibility == Visibility.Visible)
             UpdateNotificationsPage();
     }

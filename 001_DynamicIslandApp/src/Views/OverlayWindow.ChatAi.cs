@@ -127,8 +127,8 @@ public partial class OverlayWindow
         var agentHistory = BuildAgentHistory();
         _turns.Add(ChatTurnData.Empty(text, at) with { Attachments = uploaded });
         PopulateChatPage();
-        _chatFace?.SetMood(MochiMood.Focused);
-        _chatFace?.SetGazePattern(MochiGazePattern.Procedural);
+        _chatFace?.SetMood(MochiMood.Thinking);
+        _chatFace?.SetGazePattern(MochiGazePattern.Thinking);
         NoteAgentActive();
         ScrollChatEnd();
 
@@ -156,16 +156,16 @@ public partial class OverlayWindow
             // Success is judged from the session state and not from the await, because a cancelled
             // or failed run still reaches this point. An idle phase with an empty draft shows no
             // badge at all.
-            if (session.Phase == AgentPhase.Idle && session.Draft.Length > 0)
+            if (session.Phase == AgentPhase.Ready && session.Draft.Length > 0)
             {
-                _chatFace?.SetMood(MochiMood.Idle);
+                _chatFace?.SetMood(MochiMood.Happy);
                 _chatFace?.PlayGesture(MochiGesture.Nod);
                 SetChatBadge("✓", Color.FromRgb(0x34, 0xC7, 0x7B), Color.FromRgb(0x06, 0x1A, 0x10), 2.0);
                 FlashAgentDone();
             }
-            else if (session.Phase == AgentPhase.Failed)
+            else if (session.Phase == AgentPhase.Error)
             {
-                _chatFace?.SetMood(MochiMood.Alert);
+                _chatFace?.SetMood(MochiMood.Sad);
                 _chatFace?.PlayGesture(MochiGesture.Shake);
                 SetChatBadge("×", Color.FromRgb(0xF5, 0x48, 0x4D), Color.FromRgb(0x1A, 0x06, 0x06), 1.6);
             }
@@ -276,7 +276,7 @@ public partial class OverlayWindow
             var turn = _turns[index];
             // Turns still in Planning or Working are skipped. A Failed turn is kept, so its
             // request and any partial draft stay in the context.
-            if (turn.Phase is not (AgentPhase.Idle or AgentPhase.Writing or AgentPhase.Failed))
+            if (turn.Phase is not (AgentPhase.Ready or AgentPhase.Replying or AgentPhase.Error))
             {
                 continue;
             }
@@ -451,7 +451,7 @@ public partial class OverlayWindow
         }
         ChatAttachmentBar.Visibility = _pendingAttachments.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
         // Area chat menyempit saat ada baris lampiran, agar bar input tidak menutup isi.
-        var margin = _pendingAttachments.Count > 0 ? new Thickness(18, 84, NavRowHeight, 136) : new Thickness(18, 84, NavRowHeight, 94);
+        var margin = _pendingAttachments.Count > 0 ? new Thickness(18, 84, 18, 136) : new Thickness(18, 84, 18, 94);
         if (ChatScroll != null)
         {
             ChatScroll.Margin = margin;
@@ -628,8 +628,8 @@ public partial class OverlayWindow
         var delete = new Button
         {
             Style = (Style)FindResource("GhostButton"),
-            Width = NavRowHeight,
-            Height = NavRowHeight,
+            Width = 18,
+            Height = 18,
             VerticalAlignment = VerticalAlignment.Center,
             Tag = item,
             ToolTip = "Hapus percakapan",
@@ -746,7 +746,7 @@ public partial class OverlayWindow
         UpdatePageDots();
         SetTargetForShape(IslandShape.Expanded);
         StartRenderLoop();
-        StartChatAnimation();
+        _chatFace?.SetRunning(true);
         AcceptsKeyboardInput = true;
         CaptureKeyboardFocusForInput();
         _state.Expand();
@@ -784,9 +784,9 @@ public partial class OverlayWindow
         var level = turn != null && ChatPage.Visibility == Visibility.Visible
             ? turn.Phase switch
             {
-                AgentPhase.Planning => 0.35,
-                AgentPhase.Working => 0.60,
-                AgentPhase.Writing => 0.70,
+                AgentPhase.Thinking => 0.35,
+                AgentPhase.Acting => 0.60,
+                AgentPhase.Replying => 0.70,
                 _ => 0d
             }
             : 0d;
@@ -798,5 +798,5 @@ public partial class OverlayWindow
     }
 
     // Glow diukur pada tepi notch, bukan seluruh panel.
-    private double NetchRadiusForGlow() => NotchShape.RadiusFor(_morph.Current.Height > 0 ? _morph.Current.Height : 30) * 0.75;
+    private double NotchRadiusForGlow() => NotchShape.RadiusFor(_morph.Current.Height > 0 ? _morph.Current.Height : 30) * 0.75;
 }

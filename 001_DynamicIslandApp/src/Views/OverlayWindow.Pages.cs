@@ -9,23 +9,11 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using DynamicIsland.App.Services;
 using DynamicIsland.Core.Chat;
-using DynamicIsland.Core.Cli;
 using DynamicIsland.Core.Events;
 using DynamicIsland.Core.Providers;
 using DynamicIsland.Core.State;
-using DynamicIsland.App.Chat;
-using DynamicIsland.App.Audio;
-using DynamicIsland.App.Instrument;
 using DynamicIsland.Core.Controls;
-using DynamicIsland.Core.Controls.Physics;
-using DynamicIsland.Core.Instrument;
-using DynamicIsland.Core.Lyrics;
-using DynamicIsland.Core.Providers.Media;
 using DynamicIsland.Core.Robot;
-using DynamicIsland.Core.Science;
-using DynamicIsland.Core.Part;
-using DynamicIsland.Core.Widgets;
-using DynamicIsland.Core.Widgets.Physics;
 using Point = System.Windows.Point;
 
 namespace DynamicIsland.App.Views;
@@ -93,7 +81,7 @@ public partial class OverlayWindow
 
         var body = new StackPanel
         {
-            Margin = new Thickness(11, 0, NavDotSlotWidth, 0),
+            Margin = new Thickness(11, 0, 10, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
         body.Children.Add(meta);
@@ -131,7 +119,7 @@ public partial class OverlayWindow
 
         var row = new Border
         {
-            Padding = new Thickness(2, NavDotSlotWidth, 2, NavDotSlotWidth),
+            Padding = new Thickness(2, 10, 2, 10),
             Background = Brushes.Transparent,
             Cursor = Cursors.Hand,
             Child = grid,
@@ -186,9 +174,8 @@ public partial class OverlayWindow
             RadiusY = 6.5,
             Fill = Brush(0xFF, 0xFF, 0xFF, 0xFF)
         });
-        // The body is placed horizontally by PetGazeShiftY, so the icon moves if that value
-        // changes.
-        Canvas.SetLeft(stage.Children[0], PetGazeShiftY);
+        // The 19-wide body is centred on the 24-wide stage.
+        Canvas.SetLeft(stage.Children[0], 2.5);
         Canvas.SetTop(stage.Children[0], 6);
         foreach (double eyeLeft in new[] { 6.7, 13.5 })
         {
@@ -338,8 +325,8 @@ public partial class OverlayWindow
 
     private FrameworkElement PageElement(IslandPage page) => page switch
     {
-        IslandPage.Media => MusicPage, IslandPage.Lyrics => LyricsPage,
-        IslandPage.Chat => ChatPage, IslandPage.Clipboard => ClipboardPage,
+        IslandPage.Music => MusicPage, IslandPage.Lyrics => LyricsPage,
+        IslandPage.ChatAi => ChatPage, IslandPage.Clipboard => ClipboardPage,
         IslandPage.Teleprompter => TeleprompterPage, IslandPage.Controls => ControlsPage,
         IslandPage.Devices => DevicesPage, IslandPage.Notifications => NotificationsPage,
         IslandPage.Settings => SettingsPage, IslandPage.Level => LevelPage,
@@ -355,9 +342,9 @@ public partial class OverlayWindow
         // The cache is built before the visibility changes, so the page that becomes visible
         // already has its render cache.
         CachePageForRender(PageElement(page));
-        MusicPage.Visibility = page == IslandPage.Media ? Visibility.Visible : Visibility.Collapsed;
+        MusicPage.Visibility = page == IslandPage.Music ? Visibility.Visible : Visibility.Collapsed;
         LyricsPage.Visibility = page == IslandPage.Lyrics ? Visibility.Visible : Visibility.Collapsed;
-        ChatPage.Visibility = page == IslandPage.Chat ? Visibility.Visible : Visibility.Collapsed;
+        ChatPage.Visibility = page == IslandPage.ChatAi ? Visibility.Visible : Visibility.Collapsed;
         ClipboardPage.Visibility = page == IslandPage.Clipboard ? Visibility.Visible : Visibility.Collapsed;
         TeleprompterPage.Visibility = page == IslandPage.Teleprompter ? Visibility.Visible : Visibility.Collapsed;
         ControlsPage.Visibility = page == IslandPage.Controls ? Visibility.Visible : Visibility.Collapsed;
@@ -389,10 +376,10 @@ public partial class OverlayWindow
     private static IslandPage? PreferredPageFor(IslandEvent? evt)
     {
         // A null event gives no preference, and neither does any kind not listed here.
-        if (evt?.Kind is IslandEventKind.LevelUpdate or IslandEventKind.BubbleLevelUpdate)
+        if (evt?.Kind is IslandEventKind.VolumeChanged or IslandEventKind.BrightnessChanged)
             return IslandPage.Level;
         // Notifikasi (termasuk chat mirror) diarahkan ke halaman Notifikasi.
-        if (evt?.Kind is IslandEventKind.ChatMirror or IslandEventKind.Notification)
+        if (evt?.Kind is IslandEventKind.SocialMessage or IslandEventKind.Notification)
             return IslandPage.Notifications;
         return null;
     }
@@ -402,10 +389,10 @@ public partial class OverlayWindow
     {
         switch (_deck.Current)
         {
-            case IslandPage.Media:
+            case IslandPage.Music:
             // Media and Lyrics share one refresh because both draw from the same music data.
             case IslandPage.Lyrics: UpdateMusicPage(); break;
-            case IslandPage.Chat: PopulateChatPage(); break;
+            case IslandPage.ChatAi: PopulateChatPage(); break;
             case IslandPage.Clipboard: UpdateClipboardPage(); break;
             case IslandPage.Teleprompter: UpdateTeleprompterPage(); break;
             case IslandPage.Controls: UpdateControlsPage(); break;
@@ -510,7 +497,7 @@ public partial class OverlayWindow
 
     private void AttachPageMochi(ContentControl host)
     {
-        MochiPortraitView portrait = MochiPortrait.CreateLive(MochiMood.Neutral, _mochiPalette, 70);
+        MochiPortraitView portrait = MochiPortrait.CreateLive(MochiMood.Happy, _mochiPalette, 70);
         host.Content = portrait.Element;
         // A host is attached again on every palette refresh, so its old entry is removed first;
         // otherwise _pageFaces would hold one stale portrait per refresh for the same host.

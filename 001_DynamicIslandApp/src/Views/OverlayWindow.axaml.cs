@@ -158,7 +158,7 @@ public partial class OverlayWindow
         AcceptsKeyboardInput = PageNeedsTextInput(_deck.Current);
         PopulateCurrentPage();
         UpdatePageDots();
-        SetTargetForShape(IslandShape.ExpandedStage);
+        SetTargetForShape(IslandShape.Expanded);
         RepositionIfNeeded();
         WarmPageLayout();
         StartRenderLoop();
@@ -169,12 +169,12 @@ public partial class OverlayWindow
     /// shortcut-driven, which preserves game/browser shortcuts while an expanded surface is visible.
     /// </summary>
     private static bool PageNeedsTextInput(IslandPage page) =>
-        page is IslandPage.Teleprompter or IslandPage.AiChat or IslandPage.Apps;
+        page is IslandPage.Teleprompter or IslandPage.ChatAi or IslandPage.Launcher;
 
     private void UpdatePageDots()
     {
         var count = ExpandedDeck.PrimaryCount;
-        var expanded = _lastAppliedShape == IslandShape.ExpandedStage &&
+        var expanded = _lastAppliedShape == IslandShape.Expanded &&
                         ExpandedDeck.PrimaryOrder.Contains(_deck.Current);
         PageDots.Visibility = expanded ? Visibility.Visible : Visibility.Collapsed;
         if (!expanded)
@@ -219,15 +219,15 @@ public partial class OverlayWindow
         IslandPage.Music => "Musik",
         IslandPage.Teleprompter => "Teleprompter",
         IslandPage.Lyrics => "Lirik",
-        IslandPage.Productivity => "Kontrol sistem",
-        IslandPage.Battery => "Baterai dan perangkat",
-        IslandPage.AiChat => "Chat AI",
+        IslandPage.Controls => "Kontrol sistem",
+        IslandPage.Devices => "Baterai dan perangkat",
+        IslandPage.ChatAi => "Chat AI",
         IslandPage.Notifications => "Notifikasi",
         IslandPage.Settings => "Pengaturan",
-        IslandPage.Volume => "Volume dan brightness",
-        IslandPage.Apps => "Aplikasi",
-        IslandPage.Telemetry => "Ringkasan sistem",
-        IslandPage.Pin => "Semat",
+        IslandPage.Level => "Volume dan brightness",
+        IslandPage.Launcher => "Aplikasi",
+        IslandPage.Widgets => "Ringkasan sistem",
+        IslandPage.Shelf => "Semat",
         _ => "Detail"
     };
 
@@ -236,7 +236,7 @@ public partial class OverlayWindow
         base.OnMouseWheel(e);
         // Wheel paging works only on the expanded stage with a deck that can move. A wheel over
         // the chat or lyric scroll views is left alone so those lists can scroll.
-        if (_lastAppliedShape != IslandShape.ExpandedStage || !_deck.CanNavigate) return;
+        if (_lastAppliedShape != IslandShape.Expanded || !_deck.CanNavigate) return;
         if (IsInsideScrollableContent(e.OriginalSource as DependencyObject)) return;
         var elapsed = _frameClock.Elapsed;
         // The gate is advanced by the time since the previous wheel event; the very first event
@@ -273,7 +273,7 @@ public partial class OverlayWindow
 
     private bool HandlePageKeys(System.Windows.Input.KeyEventArgs e)
     {
-        if (_lastAppliedShape != IslandShape.ExpandedStage || !_deck.CanNavigate) return false;
+        if (_lastAppliedShape != IslandShape.Expanded || !_deck.CanNavigate) return false;
         // Home and End jump to the first and last primary pages; any other key is left for the
         // rest of the window.
         return e.Key switch
@@ -500,7 +500,7 @@ public partial class OverlayWindow
         // is not counted.
         var elapsedMs = _navTickAt == TimeSpan.MinValue ? 0 : Math.Max(0, (now - _navTickAt).TotalMilliseconds);
         _navTickAt = now;
-        var onStage = _lastAppliedShape == IslandShape.ExpandedStage && PageDots.Visibility == Visibility.Visible;
+        var onStage = _lastAppliedShape == IslandShape.Expanded && PageDots.Visibility == Visibility.Visible;
         var distance = onStage ? NavRowDistanceDip() : double.PositiveInfinity;
         if (_navRow.Step(distance, onStage, elapsedMs)) OnNavRowModeChanged();
     }
@@ -577,7 +577,7 @@ public partial class OverlayWindow
     /// <summary>Verification hook: advance the control by an exact simulated span.</summary>
     internal void PumpNavRowForVerification(double distanceDip, double elapsedMs)
     {
-        var onStage = _lastAppliedShape == IslandShape.ExpandedStage && PageDots.Visibility == Visibility.Visible;
+        var onStage = _lastAppliedShape == IslandShape.Expanded && PageDots.Visibility == Visibility.Visible;
         if (_navRow.Step(distanceDip, onStage, elapsedMs)) OnNavRowModeChanged();
         // The step is at least 1 ms, so a zero span still advances the spring.
         StepNavRow(Math.Max(0.001, elapsedMs / 1000.0));

@@ -88,7 +88,7 @@ public partial class OverlayWindow : Window
     public bool TryGetEditButtonScreenPoint(out int x, out int y)
     {
         x = 0; y = 0;
-        var h = FindDescendant<Button>(TeleprompterPage, b => b.Content as string == "Teks");
+        var h = FindDescendants<Button>(TeleprompterPage).FirstOrDefault(b => b.Content as string == "Teks");
         // The lookup fails when the button is missing or hidden. A zero-size button also returns
         // false, though the point is still filled.
         if (h == null || !h.IsVisible) return false;
@@ -121,7 +121,7 @@ public partial class OverlayWindow : Window
 
     private void UpdateWidgetsPage()
     {
-        ReadBattery(force: true);
+        ReadBattery(pollNow: true);
         // -1 tells WidgetBoard that a reading is unavailable. Volume and brightness use the same
         // convention.
         var level = _batterySnapshot.IsAvailable ? _batterySnapshot.Percent : -1;
@@ -212,11 +212,11 @@ public partial class OverlayWindow : Window
     private BatterySnapshot _batterySnapshot = BatterySnapshot.Unknown;
     private int _batteryIntervalSeconds = 60;
     private readonly MochiGaze _gaze = new();
-    private readonly List<(FrameworkElement, MochiPortraitView)> _pageFaces = new();
+    private readonly List<(FrameworkElement Host, MochiPortraitView Face)> _pageFaces = new();
     private double _appliedGazeX = double.NaN;
     private double _appliedGazeY = double.NaN;
     private bool _gazeTrackingEnabled = true;
-    private readonly List<(TimeSpan, Point)> _trail = new();
+    private readonly List<(TimeSpan At, Point Point)> _trail = new();
     private readonly SpringValue _settleX = new(0);
     private readonly SpringValue _settleY = new(0);
     private readonly SpringValue _pullSpring = new(0);
@@ -242,7 +242,7 @@ public partial class OverlayWindow : Window
 
     public bool MessageAlertEnabled { get; set; } = true;
     public bool NotificationSoundEnabled { get; set; } = true;
-    public IslandPage HomePage { get; set; } = IslandPage.Chat;
+    public IslandPage HomePage { get; set; } = IslandPage.ChatAi;
 
     private IslandSettings _settings = IslandSettings.Default;
     private readonly ShelfBoard _shelf = new();
@@ -254,7 +254,7 @@ public partial class OverlayWindow : Window
     private bool _blinkEyes = true;
     private IslandSizeChoice _islandSize = IslandSizeChoice.Medium;
     private Color _accent = Color.FromRgb(88, 166, 255);
-    private IslandDensity _density = IslandDensity.Normal;
+    private IslandDensity _density = IslandDensity.Comfortable;
     private IslandGeometry _windowGeometry = IslandGeometry.Idle;
     private bool _robotEnabled = true;
     private bool _levelBarEnabled = true;
@@ -262,12 +262,12 @@ public partial class OverlayWindow : Window
     private double _geometryCacheHeight = double.NaN;
     private double _geometryCacheRadius = double.NaN;
     private double _geometryCacheFlare = double.NaN;
-    private IslandShape _lastAppliedShape = IslandShape.Compact;
+    private IslandShape _lastAppliedShape = IslandShape.Idle;
     private string _lastAccentHex = string.Empty;
     private bool _hoverEnabled = true;
-    private IslandObstructionMode _obstructionMode = IslandObstructionMode.Fade;
+    private IslandObstructionMode _obstructionMode = IslandObstructionMode.ClickThrough;
     private int _obstructionZoneDip = 34;
-    private readonly List<(double, double)> _frameTrace = new();
+    private readonly List<(double Height, double DeltaSeconds)> _frameTrace = new();
 
     public OverlayWindow(IslandStateManager state, bool reducedMotion = false)
     {
@@ -431,10 +431,10 @@ public partial class OverlayWindow : Window
         UpdateClock();
         // The first geometry is snapped rather than animated, so the window does not grow from
         // zero on load.
-        _morph.SnapTo(TargetGeometryFor(IslandShape.Compact));
+        _morph.SnapTo(TargetGeometryFor(IslandShape.Idle));
         ApplyGeometry(_morph.Current);
         ShowSmallView(SmallView.Pet);
-        ApplyExpressionFor(null, IslandShape.Compact);
+        ApplyExpressionFor(null, IslandShape.Idle);
         ApplySettingsVisuals();
         InstallPageMochi();
         InstallChatFace();
@@ -459,7 +459,7 @@ public partial class OverlayWindow : Window
         _gazeTimer?.Stop();
         _teleTimer?.Stop();
         StopBattBlink();
-        StopChatAnimation();
+        _chatFace?.SetRunning(false);
         _mochi?.SetBreathing(false);
         _chatFace?.Dispose();
         _lyricsClient?.Dispose();
@@ -528,7 +528,7 @@ public partial class OverlayWindow : Window
             _wheelGate.Reset();
             _lastWheelAt = TimeSpan.MinValue;
             _teleprompterPlaying = false;
-            StopChatAnimation();
+            _chatFace?.SetRunning(false);
             _isExpandedByHover = false;
             _pinned = false;
             _suppressHoverCollapse = false;
@@ -537,15 +537,15 @@ public partial class OverlayWindow : Window
             if (wasExpanded && IsPointerInsideIsland()) _holdCollapsedUntilPointerLeaves = true;
         }
         if (shape == IslandShape.Expanded) RefreshExpandedContent(e.Current);
-        if (shape == IslandShape.Alert && e.Current != null) ShowAlertFor(e.Current);
-        if (shape == IslandShape.Compact)
+        if (shape == IslandShape.Compact && e.Current != null) ShowAlertFor(e.Current);
+        if (shape == IslandShape.Idle)
         {
-            // Leaving Alert for Compact returns to media when real media exists and to the pet
-            // otherwise. Any other small view is kept.
+            // Leaving the alert for the resting pill returns to media when real media exists and
+            // to the pet otherwise. Any other small view is kept.
             ShowSmallView(_smallView == SmallView.Alert
                 ? (HasRealMedia ? SmallView.Media : SmallView.Pet)
                 : _smallView);
-            // Alert text is cleared once the island is compact, so a later alert view never shows
+            // Alert text is cleared once the island is resting, so a later alert view never shows
             // stale text.
             if (!string.IsNullOrEmpty(AlertTitle.Text))
             {
@@ -586,7 +586,7 @@ public partial class OverlayWindow : Window
     private void ShowAlertFor(IslandEvent evt)
     {
         // Message alerts are ignored entirely when message alerts are turned off.
-        if (evt.Kind == IslandEventKind.Message && !MessageAlertEnabled) return;
+        if (evt.Kind == IslandEventKind.SocialMessage && !MessageAlertEnabled) return;
         var title = string.IsNullOrWhiteSpace(evt.Title) ? evt.Kind.ToString() : evt.Title;
         var detail = evt.Detail ?? string.Empty;
         var accent = evt.Accent;
@@ -607,13 +607,13 @@ public partial class OverlayWindow : Window
         AlertSub.Text = detail;
         if (dot is Color color) AlertDot.Fill = new SolidColorBrush(color);
         ShowSmallView(SmallView.Alert);
-        // Only Compact is promoted to Alert. An Expanded panel keeps its shape, and only the small
-        // view underneath switches to the alert.
-        if (_lastAppliedShape == IslandShape.Compact)
+        // Only the resting pill is promoted to the alert peek. An Expanded panel keeps its shape,
+        // and only the small view underneath switches to the alert.
+        if (_lastAppliedShape == IslandShape.Idle)
         {
-            _lastAppliedShape = IslandShape.Alert;
-            UpdateLayerVisibility(IslandShape.Alert);
-            SetTargetForShape(IslandShape.Alert);
+            _lastAppliedShape = IslandShape.Compact;
+            UpdateLayerVisibility(IslandShape.Compact);
+            SetTargetForShape(IslandShape.Compact);
             StartRenderLoop();
         }
         if (!autoHide) return;
@@ -626,12 +626,12 @@ public partial class OverlayWindow : Window
             AlertDot.Fill = new SolidColorBrush(Color.FromRgb(51, 224, 122));
             // The view reverts only if nothing has changed the shape since. If the island was
             // expanded or hidden in the meantime, the timer only resets the dot colour.
-            if (_lastAppliedShape == IslandShape.Alert)
+            if (_lastAppliedShape == IslandShape.Compact)
             {
                 ShowSmallView(HasRealMedia ? SmallView.Media : SmallView.Pet);
-                _lastAppliedShape = IslandShape.Compact;
-                UpdateLayerVisibility(IslandShape.Compact);
-                SetTargetForShape(IslandShape.Compact);
+                _lastAppliedShape = IslandShape.Idle;
+                UpdateLayerVisibility(IslandShape.Idle);
+                SetTargetForShape(IslandShape.Idle);
                 StartRenderLoop();
             }
         };

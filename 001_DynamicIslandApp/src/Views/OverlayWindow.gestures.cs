@@ -36,9 +36,7 @@ public partial class OverlayWindow
 
         // Resize harus menunggu state kembali ke kapsul, agar tidak ada frame
         // panel lalu pill ukuran besar.
-        IslandShape shape = _lastAppliedShape == IslandShape.PinnedExpanded
-            ? IslandShape.Expanded
-            : _lastAppliedShape;
+        IslandShape shape = _lastAppliedShape;
 
         IslandGeometry shapeGeometry = TargetGeometryFor(shape);
         _morph.SnapTo(shapeGeometry);
@@ -173,7 +171,7 @@ public partial class OverlayWindow
         var vel = MeasureVelocity();
         var clamped = DetachPhysics.ClampThrow(vel.vx, vel.vy);
         // Speed is the length of the clamped throw vector, e.g. (300, 400) gives 500 DIP/s.
-        double speed = Math.Sqrt(clamped.vx * clamped.vx + clamped.vy * clamped.vy);
+        double speed = Math.Sqrt(clamped.Vx * clamped.Vx + clamped.Vy * clamped.Vy);
 
         var bounds = ScreenBoundsDip();
         double distFromTop = _floatingTop - bounds.topDip;
@@ -182,7 +180,7 @@ public partial class OverlayWindow
         if (distFromTop <= ReattachDistanceDip)
         {
             double left = Clamp(_floatingLeft, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
-            StartSettle(left, bounds.topDip, reattach: true, vx: clamped.vx, vy: clamped.vy);
+            StartSettle(left, bounds.topDip, reattach: true, vx: clamped.Vx, vy: clamped.Vy);
             Log.Info($"[DETACH] menempel kembali (jarak {distFromTop:F0} DIP dari tepi atas)");
             return;
         }
@@ -198,20 +196,20 @@ public partial class OverlayWindow
 
         bounds = ScreenBoundsDip();
         // Proyeksi dari PUSAT pill.
-        var proj = DetachPhysics.Project(_floatingLeft + Width / 2, _floatingTop + Height / 2, clamped.vx, clamped.vy);
+        var proj = DetachPhysics.Project(_floatingLeft + Width / 2, _floatingTop + Height / 2, clamped.Vx, clamped.Vy);
         // The projection is taken from the centre, so a throw aimed at the top edge is judged by
         // where the pill's middle would land.
-        if (DetachPhysics.ReachesEdge(proj.x - bounds.leftDip, proj.y - bounds.topDip, bounds.heightDip))
+        if (DetachPhysics.ReachesEdge(proj.X - bounds.leftDip, proj.Y - bounds.topDip, bounds.heightDip))
         {
-            double left = Clamp(proj.x - bounds.leftDip - Width / 2, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
-            StartSettle(left, bounds.topDip, reattach: true, vx: clamped.vx, vy: clamped.vy);
+            double left = Clamp(proj.X - bounds.leftDip - Width / 2, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
+            StartSettle(left, bounds.topDip, reattach: true, vx: clamped.Vx, vy: clamped.Vy);
             Log.Info($"[DETACH] meluncur ke tepi atas, x={left:F0}");
         }
         else
         {
-            double x = Clamp(proj.x - bounds.leftDip, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
-            double y = Clamp(proj.y - bounds.topDip, bounds.topDip + 8, bounds.topDip + bounds.heightDip - Height - 8);
-            StartSettle(x, y, reattach: false, vx: clamped.vx, vy: clamped.vy);
+            double x = Clamp(proj.X - bounds.leftDip, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
+            double y = Clamp(proj.Y - bounds.topDip, bounds.topDip + 8, bounds.topDip + bounds.heightDip - Height - 8);
+            StartSettle(x, y, reattach: false, vx: clamped.Vx, vy: clamped.Vy);
         }
     }
 
@@ -264,7 +262,7 @@ public partial class OverlayWindow
     private void Reattach()
     {
         // A pill that is not detached has nothing to reattach.
-        if (_attachment == NotchAttachment.None) return;
+        if (_attachment == NotchAttachment.Attached) return;
         _floatingLeft = CenteredWindowLeft();
         double topY = ScreenBoundsDip().topDip;
         _floatingTop = topY;
@@ -287,7 +285,7 @@ public partial class OverlayWindow
 
     private void FinishReattach()
     {
-        _attachment = NotchAttachment.None;
+        _attachment = NotchAttachment.Attached;
         _tearActive = false;
         _tearProgress = 1;
         _attachedOffsetX = 0;
@@ -459,7 +457,7 @@ public partial class OverlayWindow
 
     private bool TryOpenChatAiOnMochiClick(MouseButtonEventArgs e)
     {
-        if (_lastAppliedShape != IslandShape.IdlePill || IsFloating)
+        if (_lastAppliedShape != IslandShape.Idle || IsFloating)
         {
             return false;
         }

@@ -61,7 +61,7 @@ public partial class OverlayWindow
 
     private void TogglePanelFromClick()
     {
-        if (_lastAppliedShape == IslandShape.PinnedExpanded)
+        if (_lastAppliedShape == IslandShape.Expanded)
         {
             _pinned = false;
             _suppressHoverCollapse = false;
@@ -195,7 +195,7 @@ public partial class OverlayWindow
         var query = LauncherQuery.Text.Trim();
         LauncherPlaceholder.Visibility = query.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         var matches = _launcher?.Catalog is { } catalog
-            ? Core.Launcher.LauncherSearch.Search(catalog.Entries, query, LowBatteryThreshold)
+            ? Core.Launcher.LauncherSearch.Search(catalog.Entries, query, LauncherResultLimit)
             : Array.Empty<Core.Launcher.LauncherMatch>();
         // At most 8 results are shown, while the count text reports every match.
         LauncherList.ItemsSource = matches
@@ -234,7 +234,7 @@ public partial class OverlayWindow
     protected override void OnPreviewKeyDown(KeyEventArgs e)
     {
         base.OnPreviewKeyDown(e);
-        if (_lastAppliedShape != IslandShape.PinnedExpanded
+        if (_lastAppliedShape != IslandShape.Expanded
             || LauncherPage.Visibility != Visibility.Visible)
         {
             return;

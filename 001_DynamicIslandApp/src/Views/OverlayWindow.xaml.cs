@@ -12,19 +12,12 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using ShapePath = System.Windows.Shapes.Path;
-using DynamicIsland.App.Diagnostics;
 using DynamicIsland.App.Interop;
-using DynamicIsland.App.Invisibility;
 using DynamicIsland.App.Platform;
-using DynamicIsland.App.Plugins;
-using DynamicIsland.Core.Ai;
 using Core = DynamicIsland.Core;
 using DynamicIsland.Core.Animation;
-using DynamicIsland.Core.Diagnostics;
-using DynamicIsland.Core.Music;
 using DynamicIsland.Core.Providers;
 using DynamicIsland.Core.Robot;
-using DynamicIsland.Core.Shortcuts;
 using DynamicIsland.Core.State;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using Rectangle = System.Windows.Shapes.Rectangle;
@@ -78,7 +71,7 @@ public partial class OverlayWindow : Window
         ReadBattery();
         // The devices page is only re-rendered while the panel shape is applied and the page is
         // visible; otherwise the tick just updates the flag and the pet.
-        if (_lastAppliedShape == IslandShape.Panel && DevicesPage.Visibility == Visibility.Visible)
+        if (_lastAppliedShape == IslandShape.Expanded && DevicesPage.Visibility == Visibility.Visible)
         {
             // refresh is false here because this already runs on a poll tick; true would trigger
             // another poll and a Bluetooth refresh on every tick.
@@ -95,7 +88,7 @@ public partial class OverlayWindow : Window
         // Percent >= 0 leaves out a negative level, which is treated as unknown and never as low.
         // Charging also suppresses the warning even when the level is below the threshold.
         if (_batterySnapshot.IsAvailable && _batterySnapshot.Percent >= 0 &&
-            _batterySnapshot.Percent < LowBatteryThreshold && !_batterySnapshot.IsCharging)
+            _batterySnapshot.Percent < BatterySnapshot.LowPercent && !_batterySnapshot.IsCharging)
         {
             return true;
         }
@@ -248,7 +241,7 @@ public partial class OverlayWindow : Window
             });
         }
         // The glyph's fill turns to the warning colour below WeakBatteryThreshold, which is
-        // separate from the LowBatteryThreshold behind the detail warning. An unknown level never
+        // separate from the BatterySnapshot.LowPercent behind the detail warning. An unknown level never
         // draws that colour.
         right.Children.Add(CreateBatteryGlyph(percent, hasPercent && percent < WeakBatteryThreshold, hasPercent));
         right.Children.Add(new TextBlock
@@ -357,7 +350,7 @@ public partial class OverlayWindow : Window
     public bool AnyDeviceLow => _lowBattery;
 
     /// <summary>Evaluates the pet's battery sign for a given system battery level, then restores the state.
-    /// True when both the shown sign and the low flag match `p >= 0 && p < LowBatteryThreshold` (and not charging).</summary>
+    /// True when both the shown sign and the low flag match `p >= 0 && p < BatterySnapshot.LowPercent` (and not charging).</summary>
     public bool EvaluateLowBatteryIndicator(int percent) => EvaluateLowBatteryIndicator(percent, false);
 
     public bool EvaluateLowBatteryIndicator(int percent, bool charging)
@@ -372,7 +365,7 @@ public partial class OverlayWindow : Window
         // charging; the rest of the real snapshot is kept.
         _batterySnapshot = _batterySnapshot with { IsAvailable = true, Percent = percent, IsCharging = charging };
         _lowBattery = IsAnyDeviceLow();
-        SmallLayerVisibility(IslandShape.Small);
+        SmallLayerVisibility(IslandShape.Idle);
         UpdatePetIndicators();
         var result = PetBatt.Visibility == Visibility.Visible;
         var backendDecision = _lowBattery;
@@ -387,7 +380,7 @@ public partial class OverlayWindow : Window
         // The check passes only when the shown sign, the low flag and the expected rule all agree.
         // Bluetooth devices still feed into IsAnyDeviceLow, so a low Bluetooth device can make the
         // check fail for a high percent.
-        return result == backendDecision && result == (percent >= 0 && percent < LowBatteryThreshold && !charging);
+        return result == backendDecision && result == (percent >= 0 && percent < BatterySnapshot.LowPercent && !charging);
     }
 
     // MARK: Gaze tracking
@@ -586,10 +579,10 @@ public partial class OverlayWindow : Window
             Detach();
             return;
         }
-        var target = TargetGeometryFor(IslandShape.Compact);
+        var target = TargetGeometryFor(IslandShape.Idle);
         _morph.SnapTo(target);
-        _lastAppliedShape = IslandShape.Compact;
-        UpdateLayerVisibility(IslandShape.Compact);
+        _lastAppliedShape = IslandShape.Idle;
+        UpdateLayerVisibility(IslandShape.Idle);
         GrowWindowToFit(target);
         ApplyGeometry(_morph.Current);
         ApplyPlacement();
@@ -602,10 +595,10 @@ public partial class OverlayWindow : Window
         _pull = 0;
         _pullSpring.SnapTo(0);
         _settling = false;
-        var target = TargetGeometryFor(IslandShape.Compact);
+        var target = TargetGeometryFor(IslandShape.Idle);
         _morph.SnapTo(target);
-        _lastAppliedShape = IslandShape.Compact;
-        UpdateLayerVisibility(IslandShape.Compact);
+        _lastAppliedShape = IslandShape.Idle;
+        UpdateLayerVisibility(IslandShape.Idle);
         GrowWindowToFit(target);
         _attachment = NotchAttachment.Floating;
         ApplyGeometry(_morph.Current);
@@ -680,9 +673,9 @@ public partial class OverlayWindow : Window
             _floatingLeft = CenteredWindowLeft();
             _floatingTop = 90;
             _attachment = NotchAttachment.Floating;
-            _morph.SnapTo(TargetGeometryFor(IslandShape.Compact));
-            _lastAppliedShape = IslandShape.Compact;
-            UpdateLayerVisibility(IslandShape.Compact);
+            _morph.SnapTo(TargetGeometryFor(IslandShape.Idle));
+            _lastAppliedShape = IslandShape.Idle;
+            UpdateLayerVisibility(IslandShape.Idle);
             ApplyGeometry(_morph.Current);
         }
         _tearActive = true;
@@ -697,13 +690,13 @@ public partial class OverlayWindow : Window
         {
             ResetToAttachedInstantly();
         }
-        var onPanel = _lastAppliedShape == IslandShape.Panel;
+        var onPanel = _lastAppliedShape == IslandShape.Expanded;
         if (!onPanel)
         {
-            var target = TargetGeometryFor(IslandShape.Compact);
+            var target = TargetGeometryFor(IslandShape.Idle);
             _morph.SnapTo(target);
-            _lastAppliedShape = IslandShape.Compact;
-            UpdateLayerVisibility(IslandShape.Compact);
+            _lastAppliedShape = IslandShape.Idle;
+            UpdateLayerVisibility(IslandShape.Idle);
             GrowWindowToFit(target);
             ApplyGeometry(_morph.Current);
             ApplyPlacement();
@@ -803,7 +796,7 @@ public partial class OverlayWindow : Window
         _pressPoint = point;
         _grabOffset = new Vector(point.X - Left, point.Y - Top);
         _hoverOpenTimer.Stop();
-        _pressOnExpandedPanel = _lastAppliedShape == IslandShape.Panel;
+        _pressOnExpandedPanel = _lastAppliedShape == IslandShape.Expanded;
         _pressOffsetX = _attachedOffsetX;
         _pendingOffsetX = _attachedOffsetX;
         _pendingPull = 0;
