@@ -1,5 +1,5 @@
 using System.Windows.Threading;
-// Uji agen satu putaran lewat CLI: jalan dengan argumen --check-agent "permintaan".
+// Uji agen satu putaran lewat CLI: jalan dengan argumen --agentcheck (permintaan dari variabel lingkungan).
 // Agen sungguhan dijalankan, hasil dicatat ke log, lalu keluar.
 namespace DynamicIsland.App;
 
@@ -63,7 +63,7 @@ internal sealed class AgentCheckRunner
                      (timedOut ? " (WAKTU HABIS)" : string.Empty);
         // A timeout always fails; otherwise it passes only when the phase is Done or Idle and the
         // reply is not empty.
-        var pass = done && (s.Phase == AgentPhase.Done || s.Phase == AgentPhase.Idle) && reply.Length > 0;
+        var pass = done && s.Phase == AgentPhase.Ready && reply.Length > 0;
         Log.Info("[AGENT] " + (pass ? "PASS" : "FAIL") + " " + detail);
         Console.WriteLine("[AGENT] " + (pass ? "PASS" : "FAIL") + " " + detail);
         Console.WriteLine("[AGENT] selesai");

@@ -1,6 +1,7 @@
-// Uji izin agen lewat CLI: jalan dengan argumen --check-consent.
+// Uji izin agen lewat CLI: jalan dengan argumen --consentcheck.
 // Berkas izin asli dicadangkan lalu dipulihkan, sehingga izin pengguna
 // yang sungguhan tidak hilang. Lulus/gagal dilaporkan per pemeriksaan.
+using System.IO;
 using System.Windows.Threading;
 
 namespace DynamicIsland.App;
@@ -51,7 +52,7 @@ internal sealed class AgentConsentCheckRunner
             var search = new AgentAction(AgentActionKind.OpenUrl, "", "", "", "https://www.youtube.com/results?search_query=band+for+revenge", "", "", -1, false, 0);
             var watch = new AgentAction(AgentActionKind.OpenUrl, "", "", "", "https://youtube.com/watch?v=abc123", "", "", -1, false, 0);
             var other = new AgentAction(AgentActionKind.OpenUrl, "", "", "", "https://contoh.test/halaman", "", "", -1, false, 0);
-            var press = new AgentAction(AgentActionKind.Key, "", "", "", "", "", "", -1, false, 0);
+            var press = new AgentAction(AgentActionKind.Lock, "", "", "", "", "", "", -1, false, 0);
             Report("awal-tidak-diizinkan", !AgentPermissionStore.Allows(search), "");
             var grant = AgentPermissionStore.Grant(search);
             // Granting a search URL stores the scope as host-level, so the other URL on the same

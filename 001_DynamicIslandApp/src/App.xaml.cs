@@ -79,7 +79,7 @@ public partial class App : Application
         bool reducedMotion = e.Args.Any(a =>
             a.Equals("--reduced-motion", StringComparison.OrdinalIgnoreCase) ||
             a.Equals("--no-animation", StringComparison.OrdinalIgnoreCase)) ||
-            _settings.ReducedMotion;
+            _settings.Values.ReducedMotion;
 
         _bus = new EventBus();
         // The state manager is built before the bus subscription below, because queued events call
@@ -164,7 +164,7 @@ public partial class App : Application
         _tray.RobotToggled += enabled => ApplySettings(_settings.Values with { MochiEnabled = enabled });
         _tray.PaletteSelected += isCream => ApplySettings(_settings.Values with
         {
-            MochiPalette = isCream ? MochiPaletteChoice.Cream : MochiPaletteChoice.Charcoal
+            MochiPalette = isCream ? MochiPaletteChoice.Cream : MochiPaletteChoice.Black
         });
         _tray.VolumeOverlayToggled += enabled => ApplySettings(_settings.Values with
         {
@@ -258,7 +258,7 @@ public partial class App : Application
         }
 
         // Either spelling of this flag starts the same transition trace.
-        if (e.Args.Any(a => a.Equals("--tra cetrace", StringComparison.OrdinalIgnoreCase)) ||
+        if (e.Args.Any(a => a.Equals("--tracetrace", StringComparison.OrdinalIgnoreCase)) ||
             e.Args.Any(a => a.Equals("--transitiontrace", StringComparison.OrdinalIgnoreCase)))
         {
             _tray.Visible = false;
@@ -409,13 +409,12 @@ public partial class App : Application
             _tray.Visible = false;
             _overlay.HoverEnabled = false;
             _overlay.GazeTrackingEnabled = false;
-            _overlay.ShowSamplePages(IslandPage.Media);
+            _overlay.ShowSamplePages(IslandPage.Music);
             _overlay.SetPagesForVerification(new[]
             {
-                IslandPage.Media,
+                IslandPage.Music,
                 IslandPage.ChatAi,
                 IslandPage.Clipboard,
-                IslandPage.Streak,
             });
             _overlay.CaptureFocusForVerification();
             Log.Info("[NAVLIVE] siap: roda mouse atau panah atas/bawah");
@@ -627,9 +626,9 @@ public partial class App : Application
         // page are read.
         await Task.Delay(900);
         bool showing = _overlay?.MediaPanelVisible ?? false;
-        var page = _overlay?.CurrentPage ?? IslandPage.None;
+        IslandPage? page = _overlay?.CurrentPage;
         results.Add(showing ? "panel-tampil=PASS" : "panel-tampil=FAIL");
-        results.Add(page == IslandPage.Media
+        results.Add(page == IslandPage.Music
             ? "halaman-media=PASS" : $"halaman-media=FAIL({page})");
 
         string title = _providers?.Media.Title ?? "";
@@ -758,7 +757,7 @@ public partial class App : Application
         {
             Kind = IslandEventKind.VolumeChanged,
             Source = EventSource.System,
-            Priority = EventPriority.Quiet,
+            Priority = EventPriority.Passive,
             Title = "Volume 50%",
             Detail = "uji shutdown",
         });
@@ -998,7 +997,7 @@ public partial class App : Application
             _overlay.PinToShelf(new Core.Shelf.ShelfItem(
                 "Naskah",
                 $"Teleprompter · {_teleprompter.WordCount} kata",
-                Core.Shelf.ShelfKind.Note));
+                Core.Shelf.ShelfKind.Teleprompter));
         }
         _overlay.RequestTeleprompterEditor += (_, _) => OpenTeleprompterEditor();
         _overlay.RequestTeleprompterSettings += (_, _) => OpenTeleprompterEditor();
@@ -1346,8 +1345,8 @@ public partial class App : Application
 
     private static Core.Robot.MochiPalette PaletteOf(MochiPaletteChoice choice) =>
         choice == MochiPaletteChoice.Cream
-            ? Core.Robot.MochiPalette.DefaultCream
-            : Core.Robot.MochiPalette.DefaultCharcoal;
+            ? Core.Robot.MochiPalette.Cream
+            : Core.Robot.MochiPalette.Black;
 
     private void OpenSettingsWindow()
     {
@@ -1369,7 +1368,7 @@ public partial class App : Application
             {
                 _settingsWindow.ReportUpdateResult(
                     $"Versi {pendingManifest.Version} tersedia — klik \"Unduh & pasang\" untuk memperbarui.",
-                    available: true);
+                    canInstall: true);
             }
             _settingsWindow.Closed += (_, _) => _settingsWindow = null;
             // Status taskbar dibaca dari styler yang aktif.
@@ -1574,15 +1573,15 @@ public partial class App : Application
         // not exist.
         IslandPage? target = page switch
         {
-            "music" => IslandPage.Media,
+            "music" => IslandPage.Music,
             "clipboard" => IslandPage.Clipboard,
             "notifications" => IslandPage.Notifications,
             "settings" => IslandPage.Settings,
             "teleprompter" => IslandPage.Teleprompter,
             "controls" => IslandPage.Controls,
-            "devices" => IslandPage.Connectivity,
-            "widgets" => IslandPage.Overview,
-            "shelf" => IslandPage.Storage,
+            "devices" => IslandPage.Devices,
+            "widgets" => IslandPage.Widgets,
+            "shelf" => IslandPage.Shelf,
             "lyrics" => IslandPage.Lyrics,
             "chatai" => IslandPage.ChatAi,
             _ => null,
@@ -1612,7 +1611,7 @@ public partial class App : Application
                 _tray?.ShowInfo("Pembaruan",
                     $"Versi {UpdateChecker.CurrentVersion}. Sumber rilis belum diatur.");
                 _settingsWindow?.ReportUpdateResult(
-                    $"Versi {UpdateChecker.CurrentVersion}. Sumber rilis belum diatur.", available: false);
+                    $"Versi {UpdateChecker.CurrentVersion}. Sumber rilis belum diatur.", canInstall: false);
             }
             return;
         }
@@ -1636,7 +1635,7 @@ public partial class App : Application
                 _tray?.ShowInfo("Pembaruan",
                     $"Sudah versi terbaru ({UpdateChecker.CurrentVersion}).");
                 _settingsWindow?.ReportUpdateResult(
-                    $"Sudah versi terbaru ({UpdateChecker.CurrentVersion}).", available: false);
+                    $"Sudah versi terbaru ({UpdateChecker.CurrentVersion}).", canInstall: false);
             }
             return;
         }
@@ -1648,7 +1647,7 @@ public partial class App : Application
                 "Buka Pengaturan → Periksa pembaruan untuk memasang.");
             _settingsWindow?.ReportUpdateResult(
                 $"Versi {manifest.Version} tersedia — klik \"Unduh & pasang\" untuk memperbarui.",
-                available: true);
+                canInstall: true);
         }
         else
         {
@@ -1696,7 +1695,7 @@ public partial class App : Application
         if (manifest is null)
         {
             _settingsWindow?.ReportUpdateResult(
-                "Belum ada pembaruan yang terdeteksi. Klik \"Periksa pembaruan\" lebih dulu.", available: false);
+                "Belum ada pembaruan yang terdeteksi. Klik \"Periksa pembaruan\" lebih dulu.", canInstall: false);
             return;
         }
         // Stops a second click from starting a second download while one is already running.
@@ -1705,7 +1704,7 @@ public partial class App : Application
         _overlay?.SetUpdateBusy(true);
         try
         {
-            _settingsWindow?.ReportUpdateResult($"Mengunduh BRADAVAN {manifest.Version}…", available: false, detail: true);
+            _settingsWindow?.ReportUpdateResult($"Mengunduh BRADAVAN {manifest.Version}…", canInstall: false, busy: true);
             _tray?.ShowInfo("Pembaruan", $"Mengunduh BRADAVAN {manifest.Version}…");
             using var installer = new UpdateInstaller();
             string? path = await installer.DownloadVerifiedAsync(manifest).ConfigureAwait(true);
@@ -1714,19 +1713,19 @@ public partial class App : Application
             if (path is null)
             {
                 _settingsWindow?.ReportUpdateResult(
-                    "Unduhan gagal atau berkas tidak lolos verifikasi. Tidak ada yang dipasang.", available: false);
+                    "Unduhan gagal atau berkas tidak lolos verifikasi. Tidak ada yang dipasang.", canInstall: false);
                 _tray?.ShowInfo("Pembaruan gagal", "Berkas tidak lolos verifikasi keamanan dan sudah dihapus.");
                 return;
             }
             _settingsWindow?.ReportUpdateResult(
-                $"BRADAVAN {manifest.Version} terverifikasi. Memasang…", available: false);
+                $"BRADAVAN {manifest.Version} terverifikasi. Memasang…", canInstall: false);
             // If the installer fails to start, the app keeps running and reports where the
             // verified file is.
             if (!UpdateInstaller.RunInstaller(path))
             {
                 _settingsWindow?.ReportUpdateResult(
                     $"Installer terunduh di {path}, tetapi gagal dijalankan. Buka berkas itu secara manual.",
-                    available: false);
+                    canInstall: false);
                 return;
             }
             Log.Info($"Pembaruan {manifest.Version} dipasang; aplikasi akan ditutup oleh installer");

@@ -53,7 +53,7 @@ internal sealed class BehaviorCheckRunner
         _checks.Enqueue(("buka-halaman-musik", () =>
         {
             _overlay.ShowMusicPanel();
-            return _overlay.CurrentPage == IslandPage.Media;
+            return _overlay.CurrentPage == IslandPage.Music;
         }));
         _checks.Enqueue(("titik-indikator-tampil", () => _overlay.PageDotsVisible));
         _checks.Enqueue(("titik-sesuai-halaman-menu", () =>
@@ -76,7 +76,7 @@ internal sealed class BehaviorCheckRunner
         {
             // Distance 8 counts as near; one 16 ms step is expected to be enough to flip icon
             // visibility on.
-            _overlay.PumpNavRowForVerification(pointerDistance: 8, elapsedMs: 16);
+            _overlay.PumpNavRowForVerification(distanceDip: 8, elapsedMs: 16);
             return _overlay.NavIconsVisible;
         }));
         _checks.Enqueue(("ikon-hilang-saat-kursor-jauh", () =>
@@ -85,7 +85,7 @@ internal sealed class BehaviorCheckRunner
             // progress back up.
             for (var pump = 0; pump < 20; pump++)
             {
-                _overlay.PumpNavRowForVerification(pointerDistance: 400, elapsedMs: 16);
+                _overlay.PumpNavRowForVerification(distanceDip: 400, elapsedMs: 16);
             }
             return !_overlay.NavIconsVisible;
         }));
@@ -97,7 +97,7 @@ internal sealed class BehaviorCheckRunner
             // lifecycle.
             for (var pump = 0; pump < 40; pump++)
             {
-                _overlay.PumpNavRowForVerification(pointerDistance: 4, elapsedMs: 16);
+                _overlay.PumpNavRowForVerification(distanceDip: 4, elapsedMs: 16);
             }
             // The 0.99 and 0.01 bounds allow for eased progress that approaches the ends without
             // reaching them exactly.
@@ -105,7 +105,7 @@ internal sealed class BehaviorCheckRunner
 
             for (var pump = 0; pump < 60; pump++)
             {
-                _overlay.PumpNavRowForVerification(pointerDistance: 400, elapsedMs: 16);
+                _overlay.PumpNavRowForVerification(distanceDip: 400, elapsedMs: 16);
             }
             var hidden = _overlay.NavRowProgress < 0.01;
 
@@ -115,8 +115,8 @@ internal sealed class BehaviorCheckRunner
         // Sets a known starting page so the forward and back steps below land on fixed neighbours.
         _checks.Enqueue(("roda-mulai-dari-musik", () =>
         {
-            _overlay.SelectPage(IslandPage.Media);
-            return _overlay.CurrentPage == IslandPage.Media;
+            _overlay.SelectPage(IslandPage.Music);
+            return _overlay.CurrentPage == IslandPage.Music;
         }));
         // Assumes Teleprompter directly follows Media in navigation order.
         _checks.Enqueue(("roda-maju-ke-teleprompter", () =>
@@ -127,7 +127,7 @@ internal sealed class BehaviorCheckRunner
         _checks.Enqueue(("roda-mundur-ke-musik", () =>
         {
             _overlay.NavigatePages(-1);
-            return _overlay.CurrentPage == IslandPage.Media;
+            return _overlay.CurrentPage == IslandPage.Music;
         }));
         _checks.Enqueue(("halaman-chat-terbuka", () =>
         {
@@ -231,7 +231,7 @@ internal sealed class BehaviorCheckRunner
             _overlay.ExpandPanelForVerification();
             _overlay.SimulatePointerOutsideForVerification(true);
             _overlay.PumpHoverForVerification();
-            var shrank = _overlay.ShapeForVerification != IslandShape.Panel;
+            var shrank = _overlay.ShapeForVerification != IslandShape.Expanded;
             // Pointer simulation is cleared so the next check starts with the pointer inside.
             _overlay.SimulatePointerOutsideForVerification(false);
             return shrank;
@@ -241,7 +241,7 @@ internal sealed class BehaviorCheckRunner
             _overlay.ExpandPanelForVerification();
             _overlay.SimulatePointerOutsideForVerification(false);
             _overlay.PumpHoverForVerification();
-            var stayed = _overlay.ShapeForVerification == IslandShape.Panel;
+            var stayed = _overlay.ShapeForVerification == IslandShape.Expanded;
             // Collapses afterwards so the following checks start from the compact shape.
             _overlay.CollapseForVerification();
             return stayed;
@@ -258,10 +258,10 @@ internal sealed class BehaviorCheckRunner
             _overlay.ExpandPanelForVerification();
             _overlay.CollapsePanel();
             // Reopening after a close confirms that collapsing does not leave hover stuck.
-            var closed = _overlay.ShapeForVerification != IslandShape.Panel;
+            var closed = _overlay.ShapeForVerification != IslandShape.Expanded;
 
             _overlay.ExpandPanelForVerification();
-            var reopened = _overlay.ShapeForVerification == IslandShape.Panel;
+            var reopened = _overlay.ShapeForVerification == IslandShape.Expanded;
             _overlay.CollapseForVerification();
             return closed && reopened;
         }));
@@ -274,7 +274,7 @@ internal sealed class BehaviorCheckRunner
             _overlay.PumpHoverForVerification();
             // The shape is read while the press is still held; release and collapse follow only to
             // reset state.
-            var staysClosed = _overlay.ShapeForVerification != IslandShape.Panel;
+            var staysClosed = _overlay.ShapeForVerification != IslandShape.Expanded;
             _overlay.SimulateReleaseGesture(0, 0);
             _overlay.CollapseForVerification();
             return staysClosed;
@@ -285,7 +285,7 @@ internal sealed class BehaviorCheckRunner
             // itself.
             _overlay.SimulatePullFromHoverPanel();
             var closed = _overlay.SimulatePullDownFromPanel(24);
-            var compact = _overlay.ShapeForVerification != IslandShape.Panel;
+            var compact = _overlay.ShapeForVerification != IslandShape.Expanded;
             Console.WriteLine($"[BEHAVIOR]   tarik dari panel: ditutup={closed} kecil={compact}");
             _overlay.SimulateReleaseGesture(0, 0);
             _overlay.CollapseForVerification();

@@ -36,6 +36,7 @@ internal sealed class ChatAiCheckRunner
     private readonly Queue<Action> _steps = [];
     private string _transcriptBefore = string.Empty;
     private string _sampleFile = string.Empty;
+    private string _attachmentFolder = string.Empty;
 
     public ChatAiCheckRunner(
         OverlayWindow overlay,
@@ -158,7 +159,7 @@ internal sealed class ChatAiCheckRunner
 
         _steps.Enqueue(() =>
         {
-            Record("kartu-tertutup", _overlay.ShapeForVerification != IslandShape.Panel);
+            Record("kartu-tertutup", _overlay.ShapeForVerification != IslandShape.Expanded);
         });
 
         _steps.Enqueue(() =>
@@ -193,6 +194,7 @@ internal sealed class ChatAiCheckRunner
         {
             var id = _overlay.ConversationIdForVerification;
             var folder = ChatAttachmentStore.FolderFor(id);
+            _attachmentFolder = folder;
             Record("lampiran-disalin-ke-appdata", System.IO.Directory.Exists(folder), string.Empty);
 
             // Carry one finished turn so the save below has something real
@@ -223,8 +225,9 @@ internal sealed class ChatAiCheckRunner
 
         _steps.Enqueue(() =>
         {
-            // The folder is taken before clearing, because clearing must also delete it.
-            var folder = ChatAttachmentStore.FolderFor(_overlay.ConversationIdForVerification);
+            // The folder of the conversation that held the attachment, kept from the copy step,
+            // because a new conversation has been started since and clearing must delete it too.
+            var folder = _attachmentFolder;
             _overlay.ClearHistoryForVerification();
             Record("riwayat-dikosongkan",
                 _overlay.HistoryCountForVerification == 0,

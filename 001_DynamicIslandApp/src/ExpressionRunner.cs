@@ -37,7 +37,7 @@ internal sealed class ExpressionRunner
         _overlay.GazeTrackingEnabled = false;
         // This long, low-priority media event keeps the island showing content for the whole run.
         // At 1.4 s per step, it is far shorter than the 10-minute duration.
-        _bus.Publish(new IslandEvent { Kind = IslandEventKind.Media, Source = EventSource.Test, Priority = EventPriority.Low, Title = "Mochi Solo", Detail = "10 ekspresi, 2 palet", Accent = "#C86BFF", Duration = TimeSpan.FromMinutes(10) });
+        _bus.Publish(new IslandEvent { Kind = IslandEventKind.MediaTrackChanged, Source = EventSource.Media, Priority = EventPriority.Passive, Title = "Mochi Solo", Detail = "10 ekspresi, 2 palet", Accent = "#C86BFF", Duration = TimeSpan.FromMinutes(10) });
 
         // Mood demi mood dulu pada palet default, lalu ulang pada palet cream.
         foreach (MochiMood mood in Enum.GetValues<MochiMood>())
@@ -45,7 +45,7 @@ internal sealed class ExpressionRunner
             var captured = mood;
             // Every step forces its palette as well as its mood, so the cream steps do not depend
             // on which palette the previous step left behind.
-            _queue.Enqueue(new Step("mood-" + Name(mood), () => { _overlay.ForcePalette(MochiPalette.Default); _overlay.ForceMood(captured); }));
+            _queue.Enqueue(new Step("mood-" + Name(mood), () => { _overlay.ForcePalette(MochiPalette.Black); _overlay.ForceMood(captured); }));
         }
         foreach (MochiMood mood in Enum.GetValues<MochiMood>())
         {

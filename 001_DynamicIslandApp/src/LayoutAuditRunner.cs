@@ -38,22 +38,7 @@ internal sealed class LayoutAuditRunner
     /// <summary>
     /// Halaman-halaman yang akan diaudit pada setiap ukuran.
     /// </summary>
-    private static readonly IslandPage[] AuditedPages =
-    {
-        IslandPage.Home,
-        IslandPage.MediaControls,
-        IslandPage.Weather,
-        IslandPage.Battery,
-        IslandPage.FocusControls,
-        IslandPage.QuickSettings,
-        IslandPage.VolumeControls,
-        IslandPage.SmartShortcutManager,
-        IslandPage.EncourageAi,
-        IslandPage.ShortcutControls,
-        IslandPage.Status,
-        IslandPage.Performance,
-        IslandPage.Diagnostics,
-    };
+    private static readonly IslandPage[] AuditedPages = ExpandedDeck.Order;
 
     /// <summary>
     /// Owned by the caller; the runner changes its size, hover and gaze settings and opens pages on

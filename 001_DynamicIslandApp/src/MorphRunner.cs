@@ -21,9 +21,9 @@ internal static class MorphRunner
     {
         var rows = new[]
         {
-            (MochiMood.Idle, MochiMood.Wink),
-            (MochiMood.Idle, MochiMood.Orbit),
-            (MochiMood.Busy, MochiMood.Heart),
+            (MochiMood.Happy, MochiMood.Blink),
+            (MochiMood.Happy, MochiMood.Thinking),
+            (MochiMood.Thinking, MochiMood.Love),
         };
 
         const int FrameCount = 5;
@@ -72,6 +72,7 @@ internal static class MorphRunner
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
         // File.Create overwrites any existing file at outputPath.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
         using var stream = File.Create(outputPath);
         encoder.Save(stream);
 

@@ -216,7 +216,7 @@ internal sealed class MotionCheckRunner
     {
         Kind = IslandEventKind.Notification,
         Source = EventSource.System,
-        Priority = EventPriority.High,
+        Priority = EventPriority.SystemAlert,
         Title = "Baterai lemah",
         Detail = "18% · sambungkan charger",
         Glyph = "\uE7BA",

@@ -55,7 +55,7 @@ internal sealed class NavigationCheckRunner
         {
             _overlay.ShowLevelPanel();
             _overlay.SetPagesForVerification(
-                [IslandPage.Widget, IslandPage.Volume, IslandPage.Dashboard, IslandPage.Feed]);
+                [IslandPage.Widgets, IslandPage.Level, IslandPage.Notifications]);
         });
         // The result of this first collapsed NavigatePages call is never recorded; the step after
         // it makes the recorded check once the collapse has had a tick to settle.
@@ -77,7 +77,7 @@ internal sealed class NavigationCheckRunner
         {
             _overlay.ShowLevelPanel();
             _overlay.SetPagesForVerification(
-                [IslandPage.Widget, IslandPage.Volume, IslandPage.Dashboard, IslandPage.Feed]);
+                [IslandPage.Widgets, IslandPage.Level, IslandPage.Notifications]);
         });
         _steps.Enqueue(() =>
         {
@@ -259,9 +259,9 @@ internal sealed class NavigationCheckRunner
     {
         return new IslandEvent
         {
-            Kind = IslandEventKind.Chat,
-            Source = EventSource.Rina,
-            Priority = EventPriority.Info,
+            Kind = IslandEventKind.SocialMessage,
+            Source = EventSource.Social,
+            Priority = EventPriority.Passive,
             Title = "Rina",
             Detail = "Pesan contoh untuk navigasi",
             Glyph = "\uE8BD",
@@ -274,9 +274,9 @@ internal sealed class NavigationCheckRunner
     {
         return new IslandEvent
         {
-            Kind = IslandEventKind.Volume,
+            Kind = IslandEventKind.VolumeChanged,
             Source = EventSource.System,
-            Priority = EventPriority.Info,
+            Priority = EventPriority.Passive,
             Title = "Volume 44%",
             Detail = "Speaker",
             Glyph = "\uE767",

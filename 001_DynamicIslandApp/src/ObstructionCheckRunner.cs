@@ -42,7 +42,7 @@ internal sealed class ObstructionCheckRunner
     {
         _overlay.HoverEnabled = false;
         _overlay.GazeTrackingEnabled = false;
-        _overlay.ObstructionMode = IslandObstructionMode.PassThrough;
+        _overlay.ObstructionMode = IslandObstructionMode.ClickThrough;
         // 34 DIP is the obstruction zone used by these checks. The placement in phase 0 sits 120
         // px to the side and 14 px below the top, and depends on this value.
         _overlay.ObstructionZoneDip = 34;
@@ -82,7 +82,7 @@ internal sealed class ObstructionCheckRunner
                     ? "klik-ditembuskan=PASS" : "klik-ditembuskan=FAIL");
 
                 // Tuck-away mode must slide the island aside and keep it clickable.
-                _overlay.ObstructionMode = IslandObstructionMode.TuckAway;
+                _overlay.ObstructionMode = IslandObstructionMode.Tuck;
                 _overlay.PumpObstructionForVerification();
                 // A tuck has to shift the island more than 10 units in the negative direction to
                 // pass.
@@ -90,7 +90,7 @@ internal sealed class ObstructionCheckRunner
                     ? "tuck-bergeser=PASS" : $"tuck-bergeser=FAIL({_overlay.TuckOffsetForVerification:F1})");
                 _results.Add(!_overlay.IsClickThroughForVerification
                     ? "tuck-tidak-tembus=PASS" : "tuck-tidak-tembus=FAIL");
-                _overlay.ObstructionMode = IslandObstructionMode.PassThrough;
+                _overlay.ObstructionMode = IslandObstructionMode.ClickThrough;
 
                 // Move far away.
                 System.Windows.Forms.Cursor.Position = new System.Drawing.Point(
@@ -104,12 +104,12 @@ internal sealed class ObstructionCheckRunner
                     ? "kursor-di-luar-zona=PASS" : "kursor-di-luar-zona=FAIL");
                 _results.Add(!_overlay.IsClickThroughForVerification
                     ? "klik-normal-lagi=PASS" : "klik-normal-lagi=FAIL");
-                _results.Add(_overlay.ShapeForVerification != IslandShape.ExpandedPanel
+                _results.Add(_overlay.ShapeForVerification != IslandShape.Expanded
                     ? "panel-tidak-terbuka-sendiri=PASS" : "panel-tidak-terbuka-sendiri=FAIL");
 
                 System.Windows.Forms.Cursor.Position = _originalCursor;
                 _step.Stop();
-                int failures = _results.Count(r => r.EndsWith("=FAIL", StringComparison.Ordinal));
+                int failures = _results.Count(r => r.Contains("=FAIL", StringComparison.Ordinal));
                 System.Console.WriteLine("[OBSTRUCT] " + string.Join(' ', _results));
                 System.Console.WriteLine(
                     $"[OBSTRUCT] selesai lulus={_results.Count - failures} gagal={failures}");

@@ -51,7 +51,7 @@ internal sealed class PageRenderRunner
 
         // The pages are listed here explicitly rather than taken from ExpandedDeck, so a page
         // added to the enum is not rendered until it is added to this list.
-        foreach (IslandPage p in new[] { IslandPage.Dashboard, IslandPage.Widget, IslandPage.Weather, IslandPage.Now, IslandPage.Music, IslandPage.Claude, IslandPage.Volume, IslandPage.Settings, IslandPage.Clipboard, IslandPage.Feed, IslandPage.Chat, IslandPage.Todo, IslandPage.Notes })
+        foreach (IslandPage p in new[] { IslandPage.Widgets, IslandPage.Music, IslandPage.ChatAi, IslandPage.Level, IslandPage.Settings, IslandPage.Clipboard, IslandPage.Notifications, IslandPage.Shelf })
         {
             _pages.Enqueue((p.ToString(), p));
         }

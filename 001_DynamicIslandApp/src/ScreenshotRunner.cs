@@ -76,7 +76,7 @@ internal sealed class ScreenshotRunner
             {
                 Kind = IslandEventKind.VolumeChanged,
                 Source = EventSource.System,
-                Priority = EventPriority.Low,
+                Priority = EventPriority.Passive,
                 Title = "Volume 44%",
                 Detail = "Speaker",
                 Glyph = "\uE767",
@@ -86,9 +86,9 @@ internal sealed class ScreenshotRunner
         _shots.Enqueue(new Shot("compact", () =>
             _bus.Publish(new IslandEvent
             {
-                Kind = IslandEventKind.BatteryWarning,
+                Kind = IslandEventKind.BatteryLow,
                 Source = EventSource.Battery,
-                Priority = EventPriority.High,
+                Priority = EventPriority.SystemAlert,
                 Title = "Baterai lemah",
                 Detail = "18% · sambungkan charger",
                 Glyph = "\uE7BA",
@@ -117,9 +117,9 @@ internal sealed class ScreenshotRunner
         _shots.Enqueue(new Shot("launcher", () => _overlay.ShowSampleLauncherPanel(), TimeSpan.FromSeconds(4)));
         _shots.Enqueue(new Shot("widgets", () => _overlay.ShowSampleWidgetsPanel(), TimeSpan.FromSeconds(4)));
         _shots.Enqueue(new Shot("shelf", () => _overlay.ShowSampleShelfPanel(), TimeSpan.FromSeconds(4)));
-        _shots.Enqueue(new Shot("page-media", () => _overlay.ShowSamplePages(IslandPage.Media), TimeSpan.FromSeconds(4)));
+        _shots.Enqueue(new Shot("page-media", () => _overlay.ShowSamplePages(IslandPage.Music), TimeSpan.FromSeconds(4)));
         _shots.Enqueue(new Shot("page-chat", () => _overlay.ShowSamplePages(IslandPage.ChatAi), TimeSpan.FromSeconds(4)));
-        _shots.Enqueue(new Shot("page-level", () => _overlay.ShowSamplePages(IslandPage.LevelSettings), TimeSpan.FromSeconds(4)));
+        _shots.Enqueue(new Shot("page-level", () => _overlay.ShowSamplePages(IslandPage.Level), TimeSpan.FromSeconds(4)));
         _shots.Enqueue(new Shot("density-compact", () =>
         {
             _overlay.Density = IslandDensity.Compact;

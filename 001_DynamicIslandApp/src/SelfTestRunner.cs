@@ -176,7 +176,7 @@ internal sealed class SelfTestRunner
         {
             Kind = IslandEventKind.MediaTrackChanged,
             Source = EventSource.Media,
-            Priority = EventPriority.Low,
+            Priority = EventPriority.Passive,
             Title = "Self test track",
             Detail = "Artist · Album",
             Accent = "#C86BFF",

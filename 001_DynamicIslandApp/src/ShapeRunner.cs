@@ -28,9 +28,9 @@ internal static class ShapeRunner
 
         // A shape that shows its inner corners can be wider than the base width, so the canvas
         // takes the larger of the two.
-        var pulledWidth = IslandShapeGeometry.TotalWidth(width, cornerIn);
+        var pulledWidth = IslandShapePoints.TotalWidth(width, cornerIn);
         var canvasWidth = Math.Max(width, pulledWidth);
-        var attached = IslandShapeGeometry.Create(width, height, corner, cornerIn, NotchAttachment.TopCentered);
+        var attached = IslandShapeGeometry.Create(width, height, corner, cornerIn, NotchAttachment.Attached);
         var floating = IslandShapeGeometry.Create(width, height, corner, cornerIn, NotchAttachment.Floating);
 
         var visual = new DrawingVisual();
@@ -57,6 +57,7 @@ internal static class ShapeRunner
 
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(outputPath))!);
         using (var stream = File.Create(outputPath))
         {
             encoder.Save(stream);

@@ -48,7 +48,7 @@ internal sealed class SmallStateCheckRunner
             "AirBuds Pro",
             "Connected · 70%",
             Color.FromRgb(51, 224, 122),
-            isInfo: false)));
+            autoHide: false)));
         // Shows the pet first so the low battery icon is checked over the pet layout; the next
         // step turns the icon off again on that same layout.
         _steps.Enqueue(("pet-lowbattery", () =>

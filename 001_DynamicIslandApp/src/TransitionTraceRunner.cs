@@ -82,7 +82,7 @@ internal sealed class TransitionTraceRunner
             // the page changes.
             case 3 when _phaseElapsed >= 1400:
                 // Dari posisi besar, pilih halaman berbeda.
-                _overlay.SelectPageForTrace(CoreIslandPage.Network);
+                _overlay.SelectPageForTrace(CoreIslandPage.Devices);
                 _phase = 4; _phaseElapsed = 0;
                 _traceMenuSwap = true;
                 return;
@@ -91,7 +91,7 @@ internal sealed class TransitionTraceRunner
                 // tinggi (di setengah transisi) tidak ikut masuk sampel.
                 _samples.Clear();
                 _overlay.ResetFrameTrace();
-                _overlay.SelectPageForTrace(CoreIslandPage.Info);
+                _overlay.SelectPageForTrace(CoreIslandPage.Generic);
                 _phase = 5; _phaseElapsed = 0;
                 return;
             case 5 when _phaseElapsed >= 1500:
