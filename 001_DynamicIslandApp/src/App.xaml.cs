@@ -1224,14 +1224,11 @@ public partial class App : Application
             var previous = _chat;
             if (previous != null)
             {
-                // Stop runs on a pool thread so a slow disconnect cannot freeze the UI; errors are
-                // logged by type name only.
-                _ = Task.Run(() =>
-                {
-                    try { previous.Stop(); }
-                    catch (Exception e)
-                    { Services.Log.Warn("Dispose klien chat gagal: " + e.GetType().Name); }
-                });
+                // Stop only cancels the stream and returns at once, so it runs here, before Start
+                // may reuse the same instance; errors are logged by type name only.
+                try { previous.Stop(); }
+                catch (Exception e)
+                { Services.Log.Warn("Dispose klien chat gagal: " + e.GetType().Name); }
             }
             if (v.ChatEnabled && !string.IsNullOrEmpty(v.ChatServerUrl))
             {

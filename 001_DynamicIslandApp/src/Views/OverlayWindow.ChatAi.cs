@@ -26,6 +26,13 @@ public partial class OverlayWindow
 {
     private void ChatInput_PreviewKeyDown(object sender, KeyEventArgs e)
     {
+        // Enter sends, like the send button.
+        if (e.Key == Key.Enter)
+        {
+            e.Handled = true;
+            SendChat();
+            return;
+        }
         if (e.Key != Key.V || (Keyboard.Modifiers & ModifierKeys.Control) == 0) return;
         var image = TryGetClipboardImage();
         if (image is not null)
@@ -47,6 +54,8 @@ public partial class OverlayWindow
             ChatPlaceholder.Visibility = ChatInput.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
     }
+
+    private void ChatSend_Click(object sender, RoutedEventArgs e) => SendChat();
 
     private void SendChat()
     {
@@ -521,6 +530,7 @@ public partial class OverlayWindow
         _agentRunner?.Cancel();
         SaveConversation();
         _turns.Clear();
+        _chatSampleShown = false;
         _pendingAttachments.Clear();
         // A new id keeps new attachments separate from the stored folder of the previous
         // conversation.
@@ -534,11 +544,11 @@ public partial class OverlayWindow
     }
 
     /// <summary>
-    /// Empty conversations are never written to history.
+    /// Empty conversations and sample turns shown for the check modes are never written to history.
     /// </summary>
     private void SaveConversation()
     {
-        if (_turns.Count == 0)
+        if (_turns.Count == 0 || _chatSampleShown)
         {
             return;
         }
@@ -716,6 +726,7 @@ public partial class OverlayWindow
         // Turns are restored as saved and reuse the stored id, so the next save overwrites this
         // conversation's entry instead of adding a new one.
         _turns.AddRange(item.Turns);
+        _chatSampleShown = false;
         _pendingAttachments.Clear();
         ChatInput.Text = string.Empty;
         RenderAttachmentBar();
