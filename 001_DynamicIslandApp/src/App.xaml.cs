@@ -1132,6 +1132,9 @@ public partial class App : Application
         // Startup passes syncAutoStart false: the registry was already synced just above, and chat
         // is started later by StartProvidersAsync, not here.
         ApplyToSurfaces(values, save: false, syncAutoStart: false);
+        // The tray check marks start unset; without this sync a tray switch would first send the
+        // value already in force.
+        SyncTray();
 
         Log.Info($"Settings dimuat: palette={values.MochiPalette} mochi={values.MochiEnabled} " +
                  $"size={values.IslandSize} spring={values.SpringAnimation} rim={values.RimLight} " +

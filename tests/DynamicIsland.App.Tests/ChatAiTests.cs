@@ -29,30 +29,24 @@ public sealed class ChatAiTests
     }
 
     [Fact]
-    public async Task Server_error_ends_in_error_state_with_its_message()
+    public async Task Server_error_status_or_error_event_ends_in_error_state_with_its_message()
     {
-        using var server = new LocalServer(context =>
+        using var refusing = new LocalServer(context =>
             LocalServer.WriteAsync(context, 503, "application/json", "{\"error\":\"Server sibuk\"}"));
-        using var provider = new ChatAiProvider(new RecordingBus());
-        provider.Configure(server.BaseUri, "");
-
-        var sent = await provider.SendAsync("halo");
-
-        Assert.False(sent);
-        Assert.Equal(ChatAiState.Error, provider.State);
-        Assert.Equal("Server sibuk", provider.Messages[^1].Text);
-    }
-
-    [Fact]
-    public async Task Error_event_mid_stream_without_text_fails_the_send()
-    {
-        using var server = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",
+        using var failing = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",
             "event: error\ndata: {\"error\":\"Model tidak tersedia\"}\n\n"));
-        using var provider = new ChatAiProvider(new RecordingBus());
-        provider.Configure(server.BaseUri, "");
+        using var first = new ChatAiProvider(new RecordingBus());
+        using var second = new ChatAiProvider(new RecordingBus());
+        first.Configure(refusing.BaseUri, "");
+        second.Configure(failing.BaseUri, "");
 
-        Assert.False(await provider.SendAsync("halo"));
-        Assert.Equal("Model tidak tersedia", provider.Messages[^1].Text);
+        Assert.False(await first.SendAsync("halo"));
+        Assert.False(await second.SendAsync("halo"));
+
+        Assert.Equal(ChatAiState.Error, first.State);
+        Assert.Equal("Server sibuk", first.Messages[^1].Text);
+        Assert.Equal(ChatAiState.Error, second.State);
+        Assert.Equal("Model tidak tersedia", second.Messages[^1].Text);
     }
 
     [Fact]

@@ -118,6 +118,16 @@ public sealed class ChatServerTests
         Assert.False(result.Items.Single().Ok);
     }
 
+    [Fact]
+    public async Task Upload_on_a_disposed_client_throws_so_the_page_drops_it()
+    {
+        var file = Path.GetTempFileName();
+        var http = new HttpClient { BaseAddress = new Uri("http://localhost/") };
+        http.Dispose();
+
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => new ChatUploadClient(http).UploadAsync([Attachment(file)], null));
+    }
+
     private static ChatAttachment Attachment(string path) =>
         new(string.Empty, "data.csv", "text/csv", ChatAttachmentKind.Data, new FileInfo(path).Length, null, null, path);
 

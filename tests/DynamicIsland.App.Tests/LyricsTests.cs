@@ -22,31 +22,23 @@ public sealed class LyricsTests
     }
 
     [Fact]
-    public async Task Missing_track_gives_an_empty_document()
-    {
-        using var server = new LocalServer(context => LocalServer.WriteAsync(context, 404, "application/json", "{\"code\":404}"));
-        using var client = new LyricsClient(server.BaseUri);
-
-        var doc = await client.FetchAsync("Spotify", "Siapa", "Tidak Ada", TimeSpan.Zero);
-
-        Assert.False(doc.HasLines);
-        Assert.False(doc.Instrumental);
-    }
-
-    [Fact]
-    public async Task Instrumental_record_and_server_failure_give_no_lines()
+    public async Task Instrumental_missing_or_failing_lookup_gives_no_lines()
     {
         using var instrumental = new LocalServer(context => LocalServer.WriteAsync(context, 200, "application/json",
             "{\"instrumental\":true,\"plainLyrics\":null,\"syncedLyrics\":null}"));
+        using var missing = new LocalServer(context => LocalServer.WriteAsync(context, 404, "application/json", "{\"code\":404}"));
         using var failing = new LocalServer(context => LocalServer.WriteAsync(context, 500, "text/plain", "rusak"));
-
         using var first = new LyricsClient(instrumental.BaseUri);
-        using var second = new LyricsClient(failing.BaseUri);
+        using var second = new LyricsClient(missing.BaseUri);
+        using var third = new LyricsClient(failing.BaseUri);
+
         var doc = await first.FetchAsync("Spotify", "A", "B", TimeSpan.Zero);
-        var failed = await second.FetchAsync("Spotify", "A", "B", TimeSpan.Zero);
+        var notFound = await second.FetchAsync("Spotify", "A", "B", TimeSpan.Zero);
+        var failed = await third.FetchAsync("Spotify", "A", "B", TimeSpan.Zero);
 
         Assert.True(doc.Instrumental);
         Assert.False(doc.HasLines);
+        Assert.False(notFound.HasLines || notFound.Instrumental);
         Assert.False(failed.HasLines);
     }
 

@@ -29,7 +29,7 @@ public sealed class StoreTests
     }
 
     [Fact]
-    public void Unreadable_history_file_is_not_overwritten()
+    public void Unreadable_history_file_is_not_overwritten_and_blocks_the_attachment_sweep()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(ChatHistoryStore.Path)!);
         File.WriteAllText(ChatHistoryStore.Path, "{ rusak");
@@ -37,6 +37,7 @@ public sealed class StoreTests
         Assert.Empty(ChatHistoryStore.Append(Item("x", DateTimeOffset.UtcNow)));
         Assert.Equal("{ rusak", File.ReadAllText(ChatHistoryStore.Path));
         Assert.Empty(ChatHistoryStore.Load());
+        Assert.Throws<InvalidDataException>(() => ChatHistoryStore.KnownIds());
         ChatHistoryStore.Clear();
     }
 

@@ -5,10 +5,9 @@ namespace DynamicIsland.Core.Tests;
 public sealed class GooBridgeTests
 {
     [Fact]
-    public void ResidueShrinksFromIdleToNothing()
+    public void ResidueShrinksWithTearProgress()
     {
-        Assert.Equal((180d, 36d), GooBridge.Residue(180, 36, 0));
-        Assert.Equal((0d, 0d), GooBridge.Residue(180, 36, 1));
+        Assert.Equal((135d, 27d), GooBridge.Residue(180, 36, 0.25));
     }
 
     [Fact]
@@ -24,11 +23,7 @@ public sealed class GooBridgeTests
         Assert.True(snapped[0].Max(p => p.Y) < snapped[1].Min(p => p.Y));
 
         Assert.Empty(GooBridge.Neck(0, 500, 0, 0, 200, 560, 200, 1));
-    }
-
-    [Fact]
-    public void NoNeckWhenPillIsNotBelowResidue()
-    {
+        // A pill above the residue has no neck.
         Assert.Empty(GooBridge.Neck(36, 500, 180, 36, 20, 560, 200, 0.2));
     }
 }

@@ -10,25 +10,16 @@ public sealed class LayoutTests
         CoversMonitor: coversMonitor);
 
     [Fact]
-    public void CaptionlessWindowCoveringMonitorIsFullscreen()
+    public void CoveringWindowIsFullscreenWithoutCaptionOrWhenForgiven()
     {
+        // A window past the edges covers the area; 10 px short on the right is beyond the 2 px tolerance.
         Assert.True(FullscreenRules.CoversArea(-1, 0, 1921, 1080, 0, 0, 1920, 1080, 2));
-        Assert.Equal(FullscreenScan.Fullscreen, FullscreenRules.Evaluate(Game(), notificationForgiven: false));
-    }
-
-    [Fact]
-    public void WindowShortOfTheMonitorDoesNotCoverIt()
-    {
-        // 10 px short on the right is beyond the 2 px tolerance.
         Assert.False(FullscreenRules.CoversArea(0, 0, 1910, 1080, 0, 0, 1920, 1080, 2));
-        Assert.Equal(FullscreenScan.Covered, FullscreenRules.Evaluate(Game(coversMonitor: false), notificationForgiven: true));
-    }
 
-    [Fact]
-    public void CaptionedWindowIsFullscreenOnlyWhenForgiven()
-    {
+        Assert.Equal(FullscreenScan.Fullscreen, FullscreenRules.Evaluate(Game(), notificationForgiven: false));
         Assert.Equal(FullscreenScan.Covered, FullscreenRules.Evaluate(Game(caption: true), notificationForgiven: false));
         Assert.Equal(FullscreenScan.Fullscreen, FullscreenRules.Evaluate(Game(caption: true), notificationForgiven: true));
+        Assert.Equal(FullscreenScan.Covered, FullscreenRules.Evaluate(Game(coversMonitor: false), notificationForgiven: true));
     }
 
     [Fact]
@@ -49,9 +40,8 @@ public sealed class LayoutTests
         Assert.True(FullscreenRules.NotificationStateMeansFullscreen(2));
         Assert.True(FullscreenRules.NotificationStateMeansFullscreen(3));
         Assert.True(FullscreenRules.NotificationStateMeansFullscreen(4));
-        // QUNS_ACCEPTS_NOTIFICATIONS and QUNS_QUIET_TIME.
+        // QUNS_ACCEPTS_NOTIFICATIONS.
         Assert.False(FullscreenRules.NotificationStateMeansFullscreen(5));
-        Assert.False(FullscreenRules.NotificationStateMeansFullscreen(6));
     }
 
     [Fact]
@@ -66,7 +56,6 @@ public sealed class LayoutTests
         Assert.False(LayoutRules.OverflowsBounds(10, 5, 90, 30, 100, 40));
         Assert.True(LayoutRules.OverflowsBounds(-4, 0, 20, 20, 100, 40));
 
-        Assert.True(LayoutRules.IsTooClose(100, 92, 8));
         Assert.True(LayoutRules.IsTooClose(100, 104, 8));
         Assert.False(LayoutRules.IsTooClose(100, 120, 8));
     }

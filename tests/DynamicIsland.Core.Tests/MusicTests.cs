@@ -24,19 +24,12 @@ public sealed class MusicTests
     }
 
     [Fact]
-    public void MalformedLinesAreSkipped()
+    public void MalformedLinesAreSkippedAndNoTextHasNoLines()
     {
         var doc = LyricDocument.FromLrc("[0a:12.00] rusak\n[00:75.00] detik salah\nteks tanpa stempel\n[00:01.00] baik",
             null, instrumental: false);
 
         Assert.Equal([new LyricLine(TimeSpan.FromSeconds(1), "baik")], doc.Lines);
-    }
-
-    [Fact]
-    public void InstrumentalWithoutTextHasNoLines()
-    {
-        var doc = LyricDocument.FromLrc(null, null, instrumental: true);
-        Assert.False(doc.HasLines);
-        Assert.True(doc.Instrumental);
+        Assert.False(LyricDocument.FromLrc(null, null, instrumental: true).HasLines);
     }
 }

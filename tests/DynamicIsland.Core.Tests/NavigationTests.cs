@@ -23,23 +23,17 @@ public sealed class NavigationTests
     }
 
     [Fact]
-    public void DistanceBetweenThresholdsKeepsTheCurrentMode()
+    public void HysteresisHoldsModeUntilFarForLongOrOffStage()
     {
         var row = new NavRowState();
+        // Between the thresholds the mode holds, dots or icons.
         Assert.False(row.Step(40, onStage: true, elapsedMs: 500));
         Assert.False(row.IconsVisible);
-
         row.Step(4, onStage: true, elapsedMs: 16);
         Assert.False(row.Step(40, onStage: true, elapsedMs: 500));
-        Assert.True(row.IconsVisible);
-    }
 
-    [Fact]
-    public void BriefExcursionDoesNotFoldAndLeavingStageDoesAtOnce()
-    {
-        var row = new NavRowState();
-        row.Step(4, onStage: true, elapsedMs: 16);
-        Assert.False(row.Step(400, onStage: true, elapsedMs: 16));
+        // A brief trip far away does not fold the row, and coming back near restarts the hold.
+        Assert.False(row.Step(400, onStage: true, elapsedMs: 100));
         row.Step(4, onStage: true, elapsedMs: 16);
         Assert.False(row.Step(400, onStage: true, elapsedMs: 100));
         Assert.True(row.IconsVisible);

@@ -53,6 +53,17 @@ public sealed class StateTests
         manager.Handle(current);
         Assert.Same(current, manager.Current);
         Assert.Single(manager.Pending);
+
+        // Distinct messages queue; only an exact repeat replaces one.
+        IslandEvent Message(string from) => new()
+        {
+            Kind = IslandEventKind.SocialMessage, Source = EventSource.Social,
+            Priority = EventPriority.UserInteraction, Title = from, Detail = "halo",
+        };
+        manager.Handle(Message("Rina"));
+        manager.Handle(Message("Budi"));
+        manager.Handle(Message("Rina"));
+        Assert.Equal(3, manager.Pending.Count);
     }
 
     [Fact]

@@ -29,6 +29,9 @@ public sealed class TeleprompterTests
         player.Start();
         Assert.Equal(TeleprompterState.CountingDown, player.State);
         Assert.Equal("2", player.CountdownLabel);
+        player.Pause();
+        player.Resume();
+        Assert.Equal(TeleprompterState.CountingDown, player.State);
         Assert.True(player.Tick(1.5));
         Assert.Equal("1", player.CountdownLabel);
         Assert.True(player.Tick(1));
@@ -62,16 +65,5 @@ public sealed class TeleprompterTests
         player.Start();
         Assert.False(player.IsFinished);
         Assert.Equal(0, player.ScrollOffset);
-    }
-
-    [Fact]
-    public void PauseDuringCountdownResumesTheCountdown()
-    {
-        var player = new TeleprompterPlayer(new TeleprompterSettings { CountdownSeconds = 3 });
-        player.Start();
-        player.Pause();
-        player.Resume();
-
-        Assert.Equal(TeleprompterState.CountingDown, player.State);
     }
 }

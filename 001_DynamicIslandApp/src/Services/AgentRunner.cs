@@ -14,6 +14,7 @@ public sealed class AgentRunner
     private readonly AgentExecutor _executor;
     private readonly Dispatcher _dispatcher;
     private volatile CancellationTokenSource? _run;
+    private Task _current = Task.CompletedTask;
 
     /// <summary>Create on the UI thread; its dispatcher runs the actions.</summary>
     public AgentRunner(ChatAiProvider chatAi, AgentExecutor executor)
@@ -33,12 +34,16 @@ public sealed class AgentRunner
         IReadOnlyList<ChatAttachment>? attachments = null,
         IReadOnlyList<AgentHistoryItem>? history = null)
     {
+        // A run still going is cancelled and awaited first: until it unwinds it holds the
+        // provider's single request slot and can still write its end into the shared session.
+        Cancel();
         var run = new CancellationTokenSource();
         _run = run;
+        var current = RunAfterAsync(_current, request, attachments, history, run.Token);
+        _current = current;
         try
         {
-            var loop = new AgentLoop(new Brain(_chatAi), new Actions(_executor, _dispatcher), Session);
-            await loop.RunAsync(request, attachments, history, run.Token).ConfigureAwait(true);
+            await current.ConfigureAwait(true);
         }
         finally
         {
@@ -48,6 +53,22 @@ public sealed class AgentRunner
             }
             run.Dispose();
         }
+    }
+
+    private async Task RunAfterAsync(
+        Task previous,
+        string request,
+        IReadOnlyList<ChatAttachment>? attachments,
+        IReadOnlyList<AgentHistoryItem>? history,
+        CancellationToken cancellationToken)
+    {
+        await previous.ConfigureAwait(false);
+        if (cancellationToken.IsCancellationRequested)
+        {
+            return;
+        }
+        var loop = new AgentLoop(new Brain(_chatAi), new Actions(_executor, _dispatcher), Session);
+        await loop.RunAsync(request, attachments, history, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Stops the running request; the loop ends the session as cancelled.</summary>
@@ -74,7 +95,9 @@ public sealed class AgentRunner
             CancellationToken cancellationToken)
         {
             var result = await chatAi.AskAgentAsync(prompt, attachments, history, cancellationToken).ConfigureAwait(false);
-            if (result.WasCancelled)
+            // The gateway reports a cancelled request as a timeout failure; a cancelled run still
+            // ends as cancelled, not as an error.
+            if (result.WasCancelled || cancellationToken.IsCancellationRequested)
             {
                 throw new OperationCanceledException(cancellationToken);
             }

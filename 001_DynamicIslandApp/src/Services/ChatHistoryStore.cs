@@ -26,8 +26,19 @@ public static class ChatHistoryStore
         }
     }
 
-    /// <summary>Ids of every saved conversation; their attachment folders are kept.</summary>
-    public static IReadOnlyCollection<string> KnownIds() => Load().Select(item => item.Id).ToList();
+    /// <summary>
+    /// Ids of every saved conversation; their attachment folders are kept. Throws when the file
+    /// cannot be read, because it may still name conversations whose folders must not be swept.
+    /// </summary>
+    public static IReadOnlyCollection<string> KnownIds()
+    {
+        lock (Gate)
+        {
+            return TryReadFile(out var file)
+                ? file.Items.Select(item => item.Id).ToList()
+                : throw new InvalidDataException("Riwayat chat tidak terbaca");
+        }
+    }
 
     /// <summary>
     /// Adds or replaces a conversation and returns the ids of the old conversations dropped to stay

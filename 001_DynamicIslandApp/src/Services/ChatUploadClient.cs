@@ -39,8 +39,7 @@ public sealed class ChatUploadClient
     /// </summary>
     public async Task<ChatUploadResult> UploadAsync(
         IReadOnlyList<ChatAttachment> attachments,
-        IProgress<double>? progress = null,
-        CancellationToken cancellationToken = default)
+        IProgress<double>? progress = null)
     {
         var items = new List<ChatUploadItem>(attachments.Count);
         var total = Math.Max(1, attachments.Sum(item => Math.Max(0, item.Bytes)));
@@ -48,7 +47,7 @@ public sealed class ChatUploadClient
         progress?.Report(0);
         foreach (var attachment in attachments)
         {
-            items.Add(await UploadOneAsync(attachment, cancellationToken).ConfigureAwait(false));
+            items.Add(await UploadOneAsync(attachment).ConfigureAwait(false));
             sent += Math.Max(0, attachment.Bytes);
             progress?.Report(Math.Min(1.0, (double)sent / total));
         }
@@ -60,17 +59,17 @@ public sealed class ChatUploadClient
         return new ChatUploadResult(false, items[0].Error, items);
     }
 
-    private async Task<ChatUploadItem> UploadOneAsync(ChatAttachment attachment, CancellationToken cancellationToken)
+    private async Task<ChatUploadItem> UploadOneAsync(ChatAttachment attachment)
     {
         try
         {
             using var content = new MultipartFormDataContent();
-            var file = new ByteArrayContent(await File.ReadAllBytesAsync(attachment.LocalPath, cancellationToken).ConfigureAwait(false));
+            var file = new ByteArrayContent(await File.ReadAllBytesAsync(attachment.LocalPath).ConfigureAwait(false));
             file.Headers.ContentType = MediaTypeHeaderValue.Parse(attachment.MediaType);
             content.Add(file, "file", attachment.FileName);
 
-            using var response = await _http.PostAsync(UploadPath, content, cancellationToken).ConfigureAwait(false);
-            var body = await response.Content.ReadAsStringAsync(cancellationToken).ConfigureAwait(false);
+            using var response = await _http.PostAsync(UploadPath, content).ConfigureAwait(false);
+            var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 var error = ChatAiWire.ReadError(body);
@@ -86,9 +85,12 @@ public sealed class ChatUploadClient
                 ? new ChatUploadItem(true, id.GetString()!, string.Empty)
                 : new ChatUploadItem(false, string.Empty, $"{attachment.FileName}: balasan server tanpa id.");
         }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException
+        // ObjectDisposedException (an InvalidOperationException) is left to the caller, which
+        // drops the stale client after a configuration change.
+        catch (Exception ex) when (ex is not ObjectDisposedException
+                                   && ex is HttpRequestException or IOException or UnauthorizedAccessException
                                        or JsonException or FormatException or InvalidOperationException
-                                   || ex is TaskCanceledException && !cancellationToken.IsCancellationRequested)
+                                       or TaskCanceledException)
         {
             return new ChatUploadItem(false, string.Empty, $"{attachment.FileName}: {ex.Message}");
         }

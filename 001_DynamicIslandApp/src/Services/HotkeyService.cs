@@ -33,18 +33,12 @@ public sealed class HotkeyService : IDisposable
 
     /// <summary>
     /// False when the key cannot be registered, usually because another application holds it.
-    /// Registering an id again replaces the earlier key.
     /// </summary>
     public bool Register(int id, ModifierKeys modifiers, Key key, Action callback)
     {
         if (_disposed || _hwnd == nint.Zero)
         {
             return false;
-        }
-
-        if (_callbacks.Remove(id))
-        {
-            NativeMethods.UnregisterHotKey(_hwnd, id);
         }
 
         var virtualKey = (uint)KeyInterop.VirtualKeyFromKey(key);

@@ -43,8 +43,13 @@ public sealed class TimerHost : IDisposable
 
     public void Cancel()
     {
+        // Nothing is shown when there was no countdown to cancel.
+        if (!_timer.IsRunning) return;
         _timer.Cancel();
         _tick.Stop();
+        // The last update stays on the island for the remaining time, so a short notice replaces it.
+        Publish(IslandEventKind.TimerUpdated, "Timer dibatalkan", "", "\uE823", "#5B8CFF",
+            duration: TimeSpan.FromSeconds(2));
         // Without this reset, a new timer starting at the same whole second as the cancelled one
         // would skip its first update.
         _lastPublishedSecond = -1;

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json;
 using DynamicIsland.Core.Update;
 
@@ -20,11 +19,11 @@ public sealed class UpdateChecker : IDisposable
         typeof(UpdateChecker).Assembly.GetName().Version ?? new Version(0, 0);
 
     /// <summary>The announced release when it is newer than <see cref="CurrentVersion"/>, else null (also on failure).</summary>
-    public async Task<UpdateManifest?> CheckAsync(Uri manifestUri, CancellationToken cancellationToken = default)
+    public async Task<UpdateManifest?> CheckAsync(Uri manifestUri)
     {
         try
         {
-            var json = await _http.GetStringAsync(manifestUri, cancellationToken).ConfigureAwait(false);
+            var json = await _http.GetStringAsync(manifestUri).ConfigureAwait(false);
             var wire = JsonSerializer.Deserialize<WireManifest>(json, Options);
             if (wire is null
                 || !Version.TryParse(wire.Version, out var version)

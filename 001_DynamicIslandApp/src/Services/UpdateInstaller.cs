@@ -19,7 +19,7 @@ public sealed class UpdateInstaller : IDisposable
     public static string DownloadFolder => Path.Combine(Path.GetTempPath(), "DynamicIsland-update");
 
     /// <summary>The path of the verified installer, or null when the download failed or the hash did not match (the file is then deleted).</summary>
-    public async Task<string?> DownloadVerifiedAsync(UpdateManifest manifest, CancellationToken cancellationToken = default)
+    public async Task<string?> DownloadVerifiedAsync(UpdateManifest manifest)
     {
         if (!Uri.TryCreate(manifest.InstallerUrl, UriKind.Absolute, out var uri))
         {
@@ -32,16 +32,16 @@ public sealed class UpdateInstaller : IDisposable
         try
         {
             Directory.CreateDirectory(DownloadFolder);
-            await using (var source = await _http.GetStreamAsync(uri, cancellationToken).ConfigureAwait(false))
+            await using (var source = await _http.GetStreamAsync(uri).ConfigureAwait(false))
             await using (var target = File.Create(path))
             {
-                await source.CopyToAsync(target, cancellationToken).ConfigureAwait(false);
+                await source.CopyToAsync(target).ConfigureAwait(false);
             }
 
             string actual;
             await using (var file = File.OpenRead(path))
             {
-                actual = Convert.ToHexString(await SHA256.HashDataAsync(file, cancellationToken).ConfigureAwait(false));
+                actual = Convert.ToHexString(await SHA256.HashDataAsync(file).ConfigureAwait(false));
             }
             if (string.Equals(actual, manifest.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {

@@ -637,6 +637,8 @@ public partial class OverlayWindow : Window
             return;
         }
         // Dragging stays on until mouse up or lost capture. Each move sends a new seek request.
+        // The press is handled so the window does not take the capture and toggle the panel.
+        e.Handled = true;
         _seekDragging = true;
         track.CaptureMouse();
         SeekFrom(e, track);

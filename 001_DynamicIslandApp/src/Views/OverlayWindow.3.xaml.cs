@@ -615,6 +615,7 @@ public partial class OverlayWindow
         // The script is persisted before leaving edit mode, so a later UpdateTeleprompterPage
         // shows the saved text.
         TeleprompterStore.Save(_teleScript);
+        _teleprompter?.SetScript(_teleScript);
         TeleExitEdit();
         UpdateTeleprompterPage();
     }

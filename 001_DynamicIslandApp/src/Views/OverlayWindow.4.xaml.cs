@@ -129,9 +129,9 @@ public partial class OverlayWindow : Window
                 _hoverWatchdog.Stop();
                 return;
             }
-            // The watchdog restarts only when the island is already away from idle and loaded;
-            // otherwise nothing needs watching yet.
-            if (_lastAppliedShape != IslandShape.Idle && IsLoaded)
+            // The watchdog restarts only when the island is visible and loaded, as OnStateChanged
+            // keeps it; a hidden island has nothing to watch.
+            if (_lastAppliedShape != IslandShape.Hidden && IsLoaded)
                 _hoverWatchdog.Start();
         }
     }

@@ -27,7 +27,8 @@ public partial class OverlayWindow
 
     /// <summary>
     /// Shows _turns on the chat page. Turns already on the page keep their bubbles and only the
-    /// missing ones are appended; after a clear or a restore the page is rebuilt.
+    /// missing ones are appended; after a clear or a restore, and when the first turn replaces
+    /// the greeting, the page is rebuilt.
     /// </summary>
     private void PopulateChatPage()
     {
@@ -37,7 +38,7 @@ public partial class OverlayWindow
         {
             prefix = ReferenceEquals(shown[i].Tag, _turns[i]);
         }
-        if (!prefix || _turns.Count == 0)
+        if (!prefix || shown.Count == 0)
         {
             ChatMessages.Children.Clear();
             shown.Clear();

@@ -159,8 +159,9 @@ public partial class OverlayWindow
         }
         finally
         {
-            // Resetting to -1 marks that no turn is live any more, whichever way the run ended.
-            _liveTurnIndex = -1;
+            // Resetting to -1 marks that no turn is live any more, whichever way the run ended,
+            // unless a newer request has already made its own turn live.
+            if (_liveTurnIndex == turnIndex) _liveTurnIndex = -1;
             var session = _agentRunner.Session;
             // Success is judged from the session state and not from the await, because a cancelled
             // or failed run still reaches this point. An idle phase with an empty draft shows no

@@ -187,7 +187,9 @@ public partial class OverlayWindow
             };
             if (entry.CanCopy)
             {
-                row.MouseLeftButtonUp += (_, e) =>
+                // Handled on the press, like the notification rows: an unhandled press reaches the
+                // window, which captures the mouse and treats the click as a panel toggle.
+                row.MouseLeftButtonDown += (_, e) =>
                 {
                     e.Handled = true;
                     caption.Text = CopyClipboardEntry(entry) ? "Disalin" : "Clipboard sedang dipakai aplikasi lain";

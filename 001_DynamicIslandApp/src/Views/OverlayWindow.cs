@@ -77,6 +77,8 @@ public partial class OverlayWindow : Window
     public event EventHandler RequestTeleprompterReading;
     public void ShowTeleprompterPanel()
     {
+        // The editor window may have saved a new script into the host since it was attached.
+        _teleScript = _teleprompter?.Script ?? _teleScript;
         ShowPage(IslandPage.Teleprompter);
     }
     /// <summary>Jalur verifikasi: tampilkan teleprompter dengan naskah asli dari host.</summary>

@@ -14,7 +14,7 @@ public sealed record ChatMessage(
     string Channel = "")
 {
     /// <summary>Longest text kept; the island shows only a preview.</summary>
-    public const int MaxTextLength = 500;
+    private const int MaxTextLength = 500;
 
     public bool HasContent => !string.IsNullOrWhiteSpace(Text);
 

@@ -25,7 +25,11 @@ public sealed record IslandEvent
 
     /// <summary>
     /// Events with the same source and kind replace one another in the queue, so a run of volume
-    /// or track updates shows only the newest.
+    /// or track updates shows only the newest. Notifications and messages are each their own
+    /// news, so only an exact repeat replaces one; the others queue (and a flood of them trips
+    /// the overload notice).
     /// </summary>
-    public string CoalesceKey => $"{Source}:{Kind}";
+    public string CoalesceKey => Kind is IslandEventKind.Notification or IslandEventKind.SocialMessage
+        ? $"{Source}:{Kind}:{Title}\u001F{Detail}"
+        : $"{Source}:{Kind}";
 }

@@ -35,7 +35,7 @@ public static class LauncherSearch
     public static IReadOnlyList<LauncherMatch> Search(IReadOnlyList<LauncherEntry> entries, string query, int limit = 20)
     {
         var needle = query.Trim();
-        if (needle.Length == 0 || limit <= 0)
+        if (needle.Length == 0)
         {
             return [];
         }

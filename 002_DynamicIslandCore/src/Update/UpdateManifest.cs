@@ -11,7 +11,7 @@ public sealed record UpdateManifest(Version Version, string InstallerUrl, string
 /// </summary>
 public static class UpdateSchedule
 {
-    public static readonly TimeSpan Interval = TimeSpan.FromDays(1);
+    private static readonly TimeSpan Interval = TimeSpan.FromDays(1);
 
     /// <summary>True when there was no check before, or the last one is at least a day old.</summary>
     public static bool IsDue(DateTimeOffset? lastCheckedUtc, DateTimeOffset nowUtc)
