@@ -118,7 +118,7 @@ internal sealed class ChatAiCheckRunner
                 transcript.Length > 120 ? transcript[..120] : transcript);
             // Takes the larger of the overlay turn count and provider message pairs, so either one
             // showing a turn passes.
-            var stored = Math.Max(_overlay.ChatAiTurnCountForVerification, _provider.Messages.Count / 2);
+            var stored = Math.Max(_overlay.TurnCountForVerification, _provider.Messages.Count / 2);
             Record("riwayat-bertambah", stored >= 1, stored.ToString(System.Globalization.CultureInfo.InvariantCulture));
             Record("jawaban-final", _provider.State == ChatAiState.Ready, _provider.State.ToString());
         });
@@ -307,7 +307,7 @@ internal sealed class ChatAiCheckRunner
             ticks++;
             // Done when the overlay shows a finished turn and both sides are idle, or the provider
             // is idle with at least one question and answer pair.
-            var done = _overlay.ChatAiTurnCountForVerification >= 1
+            var done = _overlay.TurnCountForVerification >= 1
                 && !_overlay.ChatAiIsBusyForVerification
                 && !_provider.IsBusy
                 || (!_provider.IsBusy && _provider.Messages.Count >= 2);

@@ -15,7 +15,6 @@ internal sealed class LocalServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Func<HttpListenerContext, Task> _handler;
-    private int _requests;
 
     public LocalServer(Func<HttpListenerContext, Task> handler)
     {
@@ -32,7 +31,16 @@ internal sealed class LocalServer : IDisposable
 
     public Uri BaseUri { get; }
 
-    public int Requests => Volatile.Read(ref _requests);
+    public int Requests
+    {
+        get
+        {
+            lock (Paths)
+            {
+                return Paths.Count;
+            }
+        }
+    }
 
     public List<string> Paths { get; } = new();
 
@@ -64,7 +72,6 @@ internal sealed class LocalServer : IDisposable
                 return;
             }
 
-            Interlocked.Increment(ref _requests);
             lock (Paths)
             {
                 Paths.Add(context.Request.Url!.AbsolutePath);

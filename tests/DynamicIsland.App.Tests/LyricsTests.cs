@@ -1,4 +1,3 @@
-using System.Net;
 using DynamicIsland.App.Services;
 
 namespace DynamicIsland.App.Tests;
@@ -18,7 +17,7 @@ public sealed class LyricsTests
         Assert.Equal([TimeSpan.FromSeconds(1.5), TimeSpan.FromSeconds(4)], doc.Lines.Select(line => line.At));
         Assert.Equal("dua", doc.Lines[1].Text);
         Assert.Equal("/get", server.Paths.Single());
-        Assert.Equal("track_name=Lagu&artist_name=Band%20%26%20Co&duration=200", Query(server));
+        Assert.Equal("track_name=Lagu&artist_name=Band%20%26%20Co&duration=200", server.Queries.Single());
     }
 
     [Fact]
@@ -41,6 +40,4 @@ public sealed class LyricsTests
         Assert.False(notFound.HasLines || notFound.Instrumental);
         Assert.False(failed.HasLines);
     }
-
-    private static string Query(LocalServer server) => server.Queries.Single();
 }

@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using DynamicIsland.App.Interop;
 using DynamicIsland.Core.Animation;
 using Forms = System.Windows.Forms;
@@ -64,9 +63,9 @@ public static class MonitorLayout
         {
             var bounds = screen.Bounds;
             var center = new POINT { X = bounds.Left + bounds.Width / 2, Y = bounds.Top + bounds.Height / 2 };
-            var monitor = MonitorFromPoint(center, NativeMethods.MONITOR_DEFAULTTONEAREST);
+            var monitor = NativeMethods.MonitorFromPoint(center, NativeMethods.MONITOR_DEFAULTTONEAREST);
             if (monitor != nint.Zero
-                && GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out var dpiX, out _) == NativeMethods.S_OK
+                && NativeMethods.GetDpiForMonitor(monitor, MDT_EFFECTIVE_DPI, out var dpiX, out _) == NativeMethods.S_OK
                 && dpiX > 0)
             {
                 return dpiX / 96d;
@@ -104,10 +103,4 @@ public static class MonitorLayout
         var left = PillPlacement.CenteredWindowLeft(screenLeft, screenWidth, width);
         return new WindowPlacement(left, screenTop, width, height, scale, screenLeft, screenWidth);
     }
-
-    [DllImport("user32.dll")]
-    private static extern nint MonitorFromPoint(POINT point, uint flags);
-
-    [DllImport("shcore.dll")]
-    private static extern int GetDpiForMonitor(nint monitor, int dpiType, out uint dpiX, out uint dpiY);
 }

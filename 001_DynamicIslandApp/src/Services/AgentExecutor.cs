@@ -225,14 +225,12 @@ public sealed class AgentExecutor
             return null;
         }
 
-        var entries = catalog.Entries;
         // Tiers run from strictest to loosest: exact name, then name prefix, then substring of the
-        // search text, then alias. The first hit in catalog order wins within a tier. For example,
-        // "note" would pick a prefix match before any substring match.
-        return entries.FirstOrDefault(e => string.Equals(e.CleanName, needle, StringComparison.OrdinalIgnoreCase))
-            ?? entries.FirstOrDefault(e => e.CleanName.StartsWith(needle, StringComparison.OrdinalIgnoreCase))
-            ?? entries.FirstOrDefault(e => e.SearchText.Contains(needle, StringComparison.OrdinalIgnoreCase))
-            ?? entries.FirstOrDefault(e => MatchesCommonAlias(e, needle));
+        // search text (the launcher panel's own tiers), then alias. The first hit in catalog order
+        // wins within a tier. For example, "note" would pick a prefix match before any substring
+        // match.
+        return LauncherSearch.Search(catalog.Entries, needle, limit: 1).FirstOrDefault()?.Entry
+            ?? catalog.Entries.FirstOrDefault(e => MatchesCommonAlias(e, needle));
     }
 
     private static bool MatchesCommonAlias(LauncherEntry entry, string wanted)

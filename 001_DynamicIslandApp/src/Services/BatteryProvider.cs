@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using DynamicIsland.App.Interop;
@@ -68,7 +67,7 @@ public sealed class BatteryProvider : IDisposable
             foreach (var setting in new[] { BatteryPercentageRemaining, AcDcPowerSource })
             {
                 var guid = setting;
-                var registration = RegisterPowerSettingNotification(handle, ref guid, DEVICE_NOTIFY_WINDOW_HANDLE);
+                var registration = NativeMethods.RegisterPowerSettingNotification(handle, ref guid, DEVICE_NOTIFY_WINDOW_HANDLE);
                 if (registration != nint.Zero)
                     _registrations.Add(registration);
             }
@@ -136,7 +135,7 @@ public sealed class BatteryProvider : IDisposable
         {
             try
             {
-                UnregisterPowerSettingNotification(registration);
+                NativeMethods.UnregisterPowerSettingNotification(registration);
             }
             catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
             {
@@ -144,11 +143,4 @@ public sealed class BatteryProvider : IDisposable
         }
         _registrations.Clear();
     }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern nint RegisterPowerSettingNotification(nint recipient, ref Guid powerSetting, int flags);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool UnregisterPowerSettingNotification(nint handle);
 }

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
+using DynamicIsland.App.Interop;
 using DynamicIsland.Core.Providers;
 
 namespace DynamicIsland.App.Services;
@@ -32,7 +33,7 @@ public sealed class ClipboardProvider : IDisposable
     {
         _hwnd = new WindowInteropHelper(owner).Handle;
         _source = _hwnd == nint.Zero ? null : HwndSource.FromHwnd(_hwnd);
-        if (_source is null || !AddClipboardFormatListener(_hwnd))
+        if (_source is null || !NativeMethods.AddClipboardFormatListener(_hwnd))
         {
             _source = null;
             return false;
@@ -97,15 +98,7 @@ public sealed class ClipboardProvider : IDisposable
         if (_source is null)
             return;
         _source.RemoveHook(WndProc);
-        RemoveClipboardFormatListener(_hwnd);
+        NativeMethods.RemoveClipboardFormatListener(_hwnd);
         _source = null;
     }
-
-    [DllImport("user32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool AddClipboardFormatListener(nint hwnd);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveClipboardFormatListener(nint hwnd);
 }

@@ -180,22 +180,31 @@ public sealed partial class SystemControlsProvider : IDisposable
             // the switch never claims a state it could not read.
             if (settings?.GetValue("Data") is not byte[] data || data.Length < 4) return null;
 
-            // Scanning backwards from the end finds the last marker pair first. Starting at Length
-            // - 3 keeps i + 2 inside the array; a 4-byte blob gives i = 1 and 0.
-            for (var i = data.Length - 3; i >= 0; i--)
-            {
-                if (data[i] != MarkerFirst || data[i + 1] != MarkerSecond) continue;
-                // Any byte other than 0x01 or 0x00 after a marker pair is skipped, and the scan
-                // goes on to earlier pairs.
-                if (data[i + 2] == 0x01) return true;
-                if (data[i + 2] == 0x00) return false;
-            }
-            return null;
+            var at = NightLightStateIndex(data);
+            return at < 0 ? null : data[at] == 0x01;
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or SecurityException or IOException)
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// Index of the state byte (0x00 or 0x01) after the last marker pair in the blob; -1 when
+    /// there is none. The read and the toggle both use it, so the byte flipped is the one read.
+    /// </summary>
+    private static int NightLightStateIndex(byte[] data)
+    {
+        // Scanning backwards from the end finds the last marker pair first. Starting at Length
+        // - 3 keeps i + 2 inside the array; a 4-byte blob gives i = 1 and 0.
+        for (var i = data.Length - 3; i >= 0; i--)
+        {
+            if (data[i] != MarkerFirst || data[i + 1] != MarkerSecond) continue;
+            // Any byte other than 0x01 or 0x00 after a marker pair is skipped, and the scan
+            // goes on to earlier pairs.
+            if (data[i + 2] is 0x00 or 0x01) return i + 2;
+        }
+        return -1;
     }
 
     public void Dispose() { }

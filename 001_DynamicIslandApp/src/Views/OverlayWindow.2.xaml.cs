@@ -253,20 +253,24 @@ public partial class OverlayWindow : Window
 
     private void ApplyAlbumArt(Core.Providers.MediaSnapshot media)
     {
-        var art = _providers?.MediaArt;
-        if (art is not null)
-        {
-            // A frozen brush can be shared by both covers and costs less to render.
-            var brush = new ImageBrush(art) { Stretch = Stretch.UniformToFill };
-            brush.Freeze();
-            CoverMusic.Background = brush;
-            CoverLyrics.Background = brush;
-            return;
-        }
+        var brush = CoverBrush(media);
+        CoverMusic.Background = brush;
+        CoverLyrics.Background = brush;
+    }
 
-        // Fallback: no album art - generate a fixed gradient from the track title.
-        CoverMusic.Background = GradientFor(media.Title);
-        CoverLyrics.Background = GradientFor(media.Title);
+    /// <summary>The album art of the current track, or a fixed gradient from its title.</summary>
+    private Brush CoverBrush(Core.Providers.MediaSnapshot media)
+    {
+        var art = _providers?.MediaArt;
+        if (art is null)
+        {
+            // Fallback: no album art - generate a fixed gradient from the track title.
+            return GradientFor(media.Title);
+        }
+        // A frozen brush can be shared by every cover and costs less to render.
+        var brush = new ImageBrush(art) { Stretch = Stretch.UniformToFill };
+        brush.Freeze();
+        return brush;
     }
 
     private static Brush GradientFor(string seed)

@@ -89,7 +89,7 @@ public partial class OverlayWindow
             var tiles = new WrapPanel { HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 0, 0, 4) };
             foreach (var attachment in turn.Attachments)
             {
-                var tile = (FrameworkElement)BuildAttachmentTile(attachment, ChatTileSize);
+                var tile = BuildAttachmentTile(attachment, ChatTileSize);
                 tile.Margin = new Thickness(6, 0, 0, 0);
                 tiles.Children.Add(tile);
             }
@@ -152,7 +152,7 @@ public partial class OverlayWindow
     }
 
     /// <summary>A square tile for an attachment: the picture itself, or the file's extension.</summary>
-    private UIElement BuildAttachmentTile(ChatAttachment a, double size)
+    private FrameworkElement BuildAttachmentTile(ChatAttachment a, double size)
     {
         var tile = new Border
         {
@@ -281,11 +281,10 @@ public partial class OverlayWindow
         Dispatcher.BeginInvoke(new Action(() =>
         {
             var session = _agentRunner?.Session;
-            if (session == null || _liveTurnIndex < 0 || _liveTurnIndex >= _turns.Count)
+            if (session == null || LiveTurn() is not { } turn)
             {
                 return;
             }
-            var turn = _turns[_liveTurnIndex];
             _turns[_liveTurnIndex] = ChatTurnData.From(turn.Request, turn.Attachments, session, turn.At);
             _chatFace?.SetMood(AgentFace.ForPhase(session.Phase));
             RenderLastTurn();
@@ -391,8 +390,6 @@ public partial class OverlayWindow
     }
 
     internal int TurnCountForVerification => _turns.Count;
-
-    internal int ChatAiTurnCountForVerification => TurnCountForVerification;
 
     internal bool ChatAiIsBusyForVerification => _chatBusy || _liveTurnIndex >= 0;
 

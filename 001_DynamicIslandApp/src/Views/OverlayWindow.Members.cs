@@ -21,6 +21,7 @@ public partial class OverlayWindow
     private const double AgentDoneSeconds = 2.4;
 
     private DateTime _agentDoneUntil = DateTime.MinValue;
+    private DispatcherTimer? _agentDoneTimer;
 
     // ----- Agent activity dot on the resting pill -----
 
@@ -38,13 +39,10 @@ public partial class OverlayWindow
         _agentStateColor = Color.FromRgb(51, 224, 122);
         _agentDoneUntil = DateTime.UtcNow.AddSeconds(AgentDoneSeconds);
         SyncAgentPillDot();
-        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(AgentDoneSeconds + 0.05) };
-        timer.Tick += (_, _) =>
-        {
-            timer.Stop();
-            SyncAgentPillDot();
-        };
-        timer.Start();
+        _agentDoneTimer ??= NewOneShot(SyncAgentPillDot);
+        _agentDoneTimer.Stop();
+        _agentDoneTimer.Interval = TimeSpan.FromSeconds(AgentDoneSeconds + 0.05);
+        _agentDoneTimer.Start();
     }
 
     /// <summary>
@@ -99,21 +97,11 @@ public partial class OverlayWindow
             return;
         }
         CompactTitle.Text = media.Title;
-        var art = _providers?.MediaArt;
-        var coverKey = media.TrackKey + (art is null ? string.Empty : "\u001Fart");
+        var coverKey = media.TrackKey + (_providers?.MediaArt is null ? string.Empty : "\u001Fart");
         if (!string.Equals(coverKey, _compactCoverKey, StringComparison.Ordinal))
         {
             _compactCoverKey = coverKey;
-            if (art is not null)
-            {
-                var brush = new ImageBrush(art) { Stretch = Stretch.UniformToFill };
-                brush.Freeze();
-                CompactCover.Background = brush;
-            }
-            else
-            {
-                CompactCover.Background = GradientFor(media.Title);
-            }
+            CompactCover.Background = CoverBrush(media);
         }
         // Lyrics are fetched for the pill too; BuildLyrics does nothing while the track is the same.
         BuildLyrics();

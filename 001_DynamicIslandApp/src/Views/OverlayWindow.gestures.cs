@@ -36,12 +36,9 @@ public partial class OverlayWindow
 
         // Resize harus menunggu state kembali ke kapsul, agar tidak ada frame
         // panel lalu pill ukuran besar.
-        IslandShape shape = _lastAppliedShape;
-
-        IslandGeometry shapeGeometry = TargetGeometryFor(shape);
+        IslandGeometry shapeGeometry = TargetGeometryFor(_lastAppliedShape);
         _morph.SnapTo(shapeGeometry);
-        _lastAppliedShape = shape;
-        UpdateLayerVisibility(shape);
+        UpdateLayerVisibility(_lastAppliedShape);
         GrowWindowToFit(shapeGeometry);
 
         // Tahap tarikan idle harus persis posisi yang sama pada tarikan awalnya.
