@@ -14,6 +14,8 @@ public sealed class SettingsTests
             AccentColor = " #b18cff ",
             ChatServerUrl = "https://chat.example.com/api/",
             InstallId = "install-1234",
+            ChatAiFullAccess = true,
+            ChatAiFullAccessAskLock = false,
         };
 
         var json = SettingsCodec.Serialize(settings);

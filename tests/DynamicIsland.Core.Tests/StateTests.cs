@@ -67,6 +67,28 @@ public sealed class StateTests
     }
 
     [Fact]
+    public void TimerFinishReplacesRunningCardWithoutRequeueingIt()
+    {
+        var manager = new IslandStateManager();
+        manager.Handle(new IslandEvent
+        {
+            Kind = IslandEventKind.TimerUpdated, Source = EventSource.System, Priority = EventPriority.Passive,
+            Title = "Timer 0:00", Duration = TimeSpan.FromSeconds(2),
+        });
+        var finished = new IslandEvent
+        {
+            Kind = IslandEventKind.TimerFinished, Source = EventSource.System, Priority = EventPriority.SystemAlert,
+            Title = "Waktu habis", Duration = TimeSpan.FromSeconds(6),
+        };
+        manager.Handle(finished);
+
+        Assert.Same(finished, manager.Current);
+        Assert.Empty(manager.Pending);
+        manager.Tick(TimeSpan.FromSeconds(6));
+        Assert.Equal(IslandShape.Idle, manager.Shape);
+    }
+
+    [Fact]
     public void FullQueuePostsOneOverloadNotice()
     {
         var manager = new IslandStateManager(maxPending: 2);

@@ -27,9 +27,12 @@ public sealed record IslandEvent
     /// Events with the same source and kind replace one another in the queue, so a run of volume
     /// or track updates shows only the newest. Notifications and messages are each their own
     /// news, so only an exact repeat replaces one; the others queue (and a flood of them trips
-    /// the overload notice).
+    /// the overload notice). A timer's finish replaces its running card, as its cancel does.
     /// </summary>
-    public string CoalesceKey => Kind is IslandEventKind.Notification or IslandEventKind.SocialMessage
-        ? $"{Source}:{Kind}:{Title}\u001F{Detail}"
-        : $"{Source}:{Kind}";
+    public string CoalesceKey => Kind switch
+    {
+        IslandEventKind.Notification or IslandEventKind.SocialMessage => $"{Source}:{Kind}:{Title}\u001F{Detail}",
+        IslandEventKind.TimerFinished => $"{Source}:{IslandEventKind.TimerUpdated}",
+        _ => $"{Source}:{Kind}",
+    };
 }

@@ -64,6 +64,8 @@ public static class SettingsCodec
             ChatServerUrl = value.ChatServerUrl.Length == 0 ? null : value.ChatServerUrl,
             ChatToken = value.ChatToken.Length == 0 ? null : value.ChatToken,
             ChatAiEnabled = value.ChatAiEnabled,
+            ChatAiFullAccess = value.ChatAiFullAccess,
+            ChatAiFullAccessAskLock = value.ChatAiFullAccessAskLock,
             AiGatewayUrl = value.AiGatewayUrl.Length == 0 ? null : value.AiGatewayUrl,
             AiGatewayApiKey = value.AiGatewayApiKey.Length == 0 ? null : value.AiGatewayApiKey,
             AiGatewayModel = value.AiGatewayModel.Length == 0 ? null : value.AiGatewayModel,
@@ -141,6 +143,8 @@ public static class SettingsCodec
                 ChatServerUrl = dto.ChatServerUrl ?? defaults.ChatServerUrl,
                 ChatToken = dto.ChatToken ?? defaults.ChatToken,
                 ChatAiEnabled = dto.ChatAiEnabled ?? defaults.ChatAiEnabled,
+                ChatAiFullAccess = dto.ChatAiFullAccess ?? defaults.ChatAiFullAccess,
+                ChatAiFullAccessAskLock = dto.ChatAiFullAccessAskLock ?? defaults.ChatAiFullAccessAskLock,
                 AiGatewayUrl = dto.AiGatewayUrl ?? defaults.AiGatewayUrl,
                 AiGatewayApiKey = dto.AiGatewayApiKey ?? defaults.AiGatewayApiKey,
                 AiGatewayModel = dto.AiGatewayModel ?? defaults.AiGatewayModel,
@@ -261,6 +265,10 @@ public static class SettingsCodec
 
         public bool? ChatAiEnabled { get; set; }
 
+        public bool ChatAiFullAccess { get; set; }
+
+        public bool ChatAiFullAccessAskLock { get; set; }
+
         public string? AiGatewayUrl { get; set; }
 
         public string? AiGatewayApiKey { get; set; }
@@ -348,6 +356,10 @@ public static class SettingsCodec
         public string? ChatToken { get; set; }
 
         public bool? ChatAiEnabled { get; set; }
+
+        public bool? ChatAiFullAccess { get; set; }
+
+        public bool? ChatAiFullAccessAskLock { get; set; }
 
         public string? AiGatewayUrl { get; set; }
 
