@@ -75,11 +75,11 @@ public partial class App : Application
         // komponen visual dibuat.
         _settings = AppSettings.Load();
         // Reduced motion is on when either command-line flag is given or the saved setting asks
-        // for it; a flag can switch it on but never off.
-        bool reducedMotion = e.Args.Any(a =>
+        // for it; a flag can switch it on but never off, and keeps it on for the whole run.
+        bool reducedMotionFlag = e.Args.Any(a =>
             a.Equals("--reduced-motion", StringComparison.OrdinalIgnoreCase) ||
-            a.Equals("--no-animation", StringComparison.OrdinalIgnoreCase)) ||
-            _settings.Values.ReducedMotion;
+            a.Equals("--no-animation", StringComparison.OrdinalIgnoreCase));
+        bool reducedMotion = reducedMotionFlag || _settings.Values.ReducedMotion;
 
         _bus = new EventBus();
         // The state manager is built before the bus subscription below, because queued events call
@@ -99,7 +99,7 @@ public partial class App : Application
 
         // The overlay must exist and be shown before the handlers, the launcher, the teleprompter
         // and the settings pass below, since they all attach to it or read its handle.
-        _overlay = new OverlayWindow(_state, reducedMotion);
+        _overlay = new OverlayWindow(_state, reducedMotion) { ReducedMotionForced = reducedMotionFlag };
         MainWindow = _overlay;
         _overlay.Show();
 

@@ -102,7 +102,7 @@ internal sealed class InputCheckRunner
             ClickLeft();
         });
 
-        _steps.Enqueue(() => Record("teleprompter-window-opened", IsAnyWindowTitled("Teleprompter")));
+        _steps.Enqueue(() => Record("teleprompter-window-opened", IsAnyWindowTitled("Prompter")));
 
         _steps.Enqueue(Finish);
 

@@ -12,7 +12,7 @@ using DynamicIsland.Core.State;
 namespace DynamicIsland.App;
 
 /// <summary>
-/// Renders every expanded page and the two sample agent panels to PNG, then exits.
+/// Renders the expanded pages listed in Start and the two sample agent panels to PNG, then exits.
 /// Used for visual review without screen capture.
 /// </summary>
 internal sealed class PageRenderRunner

@@ -15,6 +15,7 @@ namespace DynamicIsland.App.Services;
 public sealed class ProviderHost : IDisposable
 {
     private static readonly TimeSpan NotificationPollInterval = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan MediaRefreshInterval = TimeSpan.FromSeconds(1);
 
     private readonly IEventBus _bus;
     private readonly Dispatcher _dispatcher;
@@ -27,6 +28,7 @@ public sealed class ProviderHost : IDisposable
     private readonly ClipboardProvider _clipboard = new();
     private readonly BluetoothBatteryProvider _bluetooth = new();
     private readonly DispatcherTimer _notificationTimer;
+    private readonly DispatcherTimer _mediaTimer;
     private MediaSnapshot _lastMedia = MediaSnapshot.Empty;
     private BatterySnapshot _lastBattery = BatterySnapshot.Unknown;
     private bool _mediaAvailable;
@@ -50,6 +52,12 @@ public sealed class ProviderHost : IDisposable
             Interval = NotificationPollInterval,
         };
         _notificationTimer.Tick += async (_, _) => await PollNotificationsAsync();
+        // The session reports no change while a track plays, so its position is read once a second.
+        _mediaTimer = new DispatcherTimer(DispatcherPriority.Background, dispatcher)
+        {
+            Interval = MediaRefreshInterval,
+        };
+        _mediaTimer.Tick += async (_, _) => await _media.RefreshAsync();
     }
 
     public event EventHandler? MediaArtChanged;
@@ -128,7 +136,10 @@ public sealed class ProviderHost : IDisposable
             Log.Warn($"Notifikasi tidak tersedia: {ex.GetType().Name}: {ex.Message}");
         }
         if (_pollingEnabled)
+        {
             _notificationTimer.Start();
+            _mediaTimer.IsEnabled = _mediaAvailable;
+        }
 
         _bluetooth.Changed += (_, _) => RaiseOnDispatcher(() => BluetoothBatteryChanged);
         _ = _bluetooth.RefreshAsync();
@@ -159,16 +170,14 @@ public sealed class ProviderHost : IDisposable
 
     public void SetClipboardCapacity(int capacity) => _clipboard.SetCapacity(capacity);
 
-    /// <summary>Pauses notification polling while the island is hidden.</summary>
+    /// <summary>Pauses notification polling and the media position refresh while the island is hidden.</summary>
     public void SetPollingEnabled(bool enabled)
     {
         _pollingEnabled = enabled;
         if (!_started || _disposed)
             return;
-        if (enabled)
-            _notificationTimer.Start();
-        else
-            _notificationTimer.Stop();
+        _notificationTimer.IsEnabled = enabled;
+        _mediaTimer.IsEnabled = enabled && _mediaAvailable;
     }
 
     public void PollBatteryNow() => _battery.Poll();
@@ -309,6 +318,7 @@ public sealed class ProviderHost : IDisposable
             return;
         _disposed = true;
         _notificationTimer.Stop();
+        _mediaTimer.Stop();
         _battery.Changed -= OnBatteryChanged;
         _volume.Changed -= OnVolumeChanged;
         _brightness.Changed -= OnBrightnessChanged;

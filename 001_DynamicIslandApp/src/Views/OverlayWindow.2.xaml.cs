@@ -133,6 +133,8 @@ public partial class OverlayWindow : Window
     private void OnLevelChangedFromProvider(object? sender, EventArgs e)
     {
         RefreshLevelPanelIfVisible();
+        // The Mute chip follows the same volume state.
+        if (ControlsPage.Visibility == Visibility.Visible) UpdateControlsPage();
     }
 
     internal void RefreshLevelPanelIfVisible()

@@ -202,7 +202,8 @@ public partial class OverlayWindow
 
     private void OnServerChatMessage(ChatMessage message)
     {
-        // Server chat messages are dropped entirely while collapsed; they are not queued.
+        // While hidden nothing is shown; the chat provider keeps the message for the notifications
+        // page.
         if (_lastAppliedShape == IslandShape.Hidden) return;
         AddServerNotification(message);
         if (_lastAppliedShape == IslandShape.Expanded && NotificationsPage.Visibility == Visibility.Visible)
@@ -231,7 +232,7 @@ public partial class OverlayWindow
         // from the same clamped copy.
         _settings = settings.Normalized();
         _springAnimation = _settings.SpringAnimation;
-        _reducedMotion = _settings.ReducedMotion;
+        _reducedMotion = _settings.ReducedMotion || ReducedMotionForced;
         _rimLight = _settings.RimLight;
         _blinkEyes = _settings.BlinkEyes;
         _islandSize = _settings.IslandSize;
@@ -240,7 +241,14 @@ public partial class OverlayWindow
         MessageAlertEnabled = _settings.MessageAlert;
         NotificationSoundEnabled = _settings.NotificationSound;
         HomePage = IslandSettings.PageFor(_settings.HomePage);
-        _batteryIntervalSeconds = IslandSettings.SecondsFor(_settings.BatteryInterval);
+        var batteryIntervalSeconds = IslandSettings.SecondsFor(_settings.BatteryInterval);
+        if (batteryIntervalSeconds != _batteryIntervalSeconds)
+        {
+            _batteryIntervalSeconds = batteryIntervalSeconds;
+            // A new interval applies at once while the battery is polled; StartBatteryTimer leaves
+            // an event-driven provider unpolled.
+            if (_providers is not null) StartBatteryTimer();
+        }
         ChatAiEnabled = _settings.ChatAiEnabled;
         ObstructionMode = _settings.ObstructionMode;
         ObstructionZoneDip = _settings.ObstructionZoneDip;

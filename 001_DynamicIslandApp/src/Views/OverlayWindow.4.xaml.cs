@@ -391,11 +391,15 @@ public partial class OverlayWindow : Window
         CollapseIfHoverOwned();
     }
 
+    /// <summary>Set from a command-line flag: reduced motion then stays on whatever the settings say.</summary>
+    public bool ReducedMotionForced { get; init; }
+
     public bool ReducedMotion
     {
         get => _reducedMotion;
         set
         {
+            value |= ReducedMotionForced;
             if (_reducedMotion == value)
                 return;
             _reducedMotion = value;

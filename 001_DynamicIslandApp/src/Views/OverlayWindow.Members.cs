@@ -271,7 +271,10 @@ public partial class OverlayWindow
         {
             return;
         }
-        _controls.Toggle(kind);
+        // Mute is applied later on the audio thread; the providers report it through LevelChanged,
+        // which draws this page again.
+        if (kind == SystemToggleKind.Mute && _providers is not null) _providers.ToggleMute();
+        else _controls.Toggle(kind);
         UpdateControlsPage();
     }
 }

@@ -32,12 +32,12 @@ public partial class OverlayWindow
         };
 
     /// <summary>
-    /// Unread is counted from the provider entries against the read set, not from the row objects,
+    /// Unread is counted from the entries against the read set, not from the row objects,
     /// so the count stays correct after any rebuild; with no providers the count is zero.
     /// </summary>
     private void SyncNotifCount()
     {
-        int unread = (_providers?.NotificationEntries ?? Array.Empty<NotificationEntry>())
+        int unread = AllNotificationEntries
             .Count(e => !_readNotifications.Contains(KeyFor(e)));
         // With zero unread the text changes and the button is disabled and dimmed to 0.45 opacity.
         NotifCount.Text = unread > 0 ? $"{unread} belum dibaca" : "Semua sudah dibaca";
@@ -268,10 +268,9 @@ public partial class OverlayWindow
 
     private void NotifMarkRead_Click(object sender, RoutedEventArgs e)
     {
-        // Every entry the provider holds is marked read, including entries hidden by the current
-        // filter.
-        foreach (NotificationEntry entry in _providers?.NotificationEntries
-                 ?? Array.Empty<NotificationEntry>())
+        // Every entry is marked read, chat server messages included, even entries hidden by the
+        // current filter.
+        foreach (NotificationEntry entry in AllNotificationEntries)
             _readNotifications.Add(KeyFor(entry));
         UpdateNotificationsPage();
     }
@@ -299,7 +298,7 @@ public partial class OverlayWindow
 
     /// <summary>Jumlah notifikasi yang belum dibaca — untuk badge tray.</summary>
     public int UnreadNotificationCount
-        => (_providers?.NotificationEntries ?? Array.Empty<NotificationEntry>())
+        => AllNotificationEntries
             .Count(e => !_readNotifications.Contains(KeyFor(e)));
 
     public void ShowSampleNotificationPanel()

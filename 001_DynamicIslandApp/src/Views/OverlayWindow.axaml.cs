@@ -640,7 +640,7 @@ public partial class OverlayWindow
     }
     private void UpdateNotificationsPage()
     {
-        var entries = _providers?.NotificationEntries ?? Array.Empty<NotificationEntry>();
+        var entries = AllNotificationEntries;
         var now = DateTimeOffset.Now;
         // The platform is detected once from the source app + text, then every avatar/dot reads it.
         // Unread rows come first.
@@ -670,7 +670,18 @@ public partial class OverlayWindow
     }
 
     /// <summary>True while at least one notification is still unopened.</summary>
-    private bool HasUnreadNotifications => (_providers?.NotificationEntries ?? Array.Empty<NotificationEntry>()).Any(e => !_readNotifications.Contains(KeyFor(e)));
+    private bool HasUnreadNotifications => AllNotificationEntries.Any(e => !_readNotifications.Contains(KeyFor(e)));
+
+    /// <summary>
+    /// Windows notifications and the chat server's messages of this session, newest first. A
+    /// message is a row with its author, text and platform.
+    /// </summary>
+    private IReadOnlyList<NotificationEntry> AllNotificationEntries =>
+        (_chatServer?.Entries ?? Array.Empty<Core.Chat.ChatMessage>())
+            .Select(m => new NotificationEntry(m.Author, m.Text, m.PlatformLabel, m.SentAt))
+            .Concat(_providers?.NotificationEntries ?? Array.Empty<NotificationEntry>())
+            .OrderByDescending(e => e.ReceivedAt)
+            .ToList();
     /// <summary>
     /// The read key joins App, Title and Detail with a unit separator, so field boundaries cannot
     /// shift between fields. Two entries with the same three fields share one read state.

@@ -539,7 +539,13 @@ public partial class OverlayWindow : Window
             if (wasExpanded && IsPointerInsideIsland()) _holdCollapsedUntilPointerLeaves = true;
         }
         if (shape == IslandShape.Expanded) RefreshExpandedContent(e.Current);
-        if (shape == IslandShape.Compact && e.Current != null) ShowAlertFor(e.Current);
+        if (shape == IslandShape.Compact && e.Current != null)
+        {
+            // A Compact shape that ends a hide shows its event; only alerts raised while hidden
+            // are dropped.
+            if (_lastAppliedShape == IslandShape.Hidden) _lastAppliedShape = IslandShape.Idle;
+            ShowAlertFor(e.Current);
+        }
         if (shape == IslandShape.Idle)
         {
             // Leaving the alert for the resting pill returns to media when real media exists and

@@ -198,14 +198,14 @@ public partial class OverlayWindow
         // where the pill's middle would land.
         if (DetachPhysics.ReachesEdge(proj.X - bounds.leftDip, proj.Y - bounds.topDip, bounds.heightDip))
         {
-            double left = Clamp(proj.X - bounds.leftDip - Width / 2, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
+            double left = Clamp(proj.X - Width / 2, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
             StartSettle(left, bounds.topDip, reattach: true, vx: clamped.Vx, vy: clamped.Vy);
             Log.Info($"[DETACH] meluncur ke tepi atas, x={left:F0}");
         }
         else
         {
-            double x = Clamp(proj.X - bounds.leftDip, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
-            double y = Clamp(proj.Y - bounds.topDip, bounds.topDip + 8, bounds.topDip + bounds.heightDip - Height - 8);
+            double x = Clamp(proj.X - Width / 2, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
+            double y = Clamp(proj.Y - Height / 2, bounds.topDip + 8, bounds.topDip + bounds.heightDip - Height - 8);
             StartSettle(x, y, reattach: false, vx: clamped.Vx, vy: clamped.Vy);
         }
     }
