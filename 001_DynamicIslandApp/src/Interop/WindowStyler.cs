@@ -123,7 +123,7 @@ internal static class WindowStyler
             NativeMethods.SWP_NOSIZE | NativeMethods.SWP_NOMOVE | NativeMethods.SWP_NOACTIVATE);
     }
 
-    private static bool IsWindows11()
+    internal static bool IsWindows11()
     {
         return Environment.OSVersion.Version.Build >= 22000;
     }

@@ -28,7 +28,7 @@ public sealed class TaskbarStyler : IDisposable
     }
 
     public TaskbarEffectStatus Status =>
-        new(_mode, _active, IsEnergySaverOn(), IsPlatformSupported());
+        new(_mode, _active, IsEnergySaverOn(), WindowStyler.IsWindows11());
 
     public void Apply(TaskbarStyleMode mode)
     {
@@ -39,7 +39,7 @@ public sealed class TaskbarStyler : IDisposable
 
         var previous = _mode;
         _mode = mode;
-        if (!IsPlatformSupported())
+        if (!WindowStyler.IsWindows11())
         {
             _active = false;
             return;
@@ -72,7 +72,7 @@ public sealed class TaskbarStyler : IDisposable
 
         _disposed = true;
         _refresh.Stop();
-        if (_mode != TaskbarStyleMode.Default && IsPlatformSupported())
+        if (_mode != TaskbarStyleMode.Default && WindowStyler.IsWindows11())
         {
             ApplySpec(TaskbarAccentSpec.Disabled);
         }
@@ -145,8 +145,6 @@ public sealed class TaskbarStyler : IDisposable
 
         return result;
     }
-
-    private static bool IsPlatformSupported() => Environment.OSVersion.Version.Build >= 22000;
 
     /// <summary>
     /// SystemStatusFlag 1 means battery saver is on; Windows then draws no transparency effects.

@@ -11,11 +11,6 @@ namespace DynamicIsland.App.Services;
 /// </summary>
 public sealed class HotkeyService : IDisposable
 {
-    private const uint ModAlt = 0x0001;
-    private const uint ModControl = 0x0002;
-    private const uint ModShift = 0x0004;
-    private const uint ModWin = 0x0008;
-
     private readonly nint _hwnd;
     private readonly HwndSource? _source;
     private readonly Dictionary<int, Action> _callbacks = new();
@@ -42,7 +37,8 @@ public sealed class HotkeyService : IDisposable
         }
 
         var virtualKey = (uint)KeyInterop.VirtualKeyFromKey(key);
-        if (!NativeMethods.RegisterHotKey(_hwnd, id, ToNative(modifiers) | NativeMethods.MOD_NOREPEAT, virtualKey))
+        // WPF's Alt, Control, Shift and Windows flags carry the same bits as Win32's MOD_* values.
+        if (!NativeMethods.RegisterHotKey(_hwnd, id, (uint)modifiers | NativeMethods.MOD_NOREPEAT, virtualKey))
         {
             return false;
         }
@@ -85,15 +81,5 @@ public sealed class HotkeyService : IDisposable
         }
 
         return nint.Zero;
-    }
-
-    private static uint ToNative(ModifierKeys modifiers)
-    {
-        uint result = 0;
-        if (modifiers.HasFlag(ModifierKeys.Alt)) result |= ModAlt;
-        if (modifiers.HasFlag(ModifierKeys.Control)) result |= ModControl;
-        if (modifiers.HasFlag(ModifierKeys.Shift)) result |= ModShift;
-        if (modifiers.HasFlag(ModifierKeys.Windows)) result |= ModWin;
-        return result;
     }
 }

@@ -110,6 +110,9 @@ public sealed class ProviderHost : IDisposable
         // Endpoint setup blocks for up to about a second (Core Audio, WMI), so it runs off the UI thread.
         _volumeAvailable = await Task.Run(_volume.Initialize);
         _volume.Changed += OnVolumeChanged;
+        // Every mute toggle (island, quick toggles, agent) is reported once it has run, so the
+        // level and controls pages show the new state.
+        _volume.MuteToggled += (_, _) => RaiseOnDispatcher(() => LevelChanged);
         _brightnessAvailable = await Task.Run(_brightness.Initialize);
         _brightness.Changed += OnBrightnessChanged;
 
@@ -135,11 +138,7 @@ public sealed class ProviderHost : IDisposable
             // Some systems refuse the listener outright; the other providers keep running.
             Log.Warn($"Notifikasi tidak tersedia: {ex.GetType().Name}: {ex.Message}");
         }
-        if (_pollingEnabled)
-        {
-            _notificationTimer.Start();
-            _mediaTimer.IsEnabled = _mediaAvailable;
-        }
+        SetPollingEnabled(_pollingEnabled);
 
         _bluetooth.Changed += (_, _) => RaiseOnDispatcher(() => BluetoothBatteryChanged);
         _ = _bluetooth.RefreshAsync();
@@ -163,9 +162,6 @@ public sealed class ProviderHost : IDisposable
         if (!_volumeAvailable)
             return;
         _volume.ToggleMute();
-        // The provider raises no change for its own toggle; LevelChanged follows once the queued
-        // toggle has had time to run on the audio thread, so the level page shows the new state.
-        _ = Task.Delay(150).ContinueWith(_ => RaiseOnDispatcher(() => LevelChanged), TaskScheduler.Default);
     }
 
     public void SetClipboardCapacity(int capacity) => _clipboard.SetCapacity(capacity);

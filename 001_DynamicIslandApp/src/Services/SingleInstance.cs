@@ -11,7 +11,7 @@ public static class SingleInstance
     /// <summary>
     /// The registered window message OverlayWindow listens for (it raises ActivationRequested).
     /// </summary>
-    private const string ShowIslandMessage = "LOKA.ShowIsland";
+    internal const string ShowIslandMessage = "LOKA.ShowIsland";
 
     private static Mutex? _mutex;
 

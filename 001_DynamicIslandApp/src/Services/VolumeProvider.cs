@@ -46,6 +46,12 @@ public sealed class VolumeProvider : IDisposable
     /// </summary>
     public event EventHandler<LevelSnapshot>? Changed;
 
+    /// <summary>
+    /// Fires on the audio thread once this provider's own mute toggle has been applied, which
+    /// <see cref="Changed"/> does not report.
+    /// </summary>
+    public event EventHandler? MuteToggled;
+
     /// <summary>The last known state.</summary>
     public LevelSnapshot Current { get; private set; } = LevelSnapshot.Unknown;
 
@@ -257,6 +263,7 @@ public sealed class VolumeProvider : IDisposable
                 // change.
                 _lastMuted = next;
             }
+            MuteToggled?.Invoke(this, EventArgs.Empty);
         });
     }
 

@@ -22,6 +22,8 @@ public partial class OverlayWindow
     private bool _chatSampleShown;
     private DispatcherTimer? _chatNoticeTimer;
     private DispatcherTimer? _chatBadgeTimer;
+    // 1 while a rebuild of the live turn is queued on the dispatcher.
+    private int _agentRenderQueued;
 
     // ----- Rendering the conversation -----
 
@@ -274,12 +276,17 @@ public partial class OverlayWindow
         runner.Session.Changed += AgentSession_Changed;
     }
 
-    // The session changes on whatever thread the agent loop runs; the live turn is rebuilt on the
-    // dispatcher.
+    // The session changes on whatever thread the agent loop runs, once per streamed piece of the
+    // answer; the live turn is rebuilt on the dispatcher, once for all changes queued meanwhile.
     private void AgentSession_Changed(object? sender, EventArgs e)
     {
+        if (Interlocked.Exchange(ref _agentRenderQueued, 1) == 1)
+        {
+            return;
+        }
         Dispatcher.BeginInvoke(new Action(() =>
         {
+            Volatile.Write(ref _agentRenderQueued, 0);
             var session = _agentRunner?.Session;
             if (session == null || LiveTurn() is not { } turn)
             {

@@ -41,8 +41,6 @@ public partial class OverlayWindow
     private const double MinGestureDeltaSeconds = 1.0 / 240;
     // The battery glyph turns to the warning colour below this level.
     private const int WeakBatteryThreshold = BatterySnapshot.CriticalPercent;
-    // Most launcher matches asked of the search.
-    private const int LauncherResultLimit = 20;
     private const string SystemBatteryName = "Baterai sistem";
 
     private readonly IslandStateManager _state;

@@ -20,7 +20,7 @@ public partial class OverlayWindow
     // How long the done colour stays on the pill after a turn finishes.
     private const double AgentDoneSeconds = 2.4;
 
-    private DateTime _agentDoneUntil = DateTime.MinValue;
+    // Runs while the done colour shows; a one-shot timer is stopped before its tick calls back.
     private DispatcherTimer? _agentDoneTimer;
 
     // ----- Agent activity dot on the resting pill -----
@@ -29,7 +29,7 @@ public partial class OverlayWindow
     private void NoteAgentActive()
     {
         _agentStateColor = Color.FromRgb(88, 166, 255);
-        _agentDoneUntil = DateTime.MinValue;
+        _agentDoneTimer?.Stop();
         SyncAgentPillDot();
     }
 
@@ -37,12 +37,11 @@ public partial class OverlayWindow
     private void FlashAgentDone()
     {
         _agentStateColor = Color.FromRgb(51, 224, 122);
-        _agentDoneUntil = DateTime.UtcNow.AddSeconds(AgentDoneSeconds);
-        SyncAgentPillDot();
         _agentDoneTimer ??= NewOneShot(SyncAgentPillDot);
         _agentDoneTimer.Stop();
-        _agentDoneTimer.Interval = TimeSpan.FromSeconds(AgentDoneSeconds + 0.05);
+        _agentDoneTimer.Interval = TimeSpan.FromSeconds(AgentDoneSeconds);
         _agentDoneTimer.Start();
+        SyncAgentPillDot();
     }
 
     /// <summary>
@@ -51,7 +50,7 @@ public partial class OverlayWindow
     /// </summary>
     private void SyncAgentPillDot()
     {
-        var active = _liveTurnIndex >= 0 || DateTime.UtcNow < _agentDoneUntil;
+        var active = _liveTurnIndex >= 0 || _agentDoneTimer?.IsEnabled == true;
         var small = PetLayer.Visibility == Visibility.Visible || ClockLayer.Visibility == Visibility.Visible;
         AgentPillDot.Fill = new SolidColorBrush(_agentStateColor);
         AgentPillDot.Visibility = active && small ? Visibility.Visible : Visibility.Collapsed;
@@ -273,8 +272,7 @@ public partial class OverlayWindow
         }
         // Mute is applied later on the audio thread; the providers report it through LevelChanged,
         // which draws this page again.
-        if (kind == SystemToggleKind.Mute && _providers is not null) _providers.ToggleMute();
-        else _controls.Toggle(kind);
+        _controls.Toggle(kind);
         UpdateControlsPage();
     }
 }

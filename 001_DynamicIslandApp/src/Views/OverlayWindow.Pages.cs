@@ -35,9 +35,9 @@ public partial class OverlayWindow
     /// Unread is counted from the entries against the read set, not from the row objects,
     /// so the count stays correct after any rebuild; with no providers the count is zero.
     /// </summary>
-    private void SyncNotifCount()
+    private void SyncNotifCount(IReadOnlyList<NotificationEntry>? entries = null)
     {
-        int unread = AllNotificationEntries
+        int unread = (entries ?? AllNotificationEntries)
             .Count(e => !_readNotifications.Contains(KeyFor(e)));
         // With zero unread the text changes and the button is disabled and dimmed to 0.45 opacity.
         NotifCount.Text = unread > 0 ? $"{unread} belum dibaca" : "Semua sudah dibaca";

@@ -666,7 +666,7 @@ public partial class OverlayWindow
                 : "Tidak ada pesan pada filter ini.";
             NotifList.Children.Add(new TextBlock { Text = caption, FontSize = 13, Foreground = Brush(128, 255, 255, 255), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 12, 2, 0) });
         }
-        SyncNotifCount();
+        SyncNotifCount(entries);
     }
 
     /// <summary>True while at least one notification is still unopened.</summary>

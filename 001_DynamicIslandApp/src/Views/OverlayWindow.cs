@@ -71,14 +71,15 @@ public partial class OverlayWindow : Window
     {
         _teleprompter = host;
         _teleScript = host.Script;
+        // The editor window saves into the host, so the island page follows the host's script
+        // however the page is reached.
+        host.Changed += (_, _) => _teleScript = host.Script;
     }
     public event EventHandler RequestTeleprompterEditor;
     public event EventHandler RequestTeleprompterSettings;
     public event EventHandler RequestTeleprompterReading;
     public void ShowTeleprompterPanel()
     {
-        // The editor window may have saved a new script into the host since it was attached.
-        _teleScript = _teleprompter?.Script ?? _teleScript;
         ShowPage(IslandPage.Teleprompter);
     }
     /// <summary>Jalur verifikasi: tampilkan teleprompter dengan naskah asli dari host.</summary>
@@ -419,7 +420,7 @@ public partial class OverlayWindow : Window
         HwndSource.FromHwnd(hwnd).AddHook(WndProc);
         // The window listens for a registered message, so another process can ask it to show the
         // island.
-        _showIslandMessage = NativeMethods.RegisterWindowMessage("LOKA.ShowIsland");
+        _showIslandMessage = NativeMethods.RegisterWindowMessage(SingleInstance.ShowIslandMessage);
         _screen = MonitorLayout.ResolveTargetScreen();
         ApplyPlacement();
         TryStartSurfaceHost();

@@ -195,7 +195,7 @@ public partial class OverlayWindow
         var query = LauncherQuery.Text.Trim();
         LauncherPlaceholder.Visibility = query.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
         var matches = _launcher?.Catalog is { } catalog
-            ? Core.Launcher.LauncherSearch.Search(catalog.Entries, query, LauncherResultLimit)
+            ? Core.Launcher.LauncherSearch.Search(catalog.Entries, query)
             : Array.Empty<Core.Launcher.LauncherMatch>();
         // At most 8 results are shown, while the count text reports every match.
         LauncherList.ItemsSource = matches

@@ -80,7 +80,7 @@ public static class GooBridge
             var t = (double)i / Samples;
             var straight = Lerp(w0, w1, t);
             var width = straight - (straight - Math.Min(straight, waist)) * Math.Sin(Math.PI * t);
-            var ease = t * t * (3 - 2 * t);
+            var ease = IslandMorph.SmoothStep(0, 1, t);
             var x = Lerp(x0, x1, ease);
             var y = Lerp(y0, y1, t);
             left[i] = new GooPoint(x - width / 2, y);
