@@ -79,6 +79,8 @@ public sealed class ChatAiTests
 
         Assert.Equal("d", ChatAiWire.ReadError("{\"detail\":\"d\"}"));
         Assert.Equal("", ChatAiWire.ReadError("oops"));
+        Assert.Equal("", ChatAiWire.ReadError("\"Bad gateway\""));
+        Assert.Equal("", ChatAiWire.ReadError("[\"Unauthorized\"]"));
     }
 
     [Fact]

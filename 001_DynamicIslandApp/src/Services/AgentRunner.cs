@@ -85,16 +85,25 @@ public sealed class AgentRunner
 
     private sealed class Brain(ChatAiProvider chatAi) : IAgentBrain
     {
+        // Later rounds carry the follow-up the loop builds from step results, not the user's text.
         public Task<AgentAskResult> AskAsync(string prompt, CancellationToken cancellationToken) =>
-            AskAsync(prompt, Array.Empty<ChatAttachment>(), null, cancellationToken);
+            AskAsync(prompt, Array.Empty<ChatAttachment>(), null, cancellationToken, inspectPrompt: false);
 
-        public async Task<AgentAskResult> AskAsync(
+        public Task<AgentAskResult> AskAsync(
             string prompt,
             IReadOnlyList<ChatAttachment> attachments,
             IReadOnlyList<AgentHistoryItem>? history,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken) =>
+            AskAsync(prompt, attachments, history, cancellationToken, inspectPrompt: true);
+
+        private async Task<AgentAskResult> AskAsync(
+            string prompt,
+            IReadOnlyList<ChatAttachment> attachments,
+            IReadOnlyList<AgentHistoryItem>? history,
+            CancellationToken cancellationToken,
+            bool inspectPrompt)
         {
-            var result = await chatAi.AskAgentAsync(prompt, attachments, history, cancellationToken).ConfigureAwait(false);
+            var result = await chatAi.AskAgentAsync(prompt, attachments, history, cancellationToken, inspectPrompt).ConfigureAwait(false);
             // The gateway reports a cancelled request as a timeout failure; a cancelled run still
             // ends as cancelled, not as an error.
             if (result.WasCancelled || cancellationToken.IsCancellationRequested)

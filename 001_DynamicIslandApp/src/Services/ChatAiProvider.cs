@@ -261,11 +261,13 @@ public sealed class ChatAiProvider : IDisposable
         string prompt,
         IReadOnlyList<ChatAttachment>? attachments = null,
         IReadOnlyList<AgentHistoryItem>? history = null,
-        CancellationToken cancellationToken = default)
+        CancellationToken cancellationToken = default,
+        bool inspectPrompt = true)
     {
         ObjectDisposedException.ThrowIf(_disposed, this);
 
-        var guard = ChatAiGuard.Inspect(prompt);
+        // Only the user's own text is inspected; follow-ups the agent builds itself skip the guard.
+        var guard = inspectPrompt ? ChatAiGuard.Inspect(prompt) : ChatAiGuardResult.Allow;
         // Pesan tanpa teks boleh lewat kalau membawa lampiran; selain itu penolakan berlaku.
         if (!guard.Allowed
             && (guard.Reason != ChatAiRejection.Empty

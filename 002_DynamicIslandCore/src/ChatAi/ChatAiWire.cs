@@ -148,11 +148,14 @@ public static class ChatAiWire
         try
         {
             using JsonDocument document = JsonDocument.Parse(json);
-            // A non-object root is not rejected here because ReadString's TryGetProperty throws
-            // InvalidOperationException on non-objects, which the JsonException handler does not
-            // catch.
-            string message = ReadString(document.RootElement, ErrorEvent);
-            return message.Length > 0 ? message : ReadString(document.RootElement, "detail");
+            JsonElement root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object)
+            {
+                return string.Empty;
+            }
+
+            string message = ReadString(root, ErrorEvent);
+            return message.Length > 0 ? message : ReadString(root, "detail");
         }
         catch (JsonException)
         {
