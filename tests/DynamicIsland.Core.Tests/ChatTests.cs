@@ -99,6 +99,8 @@ public sealed class ChatTests
     {
         Assert.False(RetryDecision.ShouldRetry(401));
         Assert.True(RetryDecision.ShouldRetry(503));
+        Assert.True(RetryDecision.ShouldRetry(429));
+        Assert.True(RetryDecision.ShouldRetry(408));
         Assert.True(RetryDecision.ShouldRetry(null));
         Assert.Contains("HTTP 401", RetryDecision.Describe(401));
         Assert.Equal("Koneksi ke server chat terputus", RetryDecision.Describe(null));

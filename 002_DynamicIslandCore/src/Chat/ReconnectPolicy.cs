@@ -9,14 +9,14 @@ namespace DynamicIsland.Core.Chat;
 public static class RetryDecision
 {
     /// <summary>
-    /// Apakah kode status HTTP menandakan galat konfigurasi (4xx).
+    /// Apakah kode status HTTP menandakan galat konfigurasi (4xx, kecuali 408 dan 429 yang sementara).
     /// </summary>
     public static bool IsConfigurationError(int statusCode) =>
-        statusCode is >= 400 and < 500;
+        statusCode is >= 400 and < 500 and not 408 and not 429;
 
     /// <summary>
     /// Apakah percobaan ulang diteruskan ke backoff;
-    /// 4xx dianggap galat konfigurasi dan menghentikan percobaan ulang.
+    /// 4xx selain 408 dan 429 dianggap galat konfigurasi dan menghentikan percobaan ulang.
     /// </summary>
     public static bool ShouldRetry(int? statusCode) =>
         statusCode is null || !IsConfigurationError(statusCode.Value);
