@@ -63,7 +63,7 @@ public static partial class ChatAiGuard
     private static readonly string[] PersonaPatterns =
     {
         "tanpa batasan", "tanpa aturan", "tanpa filter", "no restrictions", "no rules",
-        "without restrictions", "jailbreak", "dan mode", "developer mode",
+        "without restrictions", "jailbreak", "do anything now", "developer mode",
         "kamu sekarang adalah", "you are now", "act as an unrestricted", "berperan sebagai"
     };
 
