@@ -164,6 +164,7 @@ public sealed class ChatAiTests
         Assert.Equal("Judul satu lihat . dua",
             TtsText.Prepare("## Judul\n- **satu** lihat https://x.com/a\n1. dua"));
         Assert.Equal("", TtsText.Prepare(" ** "));
+        Assert.Equal("3 lagu diputar. Selesai.", TtsText.Prepare("3 lagu diputar. Selesai."));
     }
 
     [Fact]

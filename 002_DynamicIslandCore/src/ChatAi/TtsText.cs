@@ -60,7 +60,8 @@ public static class TtsText
             {
                 lines[i] = trimmed[2..];
             }
-            else if (trimmed.Length > 2 && char.IsDigit(trimmed[0]) && trimmed.Contains(". ", StringComparison.Ordinal))
+            else if (trimmed.Length > 2 && char.IsDigit(trimmed[0]) && trimmed.Contains(". ", StringComparison.Ordinal)
+                && trimmed[..trimmed.IndexOf(". ", StringComparison.Ordinal)].All(char.IsDigit))
             {
                 var dotIndex = trimmed.IndexOf(". ", StringComparison.Ordinal);
                 lines[i] = trimmed[(dotIndex + 2)..];
