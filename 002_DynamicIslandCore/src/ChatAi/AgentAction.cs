@@ -227,7 +227,7 @@ public readonly record struct AgentAction(
         // the model sent never travels with a link.
         if (kind == AgentActionKind.OpenUrl)
         {
-            string raw = Trim(ReadString(element, "url"), MaxUrlLength);
+            string raw = ReadString(element, "url").Trim();
             if (!IsSafeUrl(raw))
             {
                 return default;
@@ -413,15 +413,15 @@ public readonly record struct AgentAction(
             return trimmed;
         }
 
-        // The search runs backwards from index 34 at most, so the cut always falls within the
-        // first 35 characters. A 50-character path with a separator at index 20 becomes "…" plus
-        // the last 30 characters, starting at that separator.
-        int slash = trimmed.LastIndexOfAny(new[] { '\\', '/' }, Math.Min(trimmed.Length - 1, 34));
+        // The search runs forward from 34 characters before the end, so the kept tail is at most
+        // 34 characters. A 50-character path with a separator at index 20 becomes "…" plus the
+        // last 30 characters, starting at that separator.
+        int slash = trimmed.IndexOfAny(new[] { '\\', '/' }, trimmed.Length - 34);
         if (slash <= 8)
         {
-            // When no separator sits past position 8 within the first 35 characters, it falls back
-            // to the last 30 characters. A 50-character path with its last separator at index 3
-            // shows as "…" plus characters 20 to 49.
+            // When no separator sits within the last 34 characters, it falls back to the last 30
+            // characters. A 50-character path with its last separator at index 3 shows as "…"
+            // plus characters 20 to 49.
             return "…" + trimmed[^30..];
         }
 
