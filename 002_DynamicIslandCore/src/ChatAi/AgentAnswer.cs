@@ -127,9 +127,9 @@ public sealed record AgentAnswer(
                 }
             }
 
-            // An explicit but empty actions array still counts as structured, so the reply is not
-            // shown as raw JSON.
-            return say.Length > 0 || actions.Count > 0 || hasActions;
+            // Either key makes the reply structured, even with an empty or non-string say or an
+            // empty actions array, so it is not shown as raw JSON.
+            return true;
         }
         catch (JsonException)
         {
