@@ -52,16 +52,17 @@ public sealed record ChatAiMessage(ChatAiRole Role, string Text, string Id = "",
         var working = value!.Replace("\r\n", "\n", StringComparison.Ordinal)
                             .Replace('\r', '\n');
 
-        // Ciutkan tiga ganti baris berturut-turut atau lebih menjadi dua.
-        while (working.Contains("\n\n\n", StringComparison.Ordinal))
-            working = working.Replace("\n\n\n", "\n\n", StringComparison.Ordinal);
-
         var lines = working.Split('\n');
         for (var i = 0; i < lines.Length; i++)
             lines[i] = CollapseSpaces(lines[i]).TrimEnd();
 
         // Trimming the whole text also removes blank lines at the start and end.
         var normalized = string.Join('\n', lines).Trim();
+
+        // Ciutkan tiga ganti baris berturut-turut atau lebih menjadi dua, setelah baris yang
+        // hanya berisi spasi menjadi kosong.
+        while (normalized.Contains("\n\n\n", StringComparison.Ordinal))
+            normalized = normalized.Replace("\n\n\n", "\n\n", StringComparison.Ordinal);
         if (normalized.Length > maxLength)
             return normalized[..(maxLength - 1)] + "…"; // panjang akhir = maxLength
 
