@@ -40,11 +40,12 @@ public sealed class IslandStateManager
     {
         ArgumentNullException.ThrowIfNull(evt);
         bool changed;
+        bool byUser = evt.Kind is IslandEventKind.UserExpand or IslandEventKind.UserCollapse;
         lock (_gate)
         {
             // User intent goes first so expanding or collapsing works even while hidden, where
             // only the restore state changes.
-            if (evt.Kind is IslandEventKind.UserExpand or IslandEventKind.UserCollapse)
+            if (byUser)
             {
                 changed = ApplyUserIntent(evt.Kind == IslandEventKind.UserExpand);
             }
@@ -59,7 +60,7 @@ public sealed class IslandStateManager
         }
         // Handlers run outside the lock, so they may call back into this manager without
         // deadlocking.
-        if (changed) RaiseChanged(false);
+        if (changed) RaiseChanged(byUser);
     }
 
     public void Tick(TimeSpan delta)
