@@ -135,13 +135,11 @@ internal sealed class PageRenderRunner
             {
                 dc.DrawRectangle(new SolidColorBrush(Color.FromRgb(32, 32, 36)), null,
                     new Rect(0, 0, width, height));
+                // Drawing through a VisualBrush places the surface at the bitmap origin,
+                // wherever it actually sits in the window, as for the nav-row shots.
+                dc.DrawRectangle(new VisualBrush(surface), null, new Rect(0, 0, width, height));
             }
-            // The backdrop and the surface are both rendered into the same bitmap, with the
-            // surface drawn over the dark fill.
             bitmap.Render(dv);
-            // Rendering the element directly uses its own offset inside its parent, unlike the
-            // VisualBrush used for the nav-row shots.
-            bitmap.Render(surface);
 
             var encoder = new PngBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
