@@ -28,13 +28,17 @@ public sealed class AlbumArtCache
             return null;
         }
 
-        // The lookup itself takes no lock. Only the recency list is changed under _gate.
+        // The lookup itself takes no lock. Only the recency list is changed under _gate, and
+        // only while the node is still in it (another thread may have evicted or cleared it).
         if (_map.TryGetValue(key, out LinkedListNode<Entry>? node))
         {
             lock (_gate)
             {
-                _order.Remove(node);
-                _order.AddFirst(node);
+                if (node.List == _order)
+                {
+                    _order.Remove(node);
+                    _order.AddFirst(node);
+                }
             }
             return node.Value.Image;
         }
