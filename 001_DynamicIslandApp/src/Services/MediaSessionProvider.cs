@@ -89,12 +89,11 @@ public sealed class MediaSessionProvider : IDisposable
                 // it.
                 return;
             }
-            // The current session changed without an event; AttachSession starts its own refresh,
-            // so this one stops here.
+            // The current session changed without an event. The refresh AttachSession starts is
+            // dropped while this one is in flight, so this one goes on to read the new session.
             if (!IsSameSession(current, _session))
             {
                 AttachSession(current);
-                return;
             }
         }
 
