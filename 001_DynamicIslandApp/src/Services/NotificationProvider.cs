@@ -102,14 +102,6 @@ public sealed class NotificationProvider : IDisposable
 
             foreach (var notification in current)
             {
-                // The counter rises for every notification visited, including ones already seen or
-                // skipped, so each poll looks at no more than MaxBatch entries in total.
-                if (scanned++ >= MaxBatch)
-                {
-                    // Sisanya untuk siklus berikut, agar tidak ada ledakan suara.
-                    break;
-                }
-
                 if (_seen.ContainsKey(notification.Id))
                 {
                     continue;
@@ -119,6 +111,14 @@ public sealed class NotificationProvider : IDisposable
                 if (string.IsNullOrEmpty(key))
                 {
                     continue;
+                }
+
+                // The counter rises only for new notifications, not for ones already seen or
+                // skipped, so each poll takes in no more than MaxBatch new entries.
+                if (scanned++ >= MaxBatch)
+                {
+                    // Sisanya untuk siklus berikut, agar tidak ada ledakan suara.
+                    break;
                 }
 
                 // The id is recorded before conversion, so a notification whose text can't be read
@@ -173,9 +173,10 @@ public sealed class NotificationProvider : IDisposable
                 _seen[notification.Id] = BuildKey(notification);
             }
         }
-        catch (COMException)
+        catch (COMException ex)
         {
             // Tanpa daftar awal pun polling tetap berjalan.
+            Log.Warn("Menandai notifikasi lama gagal: " + ex.Message);
         }
     }
 
@@ -204,6 +205,11 @@ public sealed class NotificationProvider : IDisposable
         {
             AccessStatus = await _listener.RequestAccessAsync();
             _initialized = AccessStatus == UserNotificationListenerAccessStatus.Allowed;
+            // Notifications already there when access arrives late are not new either.
+            if (_initialized)
+            {
+                await MarkExistingAsSeenAsync();
+            }
         }
         catch (Exception ex) when (ex is COMException or UnauthorizedAccessException)
         {
