@@ -175,10 +175,10 @@ public sealed partial class SystemControlsProvider : IDisposable
     {
         try
         {
-            using var settings = Registry.CurrentUser.OpenSubKey(NightLightSettingsPath, false);
+            using var state = Registry.CurrentUser.OpenSubKey(NightLightStatePath, false);
             // A missing key, a non-binary value or a blob under 4 bytes gives null, not off, so
             // the switch never claims a state it could not read.
-            if (settings?.GetValue("Data") is not byte[] data || data.Length < 4) return null;
+            if (state?.GetValue("Data") is not byte[] data || data.Length < 4) return null;
 
             var at = NightLightStateIndex(data);
             return at < 0 ? null : data[at] == 0x01;
