@@ -53,6 +53,14 @@ internal sealed class DesignCheckRunner
 
     private void Pump()
     {
+        // _active is null only before the first page, so that page shows at once. Later pages, and
+        // the shutdown after the last one, wait out the 3.2 s hold, checked every 80 ms, so each
+        // lasts about 3.2 to 3.28 s.
+        if (_active is not null && DateTimeOffset.UtcNow < _holdUntil)
+        {
+            return;
+        }
+
         // Once the queue is empty the timer stops first, so no further tick can run after shutdown
         // is requested.
         if (_pages.Count == 0)
@@ -61,13 +69,6 @@ internal sealed class DesignCheckRunner
             Console.WriteLine("[DESIGN] selesai");
             Log.Info("[DESIGN] selesai. layout=" + _overlay.DescribeLayout("akhir"));
             _shutdown();
-            return;
-        }
-
-        // _active is null only before the first page, so that page shows at once. Later pages wait
-        // out the 3.2 s hold, checked every 80 ms, so each lasts about 3.2 to 3.28 s.
-        if (_active is not null && DateTimeOffset.UtcNow < _holdUntil)
-        {
             return;
         }
 

@@ -86,12 +86,12 @@ internal sealed class SettingsPopupCheckRunner
             }
 
             Record("swatch-aksen-tampil", window.AccentSwatchCount == 3);
+            var accentBefore = window.AccentForVerification;
             window.SelectAccentForVerification("#B18CFF");
             Record("aksen-tersimpan",
                 string.Equals(window.AccentForVerification, "#B18CFF", StringComparison.OrdinalIgnoreCase));
-            // Sets a different accent after the check, so the checked value does not stay
-            // selected.
-            window.SelectAccentForVerification("#58A6FF");
+            // Sets the original accent back so the check does not change the user's setting.
+            window.SelectAccentForVerification(accentBefore);
         }));
         // A value that changes while the popup is open must show up in the
         // open popup.

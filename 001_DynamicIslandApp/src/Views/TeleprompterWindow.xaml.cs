@@ -120,8 +120,9 @@ public partial class TeleprompterWindow : Window
     private void OnScriptChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
         if (_loading) return;
-        UpdateStats();
+        // The status is set first, so the limit warning from UpdateStats stays visible.
         FooterStatus.Text = "Belum tersimpan";
+        UpdateStats();
     }
 
     private void OnSettingChanged(object sender, RoutedEventArgs e)
