@@ -15,16 +15,16 @@ public sealed partial class SystemControlsProvider
     {
         try
         {
-            using var settings = Registry.CurrentUser.OpenSubKey(NightLightSettingsPath, writable: true);
-            if (settings?.GetValue("Data") is not byte[] data || data.Length < 4) return false;
+            using var state = Registry.CurrentUser.OpenSubKey(NightLightStatePath, writable: true);
+            if (state?.GetValue("Data") is not byte[] data || data.Length < 4) return false;
 
             var at = NightLightStateIndex(data);
             if (at < 0) return false;
 
             var on = data[at] == 0x00;
             data[at] = on ? (byte)0x01 : (byte)0x00;
-            settings.SetValue("Data", data, RegistryValueKind.Binary);
-            settings.Flush();
+            state.SetValue("Data", data, RegistryValueKind.Binary);
+            state.Flush();
             Log.Info($"Cahaya malam: {(on ? "aktif" : "nonaktif")}");
             return true;
         }
