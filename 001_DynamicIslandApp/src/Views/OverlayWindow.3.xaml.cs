@@ -55,9 +55,11 @@ public partial class OverlayWindow
     private void ApplyAccent(IslandEvent? evt)
     {
         var hex = AccentColor;
-        // Skips work only when the global accent hex has not changed and the event brings no
-        // accent of its own; an event accent always forces the pill and text to be repainted.
-        if (_lastAccentHex == hex && evt?.Accent is null) return;
+        // Skips work only when the pill and text already show the accent this event asks for: its
+        // own seven-character accent, or else the global accent.
+        var pillHex = evt?.Accent is { Length: 7 } own ? own : hex;
+        if (_pillAccentHex == pillHex) return;
+        _pillAccentHex = pillHex;
         _lastAccentHex = hex;
         var color = IslandTheme.ParseAccent(hex);
         _accent = color;

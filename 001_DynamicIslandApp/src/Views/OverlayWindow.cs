@@ -106,7 +106,7 @@ public partial class OverlayWindow : Window
             "Teleprompter was designed to make video recording smoother,",
             "easier, and more natural. The app helps users read scripts",
             "comfortably while recording videos directly on screen.");
-        _teleprompterPlaying = false;
+        TeleStop();
         UpdateTeleprompterPage();
         ShowPage(IslandPage.Teleprompter);
     }
@@ -227,6 +227,7 @@ public partial class OverlayWindow : Window
     private double _tearProgress = 1;
     private readonly SpringValue _tearSpring = new(0);
     private bool _allowLevelDrag = true;
+    private bool _levelRetryQueued;
     private readonly List<ListBoxItem> _lyricItems = new();
     private int _activeLyric = -1;
     private string _lyricKey = string.Empty;
@@ -267,6 +268,7 @@ public partial class OverlayWindow : Window
     private double _geometryCacheFlare = double.NaN;
     private IslandShape _lastAppliedShape = IslandShape.Idle;
     private string _lastAccentHex = string.Empty;
+    private string? _pillAccentHex;
     private bool _hoverEnabled = true;
     private IslandObstructionMode _obstructionMode = IslandObstructionMode.ClickThrough;
     private int _obstructionZoneDip = 34;
@@ -530,7 +532,8 @@ public partial class OverlayWindow : Window
             _deck.Reset();
             _wheelGate.Reset();
             _lastWheelAt = TimeSpan.MinValue;
-            _teleprompterPlaying = false;
+            // Stopping, not just clearing the flag, halts the hidden scroll timer too.
+            TeleStop();
             _chatFace?.SetRunning(false);
             _isExpandedByHover = false;
             _pinned = false;

@@ -80,12 +80,16 @@ public partial class OverlayWindow
         double fraction = LevelSliderMath.FractionFor(percent);
 
         // Before layout, ActualWidth is 0; the update runs again at Loaded priority, but only if
-        // the level page is still visible.
+        // the level page is still visible. Both tracks share one retry, and the retry itself queues
+        // none, so a window that stays unlaid-out waits for the next update instead of looping.
         if (trackWidth <= 0)
         {
+            if (_levelRetryQueued) return;
+            _levelRetryQueued = true;
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
             {
                 if (LevelPage.Visibility == Visibility.Visible) UpdateLevelPage();
+                _levelRetryQueued = false;
             });
             return;
         }
