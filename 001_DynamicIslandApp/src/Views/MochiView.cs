@@ -231,6 +231,8 @@ public sealed class MochiView : IMochiView
     {
         if (mood == _mood) return;
         _mood = mood;
+        // A reaction still playing restores to this new base mood when it ends.
+        _restoreTo = mood;
         ApplyMood(mood);
     }
 
@@ -607,7 +609,9 @@ public sealed class MochiView : IMochiView
 
     private void SyncMotionTimer(MochiMotion motion)
     {
-        if (motion == MochiMotion.None) { ResetMotion(); }
+        // The previous motion's tilt, scale or hop is dropped; the next breath tick sets the
+        // current motion's channel.
+        ResetMotion();
         // Starting breathing also drives the motion channels, which have no timer of their own.
         if (_enabled && _breathing && !_breathTimer.IsEnabled) _breathTimer.Start();
         SyncBlinkTimer();
