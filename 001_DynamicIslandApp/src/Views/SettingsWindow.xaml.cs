@@ -256,8 +256,10 @@ public partial class SettingsWindow : Window
             ChatAiSettingsHint.Text = "Chat AI nonaktif.";
             return;
         }
-        // Own gateway wins when all three fields are filled.
-        if (s.AiGatewayUrl.Length > 0 && s.AiGatewayApiKey.Length > 0 && s.AiGatewayModel.Length > 0)
+        // Own gateway wins when all three fields are filled and the address is HTTPS (or
+        // localhost); the agent ignores a plain HTTP gateway, as the gateway hint says.
+        if (s.AiGatewayUrl.Length > 0 && s.AiGatewayApiKey.Length > 0 && s.AiGatewayModel.Length > 0
+            && IslandSettings.IsSecureServerUrl(s.AiGatewayUrl))
         {
             ChatAiSettingsHint.Text = "Memakai gateway sendiri: " + s.AiGatewayModel +
                                       ". Klik Mochi saat island diam untuk membuka chat.";
@@ -938,15 +940,20 @@ public partial class SettingsWindow : Window
         var workWidth = screen.WorkingArea.Width / dpi;
 
         // 24 top + 56 dock line are the island's own territory; 48 clears the bottom.
-        // On a screen too short for that, only the bottom clearance is kept.
+        // On a screen too short for that, only the bottom clearance is kept and the window starts
+        // at the top of the work area.
         const double topClearance = 24 + 56;
         const double chrome = 48;
         // Example for a work area 720 units tall: cap = 720 − 48 − 56 = 616. For a work area 300
         // units tall, 196 is below 240, so the cap becomes 300 − 48 = 252. MaxHeight is never
         // below 240.
         var capHeight = workHeight - chrome - 56;
+        var clearance = topClearance;
         if (capHeight < 240)
+        {
             capHeight = workHeight - chrome;
+            clearance = 0;
+        }
         MaxHeight = Math.Max(240, capHeight);
         // UpdateLayout forces a measure with the new MaxHeight, so ActualHeight below reflects the
         // cap. Before the first layout it can still be 0, so MaxHeight is used instead.
@@ -955,7 +962,7 @@ public partial class SettingsWindow : Window
 
         // Any space left under the cap is split evenly above and below. A window taller than the
         // cap is not pushed upward.
-        Top = workTop + topClearance + Math.Max(0, (capHeight - height) / 2);
+        Top = workTop + clearance + Math.Max(0, (capHeight - height) / 2);
         Left = workLeft + Math.Max(0, (workWidth - Width) / 2);
 
         // Briefly topmost to bring the window above the island.
