@@ -482,6 +482,7 @@ public partial class OverlayWindow
         ClockLayer.Opacity = compactOpacity;
         PetLayer.Opacity = compactOpacity;
         AlertLayer.Opacity = compactOpacity;
+        MediaLayer.Opacity = compactOpacity;
 
         SyncChromeFrame(geometry, width, height);
     }

@@ -260,7 +260,7 @@ public partial class OverlayWindow
     {
         // A pill that is not detached has nothing to reattach.
         if (_attachment == NotchAttachment.Attached) return;
-        _floatingLeft = CenteredWindowLeft();
+        // The pill keeps the left where it settled; only its top is pinned to the edge.
         double topY = ScreenBoundsDip().topDip;
         _floatingTop = topY;
         // Animasi kembali ke atas dihitung dari posisi pill saat ini.

@@ -149,11 +149,12 @@ public partial class OverlayWindow
 
     public void AttachLauncher(LauncherService launcher)
     {
-        _launcher = launcher;
-        if (_launcherCatalogHandler is not null)
+        // The handler is detached from the launcher it was attached to, before that one is replaced.
+        if (_launcher is not null && _launcherCatalogHandler is not null)
         {
             _launcher.CatalogChanged -= _launcherCatalogHandler;
         }
+        _launcher = launcher;
 
         _launcherCatalogHandler = (_, _) =>
         {
