@@ -50,6 +50,33 @@ public sealed class ChatAiTests
     }
 
     [Fact]
+    public async Task Gateway_json_that_is_not_an_object_reads_as_no_text()
+    {
+        using var streaming = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",
+            "data: [1]\n\n" +
+            "data: {\"error\":null}\n\n" +
+            "data: {\"error\":{\"message\":5}}\n\n" +
+            "data: {\"choices\":[{\"delta\":{\"content\":\"siap\"}}]}\n\n"));
+        using var refusing = new LocalServer(context => LocalServer.WriteAsync(context, 500, "application/json", "\"rusak\""));
+        using var listing = new LocalServer(context => LocalServer.WriteAsync(context, 200, "application/json",
+            context.Request.Url!.AbsolutePath.StartsWith("/bare/") ? "[{\"id\":\"model-x\"}]" : "{\"data\":[\"model-x\"]}"));
+        using var gateway = new AiGatewayClient(streaming.BaseUri, "kunci", "model-x");
+        using var refused = new AiGatewayClient(refusing.BaseUri, "kunci", "model-x");
+        var user = new GatewayMessages.Message("user", "halo");
+
+        var streamed = await gateway.SendAsync("sistem", [], user);
+        var failed = await refused.SendAsync("sistem", [], user);
+        var bare = await AiGatewayClient.ProbeAsync(new Uri(listing.BaseUri, "bare/"), "kunci", "model-x");
+        var strings = await AiGatewayClient.ProbeAsync(listing.BaseUri, "kunci", "model-x");
+
+        Assert.True(streamed.Ok, streamed.Error);
+        Assert.Equal("siap", streamed.Text);
+        Assert.Equal("Gateway menolak permintaan (HTTP 500).", failed.Error);
+        Assert.Contains("tidak bisa dibaca", bare.Message);
+        Assert.Contains("tidak bisa dibaca", strings.Message);
+    }
+
+    [Fact]
     public async Task Agent_request_goes_through_the_gateway_when_it_is_configured()
     {
         using var server = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",

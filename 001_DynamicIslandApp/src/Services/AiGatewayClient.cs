@@ -221,11 +221,14 @@ public sealed class AiGatewayClient : IDisposable
         {
             JsonElement root = document.RootElement;
 
-            if (root.TryGetProperty("error", out JsonElement error))
+            // A root or error that is not an object, or a message that is not a string, carries no
+            // text, so such a chunk is skipped like one that is not JSON.
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error", out JsonElement error))
             {
                 string message = error.ValueKind == JsonValueKind.String
                     ? error.GetString() ?? string.Empty
-                    : error.TryGetProperty("message", out JsonElement m) ? m.GetString() ?? string.Empty : string.Empty;
+                    : error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement m)
+                      && m.ValueKind == JsonValueKind.String ? m.GetString() ?? string.Empty : string.Empty;
 
                 // An error event becomes the reply text only when nothing has arrived yet. The
                 // result then counts as a success carrying that text.
@@ -294,15 +297,18 @@ public sealed class AiGatewayClient : IDisposable
         {
             using JsonDocument document = JsonDocument.Parse(body);
             JsonElement root = document.RootElement;
-            if (root.TryGetProperty("error", out JsonElement error))
+            // A body whose root is not an object carries no gateway message.
+            if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error", out JsonElement error))
             {
                 apiMessage = error.ValueKind == JsonValueKind.String
                     ? error.GetString() ?? string.Empty
-                    : error.TryGetProperty("message", out JsonElement message)
+                    : error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement message)
+                      && message.ValueKind == JsonValueKind.String
                         ? message.GetString() ?? string.Empty
                         : string.Empty;
             }
-            else if (root.TryGetProperty("message", out JsonElement plain) && plain.ValueKind == JsonValueKind.String)
+            else if (root.ValueKind == JsonValueKind.Object
+                     && root.TryGetProperty("message", out JsonElement plain) && plain.ValueKind == JsonValueKind.String)
             {
                 apiMessage = plain.GetString() ?? string.Empty;
             }
@@ -398,7 +404,7 @@ public sealed class AiGatewayClient : IDisposable
                 return new GatewayProbeResult(false, DescribeHttpError(response.StatusCode, body));
             }
 
-            // Null covers a body that is not JSON, has no "data" array, or lists no usable ids.
+            // Null covers a body that is not a JSON object, has no "data" array, or lists no usable ids.
             List<string>? models = ReadModelIds(body);
             if (models is null)
             {
@@ -427,7 +433,8 @@ public sealed class AiGatewayClient : IDisposable
         {
             using JsonDocument document = JsonDocument.Parse(body);
             JsonElement root = document.RootElement;
-            if (!root.TryGetProperty("data", out JsonElement data) || data.ValueKind != JsonValueKind.Array)
+            if (root.ValueKind != JsonValueKind.Object
+                || !root.TryGetProperty("data", out JsonElement data) || data.ValueKind != JsonValueKind.Array)
             {
                 return null;
             }
@@ -435,7 +442,8 @@ public sealed class AiGatewayClient : IDisposable
             var ids = new List<string>(data.GetArrayLength());
             foreach (JsonElement entry in data.EnumerateArray())
             {
-                if (entry.TryGetProperty("id", out JsonElement id) && id.ValueKind == JsonValueKind.String)
+                if (entry.ValueKind == JsonValueKind.Object
+                    && entry.TryGetProperty("id", out JsonElement id) && id.ValueKind == JsonValueKind.String)
                 {
                     string? value = id.GetString();
                     if (!string.IsNullOrWhiteSpace(value))
