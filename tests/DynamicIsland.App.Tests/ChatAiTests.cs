@@ -50,6 +50,46 @@ public sealed class ChatAiTests
     }
 
     [Fact]
+    public async Task Answer_cut_off_while_streaming_ends_cancelled_or_failed()
+    {
+        // The first delta arrives, then the server either stays silent or closes the connection
+        // short of the length it announced.
+        using var silent = new LocalServer(context => StreamThenAsync(context, () => Task.Delay(3000)));
+        using var dropping = new LocalServer(context => StreamThenAsync(context, () =>
+        {
+            context.Response.Abort();
+            return Task.CompletedTask;
+        }));
+        using var client = new ChatAiClient(silent.BaseUri, "");
+        using var droppingClient = new ChatAiClient(dropping.BaseUri, "");
+
+        using var cancelOnDelta = new CancellationTokenSource();
+        var cancelledBetweenReads = await client.SendAsync("halo", [], _ => cancelOnDelta.Cancel(), _ => { }, cancelOnDelta.Token);
+        using var cancelDuringRead = new CancellationTokenSource();
+        var cancelledInRead = await client.SendAsync("halo", [], _ => cancelDuringRead.CancelAfter(100), _ => { }, cancelDuringRead.Token);
+        var dropped = await droppingClient.SendAsync("halo", [], _ => { }, _ => { });
+        using var droppingGateway = new AiGatewayClient(dropping.BaseUri, "kunci", "model-x");
+        var gatewayDropped = await droppingGateway.SendAsync("sistem", [], new GatewayMessages.Message("user", "halo"));
+
+        Assert.True(cancelledBetweenReads.WasCancelled);
+        Assert.True(cancelledInRead.WasCancelled);
+        Assert.False(dropped.Ok);
+        Assert.NotEmpty(dropped.Error);
+        Assert.False(gatewayDropped.Ok);
+        Assert.NotEmpty(gatewayDropped.Error);
+    }
+
+    private static async Task StreamThenAsync(System.Net.HttpListenerContext context, Func<Task> then)
+    {
+        context.Response.ContentType = "text/event-stream";
+        context.Response.ContentLength64 = 1000;
+        var bytes = System.Text.Encoding.UTF8.GetBytes("event: delta\ndata: {\"text\":\"Halo\"}\n\n");
+        await context.Response.OutputStream.WriteAsync(bytes);
+        await context.Response.OutputStream.FlushAsync();
+        await then();
+    }
+
+    [Fact]
     public async Task Gateway_json_that_is_not_an_object_reads_as_no_text()
     {
         using var streaming = new LocalServer(context => LocalServer.WriteAsync(context, 200, "text/event-stream",

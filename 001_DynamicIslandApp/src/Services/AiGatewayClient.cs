@@ -146,7 +146,17 @@ public sealed class AiGatewayClient : IDisposable
                     response.StatusCode);
             }
 
-            ChatAiResult result = await ReadStreamAsync(response, onDelta, cancellationToken).ConfigureAwait(false);
+            ChatAiResult result;
+            try
+            {
+                result = await ReadStreamAsync(response, onDelta, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception e) when (e is IOException or HttpRequestException)
+            {
+                // A connection that drops mid-answer fails like one that never connected; a cancel
+                // still throws.
+                result = ChatAiResult.Failure("Sambungan ke gateway terputus: " + e.Message);
+            }
             return new RequestOutcome(result, response.StatusCode);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -144,7 +145,19 @@ public sealed class ChatAiClient : IDisposable
                 return ChatAiResult.Failure(errorText.Length > 0 ? errorText : "Balasan server tidak dikenali.");
             }
 
-            return await ReadStreamAsync(response, onDelta, cancellationToken).ConfigureAwait(false);
+            try
+            {
+                return await ReadStreamAsync(response, onDelta, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is IOException or HttpRequestException or OperationCanceledException)
+            {
+                // A cancel during a read, or a connection that drops mid-answer, ends like a
+                // failed send: cancelled when the caller asked for it, otherwise a failure.
+                if (cancellationToken.IsCancellationRequested)
+                    return ChatAiResult.Cancelled();
+
+                return ChatAiResult.Failure("Sambungan ke server terputus: " + exception.Message);
+            }
         }
     }
 
@@ -182,6 +195,10 @@ public sealed class ChatAiClient : IDisposable
             if (done)
                 break;
         }
+
+        // A cancel between reads ends the loop early, so the text so far is not a whole answer.
+        if (cancellationToken.IsCancellationRequested)
+            return ChatAiResult.Cancelled();
 
         // A stream error is reported only when no text arrived. Partial text followed by an error
         // still counts as success with that partial text.
