@@ -557,7 +557,13 @@ public sealed class ChatAiProvider : IDisposable
     /// <summary>Batalkan permintaan yang sedang berjalan (tombol Berhenti).</summary>
     public void Cancel()
     {
-        _current?.Cancel();
+        // A request finishing on another thread may have disposed its source already; as in
+        // Dispose, that cancel is ignored.
+        try
+        {
+            _current?.Cancel();
+        }
+        catch (ObjectDisposedException) { }
         // The streaming bubble is closed here at once, without waiting for the cancelled request
         // to unwind.
         if (_conversation.IsStreaming)
@@ -666,6 +672,7 @@ public sealed class ChatAiProvider : IDisposable
         // The gate is disposed while a request may still hold it; ReleaseSendGate tolerates this.
         _sendGate.Dispose();
         _client?.Dispose();
+        _gateway?.Dispose();
         _conversation.Clear();
     }
 }
