@@ -160,8 +160,10 @@ public partial class OverlayWindow
         finally
         {
             // Resetting to -1 marks that no turn is live any more, whichever way the run ended,
-            // unless a newer request has already made its own turn live.
-            if (_liveTurnIndex == turnIndex) _liveTurnIndex = -1;
+            // unless a newer request has already made its own turn live (and now runs on the
+            // shared session) or a restored conversation has replaced the turns.
+            var live = _liveTurnIndex == turnIndex && !_agentRunner.IsRunning;
+            if (live) _liveTurnIndex = -1;
             var session = _agentRunner.Session;
             // Success is judged from the session state and not from the await, because a cancelled
             // or failed run still reaches this point. An idle phase with an empty draft shows no
@@ -179,9 +181,10 @@ public partial class OverlayWindow
                 _chatFace?.PlayGesture(MochiGesture.Shake);
                 SetChatBadge("×", Color.FromRgb(0xF5, 0x48, 0x4D), Color.FromRgb(0x1A, 0x06, 0x06), 1.6);
             }
-            // Restoring or starting a conversation during the await can shrink _turns, so the slot
-            // is written back only while the index is still in range.
-            if (turnIndex >= 0 && turnIndex < _turns.Count)
+            // Only a run whose turn is still live writes the session back; otherwise the turn keeps
+            // what it last showed. Starting a conversation during the await can shrink _turns, so
+            // the slot is written back only while the index is still in range.
+            if (live && turnIndex >= 0 && turnIndex < _turns.Count)
             {
                 var finished = _turns[turnIndex];
                 // The live turn is rebuilt from the final session state, keeping its original
@@ -721,7 +724,11 @@ public partial class OverlayWindow
     private void RestoreConversation(ChatHistoryItem item)
     {
         _agentRunner?.Cancel();
+        // As in StartNewConversation, a turn still in flight is saved before the turns are replaced.
+        SaveConversation();
         _chatAi?.Reset();
+        // The cancelled run's turn is no longer on the page, so nothing may write into its index.
+        _liveTurnIndex = -1;
         _conversationId = item.Id;
         _turns.Clear();
         // Turns are restored as saved and reuse the stored id, so the next save overwrites this
