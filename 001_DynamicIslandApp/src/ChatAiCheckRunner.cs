@@ -288,8 +288,12 @@ internal sealed class ChatAiCheckRunner
             Log.Error("Langkah pemeriksaan AI gagal", ex);
             Record("langkah-gagal(" + ex.GetType().Name + ")", false);
             // Keep the remaining steps moving; one failure shouldn't stop the
-            // rest of the report or leave the app waiting.
-            Dispatcher.CurrentDispatcher.BeginInvoke(RunNext, DispatcherPriority.Background);
+            // rest of the report or leave the app waiting. A running timer already
+            // brings the next step after the usual gap.
+            if (!_timer.IsEnabled)
+            {
+                Dispatcher.CurrentDispatcher.BeginInvoke(RunNext, DispatcherPriority.Background);
+            }
         }
     }
 
