@@ -135,10 +135,10 @@ public sealed class ChatAiClient : IDisposable
             if (!mediaType.Contains("event-stream", StringComparison.OrdinalIgnoreCase))
             {
                 var body = await SafeReadAsync(response, cancellationToken).ConfigureAwait(false);
-                if (ChatAiWire.TryReadRejection(body, out var reason, out var reply))
+                if (ChatAiWire.TryReadRejection(body, out var reply, out var reason))
                 {
-                    onRejected?.Invoke(reason);
-                    return ChatAiResult.Rejected(reply, reason);
+                    onRejected?.Invoke(reply);
+                    return ChatAiResult.Rejected(reason, reply);
                 }
 
                 var errorText = ChatAiWire.ReadError(body);
@@ -233,11 +233,11 @@ public sealed class ChatAiClient : IDisposable
                 streamError = ChatAiWire.ReadError(evt.Data);
                 done = true;
                 break;
-            // A rejection that arrives mid-stream ends the stream with the reason as its error.
+            // A rejection that arrives mid-stream ends the stream with its reply as the error.
             // onRejected is only invoked for rejections that come in a non-streaming body.
             case "rejected":
-                if (ChatAiWire.TryReadRejection(evt.Data, out var reason, out _))
-                    streamError = reason;
+                if (ChatAiWire.TryReadRejection(evt.Data, out var reply, out _))
+                    streamError = reply;
                 done = true;
                 break;
             // Pings keep the connection alive and carry no text. Unknown events are ignored the
