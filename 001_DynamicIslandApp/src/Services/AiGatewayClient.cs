@@ -235,10 +235,7 @@ public sealed class AiGatewayClient : IDisposable
             // text, so such a chunk is skipped like one that is not JSON.
             if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error", out JsonElement error))
             {
-                string message = error.ValueKind == JsonValueKind.String
-                    ? error.GetString() ?? string.Empty
-                    : error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement m)
-                      && m.ValueKind == JsonValueKind.String ? m.GetString() ?? string.Empty : string.Empty;
+                string message = ErrorMessage(error);
 
                 // An error event becomes the reply text only when nothing has arrived yet. The
                 // result then counts as a success carrying that text.
@@ -300,6 +297,18 @@ public sealed class AiGatewayClient : IDisposable
         return string.Empty;
     }
 
+    /// <summary>
+    /// The text of an <c>error</c> value: the string itself, or an object's string <c>message</c>;
+    /// anything else is empty.
+    /// </summary>
+    private static string ErrorMessage(JsonElement error) =>
+        error.ValueKind == JsonValueKind.String
+            ? error.GetString() ?? string.Empty
+            : error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement message)
+              && message.ValueKind == JsonValueKind.String
+                ? message.GetString() ?? string.Empty
+                : string.Empty;
+
     private static string DescribeHttpError(HttpStatusCode status, string body)
     {
         string apiMessage = string.Empty;
@@ -310,12 +319,7 @@ public sealed class AiGatewayClient : IDisposable
             // A body whose root is not an object carries no gateway message.
             if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("error", out JsonElement error))
             {
-                apiMessage = error.ValueKind == JsonValueKind.String
-                    ? error.GetString() ?? string.Empty
-                    : error.ValueKind == JsonValueKind.Object && error.TryGetProperty("message", out JsonElement message)
-                      && message.ValueKind == JsonValueKind.String
-                        ? message.GetString() ?? string.Empty
-                        : string.Empty;
+                apiMessage = ErrorMessage(error);
             }
             else if (root.ValueKind == JsonValueKind.Object
                      && root.TryGetProperty("message", out JsonElement plain) && plain.ValueKind == JsonValueKind.String)
