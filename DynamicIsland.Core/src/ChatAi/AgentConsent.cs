@@ -128,3 +128,13 @@ public static class AgentConsent
     private static string Shorten(string text)
         => text.Length <= 60 ? text : text[..59] + "…";
 }
+
+/// <summary>
+/// AllowAlways differs from AllowOnce in that the decision is meant to persist beyond one request.
+/// </summary>
+public enum AgentConsentDecision
+{
+    Deny,
+    AllowOnce,
+    AllowAlways,
+}

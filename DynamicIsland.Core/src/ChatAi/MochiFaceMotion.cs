@@ -191,3 +191,20 @@ public sealed class MochiFaceMotion
 
     public double ListeningBoost => 1.0 + 0.28 * _speaking;
 }
+
+public enum MochiGazePattern
+{
+    Free,
+    Thinking,
+    Working,
+    Reading,
+    Asking,
+}
+
+public enum MochiGesture
+{
+    None,
+    Nod,
+    Shake,
+    Hop,
+}
