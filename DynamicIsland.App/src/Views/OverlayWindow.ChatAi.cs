@@ -287,7 +287,7 @@ public partial class OverlayWindow
         for (var index = start; index < _turns.Count; index++)
         {
             var turn = _turns[index];
-            // Turns still in Planning or Working are skipped. A Failed turn is kept, so its
+            // Turns still in Thinking or Acting are skipped. An Error turn is kept, so its
             // request and any partial draft stay in the context.
             if (turn.Phase is not (AgentPhase.Ready or AgentPhase.Replying or AgentPhase.Error))
             {
@@ -341,18 +341,18 @@ public partial class OverlayWindow
             {
                 // The limit of 5 is checked before each file, so a large selection stops at the
                 // fifth attachment and the remaining files are dropped.
-                if (_pendingAttachments.Count >= 5)
+                if (_pendingAttachments.Count >= ChatAttachment.MaxCount)
                 {
                     ShowChatNotice("MAKS 5 FILE", Color.FromRgb(0xF5, 0xB8, 0x5A), 4);
                     break;
                 }
                 // Total lampiran per pesan dibatasi 10 MB; berkas berikutnya tidak ditambahkan.
-                var projected = _pendingAttachments.Sum(item => item.Bytes);
+                var pendingBytes = _pendingAttachments.Sum(item => item.Bytes);
                 var info = new FileInfo(path);
                 // Files whose size cannot be read are not size-checked here and are left for
                 // PrepareAsync to reject. Example: 9 MB already pending plus a 2 MB file comes to
                 // 11 MB, which is over 10,485,760 bytes, so the loop stops.
-                if (info.Exists && projected + info.Length > 10L * 1024 * 1024)
+                if (info.Exists && pendingBytes + info.Length > ChatAttachment.MaxBytesTotal)
                 {
                     ShowChatNotice("TOTAL MAKS 10 MB", Color.FromRgb(0xF5, 0xB8, 0x5A), 4);
                     break;
@@ -387,7 +387,7 @@ public partial class OverlayWindow
         }
         // Only the count limit is checked for a pasted image; the 10 MB total applies only in
         // AddFilesAsync.
-        if (_pendingAttachments.Count >= 5)
+        if (_pendingAttachments.Count >= ChatAttachment.MaxCount)
         {
             ShowChatNotice("MAKS 5 FILE", Color.FromRgb(0xF5, 0xB8, 0x5A), 4);
             return;
@@ -817,5 +817,5 @@ public partial class OverlayWindow
     }
 
     // Glow diukur pada tepi notch, bukan seluruh panel.
-    private double NotchRadiusForGlow() => NotchShape.RadiusFor(_morph.Current.Height > 0 ? _morph.Current.Height : 30) * 0.75;
+    private double NotchRadiusForGlow() => NotchShape.RadiusFor(_morph.Current.Height > 0 ? _morph.Current.Height : NotchShape.CompactHeight) * 0.75;
 }
