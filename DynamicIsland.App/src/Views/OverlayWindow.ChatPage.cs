@@ -154,7 +154,7 @@ public partial class OverlayWindow
     }
 
     /// <summary>A square tile for an attachment: the picture itself, or the file's extension.</summary>
-    private FrameworkElement BuildAttachmentTile(ChatAttachment a, double size)
+    private FrameworkElement BuildAttachmentTile(ChatAttachment attachment, double size)
     {
         var tile = new Border
         {
@@ -162,9 +162,9 @@ public partial class OverlayWindow
             Height = size,
             CornerRadius = new CornerRadius(8),
             Background = Brush(38, 255, 255, 255),
-            ToolTip = a.FileName
+            ToolTip = attachment.FileName
         };
-        if (a.Kind == ChatAttachmentKind.Image && File.Exists(a.LocalPath))
+        if (attachment.Kind == ChatAttachmentKind.Image && File.Exists(attachment.LocalPath))
         {
             try
             {
@@ -172,7 +172,7 @@ public partial class OverlayWindow
                 image.BeginInit();
                 image.CacheOption = BitmapCacheOption.OnLoad;
                 image.DecodePixelWidth = (int)Math.Ceiling(size * 2);
-                image.UriSource = new Uri(a.LocalPath);
+                image.UriSource = new Uri(attachment.LocalPath);
                 image.EndInit();
                 image.Freeze();
                 tile.Background = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
@@ -183,7 +183,7 @@ public partial class OverlayWindow
                 Log.Warn("Pratinjau lampiran gagal: " + ex.Message);
             }
         }
-        var extension = Path.GetExtension(a.FileName).TrimStart('.').ToUpperInvariant();
+        var extension = Path.GetExtension(attachment.FileName).TrimStart('.').ToUpperInvariant();
         tile.Child = new TextBlock
         {
             Text = extension.Length > 0 ? extension : "FILE",
