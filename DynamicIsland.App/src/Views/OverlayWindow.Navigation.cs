@@ -627,13 +627,13 @@ public partial class OverlayWindow
     {
         try
         {
-            var root = PageDots.TransformToAncestor(IslandSurface).Transform(new Point(0, 0));
-            var body = PageDots.TransformToAncestor(SurfaceRoot).Transform(new Point(0, 0));
-            return $"row x={root.X:F1} w={PageDots.ActualWidth:F1} " +
-                   $"bodyRelX={body.X:F1} " +
+            var rowInSurface = PageDots.TransformToAncestor(IslandSurface).Transform(new Point(0, 0));
+            var rowInBody = PageDots.TransformToAncestor(SurfaceRoot).Transform(new Point(0, 0));
+            return $"row x={rowInSurface.X:F1} w={PageDots.ActualWidth:F1} " +
+                   $"bodyRelX={rowInBody.X:F1} " +
                    $"surface={IslandSurface.ActualWidth:F1} " +
                    $"body={SurfaceRoot.ActualWidth:F1} bodyMargin={SurfaceRoot.Margin.Left:F1} " +
-                   $"rowCenter={root.X + PageDots.ActualWidth / 2:F1} " +
+                   $"rowCenter={rowInSurface.X + PageDots.ActualWidth / 2:F1} " +
                    $"bodyCenter={SurfaceRoot.Margin.Left + SurfaceRoot.ActualWidth / 2:F1}";
         }
         catch (InvalidOperationException) { return "row layout: tidak terhubung ke visual tree"; }

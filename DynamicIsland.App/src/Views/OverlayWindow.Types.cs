@@ -37,7 +37,7 @@ public partial class OverlayWindow : Window
         /// Unlike the init-only transforms, the slot width and delay can be reassigned; the width
         /// starts at 10.
         /// </summary>
-        public double DotSlotWidth { get; set; } = 10;
+        public double DotSlotWidth { get; set; } = NavDotSlotWidth;
         public required ScaleTransform DotScale { get; init; }
         public required ScaleTransform IconScale { get; init; }
         public required IslandPage Page { get; init; }
