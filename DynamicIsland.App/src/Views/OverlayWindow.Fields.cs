@@ -130,7 +130,7 @@ public partial class OverlayWindow
     // Page state.
     private SmallView _smallView = SmallView.Pet;
     private LevelTrack _draggingLevel = LevelTrack.None;
-    private LevelSnapshot? _levelSample;
+    private LevelSnapshot? _levelVolumeSample;
     private LevelSnapshot? _levelBrightnessSample;
     private IReadOnlyList<ClipboardEntry>? _clipboardSample;
     private NotifPlatform? _notifFilter;

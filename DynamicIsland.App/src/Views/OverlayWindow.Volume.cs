@@ -31,7 +31,7 @@ public partial class OverlayWindow
     /// <summary>Override snapshot untuk uji visual.</summary>
     public void SetSampleLevels(int volumePercent, bool muted, int brightnessPercent)
     {
-        _levelSample = new LevelSnapshot
+        _levelVolumeSample = new LevelSnapshot
         {
             IsAvailable = true,
             Percent = Math.Clamp(volumePercent, 0, 100),
@@ -49,7 +49,7 @@ public partial class OverlayWindow
 
     private void UpdateLevelPage()
     {
-        var volume = _levelSample ?? _providers?.Volume ?? LevelSnapshot.Unknown;
+        var volume = _levelVolumeSample ?? _providers?.Volume ?? LevelSnapshot.Unknown;
         var brightness = _levelBrightnessSample ?? _providers?.Brightness ?? LevelSnapshot.Unknown;
 
         ApplyLevel(
