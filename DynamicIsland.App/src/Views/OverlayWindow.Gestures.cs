@@ -103,11 +103,11 @@ public partial class OverlayWindow
 
         // Without a resolved monitor, the width falls back to the pill width plus 32 DIP of
         // padding.
-        double cap = _screen is { } s ? MonitorLayout.Compute(pillGeo, s).Width : pillGeo.Width + 32;
+        double windowWidth = _screen is { } screen ? MonitorLayout.Compute(pillGeo, screen).Width : pillGeo.Width + 32;
         var bounds = ScreenBoundsDip();
 
         _attachment = NotchAttachment.Floating;
-        _floatingLeft = oldCenter - cap / 2;
+        _floatingLeft = oldCenter - windowWidth / 2;
         // Titik mulai melayang di tepi atas layar, ditambah regangan tarikan.
         double dragStretch = DetachPhysics.StretchFor(_pull);
         _floatingTop = bounds.topDip + dragStretch;
@@ -156,11 +156,11 @@ public partial class OverlayWindow
     private void ClampFloatingToScreen()
     {
         if (_screen is null) return;
-        var b = ScreenBoundsDip();
+        var bounds = ScreenBoundsDip();
         // Keeps an 8 DIP margin from every screen edge; Clamp pins to the minimum when the window
         // is wider than the screen.
-        _floatingLeft = Clamp(_floatingLeft, b.leftDip + 8, b.leftDip + b.widthDip - Width - 8);
-        _floatingTop = Clamp(_floatingTop, b.topDip + 8, b.topDip + b.heightDip - Height - 8);
+        _floatingLeft = Clamp(_floatingLeft, bounds.leftDip + 8, bounds.leftDip + bounds.widthDip - Width - 8);
+        _floatingTop = Clamp(_floatingTop, bounds.topDip + 8, bounds.topDip + bounds.heightDip - Height - 8);
     }
 
     private void ReleaseFloating()
@@ -235,10 +235,10 @@ public partial class OverlayWindow
         var bounds = ScreenBoundsDip();
         // Width can be NaN or 0 before the first layout; the idle width plus 32 DIP is used until
         // then.
-        double capWidth = Width > 0 && !double.IsNaN(Width)
+        double windowWidth = Width > 0 && !double.IsNaN(Width)
             ? Width
             : IslandGeometry.Idle.Width + 32;
-        return PillPlacement.CenteredWindowLeft(bounds.leftDip, bounds.widthDip, capWidth);
+        return PillPlacement.CenteredWindowLeft(bounds.leftDip, bounds.widthDip, windowWidth);
     }
 
     /// <summary>
@@ -465,10 +465,10 @@ public partial class OverlayWindow
         }
 
         Point insidePet = e.GetPosition(PetEyesHost);
-        double hitPadding = (56 - PetEyesHost.ActualWidth) / 2;
+        double horizontalPadding = (56 - PetEyesHost.ActualWidth) / 2;
         double verticalPadding = (56 - PetEyesHost.ActualHeight) / 2;
-        bool hitsPet = insidePet.X >= -hitPadding
-            && insidePet.X <= PetEyesHost.ActualWidth + hitPadding
+        bool hitsPet = insidePet.X >= -horizontalPadding
+            && insidePet.X <= PetEyesHost.ActualWidth + horizontalPadding
             && insidePet.Y >= -verticalPadding
             && insidePet.Y <= PetEyesHost.ActualHeight + verticalPadding;
         if (!hitsPet)

@@ -40,13 +40,13 @@ public partial class OverlayWindow
     private double ClampAttachedOffset(double offset)
     {
         var bounds = ScreenBoundsDip();
-        double capWidth = Width > 0 && !double.IsNaN(Width)
+        double windowWidth = Width > 0 && !double.IsNaN(Width)
             ? Width
             : IslandGeometry.Idle.Width + 32;
         // The pill may move away from centre at most half the free width; e.g. a 1920 DIP screen
         // with a 400 DIP window gives ±760. If the window is wider than the screen, the limit is
         // 0.
-        double maxOffset = Math.Max(0d, (bounds.widthDip - capWidth) / 2);
+        double maxOffset = Math.Max(0d, (bounds.widthDip - windowWidth) / 2);
         return Math.Clamp(offset, -maxOffset, maxOffset);
     }
 
@@ -116,7 +116,7 @@ public partial class OverlayWindow
         }
 
         var foreground = NativeMethods.GetForegroundWindow();
-        uint foregroundThread = (uint)NativeMethods.GetWindowThreadProcessId(foreground, out _);
+        uint foregroundThread = NativeMethods.GetWindowThreadProcessId(foreground, out _);
         uint currentThread = NativeMethods.GetCurrentThreadId();
         // Input is attached only to a different, valid foreground thread, so the focus calls below
         // are allowed; when attaching fails, focus is still tried.
