@@ -389,7 +389,7 @@ public partial class OverlayWindow
         switch (_deck.Current)
         {
             case IslandPage.Music:
-            // Media and Lyrics share one refresh because both draw from the same music data.
+            // Music and Lyrics share one refresh because both draw from the same music data.
             case IslandPage.Lyrics: UpdateMusicPage(); break;
             case IslandPage.ChatAi: PopulateChatPage(); break;
             case IslandPage.Clipboard: UpdateClipboardPage(); break;
