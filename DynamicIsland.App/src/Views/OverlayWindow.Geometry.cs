@@ -662,7 +662,7 @@ public partial class OverlayWindow
             return;
         }
         var (monX, monY, monWidth, _) = ScreenBoundsDip();
-        double residueW = GooBridge.Residue(IslandGeometry.Idle.Width, IslandGeometry.Idle.Height, _tearProgress).Item1;
+        double residueW = GooBridge.Residue(IslandGeometry.Idle.Width, IslandGeometry.Idle.Height, _tearProgress).Width;
         // The anchor is the point of the notch that the cursor grabbed; falls
         // back to the top-center only if it was never recorded.
         double anchorX = double.IsNaN(_tearOriginX) ? monX + monWidth / 2 : _tearOriginX;
@@ -699,7 +699,7 @@ public partial class OverlayWindow
     /// </summary>
     private void DrawGoo(double residueCenterX, double residueWidth, double pillLeft, double pillTop, double pillWidth, double pillHeight)
     {
-        double residueH = GooBridge.Residue(IslandGeometry.Idle.Width, IslandGeometry.Idle.Height, _tearProgress).Item2;
+        double residueH = GooBridge.Residue(IslandGeometry.Idle.Width, IslandGeometry.Idle.Height, _tearProgress).Height;
         // Residue shorter than half a DIP is hidden instead of drawn as a degenerate shape.
         if (residueH > 0.5)
         {
