@@ -91,13 +91,13 @@ public partial class OverlayWindow : Window
     public bool TryGetEditButtonScreenPoint(out int x, out int y)
     {
         x = 0; y = 0;
-        var h = FindDescendants<Button>(TeleprompterPage).FirstOrDefault(b => b.Content as string == "Teks");
+        var editButton = FindDescendants<Button>(TeleprompterPage).FirstOrDefault(b => b.Content as string == "Teks");
         // The lookup fails when the button is missing or hidden. A zero-size button also returns
         // false, though the point is still filled.
-        if (h == null || !h.IsVisible) return false;
-        var p = h.PointToScreen(new Point(h.ActualWidth / 2, h.ActualHeight / 2));
+        if (editButton == null || !editButton.IsVisible) return false;
+        var p = editButton.PointToScreen(new Point(editButton.ActualWidth / 2, editButton.ActualHeight / 2));
         x = (int)Math.Round(p.X); y = (int)Math.Round(p.Y);
-        return h.ActualWidth > 0 && h.ActualHeight > 0;
+        return editButton.ActualWidth > 0 && editButton.ActualHeight > 0;
     }
     /// <summary>Verifikasi: tampilkan halaman teleprompter dengan naskah contoh.</summary>
     public void ShowSampleTeleprompterPanel()

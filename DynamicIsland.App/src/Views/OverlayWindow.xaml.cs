@@ -357,7 +357,7 @@ public partial class OverlayWindow : Window
     {
         // Every field touched here is saved first and restored afterwards, so this check leaves
         // the live battery, flag and small view as they were.
-        var battBefore = _lowBattery;
+        var lowBatteryBefore = _lowBattery;
         var snapshotBefore = _batterySnapshot;
         var smallViewBefore = _smallView;
         _smallView = SmallView.Pet;
@@ -371,9 +371,9 @@ public partial class OverlayWindow : Window
         var backendDecision = _lowBattery;
 
         _batterySnapshot = snapshotBefore;
-        _lowBattery = battBefore;
+        _lowBattery = lowBatteryBefore;
         _smallView = smallViewBefore;
-        // The layers are restored to the last applied shape, not to Small, which this method only
+        // The layers are restored to the last applied shape, not to Idle, which this method only
         // forced for the check.
         SmallLayerVisibility(_lastAppliedShape);
         UpdatePetIndicators();
@@ -491,7 +491,7 @@ public partial class OverlayWindow : Window
         }
         else
         {
-            anchor = _pageFaces.Where(face => face.Item1.IsVisible).Select(face => face.Item1).FirstOrDefault();
+            anchor = _pageFaces.Where(face => face.Host.IsVisible).Select(face => face.Host).FirstOrDefault();
         }
         if (anchor == null)
         {
@@ -569,7 +569,7 @@ public partial class OverlayWindow : Window
         }
         _pressed = pullDip > 0;
         // Moves of up to 6 DIP count as a click and not a drag.
-        _gestureMoved = pullDip > 6;
+        _gestureMoved = pullDip > DetachPhysics.ClickSlop;
         _pullSpring.SnapTo(0);
         _pull = Math.Max(0, pullDip);
         // A pull past the detach threshold tears the island off right away and skips the compact
