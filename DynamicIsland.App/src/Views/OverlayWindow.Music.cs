@@ -291,11 +291,11 @@ public partial class OverlayWindow : Window
         var hue = Math.Abs(hash % 360);
         // Same hue, two lightness levels: a mid tone at the top-left and a dark tone at the
         // bottom-right.
-        var a = FromHsl(hue, 0.55, 0.45);
-        var b = FromHsl(hue, 0.65, 0.18);
+        var midTone = FromHsl(hue, 0.55, 0.45);
+        var darkTone = FromHsl(hue, 0.65, 0.18);
         var brush = new LinearGradientBrush { StartPoint = new Point(0, 0), EndPoint = new Point(1, 1) };
-        brush.GradientStops.Add(new GradientStop(a, 0));
-        brush.GradientStops.Add(new GradientStop(b, 1));
+        brush.GradientStops.Add(new GradientStop(midTone, 0));
+        brush.GradientStops.Add(new GradientStop(darkTone, 1));
         return brush;
     }
 
@@ -518,8 +518,7 @@ public partial class OverlayWindow : Window
     {
         // The message is added without clearing the list or _lyricItems. Callers clear the list
         // first.
-        var items = LyricsList.Items;
-        var item = new ListBoxItem
+        LyricsList.Items.Add(new ListBoxItem
         {
             Content = new TextBlock
             {
@@ -528,8 +527,7 @@ public partial class OverlayWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 Foreground = new SolidColorBrush(Color.FromArgb(107, 255, 255, 255))
             }
-        };
-        items.Add(item);
+        });
     }
 
     private void RenderLyricHighlight()
@@ -891,7 +889,7 @@ public partial class OverlayWindow : Window
             return;
         }
 
-        var focus = new DoubleAnimation
+        var fadeIn = new DoubleAnimation
         {
             From = 0.5,
             To = 1,
@@ -899,7 +897,7 @@ public partial class OverlayWindow : Window
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut },
             FillBehavior = FillBehavior.Stop
         };
-        SurfaceRoot.BeginAnimation(UIElement.OpacityProperty, focus);
+        SurfaceRoot.BeginAnimation(UIElement.OpacityProperty, fadeIn);
     }
 
     private void CancelPageTransitions()
