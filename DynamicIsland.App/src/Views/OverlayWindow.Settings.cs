@@ -25,7 +25,7 @@ namespace DynamicIsland.App.Views;
 
 public partial class OverlayWindow
 {
-    /// <summary>#10 — ekspresi mochi mengikuti konteks konten; saat tersembunyi selalu Sleepy.</summary>
+    /// <summary>Ekspresi mochi mengikuti konteks konten; saat tersembunyi selalu Sleepy.</summary>
     private void ApplyExpressionFor(IslandEvent? evt, IslandShape shape)
     {
         // Hidden always wins over event and shape. The event-based mood is used only when an
@@ -48,7 +48,7 @@ public partial class OverlayWindow
         var eyeBrush = new SolidColorBrush(eyeColor);
         if (PetEyeL is not null) PetEyeL.Background = eyeBrush;
         if (PetEyeR is not null) PetEyeR.Background = eyeBrush;
-        // #18 — bernapas kecuali saat collapsed.
+        // Bernapas kecuali saat collapsed.
         _mochi?.SetBreathing(shape != IslandShape.Hidden);
     }
 
@@ -73,8 +73,7 @@ public partial class OverlayWindow
             // The pill uses the accent at alpha 0x24 as a faint tint, while the text uses the same
             // hue lightened by 45% so it stays readable on that tint.
             ExpandedAccentPill.Background = new SolidColorBrush(Color.FromArgb(0x24, evtColor.R, evtColor.G, evtColor.B));
-            var textColor = Lighten(evtColor, 0.45);
-            ExpandedAccentText.Foreground = new SolidColorBrush(textColor);
+            ExpandedAccentText.Foreground = new SolidColorBrush(Lighten(evtColor, 0.45));
         }
         else
         {
@@ -173,7 +172,7 @@ public partial class OverlayWindow
 
     public void ForcePalette(MochiPalette palette) => SetMochiPalette(palette);
 
-    /// <summary>P9.1: hubungkan server chat ke overlay. Pesan masuk akan muncul di card
+    /// <summary>Hubungkan server chat ke overlay. Pesan masuk akan muncul di card
     /// sekalipun LOKA sedang collapsed.</summary>
     public void AttachChat(ChatProvider chat)
     {
@@ -272,7 +271,7 @@ public partial class OverlayWindow
         // Blocks the Checked handlers and segment clicks while the controls are filled in; without
         // this, setting IsChecked would call Commit and recurse into ApplySettings.
         _settingsLoading = true;
-        SettingsVersion.Text = "LOKA " + UpdateVersion();
+        SettingsVersion.Text = "LOKA " + AppVersion();
         SettingsHover.IsChecked = _settings.HoverToExpand;
         SettingsSpring.IsChecked = _settings.SpringAnimation;
         SettingsRim.IsChecked = _settings.RimLight;
@@ -309,7 +308,7 @@ public partial class OverlayWindow
         }
     }
 
-    private static string UpdateVersion()
+    private static string AppVersion()
     {
         try
         {
@@ -470,8 +469,8 @@ public partial class OverlayWindow
             Label = i.Label,
             Value = i.Value
         }).ToList();
-        // The displayed limit is the fixed number 5.
-        ShelfCount.Text = $"{items.Count}/{5}";
+        // The displayed limit is the shelf's fixed capacity.
+        ShelfCount.Text = $"{items.Count}/{ShelfBoard.MaxItems}";
         ShelfHint.Text = items.Count == 0
             ? "Belum ada yang disematkan."
             : "Klik untuk membuka · klik kanan untuk melepas";
