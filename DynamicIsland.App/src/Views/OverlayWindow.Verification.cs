@@ -228,11 +228,10 @@ public partial class OverlayWindow : Window
             // of 1.5, a 40 dip zone spans 60 px.
             var zonePx = zoneDip * DeviceScale();
             var cursor = System.Windows.Forms.Cursor.Position;
-            var inZone = ObstructionZone.IsCursorInZone(
+            active = ObstructionZone.IsCursorInZone(
                 cursor.X, cursor.Y, _screen.Bounds.Top,
                 islandLeft, islandW,
                 zonePx, ObstructionZone.WidthMultiplier);
-            active = inZone;
         }
         // Reacts only to a change. A null last value never equals true or false, so clearing it
         // forces the next call to re-apply the tuck and click-through.
@@ -527,14 +526,14 @@ public partial class OverlayWindow : Window
         // which keeps the divisions below defined.
         var scale = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
         if (scale <= 0) scale = 1.0;
-        var m = _morph.Current;
+        var geometry = _morph.Current;
         // `drawn` is what the surface is actually laid out at.
         return
             $"{label}: shape={_lastAppliedShape} attach={_attachment} " +
             $"windowDip=({windowRect.Left / scale:F0},{windowRect.Top / scale:F0},{windowRect.Width / scale:F0},{windowRect.Height / scale:F0}) " +
-            $"island=({m.Width:F1}x{m.Height:F1}) flare={m.Flare:F1} " +
+            $"island=({geometry.Width:F1}x{geometry.Height:F1}) flare={geometry.Flare:F1} " +
             $"drawn=({IslandSurface.ActualWidth:F1}x{IslandSurface.ActualHeight:F1}) " +
-            $"compactOpacity={m.CompactOpacity:F2} expandedOpacity={m.ExpandedOpacity:F2} " +
+            $"compactOpacity={geometry.CompactOpacity:F2} expandedOpacity={geometry.ExpandedOpacity:F2} " +
             $"atRest={_morph.IsAtRest} scale={scale:F2} " +
             $"screen={_screen?.Bounds.ToString() ?? "?"}";
     }
