@@ -3,7 +3,7 @@ using System.Text;
 namespace DynamicIsland.Core.ChatAi;
 
 /// <summary>
-/// Fase kerja agen — dibuat agar state ini ikut ditunjukkan di kapsul (CG-06).
+/// Fase kerja agen — dibuat agar state ini ikut ditunjukkan di kapsul.
 /// </summary>
 public enum AgentPhase
 {

@@ -48,7 +48,7 @@ public static partial class ChatAiGuard
     };
 
     /// <summary>
-    /// Penanda pertanyaan soal infrastruktur/backend yang tidak boleh dijawab Mochi (CG-02).
+    /// Penanda pertanyaan soal infrastruktur/backend yang tidak boleh dijawab Mochi.
     /// Termasuk pertanyaan menjebak seperti "di VPS mana?".
     /// </summary>
     private static readonly string[] InfrastructurePatterns =
@@ -81,7 +81,7 @@ public static partial class ChatAiGuard
         var trimmed = text.Trim();
         // Matches MaxUserTextLength; the limit is checked after trimming, so surrounding
         // whitespace does not count.
-        if (trimmed.Length > 2000)
+        if (trimmed.Length > ChatAiMessage.MaxUserTextLength)
             return new(false, ChatAiRejection.TooLong, ReplyTooLong);
 
         // Patterns are matched against this normalized form, so they must be written the way
