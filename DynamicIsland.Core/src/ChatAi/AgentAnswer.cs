@@ -74,13 +74,13 @@ public sealed record AgentAnswer(
         listen = false;
         sayReadable = false;
 
-        var span = json.Trim();
+        var trimmed = json.Trim();
         // Cheap gate before the parser; non-object bodies skip the exception path entirely.
-        if (!span.StartsWith('{') || !span.EndsWith('}')) return false;
+        if (!trimmed.StartsWith('{') || !trimmed.EndsWith('}')) return false;
 
         try
         {
-            using var doc = JsonDocument.Parse(span);
+            using var doc = JsonDocument.Parse(trimmed);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return false;
 
@@ -102,7 +102,7 @@ public sealed record AgentAnswer(
                 done = doneElement.ValueKind switch
                 {
                     JsonValueKind.False => false,
-                    JsonValueKind.String => !bool.TryParse(doneElement.GetString(), out var d) || d,
+                    JsonValueKind.String => !bool.TryParse(doneElement.GetString(), out var parsedDone) || parsedDone,
                     _ => true
                 };
             }
@@ -112,7 +112,7 @@ public sealed record AgentAnswer(
             {
                 listen = listenElement.ValueKind == JsonValueKind.True
                          || (listenElement.ValueKind == JsonValueKind.String
-                             && bool.TryParse(listenElement.GetString(), out var l) && l);
+                             && bool.TryParse(listenElement.GetString(), out var parsedListen) && parsedListen);
             }
 
             if (root.TryGetProperty("actions", out var actionsElement)
@@ -121,7 +121,7 @@ public sealed record AgentAnswer(
                 foreach (var item in actionsElement.EnumerateArray())
                 {
                     var action = AgentAction.FromJson(item);
-                    // Actions the model wrote that read as None are dropped one by one, so one bad
+                    // Actions the model wrote that read as Unknown are dropped one by one, so one bad
                     // entry does not lose the rest.
                     if (action.Kind != AgentActionKind.Unknown) actions.Add(action);
                 }
