@@ -45,8 +45,7 @@ public static class ChatAiWire
             ? attachmentIds.Where(static id => !string.IsNullOrWhiteSpace(id)).ToList()
             : null;
 
-        Request request = new(message, entries, mode, resolvedAttachments);
-        return JsonSerializer.Serialize(request, Options);
+        return JsonSerializer.Serialize(new Request(message, entries, mode, resolvedAttachments), Options);
     }
 
     /// <summary>
