@@ -97,8 +97,8 @@ public static class BatteryStatusParser
             IsCharging = known && (batteryFlag & FlagCharging) != 0,
             IsPluggedIn = acLineStatus switch
             {
-                0 => false,
-                1 => true,
+                AcOffline => false,
+                AcOnline => true,
                 _ => null,
             },
             SecondsRemaining = secondsRemaining <= 0 ? null : secondsRemaining,

@@ -12,7 +12,7 @@ public sealed record ClipboardEntry(
     /// <summary>Pratinjau satu baris: gambar dengan ukurannya, teks dilipat menjadi
     /// satu baris dan dipotong bila terlalu panjang.</summary>
     public string Preview => IsImage
-        ? (ImageSize is { } d ? $"Gambar {d.Width}x{d.Height}" : "Gambar")
+        ? (ImageSize is { } size ? $"Gambar {size.Width}x{size.Height}" : "Gambar")
         : Collapse(Text);
 
     /// <summary>

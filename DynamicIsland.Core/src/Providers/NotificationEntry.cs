@@ -15,14 +15,14 @@ public sealed record NotificationEntry(string App, string Title, string Detail, 
             // CRLF is replaced first as a pair; replacing single CR and LF alone would turn every
             // Windows line break into two spaces.
             string preview = source.Replace("\r\n", PreviewSeparator)
-                .Replace('\r', PreviewSeparator[..1][0])
-                .Replace('\n', PreviewSeparator[..1][0])
+                .Replace('\r', PreviewSeparator[0])
+                .Replace('\n', PreviewSeparator[0])
                 .Trim();
             // One pass of replacing double spaces with one can still leave doubles (four spaces
             // become two), so repeat until none remain.
-            while (preview.Contains(new string(PreviewSeparator[..1][0], 2), StringComparison.Ordinal))
+            while (preview.Contains(new string(PreviewSeparator[0], 2), StringComparison.Ordinal))
             {
-                preview = preview.Replace(new string(PreviewSeparator[..1][0], 2), PreviewSeparator, StringComparison.Ordinal);
+                preview = preview.Replace(new string(PreviewSeparator[0], 2), PreviewSeparator, StringComparison.Ordinal);
             }
 
             // Both title and body may be blank; showing a fixed placeholder keeps the card from
