@@ -18,14 +18,14 @@ public static class MochiMorph
     public static IReadOnlyList<EyeLayer> BlendLayers(
         MochiEye from, MochiEye to, double progress)
     {
-        double eased = Math.Clamp(progress, 0.0, 1.0);
+        double clamped = Math.Clamp(progress, 0.0, 1.0);
         if (from.Kind == to.Kind)
         {
             // Same motif: blend the shape rather than flickering different
             // primitives at each other.
             var shape = new MochiEye(from.Kind,
-                BlendSegments(from.Segments, to.Segments, eased),
-                Lerp(from.Size, to.Size, eased));
+                BlendSegments(from.Segments, to.Segments, clamped),
+                Lerp(from.Size, to.Size, clamped));
             return new[] { new EyeLayer(shape, 1.0) };
         }
 
@@ -33,20 +33,20 @@ public static class MochiMorph
         var layers = new List<EyeLayer>(2);
         // At the endpoints only one layer is returned, so progress 0 never draws a zero-opacity
         // target and progress 1 never draws a ghost of the source.
-        if (eased < 1.0) layers.Add(new(from, 1.0 - eased));
-        if (eased > 0.0) layers.Add(new(to, eased));
+        if (clamped < 1.0) layers.Add(new(from, 1.0 - clamped));
+        if (clamped > 0.0) layers.Add(new(to, clamped));
         return layers;
     }
 
     public static MochiEye Blend(MochiEye from, MochiEye to, double progress)
     {
-        double eased = Math.Clamp(progress, 0.0, 1.0);
+        double clamped = Math.Clamp(progress, 0.0, 1.0);
         // Single-shape variant: unlike kinds cannot be drawn together, so the eye snaps at the
         // halfway point, e.g. progress 0.49 keeps from and 0.5 shows to.
-        if (from.Kind != to.Kind) return eased < 0.5 ? from : to;
+        if (from.Kind != to.Kind) return clamped < 0.5 ? from : to;
         return new MochiEye(from.Kind,
-            BlendSegments(from.Segments, to.Segments, eased),
-            Lerp(from.Size, to.Size, eased));
+            BlendSegments(from.Segments, to.Segments, clamped),
+            Lerp(from.Size, to.Size, clamped));
     }
 
     /// <summary>
@@ -57,23 +57,23 @@ public static class MochiMorph
     public static IReadOnlyList<double[]>? BlendMouth(
         IReadOnlyList<double[]>? from, IReadOnlyList<double[]>? to, double progress)
     {
-        double eased = Math.Clamp(progress, 0.0, 1.0);
+        double clamped = Math.Clamp(progress, 0.0, 1.0);
         // A null mouth means no mouth; appearing or disappearing mouths scale from or to zero
         // around their own centroid.
         if (from is null && to is null) return null;
-        if (from is null) return ScaleMouth(to!, eased);
-        if (to is null) return ScaleMouth(from, 1.0 - eased);
+        if (from is null) return ScaleMouth(to!, clamped);
+        if (to is null) return ScaleMouth(from, 1.0 - clamped);
 
         bool fromCircle = IsCircleMouth(from);
         bool toCircle = IsCircleMouth(to);
         // The swap happens at 0.5, where both shapes are at half size, so the shrink-out meets the
         // grow-in without a jump in size.
         if (fromCircle != toCircle)
-            return eased < 0.5
-                ? ScaleMouth(from, 1.0 - eased)
-                : ScaleMouth(to, eased);
+            return clamped < 0.5
+                ? ScaleMouth(from, 1.0 - clamped)
+                : ScaleMouth(to, clamped);
 
-        return BlendSegment(from, to, eased);
+        return BlendSegment(from, to, clamped);
     }
 
     private static IReadOnlyList<double[]> ScaleMouth(
