@@ -34,9 +34,9 @@ public static class IslandGeometryFor
 
         // Density only widens; height follows widthScale alone. NaN, infinite or non-positive
         // scales count as 1, e.g. 1.2 and 0.9 give width 1.08 and height 1.2.
-        var width = Sanitize(widthScale) * Sanitize(densityWidthScale);
-        var height = Sanitize(widthScale);
-        if (Math.Abs(width - 1) < 0.0001 && Math.Abs(height - 1) < 0.0001)
+        var widthFactor = Sanitize(widthScale) * Sanitize(densityWidthScale);
+        var heightFactor = Sanitize(widthScale);
+        if (Math.Abs(widthFactor - 1) < 0.0001 && Math.Abs(heightFactor - 1) < 0.0001)
         {
             return geometry;
         }
@@ -44,8 +44,8 @@ public static class IslandGeometryFor
         // Rounded to one decimal and kept at least 1 so a tiny scale never yields a zero size.
         return geometry with
         {
-            Width = Math.Max(1, Math.Round(geometry.Width * width, 1)),
-            Height = Math.Max(1, Math.Round(geometry.Height * height, 1)),
+            Width = Math.Max(1, Math.Round(geometry.Width * widthFactor, 1)),
+            Height = Math.Max(1, Math.Round(geometry.Height * heightFactor, 1)),
         };
     }
 

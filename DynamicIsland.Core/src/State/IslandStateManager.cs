@@ -219,8 +219,7 @@ public sealed class IslandStateManager
             return true;
         }
 
-        var next = TakeNextLocked();
-        PromoteLocked(next);
+        PromoteLocked(TakeNextLocked());
         return true;
     }
 
@@ -311,7 +310,7 @@ public sealed class IslandStateManager
     {
         if (evt is null) return DefaultCompactDuration;
         // An explicit Duration always wins over the per-kind default.
-        if (evt.Duration is { } d) return d;
+        if (evt.Duration is { } duration) return duration;
         return evt.Kind switch
         {
             IslandEventKind.VolumeChanged or IslandEventKind.BrightnessChanged => TimeSpan.FromSeconds(2.2),
