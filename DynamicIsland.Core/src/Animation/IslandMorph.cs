@@ -133,14 +133,14 @@ public sealed class IslandMorph
     /// </summary>
     private double BodyProgress()
     {
-        var heightDuration = _progressRefToHeight - _progressRefFromHeight;
-        if (Math.Abs(heightDuration) < 0.001)
+        var heightSpan = _progressRefToHeight - _progressRefFromHeight;
+        if (Math.Abs(heightSpan) < 0.001)
         {
-            var widthDuration = _progressRefToWidth - _progressRefFromWidth;
-            if (Math.Abs(widthDuration) < 0.001) { return 1; }
-            return Math.Clamp((_widthSpring.Value - _progressRefFromWidth) / widthDuration, 0, 1);
+            var widthSpan = _progressRefToWidth - _progressRefFromWidth;
+            if (Math.Abs(widthSpan) < 0.001) { return 1; }
+            return Math.Clamp((_widthSpring.Value - _progressRefFromWidth) / widthSpan, 0, 1);
         }
-        return Math.Clamp((_heightSpring.Value - _progressRefFromHeight) / heightDuration, 0, 1);
+        return Math.Clamp((_heightSpring.Value - _progressRefFromHeight) / heightSpan, 0, 1);
     }
 
     private static double Mix(double from, double to, double progress) =>
