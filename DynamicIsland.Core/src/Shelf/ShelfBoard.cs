@@ -22,7 +22,7 @@ public sealed class ShelfBoard
         if (string.IsNullOrWhiteSpace(item.Label) || string.IsNullOrWhiteSpace(item.Value)) return false;
         lock (_gate)
         {
-            var existing = _items.FindIndex(i => string.Equals(i.Label, item.Label, StringComparison.OrdinalIgnoreCase));
+            var existing = _items.FindIndex(entry => string.Equals(entry.Label, item.Label, StringComparison.OrdinalIgnoreCase));
             if (existing >= 0)
             {
                 // Replacing by label works even when the shelf is full, since the count does not
@@ -41,7 +41,7 @@ public sealed class ShelfBoard
     {
         lock (_gate)
         {
-            var existing = _items.FindIndex(i => string.Equals(i.Label, label, StringComparison.OrdinalIgnoreCase));
+            var existing = _items.FindIndex(entry => string.Equals(entry.Label, label, StringComparison.OrdinalIgnoreCase));
             if (existing < 0) return false;
             _items.RemoveAt(existing);
             return true;
