@@ -1109,7 +1109,7 @@ public partial class App : Application
         var values = _settings.Values;
 
         // Sesi pertama mengikuti status auto-start di registry.
-        bool autoStart;
+        bool autoStartSynced;
         // Only on the first run does the registry override the saved value, so an auto-start entry
         // left by an installer is kept. Later runs push the saved value into the registry instead.
         if (_settings.IsFirstRun)
@@ -1123,8 +1123,8 @@ public partial class App : Application
                 _settings.Save();
             }
         }
-        autoStart = AutoStart.Sync(values.AutoStart);
-        if (!autoStart)
+        autoStartSynced = AutoStart.Sync(values.AutoStart);
+        if (!autoStartSynced)
         {
             Log.Warn("Auto-start tidak bisa diselaraskan: " + AutoStart.Describe());
         }
@@ -1141,7 +1141,7 @@ public partial class App : Application
                  $"blink={values.BlinkEyes} accent={values.AccentColor} home={values.HomePage} " +
                  $"batt={values.BatteryInterval} levelOverlay={values.ShowLevelOverlay} " +
                  $"allowDrag={values.AllowLevelDrag} density={values.Density} " +
-                 $"reducedMotion={values.ReducedMotion} autoStart={values.AutoStart}/{autoStart} " +
+                 $"reducedMotion={values.ReducedMotion} autoStart={values.AutoStart}/{autoStartSynced} " +
                  $"clipboard={values.ClipboardCapacity}");
     }
 
