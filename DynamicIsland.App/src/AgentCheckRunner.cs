@@ -55,15 +55,15 @@ internal sealed class AgentCheckRunner
         if (!done && !timedOut) return;
         _wait.Stop();
 
-        var s = _runner.Session;
-        var reply = s.Draft.ToString();
-        var steps = string.Join(" | ", s.Steps.Select(st => $"{st.State}:{st.Text.TrimEnd('…', '.')}"));
-        var err = s.Error.Length > 0 ? $" error=\"{s.Error}\"" : string.Empty;
-        var detail = $"phase={s.Phase} steps=[{steps}] reply=\"{(reply.Length > 160 ? reply[..160] : reply)}\"{err}" +
+        var session = _runner.Session;
+        var reply = session.Draft.ToString();
+        var steps = string.Join(" | ", session.Steps.Select(step => $"{step.State}:{step.Text.TrimEnd('…', '.')}"));
+        var err = session.Error.Length > 0 ? $" error=\"{session.Error}\"" : string.Empty;
+        var detail = $"phase={session.Phase} steps=[{steps}] reply=\"{(reply.Length > 160 ? reply[..160] : reply)}\"{err}" +
                      (timedOut ? " (WAKTU HABIS)" : string.Empty);
-        // A timeout always fails; otherwise it passes only when the phase is Done or Idle and the
+        // A timeout always fails; otherwise it passes only when the phase is back at Ready and the
         // reply is not empty.
-        var pass = done && s.Phase == AgentPhase.Ready && reply.Length > 0;
+        var pass = done && session.Phase == AgentPhase.Ready && reply.Length > 0;
         Log.Info("[AGENT] " + (pass ? "PASS" : "FAIL") + " " + detail);
         Console.WriteLine("[AGENT] " + (pass ? "PASS" : "FAIL") + " " + detail);
         Console.WriteLine("[AGENT] selesai");
