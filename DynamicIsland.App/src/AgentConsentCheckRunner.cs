@@ -52,7 +52,7 @@ internal sealed class AgentConsentCheckRunner
             var search = new AgentAction(AgentActionKind.OpenUrl, "", "", "", "https://www.youtube.com/results?search_query=band+for+revenge", "", "", -1, false, 0);
             var watch = new AgentAction(AgentActionKind.OpenUrl, "", "", "", "https://youtube.com/watch?v=abc123", "", "", -1, false, 0);
             var other = new AgentAction(AgentActionKind.OpenUrl, "", "", "", "https://contoh.test/halaman", "", "", -1, false, 0);
-            var press = new AgentAction(AgentActionKind.Lock, "", "", "", "", "", "", -1, false, 0);
+            var lockAction = new AgentAction(AgentActionKind.Lock, "", "", "", "", "", "", -1, false, 0);
             Report("awal-tidak-diizinkan", !AgentPermissionStore.Allows(search), "");
             var grant = AgentPermissionStore.Grant(search);
             // Granting a search URL stores the scope as host-level, so the other URL on the same
@@ -60,7 +60,7 @@ internal sealed class AgentConsentCheckRunner
             Report("lingkup-tersimpan", grant == "open_url:https://youtube.com", grant ?? "(null)");
             Report("url-sama-diizinkan", AgentPermissionStore.Allows(watch), "");
             Report("situs-lain-ditolak", !AgentPermissionStore.Allows(other), "");
-            Report("aksi-lain-ditolak", !AgentPermissionStore.Allows(press), "");
+            Report("aksi-lain-ditolak", !AgentPermissionStore.Allows(lockAction), "");
             // Muat ulang dari berkas: lingkup harus bertahan.
             AgentPermissionStore.ResetCache();
             Report("bertahan-setelah-muat-ulang", AgentPermissionStore.Allows(watch), "");
@@ -72,10 +72,10 @@ internal sealed class AgentConsentCheckRunner
             Report("tidak-diizinkan-setelah-cabut", !AgentPermissionStore.Allows(search), "");
             AgentPermissionStore.ResetCache();
             Report("pencabutan-bertahan", !AgentPermissionStore.Allows(search), "");
-            AgentPermissionStore.Grant(press);
-            Report("kunci-diizinkan", AgentPermissionStore.Allows(press), "");
+            AgentPermissionStore.Grant(lockAction);
+            Report("kunci-diizinkan", AgentPermissionStore.Allows(lockAction), "");
             var final = AgentPermissionStore.Load();
-            // After the revoke, only the key grant should remain, so exactly one entry is
+            // After the revoke, only the lock grant should remain, so exactly one entry is
             // expected.
             Report("jumlah-izin-benar", final.Count == 1, $"count={final.Count}");
 
@@ -84,9 +84,9 @@ internal sealed class AgentConsentCheckRunner
             Report("payung-nyala-url-lolos",
                 AgentAccess.BypassesConsent(search, true, true), "");
             Report("payung-nyala-kunci-tetap-tanya",
-                !AgentAccess.BypassesConsent(press, true, true), "");
+                !AgentAccess.BypassesConsent(lockAction, true, true), "");
             Report("payung-nyala-kunci-lolos-tanpa-pengecualian",
-                AgentAccess.BypassesConsent(press, true, false), "");
+                AgentAccess.BypassesConsent(lockAction, true, false), "");
 
             AgentPermissionStore.SessionFullAccess = true;
             Report("flag-sesi-menyala", AgentPermissionStore.SessionFullAccess, "");
