@@ -176,9 +176,9 @@ internal sealed class BehaviorCheckRunner
         }));
         _checks.Enqueue(("setelan-aksen-berubah", () =>
         {
-            var mint = "#B18CFF";
-            _overlay.ApplySettings(IslandSettings.Default with { AccentColor = mint });
-            var applied = _overlay.AccentColor == mint;
+            var purple = IslandSettings.PurpleAccentColor;
+            _overlay.ApplySettings(IslandSettings.Default with { AccentColor = purple });
+            var applied = _overlay.AccentColor == purple;
             _overlay.ApplySettings(IslandSettings.Default);
             return applied;
         }));
@@ -203,17 +203,17 @@ internal sealed class BehaviorCheckRunner
         {
             // Feed the indicator readings directly instead of waiting for the
             // battery service to produce one.
-            var empty = _overlay.EvaluateLowBatteryIndicator(18);
-            var atThreshold = _overlay.EvaluateLowBatteryIndicator(19);
-            var justAbove = _overlay.EvaluateLowBatteryIndicator(20);
-            var full = _overlay.EvaluateLowBatteryIndicator(25);
+            var low = _overlay.EvaluateLowBatteryIndicator(18);
+            var justBelow = _overlay.EvaluateLowBatteryIndicator(19);
+            var atThreshold = _overlay.EvaluateLowBatteryIndicator(20);
+            var high = _overlay.EvaluateLowBatteryIndicator(25);
             var charging = _overlay.EvaluateLowBatteryIndicator(5, charging: true);
             var chargingHigh = _overlay.EvaluateLowBatteryIndicator(15, charging: true);
             // Logs each reading so a failure shows which input gave the wrong indicator.
             Console.WriteLine(
-                $"[BEHAVIOR]   baterai: 18%->{empty} 19%->{atThreshold} 20%->{justAbove} 25%->{full} " +
+                $"[BEHAVIOR]   baterai: 18%->{low} 19%->{justBelow} 20%->{atThreshold} 25%->{high} " +
                 $"5%+isi->{charging} 15%+isi->{chargingHigh}");
-            return empty && atThreshold && justAbove && full && charging && chargingHigh;
+            return low && justBelow && atThreshold && high && charging && chargingHigh;
         }));
 
         _checks.Enqueue(("musik-tanpa-sesi-jujur", () =>
@@ -313,16 +313,16 @@ internal sealed class BehaviorCheckRunner
             try
             {
                 _overlay.ShowPetForVerification();
-                var (gx, _) = _overlay.SimulateGazeForVerification(-1, 0);
+                var (leftGazeX, _) = _overlay.SimulateGazeForVerification(-1, 0);
                 var pupilLeft = _overlay.PetEyeShiftXForVerification;
-                var (gx2, _) = _overlay.SimulateGazeForVerification(1, 0);
+                var (rightGazeX, _) = _overlay.SimulateGazeForVerification(1, 0);
                 var pupilRight = _overlay.PetEyeShiftXForVerification;
                 // Recentres the gaze so the next check does not start with shifted pupils.
                 _overlay.SimulateGazeForVerification(0, 0);
 
                 Console.WriteLine(
-                    $"[BEHAVIOR]   lirikan: kiri x={gx:F2} geser={pupilLeft:F2} " +
-                    $"kanan x={gx2:F2} geser={pupilRight:F2}");
+                    $"[BEHAVIOR]   lirikan: kiri x={leftGazeX:F2} geser={pupilLeft:F2} " +
+                    $"kanan x={rightGazeX:F2} geser={pupilRight:F2}");
                 // Both pupils must move more than one unit in the pointer's direction, so a tiny
                 // or one-sided shift fails.
                 return pupilLeft < -1.0 && pupilRight > 1.0;
