@@ -87,9 +87,9 @@ internal sealed class SettingsPopupCheckRunner
 
             Record("swatch-aksen-tampil", window.AccentSwatchCount == 3);
             var accentBefore = window.AccentForVerification;
-            window.SelectAccentForVerification("#B18CFF");
+            window.SelectAccentForVerification(Core.Settings.IslandSettings.PurpleAccentColor);
             Record("aksen-tersimpan",
-                string.Equals(window.AccentForVerification, "#B18CFF", StringComparison.OrdinalIgnoreCase));
+                string.Equals(window.AccentForVerification, Core.Settings.IslandSettings.PurpleAccentColor, StringComparison.OrdinalIgnoreCase));
             // Sets the original accent back so the check does not change the user's setting.
             window.SelectAccentForVerification(accentBefore);
         }));
