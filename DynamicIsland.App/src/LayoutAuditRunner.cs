@@ -435,8 +435,8 @@ internal sealed class LayoutAuditRunner
             return 0;
         }
 
-        var contentBottomLimit = double.PositiveInfinity;
-        var contentTop = "(tidak ada)";
+        var nearestContentTop = double.PositiveInfinity;
+        var nearestContent = "(tidak ada)";
         foreach (var element in Descendants<FrameworkElement>(page))
         {
             if (!element.IsVisible || element.ActualWidth <= 0 || element.ActualHeight <= 0)
@@ -466,33 +466,33 @@ internal sealed class LayoutAuditRunner
                 continue;
             }
 
-            if (bounds.Top >= contentBottomLimit)
+            if (bounds.Top >= nearestContentTop)
             {
                 continue;
             }
 
             // Keeps the smallest top edge, which is the content closest beneath the nav row.
-            contentBottomLimit = bounds.Top;
-            contentTop = DescribeElement(element);
+            nearestContentTop = bounds.Top;
+            nearestContent = DescribeElement(element);
         }
 
         // Nothing below the row means there is no gap to check.
-        if (double.IsPositiveInfinity(contentBottomLimit))
+        if (double.IsPositiveInfinity(nearestContentTop))
         {
             return 0;
         }
 
-        if (!LayoutRules.IsTooClose(navBounds.Bottom, contentBottomLimit, MinimumGap))
+        if (!LayoutRules.IsTooClose(navBounds.Bottom, nearestContentTop, MinimumGap))
         {
             return 0;
         }
 
         // Can be negative when content starts above the row's bottom edge, which means the two
         // overlap.
-        var gap = contentBottomLimit - navBounds.Bottom;
+        var gap = nearestContentTop - navBounds.Bottom;
         _allIssues.Add(
-            $"{pageName}: baris navigasi terlalu rapat dengan konten {contentTop} " +
-            $"barisBawah={navBounds.Bottom:F1} kontenAtas={contentBottomLimit:F1} " +
+            $"{pageName}: baris navigasi terlalu rapat dengan konten {nearestContent} " +
+            $"barisBawah={navBounds.Bottom:F1} kontenAtas={nearestContentTop:F1} " +
             $"jarak={gap:F1} minimum={MinimumGap:F0}");
 
         return 1;
