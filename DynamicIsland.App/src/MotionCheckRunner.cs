@@ -128,12 +128,12 @@ internal sealed class MotionCheckRunner
         _current.Ramp?.Invoke(Math.Clamp(_elapsed.TotalMilliseconds / _current.Duration.TotalMilliseconds, 0, 1));
 
         var placement = _overlay.DescribePillPlacement();
-        var screen = _overlay.ScreenCenterXDip();
+        var screenCenterX = _overlay.ScreenCenterXDip();
         _samples.Add(new FrameSample(
             placement.IslandWidth,
             placement.IslandHeight,
             placement.PillCenterX,
-            screen,
+            screenCenterX,
             placement.Attachment,
             _overlay.IsAnimating,
             placement.PillTop,
@@ -143,7 +143,7 @@ internal sealed class MotionCheckRunner
         {
             Log.Info(string.Create(CultureInfo.InvariantCulture, $"[MOTION-FRAME] {_current.Label} t={_elapsed.TotalMilliseconds:F0} " +
                 $"w={placement.IslandWidth:F1} h={placement.IslandHeight:F1} " +
-                $"center={placement.PillCenterX:F1} offset={placement.PillCenterX - screen:F1} " +
+                $"center={placement.PillCenterX:F1} offset={placement.PillCenterX - screenCenterX:F1} " +
                 $"win={placement.WindowLeft:F1}/{placement.WindowWidth:F1} " +
                 $"att={placement.Attachment} anim={_overlay.IsAnimating}"));
         }
@@ -196,8 +196,7 @@ internal sealed class MotionCheckRunner
         var maximumSample = _samples
             .OrderByDescending(sample => Math.Abs(sample.Center - sample.ScreenCenter))
             .First();
-        var format = CultureInfo.InvariantCulture;
-        Log.Info(string.Create(format,
+        Log.Info(string.Create(CultureInfo.InvariantCulture,
             $"[MOTION] {label}: frames={_samples.Count} " +
             $"sizeJumpMax={maxSizeJump:F2} sizeRatio={(averageSizeJump > 0.001 ? maxSizeJump / averageSizeJump : 0):F1} " +
             $"centerJumpMax={maxCenterJump:F2} centerJumpAvg={averageCenterJump:F2} " +
