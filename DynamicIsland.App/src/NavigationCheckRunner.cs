@@ -15,13 +15,13 @@ namespace DynamicIsland.App;
 /// </summary>
 internal sealed class NavigationCheckRunner
 {
+    private readonly OverlayWindow _overlay;
+    private readonly IEventBus _bus;
+    private readonly System.Action _shutdown;
     /// <summary>
     /// Each Tick runs one queued step, so the overlay gets about 700 ms to lay out and animate
     /// between a state change and the checks that read it.
     /// </summary>
-    private readonly OverlayWindow _overlay;
-    private readonly IEventBus _bus;
-    private readonly System.Action _shutdown;
     private readonly DispatcherTimer _timer;
     private readonly List<string> _results = [];
     private readonly Queue<System.Action> _steps = new();
@@ -92,10 +92,10 @@ internal sealed class NavigationCheckRunner
         // passes only when the two agree.
         _steps.Enqueue(() =>
         {
-            // A full loop through every closed page must return to the start.
-            int closed = ExpandedDeck.PrimaryCount;
+            // A full loop through every primary page must return to the start.
+            int loopLength = ExpandedDeck.PrimaryCount;
             IslandPage start = _overlay.CurrentPage;
-            for (int i = 0; i < closed; i++)
+            for (int i = 0; i < loopLength; i++)
             {
                 _overlay.NavigatePages(1);
             }
@@ -120,7 +120,7 @@ internal sealed class NavigationCheckRunner
         {
             _overlay.ResetWheelForVerification();
             IslandPage page = _overlay.CurrentPage;
-            const int sub = 40;
+            const int smallDelta = 40;
 
             // Small deltas add up until together they move exactly one page.
             int burstNet = 0;
@@ -128,7 +128,7 @@ internal sealed class NavigationCheckRunner
             // movement across the burst is exactly one page.
             for (int i = 0; i < 3; i++)
             {
-                burstNet += System.Math.Abs(_overlay.FeedWheelForVerification(sub,
+                burstNet += System.Math.Abs(_overlay.FeedWheelForVerification(smallDelta,
                     TimeSpan.FromMilliseconds(16)));
             }
             Record("wheel-accumulates-small-deltas", burstNet == 1);
