@@ -192,27 +192,27 @@ internal sealed class TransitionTraceRunner
 
         for (int i = 1; i < _samples.Count; i++)
         {
-            var a = _samples[i - 1];
-            var b = _samples[i];
+            var previous = _samples[i - 1];
+            var current = _samples[i];
 
-            heightJumpMax = Math.Max(heightJumpMax, Math.Abs(b.Height - a.Height));
-            double dm = b.MarginLeft - a.MarginLeft;
+            heightJumpMax = Math.Max(heightJumpMax, Math.Abs(current.Height - previous.Height));
+            double marginDelta = current.MarginLeft - previous.MarginLeft;
             // Margin moves of 0.3 or less are ignored so jitter is not counted as a reversal;
             // prevSign only changes on larger moves.
-            if (Math.Abs(dm) > 0.3)
+            if (Math.Abs(marginDelta) > 0.3)
             {
-                if (prevSign != 0 && Math.Sign(dm) != prevSign)
+                if (prevSign != 0 && Math.Sign(marginDelta) != prevSign)
                 {
                     revCount++;
-                    marginRevMax = Math.Max(marginRevMax, Math.Abs(dm));
+                    marginRevMax = Math.Max(marginRevMax, Math.Abs(marginDelta));
                 }
-                prevSign = Math.Sign(dm);
+                prevSign = Math.Sign(marginDelta);
             }
 
-            contentJumpMax = Math.Max(contentJumpMax, Math.Abs(b.ContentOpacity - a.ContentOpacity));
+            contentJumpMax = Math.Max(contentJumpMax, Math.Abs(current.ContentOpacity - previous.ContentOpacity));
 
             // Konten mulai tampak padahal bubble masih kecil = pop.
-            if (b.ContentOpacity > 0.08 && b.Height < IslandMorph.ContentReadinessMinHeight(b.TargetHeight))
+            if (current.ContentOpacity > 0.08 && current.Height < IslandMorph.ContentReadinessMinHeight(current.TargetHeight))
             {
                 contentLeak++;
             }
