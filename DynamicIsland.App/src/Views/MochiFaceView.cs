@@ -59,11 +59,11 @@ public sealed class MochiFaceView
         _shadePath = new Path { Fill = Brushes.Transparent, Opacity = 0.30 };
         _vignettePath = MochiBody3D.CreateVignette(_palette);
         _rimPath = MochiBody3D.CreateRimLight(_palette);
-        _outlinePath = new Path { StrokeThickness = 3.5, Fill = Brushes.Transparent };
+        _outlinePath = new Path { StrokeThickness = MochiCatalog.OutlineThickness, Fill = Brushes.Transparent };
         _face = new Canvas
         {
-            Width = 100,
-            Height = 56,
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
             IsHitTestVisible = false,
             RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new TransformGroup
@@ -73,8 +73,8 @@ public sealed class MochiFaceView
         };
         _head = new Canvas
         {
-            Width = 100,
-            Height = 56,
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
             RenderTransformOrigin = new Point(0.5, 0.62),
             RenderTransform = new TransformGroup
             {
@@ -85,9 +85,9 @@ public sealed class MochiFaceView
         // the same path.
         var body = new Canvas
         {
-            Width = 100,
-            Height = 56,
-            Clip = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z")
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
+            Clip = Geometry.Parse(MochiCatalog.BodyPath)
         };
         // Insertion order sets drawing order: fill first, then shading, with the rim light on top.
         body.Children.Add(_bodyPath);
@@ -100,7 +100,7 @@ public sealed class MochiFaceView
         _head.Children.Add(_outlinePath);
         // The face is added after the outline so the eyes and mouth draw over it.
         _head.Children.Add(_face);
-        _root = new Grid { IsHitTestVisible = false, Width = _width, Height = _width * 0.56 };
+        _root = new Grid { IsHitTestVisible = false, Width = _width, Height = _width * MochiCatalog.AspectRatio };
         _root.Children.Add(new Viewbox
         {
             Child = _head,
@@ -335,7 +335,7 @@ public sealed class MochiFaceView
         _rimPath.Stroke = MochiBody3D.CreateRimLight(_palette).Stroke;
         _outlinePath.Stroke = Brush(colors.Outline);
         _outlinePath.Data = Geometry.Parse(
-            "M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z");
+            MochiCatalog.BodyPath);
         // The face is redrawn because eye, mouth and heart colours come from the palette.
         DrawExpression(_fromMood, _targetMood, _morph);
     }
@@ -484,7 +484,7 @@ public sealed class MochiFaceView
     {
         _width = Math.Max(24, width);
         _root.Width = _width;
-        _root.Height = _width * 0.56;
+        _root.Height = _width * MochiCatalog.AspectRatio;
     }
 
     public void Dispose()

@@ -16,7 +16,7 @@ public static class MochiPortrait
     {
         // The 56/100 height ratio matches the 100x56 canvas, so a Uniform stretch fills the box
         // without letterboxing; width 70 gives a height of 39.2.
-        var stage = new Viewbox { Child = Build(mood, palette).Root, Width = width, Height = width * (56.0 / 100), Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var stage = new Viewbox { Child = Build(mood, palette).Root, Width = width, Height = width * MochiCatalog.AspectRatio, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         return stage;
     }
 
@@ -24,7 +24,7 @@ public static class MochiPortrait
     public static MochiPortraitView CreateLive(MochiMood mood = default, MochiPalette palette = default, double width = 70)
     {
         var b = Build(mood, palette);
-        var stage = new Viewbox { Child = b.Root, Width = width, Height = width * (56.0 / 100), Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var stage = new Viewbox { Child = b.Root, Width = width, Height = width * MochiCatalog.AspectRatio, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var live = new MochiPortraitView(stage);
         // Only the eye-and-mouth canvas gets the shared transform, so Look moves the face while
         // the body paths added to root stay in place.
@@ -39,20 +39,20 @@ public static class MochiPortrait
 
         // The clip uses the same outline as the body path, so the shade block and the later
         // overlays cannot paint outside the rounded body.
-        var root = new Canvas { Width = 100, Height = 56, Clip = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z") };
-        root.Children.Add(new Path { Data = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z"), Fill = MochiBody3D.BodyBrush(palette, colors) });
+        var root = new Canvas { Width = MochiCatalog.CanvasWidth, Height = MochiCatalog.CanvasHeight, Clip = Geometry.Parse(MochiCatalog.BodyPath) };
+        root.Children.Add(new Path { Data = Geometry.Parse(MochiCatalog.BodyPath), Fill = MochiBody3D.BodyBrush(palette, colors) });
         // Sağ tarafta gölge katı
-        root.Children.Add(new Path { Data = Geometry.Parse("M58 0L100 0L100 56L68 56Z"), Fill = Brush(colors.Shade), Opacity = 0.30 });
+        root.Children.Add(new Path { Data = Geometry.Parse(MochiCatalog.ShadePath), Fill = Brush(colors.Shade), Opacity = 0.30 });
         root.Children.Add(MochiBody3D.CreateHighlight());
         root.Children.Add(MochiBody3D.CreateGlint());
         root.Children.Add(MochiBody3D.CreateVignette(palette));
         var rim = MochiBody3D.CreateRimLight(palette); rim.Opacity = MochiBody3D.StaticRimOpacity(palette); root.Children.Add(rim);
         // Dış çizgi gövde katmanlarından SONRA çizilir
-        root.Children.Add(new Path { Data = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z"), Fill = null, Stroke = Brush(colors.Outline), StrokeThickness = 3.5 });
+        root.Children.Add(new Path { Data = Geometry.Parse(MochiCatalog.BodyPath), Fill = null, Stroke = Brush(colors.Outline), StrokeThickness = MochiCatalog.OutlineThickness });
 
         // The face canvas has the same 100x56 size as root, so catalog coordinates line up with
         // the body and it only ever moves through Shift.
-        var eyes = new Canvas { Width = 100, Height = 56, IsHitTestVisible = false };
+        var eyes = new Canvas { Width = MochiCatalog.CanvasWidth, Height = MochiCatalog.CanvasHeight, IsHitTestVisible = false };
         var brush = Brush(colors.Eyes);
         AddEye(eyes, spec.Left, brush, colors);
         AddEye(eyes, spec.Right, brush, colors);

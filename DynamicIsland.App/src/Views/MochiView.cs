@@ -60,15 +60,15 @@ public sealed class MochiView : IMochiView
     {
         _canvas = new Canvas
         {
-            Width = 100,
-            Height = 56,
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
             IsHitTestVisible = false,
         };
 
         _bodyHost = new Grid
         {
-            Width = 100,
-            Height = 56,
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
             RenderTransformOrigin = new Point(0.5, 0.86),
             RenderTransform = new TransformGroup { Children = { _bodyScale, _bodyTranslate, _bodyRotate } },
         };
@@ -77,13 +77,13 @@ public sealed class MochiView : IMochiView
         // is visible.
         _shadePath = new Path
         {
-            Data = Geometry.Parse("M58 0L100 0L100 56L68 56Z"),
+            Data = Geometry.Parse(MochiCatalog.ShadePath),
             Opacity = 0.30,
         };
 
         _bodyPath = new Path
         {
-            Data = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z"),
+            Data = Geometry.Parse(MochiCatalog.BodyPath),
         };
 
         _vignettePath = MochiBody3D.CreateVignette(MochiPalette.Black);
@@ -91,8 +91,8 @@ public sealed class MochiView : IMochiView
 
         _outlinePath = new Path
         {
-            Data = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z"),
-            StrokeThickness = 3.5,
+            Data = Geometry.Parse(MochiCatalog.BodyPath),
+            StrokeThickness = MochiCatalog.OutlineThickness,
             Fill = Brushes.Transparent,
         };
 
@@ -100,9 +100,9 @@ public sealed class MochiView : IMochiView
         // the outline.
         var bodyHost = new Grid
         {
-            Width = 100,
-            Height = 56,
-            Clip = Geometry.Parse("M22 54Q16 54 16 48L16 32C16 15 32 6 50 6C68 6 84 15 84 32L84 48Q84 54 78 54Z"),
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
+            Clip = Geometry.Parse(MochiCatalog.BodyPath),
         };
         // Children are added back to front. Later layers paint over the base body, and all of them
         // are clipped to the dome.
@@ -115,8 +115,8 @@ public sealed class MochiView : IMochiView
 
         _faceLayer = new Canvas
         {
-            Width = 100,
-            Height = 56,
+            Width = MochiCatalog.CanvasWidth,
+            Height = MochiCatalog.CanvasHeight,
             IsHitTestVisible = false,
             RenderTransformOrigin = new Point(0.5, 0.5),
             RenderTransform = new TransformGroup { Children = { _motionScale, _motionRotate, _motionTranslate } },
@@ -273,9 +273,9 @@ public sealed class MochiView : IMochiView
     {
         // The scale never drops below 0.1, so a zero or negative width still leaves a tiny
         // drawing. A width of 200 DIP gives a scale of 2.
-        double scale = Math.Max(0.1, regionWidthDip / 100.0);
-        _canvas.Width = 100 * scale;
-        _canvas.Height = 56 * scale;
+        double scale = Math.Max(0.1, regionWidthDip / MochiCatalog.CanvasWidth);
+        _canvas.Width = MochiCatalog.CanvasWidth * scale;
+        _canvas.Height = MochiCatalog.CanvasHeight * scale;
         var tg = new TransformGroup();
         tg.Children.Add(new ScaleTransform(scale, scale));
         _canvas.RenderTransform = tg;
