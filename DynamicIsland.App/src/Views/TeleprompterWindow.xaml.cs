@@ -104,7 +104,7 @@ public partial class TeleprompterWindow : Window
         // The 20000 check matches the TextBox MaxLength in the XAML. Change both together.
         if (TeleprompterScript.IsAtLimit(text))
         {
-            FooterStatus.Text = $"Naskah mencapai batas {20000:N0} karakter.";
+            FooterStatus.Text = $"Naskah mencapai batas {TeleprompterScript.MaxLength:N0} karakter.";
         }
     }
 
