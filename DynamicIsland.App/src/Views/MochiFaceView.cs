@@ -254,18 +254,18 @@ public sealed class MochiFaceView
         var now = Environment.TickCount64;
         // Elapsed time is clamped to 0–0.1 s so a stalled dispatcher or a long pause cannot make
         // motion jump; a 250 ms gap advances only 0.1 s.
-        var dtr = Math.Clamp((now - _lastFrame) / 1000.0, 0, 0.1);
+        var dt = Math.Clamp((now - _lastFrame) / 1000.0, 0, 0.1);
         _lastFrame = now;
-        _motion.Step(dtr, ComputeLook(), 0);
+        _motion.Step(dt, ComputeLook(), 0);
         var tiltTarget = _targetMood == MochiMood.Sleepy ? -2.0 : 0;
         // This eases toward the tilt target at a rate of 3 per second; at 33 ms a frame it covers
         // about 10% of the remaining gap.
-        _tilt += (tiltTarget - _tilt) * Math.Min(1, dtr * 3);
+        _tilt += (tiltTarget - _tilt) * Math.Min(1, dt * 3);
         if (_morph < 1)
         {
             // The morph advances at 10 per second, so a full mood change takes about 0.1 s,
             // roughly three 33 ms frames.
-            _morph = Math.Min(1, _morph + dtr * 10);
+            _morph = Math.Min(1, _morph + dt * 10);
             // The reported mood stays on the old mood until the morph reaches 1, then switches to
             // the target.
             _mood = _morph >= 1 ? _targetMood : _fromMood;
@@ -303,9 +303,9 @@ public sealed class MochiFaceView
         _headTranslate.Y += _motion.GesturePitch * 0.22;
         // Squash flattens the head and widens it by half as much. Squash 0.2 gives ScaleY 0.8 and
         // ScaleX 1.1.
-        var squash = 1 - _motion.Squash;
-        _headScale.ScaleY = squash;
-        _headScale.ScaleX = 1 + (1 - squash) * 0.5;
+        var heightScale = 1 - _motion.Squash;
+        _headScale.ScaleY = heightScale;
+        _headScale.ScaleX = 1 + (1 - heightScale) * 0.5;
         // Rim opacity runs from 0.14 at level 0 to 0.56 at level 1. Above 0 it pulses between 85%
         // and 100% with a 2.8 s period.
         _rimPath.Opacity = (0.14 + _rimLevel * 0.42) * (_rimLevel > 0 ? 0.85 + 0.15 * Math.Sin(_motion.Time * Math.PI * 5 / 7) : 1);
