@@ -98,7 +98,7 @@ public sealed class MochiView : IMochiView
 
         // Clip the lit body to its rounded-dome shape so the 3-D shading never spills outside
         // the outline.
-        var bodyHost = new Grid
+        var clippedBody = new Grid
         {
             Width = MochiCatalog.CanvasWidth,
             Height = MochiCatalog.CanvasHeight,
@@ -106,12 +106,12 @@ public sealed class MochiView : IMochiView
         };
         // Children are added back to front. Later layers paint over the base body, and all of them
         // are clipped to the dome.
-        bodyHost.Children.Add(_bodyPath);
-        bodyHost.Children.Add(_shadePath);
-        bodyHost.Children.Add(MochiBody3D.CreateHighlight());
-        bodyHost.Children.Add(MochiBody3D.CreateGlint());
-        bodyHost.Children.Add(_vignettePath);
-        bodyHost.Children.Add(_rimPath);
+        clippedBody.Children.Add(_bodyPath);
+        clippedBody.Children.Add(_shadePath);
+        clippedBody.Children.Add(MochiBody3D.CreateHighlight());
+        clippedBody.Children.Add(MochiBody3D.CreateGlint());
+        clippedBody.Children.Add(_vignettePath);
+        clippedBody.Children.Add(_rimPath);
 
         _faceLayer = new Canvas
         {
@@ -124,7 +124,7 @@ public sealed class MochiView : IMochiView
 
         // The outline sits above the clipped body, and the face sits above both. The face layer is
         // not clipped.
-        _bodyHost.Children.Add(bodyHost);
+        _bodyHost.Children.Add(clippedBody);
         _bodyHost.Children.Add(_outlinePath);
         _bodyHost.Children.Add(_faceLayer);
         _canvas.Children.Add(_bodyHost);
@@ -303,10 +303,10 @@ public sealed class MochiView : IMochiView
 
     private void ApplyPalette()
     {
-        MochiColors c = MochiColors.For(_palette);
-        _bodyPath.Fill = MochiBody3D.BodyBrush(_palette, c);
-        _shadePath.Fill = Brush(c.Shade);
-        _outlinePath.Stroke = Brush(c.Outline);
+        MochiColors colors = MochiColors.For(_palette);
+        _bodyPath.Fill = MochiBody3D.BodyBrush(_palette, colors);
+        _shadePath.Fill = Brush(colors.Shade);
+        _outlinePath.Stroke = Brush(colors.Outline);
         // Fill and stroke are copied from freshly built paths, so the existing elements keep their
         // place in the tree.
         _vignettePath.Fill = MochiBody3D.CreateVignette(_palette).Fill;
@@ -335,11 +335,11 @@ public sealed class MochiView : IMochiView
         // Blink: while blinking the sleeping face's closed lids are drawn instead.
         if (_blinking) spec = MochiCatalog.For(MochiMood.Sleepy);
 
-        MochiColors c = MochiColors.For(_palette);
-        var face = Brush(c.Eyes);
-        DrawEye(spec.Left, face, c);
-        DrawEye(spec.Right, face, c);
-        if (spec.Mouth != null) DrawMouth(spec.Mouth, spec.MouthThickness, face);
+        MochiColors colors = MochiColors.For(_palette);
+        var brush = Brush(colors.Eyes);
+        DrawEye(spec.Left, brush, colors);
+        DrawEye(spec.Right, brush, colors);
+        if (spec.Mouth != null) DrawMouth(spec.Mouth, spec.MouthThickness, brush);
     }
 
     private void DrawEye(MochiEye eye, SolidColorBrush brush, MochiColors colors)
@@ -352,10 +352,10 @@ public sealed class MochiView : IMochiView
                     // must hold at least one point. Size is the radius.
                     double[] p = eye.Segments[0][0];
                     // Size 2.5 gives a 5×5 dot centred on p.
-                    var d = new Ellipse { Width = eye.Size * 2, Height = eye.Size * 2, Fill = brush };
-                    Canvas.SetLeft(d, p[0] - eye.Size);
-                    Canvas.SetTop(d, p[1] - eye.Size);
-                    _faceLayer.Children.Add(d);
+                    var dot = new Ellipse { Width = eye.Size * 2, Height = eye.Size * 2, Fill = brush };
+                    Canvas.SetLeft(dot, p[0] - eye.Size);
+                    Canvas.SetTop(dot, p[1] - eye.Size);
+                    _faceLayer.Children.Add(dot);
                     break;
                 }
             case EyeShape.Heart:
@@ -586,9 +586,9 @@ public sealed class MochiView : IMochiView
                 break;
             case MochiMotion.Pulse:
                 {
-                    double nod = 1.0 + Math.Sin(t * 7.9) * 0.07;
-                    _motionScale.ScaleX = nod;
-                    _motionScale.ScaleY = nod;
+                    double scale = 1.0 + Math.Sin(t * 7.9) * 0.07;
+                    _motionScale.ScaleX = scale;
+                    _motionScale.ScaleY = scale;
                     break;
                 }
             case MochiMotion.Sway:
