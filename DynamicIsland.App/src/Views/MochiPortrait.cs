@@ -16,19 +16,18 @@ public static class MochiPortrait
     {
         // The 56/100 height ratio matches the 100x56 canvas, so a Uniform stretch fills the box
         // without letterboxing; width 70 gives a height of 39.2.
-        var stage = new Viewbox { Child = Build(mood, palette).Root, Width = width, Height = width * MochiCatalog.AspectRatio, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        return stage;
+        return new Viewbox { Child = Build(mood, palette).Root, Width = width, Height = width * MochiCatalog.AspectRatio, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
     }
 
     /// <summary>Yaşayan+bakan sürüm: bakış '<see cref="MochiPortraitView.Look"/>' ile göz/ağız katmanını kaydırır; gövde sabittir.</summary>
     public static MochiPortraitView CreateLive(MochiMood mood = default, MochiPalette palette = default, double width = 70)
     {
-        var b = Build(mood, palette);
-        var stage = new Viewbox { Child = b.Root, Width = width, Height = width * MochiCatalog.AspectRatio, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
+        var parts = Build(mood, palette);
+        var stage = new Viewbox { Child = parts.Root, Width = width, Height = width * MochiCatalog.AspectRatio, Stretch = Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         var live = new MochiPortraitView(stage);
         // Only the eye-and-mouth canvas gets the shared transform, so Look moves the face while
         // the body paths added to root stay in place.
-        b.Eyes.RenderTransform = live.Shift;  // yüz bakışla birlikte kayar; gövde sabit
+        parts.Eyes.RenderTransform = live.Shift;  // yüz bakışla birlikte kayar; gövde sabit
         return live;
     }
 
@@ -69,16 +68,16 @@ public static class MochiPortrait
             case EyeShape.Circle:
                 // Dot and heart eyes use only the first point of the first segment as a centre;
                 // any other points are ignored.
-                var d = eye.Segments[0][0];
+                var dotCenter = eye.Segments[0][0];
                 // Size is the radius here: Size 3 gives a 6x6 ellipse, offset by 3 so it centres
                 // on the point.
                 var dot = new Ellipse { Width = eye.Size * 2, Height = eye.Size * 2, Fill = brush };
-                Canvas.SetLeft(dot, d[0] - eye.Size); Canvas.SetTop(dot, d[1] - eye.Size);
+                Canvas.SetLeft(dot, dotCenter[0] - eye.Size); Canvas.SetTop(dot, dotCenter[1] - eye.Size);
                 canvas.Children.Add(dot);
                 break;
             case EyeShape.Heart:
-                var h = eye.Segments[0][0];
-                canvas.Children.Add(CreateHeart(h[0], h[1], eye.Size, Brush(colors.Heart)));
+                var heartCenter = eye.Segments[0][0];
+                canvas.Children.Add(CreateHeart(heartCenter[0], heartCenter[1], eye.Size, Brush(colors.Heart)));
                 break;
             default:
                 foreach (var seg in eye.Segments)
@@ -150,9 +149,9 @@ public static class MochiPortrait
     {
         // An unknown hex string makes ColorConverter throw, and freezing the brush makes it
         // read-only.
-        var b = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
-        b.Freeze();
-        return b;
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+        brush.Freeze();
+        return brush;
     }
 }
 
