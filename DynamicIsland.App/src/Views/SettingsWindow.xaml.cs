@@ -930,28 +930,28 @@ public partial class SettingsWindow : Window
         var target = PresentationSource.FromVisual(this)?.CompositionTarget;
         // M11 is the horizontal device scale. At 150 % it is 1.5, so a working area 1080 pixels
         // tall becomes 720 device-independent units.
-        var dpi = target is null ? 1.0 : target.TransformToDevice.M11;
-        if (dpi <= 0) dpi = 1.0;
+        var scale = target is null ? 1.0 : target.TransformToDevice.M11;
+        if (scale <= 0) scale = 1.0;
 
         // Device-independent copies of the work area's edges.
-        var workTop = screen.WorkingArea.Top / dpi;
-        var workHeight = screen.WorkingArea.Height / dpi;
-        var workLeft = screen.WorkingArea.Left / dpi;
-        var workWidth = screen.WorkingArea.Width / dpi;
+        var workTop = screen.WorkingArea.Top / scale;
+        var workHeight = screen.WorkingArea.Height / scale;
+        var workLeft = screen.WorkingArea.Left / scale;
+        var workWidth = screen.WorkingArea.Width / scale;
 
         // 24 top + 56 dock line are the island's own territory; 48 clears the bottom.
         // On a screen too short for that, only the bottom clearance is kept and the window starts
         // at the top of the work area.
         const double topClearance = 24 + 56;
-        const double chrome = 48;
+        const double bottomClearance = 48;
         // Example for a work area 720 units tall: cap = 720 − 48 − 56 = 616. For a work area 300
         // units tall, 196 is below 240, so the cap becomes 300 − 48 = 252. MaxHeight is never
         // below 240.
-        var capHeight = workHeight - chrome - 56;
+        var capHeight = workHeight - bottomClearance - 56;
         var clearance = topClearance;
         if (capHeight < 240)
         {
-            capHeight = workHeight - chrome;
+            capHeight = workHeight - bottomClearance;
             clearance = 0;
         }
         MaxHeight = Math.Max(240, capHeight);
