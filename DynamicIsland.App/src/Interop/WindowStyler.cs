@@ -6,7 +6,7 @@ internal static class WindowStyler
     /// The mask combines WS_EX_NOACTIVATE, WS_EX_TOPMOST and WS_EX_TOOLWINDOW, so the overlay takes
     /// no focus, stays above other windows and has no taskbar button.
     /// </summary>
-    private static readonly int ExtendedStyleMask = 0x08000000 | 0x00000008 | 0x00000080;
+    private static readonly int ExtendedStyleMask = NativeMethods.WS_EX_NOACTIVATE | 0x00000008 | NativeMethods.WS_EX_TOOLWINDOW;
 
     private const uint SwpShowWindow = 0x0040;
 
@@ -68,7 +68,7 @@ internal static class WindowStyler
                 sizeof(int));
             // Only the backdrop call decides the result; failures of the dark-mode or corner calls
             // are ignored.
-            return result == 0;
+            return result == NativeMethods.S_OK;
         }
         catch (DllNotFoundException)
         {
@@ -87,9 +87,9 @@ internal static class WindowStyler
             return;
         }
 
-        var ex = NativeMethods.GetWindowLongSafe(hwnd, NativeMethods.GWL_EXSTYLE);
+        var exStyle = NativeMethods.GetWindowLongSafe(hwnd, NativeMethods.GWL_EXSTYLE);
         // Clearing the bit with AND NOT leaves every other extended style unchanged.
-        var next = enabled ? ex | NativeMethods.WS_EX_NOACTIVATE : ex & ~NativeMethods.WS_EX_NOACTIVATE;
+        var next = enabled ? exStyle | NativeMethods.WS_EX_NOACTIVATE : exStyle & ~NativeMethods.WS_EX_NOACTIVATE;
         NativeMethods.SetWindowLongSafe(hwnd, NativeMethods.GWL_EXSTYLE, next);
     }
 
@@ -100,9 +100,9 @@ internal static class WindowStyler
             return;
         }
 
-        var ex = NativeMethods.GetWindowLongSafe(hwnd, NativeMethods.GWL_EXSTYLE);
+        var exStyle = NativeMethods.GetWindowLongSafe(hwnd, NativeMethods.GWL_EXSTYLE);
         // WS_EX_TRANSPARENT lets mouse input fall through to the windows underneath.
-        var next = enabled ? ex | NativeMethods.WS_EX_TRANSPARENT : ex & ~NativeMethods.WS_EX_TRANSPARENT;
+        var next = enabled ? exStyle | NativeMethods.WS_EX_TRANSPARENT : exStyle & ~NativeMethods.WS_EX_TRANSPARENT;
         NativeMethods.SetWindowLongSafe(hwnd, NativeMethods.GWL_EXSTYLE, next);
     }
 
