@@ -207,9 +207,9 @@ public sealed class FullscreenWatcher : IDisposable
             var next = NativeMethods.GetWindow(candidate, NativeMethods.GW_HWNDNEXT);
 
             if (TryEvaluate(candidate, foreground, info, ref notificationFullscreen,
-                    out var window))
+                    out var scan))
             {
-                switch (window)
+                switch (scan)
                 {
                     case FullscreenScan.Fullscreen:
                         _covered = IntPtr.Zero;
