@@ -283,7 +283,7 @@ public sealed class AgentExecutor
                 _ => 0xB3,
             };
             NativeMethods.keybd_event(virtualKey, 0, 0, UIntPtr.Zero);
-            NativeMethods.keybd_event(virtualKey, 0, 2, UIntPtr.Zero);
+            NativeMethods.keybd_event(virtualKey, 0, NativeMethods.KEYEVENTF_KEYUP, UIntPtr.Zero);
             return AgentActionOutcome.Success("tombol media global dikirim; belum ada pemutar yang terdaftar di sistem");
         }
 

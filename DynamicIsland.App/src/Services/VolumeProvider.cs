@@ -142,7 +142,7 @@ public sealed class VolumeProvider : IDisposable
             var iid = CoreAudio.IID_IMMDeviceEnumerator;
             var hr = CoreAudio.CoCreateInstance(
                 ref clsid, nint.Zero, CoreAudio.CLSCTX_ALL, ref iid, out var punk);
-            if (hr != 0 || punk == nint.Zero)
+            if (hr != NativeMethods.S_OK || punk == nint.Zero)
                 return false;
 
             // The runtime wrapper takes its own reference, so the raw one from CoCreateInstance is
@@ -150,12 +150,12 @@ public sealed class VolumeProvider : IDisposable
             _enumerator = (IMMDeviceEnumerator)Marshal.GetObjectForIUnknown(punk);
             Marshal.Release(punk);
 
-            if (_enumerator.GetDefaultAudioEndpoint(CoreAudio.eRender, CoreAudio.eConsole, out var device) != 0)
+            if (_enumerator.GetDefaultAudioEndpoint(CoreAudio.eRender, CoreAudio.eConsole, out var device) != NativeMethods.S_OK)
                 return false;
             _device = device;
 
             var volumeIid = CoreAudio.IID_IAudioEndpointVolume;
-            if (device.Activate(ref volumeIid, CoreAudio.CLSCTX_ALL, nint.Zero, out var intf) != 0 || intf == nint.Zero)
+            if (device.Activate(ref volumeIid, CoreAudio.CLSCTX_ALL, nint.Zero, out var intf) != NativeMethods.S_OK || intf == nint.Zero)
                 return false;
 
             _endpoint = (IAudioEndpointVolume)Marshal.GetObjectForIUnknown(intf);
@@ -186,9 +186,9 @@ public sealed class VolumeProvider : IDisposable
 
         try
         {
-            if (_endpoint.GetMasterVolumeLevelScalar(out var scalar) != 0)
+            if (_endpoint.GetMasterVolumeLevelScalar(out var scalar) != NativeMethods.S_OK)
                 return;
-            if (_endpoint.GetMute(out var muted) != 0)
+            if (_endpoint.GetMute(out var muted) != NativeMethods.S_OK)
                 return;
 
             // Clamped before scaling: for example 0.456 becomes 45.6, which rounds to 46.
@@ -249,12 +249,12 @@ public sealed class VolumeProvider : IDisposable
             if (_endpoint is null)
                 return;
             var context = Guid.Empty;
-            if (_endpoint.GetMute(out var muted) != 0)
+            if (_endpoint.GetMute(out var muted) != NativeMethods.S_OK)
                 return;
             // Reads the device's mute state at run time rather than using Current, so a stale
             // snapshot cannot invert the toggle.
             var next = !muted;
-            if (_endpoint.SetMute(next, ref context) != 0)
+            if (_endpoint.SetMute(next, ref context) != NativeMethods.S_OK)
                 return;
             lock (_stateGate)
             {
