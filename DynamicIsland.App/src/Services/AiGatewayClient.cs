@@ -106,8 +106,8 @@ public sealed class AiGatewayClient : IDisposable
         {
             model = Model,
             stream = true,
-            max_tokens = 1200,
-            temperature = 0.2,
+            max_tokens = AgentPrompt.MaxOutputTokens,
+            temperature = AgentPrompt.Temperature,
             messages = messages.Select(m => new { role = m.Role, content = m.Content })
         };
 
@@ -140,9 +140,9 @@ public sealed class AiGatewayClient : IDisposable
             if (!response.IsSuccessStatusCode)
             {
                 // The error body is read only to pull out the gateway's own message.
-                string body2 = await SafeReadAsync(response, cancellationToken).ConfigureAwait(false);
+                string errorBody = await SafeReadAsync(response, cancellationToken).ConfigureAwait(false);
                 return new RequestOutcome(
-                    ChatAiResult.Failure(DescribeHttpError(response.StatusCode, body2)),
+                    ChatAiResult.Failure(DescribeHttpError(response.StatusCode, errorBody)),
                     response.StatusCode);
             }
 
