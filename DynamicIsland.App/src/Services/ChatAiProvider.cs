@@ -21,7 +21,7 @@ public sealed class ChatAiProvider : IDisposable
     /// reply.
     /// </summary>
     private readonly IEventBus _bus;
-    private readonly ChatAiConversation _conversation = new(10);
+    private readonly ChatAiConversation _conversation = new(ChatAiConversation.DefaultCapacity);
     private readonly object _gate = new();
     /// <summary>
     /// Admits one request at a time across SendAsync and both agent paths. It is taken with a zero
