@@ -241,8 +241,8 @@ public sealed class MediaSessionProvider : IDisposable
         {
             // A session list change can also change which session is current, even without
             // CurrentSessionChanged firing.
-            var free = sender.GetCurrentSession();
-            if (!IsSameSession(free, _session)) AttachSession(free);
+            var current = sender.GetCurrentSession();
+            if (!IsSameSession(current, _session)) AttachSession(current);
         }
         catch (Exception ex) when (ex is COMException or InvalidOperationException)
         {
