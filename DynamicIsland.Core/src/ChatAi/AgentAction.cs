@@ -173,8 +173,8 @@ public readonly record struct AgentAction(
 
         // "app", "target" and "query" are tried in that order. The first one that is not blank
         // becomes Target, so an empty "app" does not hide a real "target".
-        string app = FirstNonEmpty(ReadString(element, "app"), ReadString(element, "target"), ReadString(element, "query"));
-        app = Trim(app, MaxTargetLength);
+        string target = FirstNonEmpty(ReadString(element, "app"), ReadString(element, "target"), ReadString(element, "query"));
+        target = Trim(target, MaxTargetLength);
         string command = ReadString(element, "command").Trim().ToLowerInvariant();
         string text = Trim(ReadString(element, "text"), MaxCopyLength);
         string path = Trim(ReadString(element, "path"), MaxUrlLength);
@@ -237,25 +237,25 @@ public readonly record struct AgentAction(
             return new AgentAction(kind, Command: command, Url: raw);
         }
 
-        if (kind == AgentActionKind.OpenApp && app.Length == 0)
+        if (kind == AgentActionKind.OpenApp && target.Length == 0)
         {
             return default;
         }
 
         // A song request needs something to search for, either a name in Target or free text.
-        if (kind == AgentActionKind.PlayMusic && app.Length == 0 && text.Length == 0)
+        if (kind == AgentActionKind.PlayMusic && target.Length == 0 && text.Length == 0)
         {
             return default;
         }
 
-        if (kind == AgentActionKind.FindApps && app.Length == 0)
+        if (kind == AgentActionKind.FindApps && target.Length == 0)
         {
             return default;
         }
 
         // A folder can come from "path" or fall back to the app/target/query text, and Describe
         // and ConfirmationPrompt show Path first, then Target.
-        if (kind == AgentActionKind.OpenFolder && path.Length == 0 && app.Length == 0)
+        if (kind == AgentActionKind.OpenFolder && path.Length == 0 && target.Length == 0)
         {
             return default;
         }
@@ -273,7 +273,7 @@ public readonly record struct AgentAction(
         return new AgentAction(
             kind,
             Command: command,
-            Target: app,
+            Target: target,
             Text: text,
             Url: string.Empty,
             Path: path,
