@@ -63,15 +63,15 @@ public static class AgentConsent
     /// <summary>Exact folder: trimmed, trailing-slash-trimmed, case-folded normalized path.</summary>
     public static string? FolderScope(string? path)
     {
-        var normal = AgentAction.ResolveFolderPath(path);
-        if (normal.Length == 0) return null;
-        var backslash = normal.Replace('/', '\\');
+        var resolved = AgentAction.ResolveFolderPath(path);
+        if (resolved.Length == 0) return null;
+        var folder = resolved.Replace('/', '\\');
         // A drive root like "c:\" keeps its slash; anything else loses trailing slashes so
         // "c:\docs\" and "c:\docs" match.
-        if (backslash.Length != 3 || backslash[1] != ':')
-            backslash = backslash.TrimEnd('\\');
+        if (folder.Length != 3 || folder[1] != ':')
+            folder = folder.TrimEnd('\\');
         // Lower-cased so paths that differ only in case map to one stored entry.
-        return backslash.Length == 0 ? null : FolderPrefix + backslash.ToLowerInvariant();
+        return folder.Length == 0 ? null : FolderPrefix + folder.ToLowerInvariant();
     }
 
     /// <summary>The drawer/status wording for one action's grant.</summary>
