@@ -27,7 +27,7 @@ public sealed class AgentPermissionSet
 
     /// <summary>Semua izin aktif, terbaru di depan.</summary>
     public IReadOnlyList<AgentPermission> All =>
-        _byScope.Values.OrderByDescending(p => p.GrantedAt).ToList();
+        _byScope.Values.OrderByDescending(permission => permission.GrantedAt).ToList();
 
     public int Count => _byScope.Count;
 

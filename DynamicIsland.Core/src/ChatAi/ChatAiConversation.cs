@@ -152,7 +152,7 @@ public sealed class ChatAiConversation
     /// streaming atau kosong.
     /// </summary>
     public IReadOnlyList<ChatAiMessage> ForRequest() =>
-        _messages.Where(m => !m.IsStreaming && m.HasContent).ToList();
+        _messages.Where(message => !message.IsStreaming && message.HasContent).ToList();
 
     public void Clear() => _messages.Clear();
 

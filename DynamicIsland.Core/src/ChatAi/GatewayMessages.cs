@@ -71,13 +71,13 @@ public static class GatewayMessages
     public static List<Message> FromHistory(IReadOnlyList<ChatAiMessage> history)
     {
         var result = new List<Message>(history.Count);
-        foreach (var m in history)
+        foreach (var message in history)
         {
-            if (m.Role == ChatAiRole.System || !m.HasContent) continue;
+            if (message.Role == ChatAiRole.System || !message.HasContent) continue;
             // Every role other than Assistant is sent as "user", since System messages were
             // already skipped above.
-            var role = m.Role == ChatAiRole.Assistant ? "assistant" : "user";
-            result.Add(new Message(role, m.Text));
+            var role = message.Role == ChatAiRole.Assistant ? "assistant" : "user";
+            result.Add(new Message(role, message.Text));
         }
         return result;
     }
