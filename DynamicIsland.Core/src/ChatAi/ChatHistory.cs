@@ -125,7 +125,7 @@ public sealed record ChatHistoryFile(
 
         // Entri dengan id yang sama (tanpa membedakan huruf besar-kecil)
         // disatukan; yang dipertahankan adalah versi terbaru.
-        var order = items
+        var newestFirst = items
             .Where(item => item is not null && !string.IsNullOrWhiteSpace(item.Id))
             .GroupBy(item => item.Id, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.OrderByDescending(item => item.UpdatedAt).First())
@@ -133,7 +133,7 @@ public sealed record ChatHistoryFile(
 
         // After deduplication the list is newest-first, so taking fifty drops the oldest
         // conversations; ids that are blank or null are skipped before grouping.
-        return order.Take(MaxConversations).ToList();
+        return newestFirst.Take(MaxConversations).ToList();
     }
 
     private static IReadOnlyList<ChatHistoryItem> Sanitize(IReadOnlyList<ChatHistoryItem> items)
