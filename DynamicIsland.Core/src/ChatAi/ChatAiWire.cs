@@ -85,7 +85,7 @@ public static class ChatAiWire
             string text = ReadString(root, "text");
             if (text.Length == 0)
             {
-                text = ReadString(root, DeltaEvent);
+                text = ReadString(root, "delta");
             }
 
             // Only a JSON true counts; a missing flag, the string "true" or 1 all read as not
@@ -126,7 +126,7 @@ public static class ChatAiWire
             reason = ReadString(root, "reason");
             if (reply.Length == 0)
             {
-                reply = ReadString(root, ErrorEvent);
+                reply = ReadString(root, "error");
             }
 
             return reply.Length > 0;
@@ -153,7 +153,7 @@ public static class ChatAiWire
                 return string.Empty;
             }
 
-            string message = ReadString(root, ErrorEvent);
+            string message = ReadString(root, "error");
             return message.Length > 0 ? message : ReadString(root, "detail");
         }
         catch (JsonException)
