@@ -54,8 +54,8 @@ namespace DynamicIsland.Core.ChatAi
         public static AgentAskResult Success(string text) => new(true, text, string.Empty, false);
 
         /// <summary>
-        /// Failure leaves Rejected false, so the caller shows its generic error reply rather than
-        /// this text.
+        /// Failure leaves Rejected false, so the caller shows this text through its generic error
+        /// reply, which falls back to stock wording when the text is empty.
         /// </summary>
         public static AgentAskResult Failure(string error) => new(false, string.Empty, error, false);
 

@@ -79,7 +79,7 @@ public static class TtsText
         while (i < text.Length)
         {
             // Everything from the match up to the next whitespace becomes one '.'. Any word
-            // starting with "http" matches, ignoring case.
+            // starting with "http" or "www." matches, ignoring case.
             if (LooksLikeUrlStart(text, i))
             {
                 while (i < text.Length && !char.IsWhiteSpace(text[i]))
