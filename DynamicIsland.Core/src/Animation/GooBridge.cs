@@ -35,25 +35,25 @@ public static class GooBridge
         double pillWidth,
         double tearProgress)
     {
-        var p = Math.Clamp(tearProgress, 0, 1);
+        var progress = Math.Clamp(tearProgress, 0, 1);
         var gap = pillTop - residueBottom;
-        if (p >= 1 || gap <= 0)
+        if (progress >= 1 || gap <= 0)
         {
             return [];
         }
 
         var topWidth = residueWidth * 0.5;
-        var bottomWidth = pillWidth * 0.4 * (1 - p);
-        if (p < SnapAt)
+        var bottomWidth = pillWidth * 0.4 * (1 - progress);
+        if (progress < SnapAt)
         {
             // The waist narrows to nothing exactly at the snap.
-            var waist = Math.Min(topWidth, bottomWidth) * 0.6 * (1 - p / SnapAt);
+            var waist = Math.Min(topWidth, bottomWidth) * 0.6 * (1 - progress / SnapAt);
             return [Band(residueCenterX, residueBottom, topWidth, pillCenterX, pillTop, bottomWidth, waist)];
         }
 
         // After the snap each stub recoils toward its own end, shortening to nothing at progress 1.
         // Stubs taper straight to a point, so they get no waist.
-        var reach = 0.5 * (1 - p) / (1 - SnapAt);
+        var reach = 0.5 * (1 - progress) / (1 - SnapAt);
         var outlines = new List<IReadOnlyList<GooPoint>>(2);
         if (residueHeight > 0.5)
         {
