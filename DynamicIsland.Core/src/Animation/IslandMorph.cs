@@ -236,11 +236,11 @@ public sealed class IslandMorph
     /// Keeps sizes at least 1 and bounds radius by height and flare by a quarter of width. Example:
     /// width 150 allows flare up to 37.5.
     /// </summary>
-    private static IslandGeometry Normalize(IslandGeometry g) => g with
+    private static IslandGeometry Normalize(IslandGeometry geometry) => geometry with
     {
-        Width = Math.Max(1, g.Width),
-        Height = Math.Max(1, g.Height),
-        CornerRadius = Math.Clamp(g.CornerRadius, 0, Math.Max(1, g.Height)),
-        Flare = Math.Clamp(g.Flare, 0, Math.Max(1, g.Width) / 4),
+        Width = Math.Max(1, geometry.Width),
+        Height = Math.Max(1, geometry.Height),
+        CornerRadius = Math.Clamp(geometry.CornerRadius, 0, Math.Max(1, geometry.Height)),
+        Flare = Math.Clamp(geometry.Flare, 0, Math.Max(1, geometry.Width) / 4),
     };
 }
