@@ -14,7 +14,7 @@ public readonly record struct IslandGeometry(
     double RobotScale,
     double SurfaceOpacity)
 {
-    public static IslandGeometry Idle => new(150, 30, 14, 10, 0, 0, 1, 1);
+    public static IslandGeometry Idle => new(150, NotchShape.CompactHeight, NotchShape.CompactRadius, NotchShape.CompactFlare, 0, 0, 1, 1);
     public static IslandGeometry Clock => Idle with { CompactOpacity = 1 };
     public static IslandGeometry Alert => new(310, 60, 19, 13, 1, 0, 1, 1);
     public static IslandGeometry MediaCompact => new(348, 66, 20.3, 14.2, 1, 0, 0, 1);
@@ -38,5 +38,5 @@ public readonly record struct IslandGeometry(
     public static IslandGeometry Hidden => Idle with { CompactOpacity = 0, ExpandedOpacity = 0, RobotScale = 0, SurfaceOpacity = 0 };
 
     private static IslandGeometry Page(double width, double height) =>
-        new(width, height, 32, 22, 1, 1, 1, 1);
+        new(width, height, NotchShape.ExpandedRadius, NotchShape.ExpandedFlare, 1, 1, 1, 1);
 }
