@@ -103,9 +103,9 @@ public readonly record struct SpringOptions(double Stiffness, double Damping)
     public static SpringOptions Close => new(Stiffness: 195, Damping: 27.93);
     public static SpringOptions Smooth => new(Stiffness: 438.6, Damping: 41.89);
     public static SpringOptions Snap => new(Stiffness: 815.7, Damping: 57.12);
-    /// <summary>Settings nav-row travel/color/thumb.</summary>
+    /// <summary>The page row's morph between dots and icons.</summary>
     public static SpringOptions NavRow => new(Stiffness: 320, Damping: 26);
-    /// <summary>Horizontal swap between Settings header and body pages.</summary>
+    /// <summary>The body's size change when moving from one expanded page to another.</summary>
     public static SpringOptions PageSwap => new(Stiffness: 200, Damping: 29);
 
     /// <summary>Clamp stiffness and damping to a sane range.</summary>
