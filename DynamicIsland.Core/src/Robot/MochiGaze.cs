@@ -6,7 +6,7 @@ namespace DynamicIsland.Core.Robot;
 
 /// <summary>
 /// Where Mochi is looking, as a normalized pair of axes: each is −1…1, where zero is dead
-/// ahead, +1 is as far as Mochi can look up or to the right, and −1 is the same down or to the left.
+/// ahead, +1 is as far as Mochi can look down or to the right, and −1 is the same up or to the left.
 /// </summary>
 /// <remarks>
 /// A gaze value is carried by both events and UI hosts optimistically, so a bad one — non-finite,
