@@ -104,7 +104,7 @@ public static class MochiCatalog
     private static MochiEye Dot(double radius, double cx, double cy)
         => new(EyeShape.Circle, new[] { One(cx, cy) }, radius);
 
-    /// A heart eye; <paramref name="cx"/>/<paramref name="cy"/> is its top point.
+    /// A heart eye; <paramref name="cx"/>/<paramref name="cy"/> is its centre.
     private static MochiEye Heart(double cx, double cy)
         => new(EyeShape.Heart, new[] { One(cx, cy) }, 1);
 

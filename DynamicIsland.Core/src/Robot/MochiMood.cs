@@ -18,7 +18,7 @@ public enum EyeShape
     /// A dot of <see cref="MochiEye.Size"/> radius around one anchor point.
     Circle,
 
-    /// A heart hanging from one anchor point.
+    /// A heart centred on one anchor point.
     Heart,
 }
 
