@@ -105,10 +105,10 @@ public static class MochiMorph
         if (from.Count == 1 && from[0].Count == 1 &&
             to.Count == 1 && to[0].Count == 1)
         {
-            var a = from[0][0]; var b = to[0][0];
+            var fromPoint = from[0][0]; var toPoint = to[0][0];
             return new[]
             {
-                new[] { new[] { Lerp(a[0], b[0], t), Lerp(a[1], b[1], t) } }
+                new[] { new[] { Lerp(fromPoint[0], toPoint[0], t), Lerp(fromPoint[1], toPoint[1], t) } }
             };
         }
 
@@ -147,18 +147,18 @@ public static class MochiMorph
         {
             // Shorter point lists repeat their last point, so a 2-point segment blending into a
             // 4-point one folds its tail onto its end.
-            var a = from[Math.Min(i, from.Count - 1)];
-            var b = to[Math.Min(i, to.Count - 1)];
-            int width = Math.Max(a.Length, b.Length);
+            var fromPoint = from[Math.Min(i, from.Count - 1)];
+            var toPoint = to[Math.Min(i, to.Count - 1)];
+            int width = Math.Max(fromPoint.Length, toPoint.Length);
             double[] point = new double[width];
 
             for (int axis = 0; axis < width; axis++)
             {
                 // Missing axes repeat the point's last coordinate; an empty point array would
                 // throw here.
-                double av = axis < a.Length ? a[axis] : a[^1];
-                double bv = axis < b.Length ? b[axis] : b[^1];
-                point[axis] = Lerp(av, bv, t);
+                double fromValue = axis < fromPoint.Length ? fromPoint[axis] : fromPoint[^1];
+                double toValue = axis < toPoint.Length ? toPoint[axis] : toPoint[^1];
+                point[axis] = Lerp(fromValue, toValue, t);
             }
 
             result[i] = point;
@@ -174,7 +174,7 @@ public static class MochiMorph
         // result.
         if (segment.Count == 0) return segment;
         double cx = 0, cy = 0;
-        foreach (var p in segment) { cx += p[0]; cy += p[1]; }
+        foreach (var point in segment) { cx += point[0]; cy += point[1]; }
         cx /= segment.Count; cy /= segment.Count;
 
         var result = new double[segment.Count][];
