@@ -24,7 +24,7 @@ public static class IslandGeometryFor
         return IslandGeometry.Clock with { RobotScale = robotEnabled ? 1 : 0 };
     }
 
-    public static IslandGeometry ScaledForShape(IslandGeometry geometry, IslandShape shape, double widthScale, double densityWidthScale)
+    public static IslandGeometry ScaledForShape(IslandGeometry geometry, IslandShape shape, double sizeScale, double densityWidthScale)
     {
         // Expanded geometry is returned unscaled.
         if (shape == IslandShape.Expanded)
@@ -32,10 +32,10 @@ public static class IslandGeometryFor
             return geometry;
         }
 
-        // Density only widens; height follows widthScale alone. NaN, infinite or non-positive
+        // Density only widens; height follows sizeScale alone. NaN, infinite or non-positive
         // scales count as 1, e.g. 1.2 and 0.9 give width 1.08 and height 1.2.
-        var widthFactor = Sanitize(widthScale) * Sanitize(densityWidthScale);
-        var heightFactor = Sanitize(widthScale);
+        var widthFactor = Sanitize(sizeScale) * Sanitize(densityWidthScale);
+        var heightFactor = Sanitize(sizeScale);
         if (Math.Abs(widthFactor - 1) < 0.0001 && Math.Abs(heightFactor - 1) < 0.0001)
         {
             return geometry;
