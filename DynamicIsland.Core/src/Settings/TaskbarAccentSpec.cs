@@ -10,7 +10,7 @@ public readonly record struct TaskbarAccentSpec(
     int GradientColor)
 {
     /// <summary>
-    /// All zeros: IsEnabled is false, and this is the result for Stock or any other unlisted mode.
+    /// All zeros: IsEnabled is false, and this is the result for Default or any other unlisted mode.
     /// </summary>
     public static TaskbarAccentSpec Disabled => new(0, 0, 0);
 
