@@ -88,8 +88,8 @@ public sealed class ClipboardHistory
         {
             // Ordinal, case-sensitive match: texts differing only in case or culture are kept as
             // separate entries.
-            int existing = _entries.FindIndex(e =>
-                !e.IsImage && string.Equals(e.Text, entry.Text, StringComparison.Ordinal));
+            int existing = _entries.FindIndex(stored =>
+                !stored.IsImage && string.Equals(stored.Text, entry.Text, StringComparison.Ordinal));
             if (existing >= 0)
             {
                 // Only a re-copy of the current top entry within 500 ms is dropped; an older

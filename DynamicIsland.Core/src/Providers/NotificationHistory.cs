@@ -53,10 +53,10 @@ public sealed class NotificationHistory
         // Duplicates use exact ordinal matching on App, Title and Detail and ignore ReceivedAt, so
         // a repeat moves to the front with its new time. At most one earlier match exists because
         // each Add removes it.
-        int duplicate = _entries.FindIndex(e =>
-            string.Equals(e.App, entry.App, StringComparison.Ordinal)
-            && string.Equals(e.Title, entry.Title, StringComparison.Ordinal)
-            && string.Equals(e.Detail, entry.Detail, StringComparison.Ordinal));
+        int duplicate = _entries.FindIndex(stored =>
+            string.Equals(stored.App, entry.App, StringComparison.Ordinal)
+            && string.Equals(stored.Title, entry.Title, StringComparison.Ordinal)
+            && string.Equals(stored.Detail, entry.Detail, StringComparison.Ordinal));
         if (duplicate >= 0)
         {
             _entries.RemoveAt(duplicate);

@@ -15,7 +15,7 @@ public sealed record DeviceBattery
     /// </summary>
     public bool HasPercent => Percent is >= 0 and <= 100;
     /// <summary>Hampir habis: persen diketahui dan di bawah 20.</summary>
-    public bool IsLow => HasPercent && Percent < 20;
+    public bool IsLow => HasPercent && Percent < BatterySnapshot.LowPercent;
 }
 
 /// <summary>Urutan tampil baterai perangkat periferal.</summary>
@@ -31,10 +31,10 @@ public static class DeviceBatteryOrder
         // OrderBy is stable, so devices equal on all keys keep their input order; unreported
         // devices sort after all reported ones through the int.MaxValue key.
         return devices
-            .OrderByDescending(d => d.IsLow)
-            .ThenByDescending(d => d.HasPercent)
-            .ThenBy(d => d.HasPercent ? d.Percent : int.MaxValue)
-            .ThenBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase)
+            .OrderByDescending(device => device.IsLow)
+            .ThenByDescending(device => device.HasPercent)
+            .ThenBy(device => device.HasPercent ? device.Percent : int.MaxValue)
+            .ThenBy(device => device.Name, StringComparer.CurrentCultureIgnoreCase)
             .ToArray();
     }
 
@@ -42,5 +42,5 @@ public static class DeviceBatteryOrder
     /// Unlike ForDisplay, this does not reject a null sequence up front.
     /// </summary>
     public static bool AnyLow(IEnumerable<DeviceBattery> devices)
-        => devices.Any(d => d.IsLow);
+        => devices.Any(device => device.IsLow);
 }
