@@ -52,12 +52,12 @@ public static class ObstructionZone
 
         // Multipliers below 1 would make the zone narrower than the island, so the island width is
         // the floor. Example: width 200 times 2.5 gives 500.
-        var widthDip = Math.Max(islandWidth * widthMultiplier, islandWidth);
+        var zoneWidth = Math.Max(islandWidth * widthMultiplier, islandWidth);
         // The zone is centered on the island's midpoint. Example: left 100, width 200, zone 500
         // gives 200 - 250, so the zone starts at -50.
-        var left = islandLeft + islandWidth / 2 - widthDip / 2;
+        var left = islandLeft + islandWidth / 2 - zoneWidth / 2;
         // Both edges are inclusive. MinimumWidthDip is not applied here.
-        return cursorX >= left && cursorX <= left + widthDip;
+        return cursorX >= left && cursorX <= left + zoneWidth;
     }
 
     /// <returns>Tinggi zona, terjepit antara 0 dan 120.</returns>
