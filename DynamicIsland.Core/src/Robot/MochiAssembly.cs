@@ -26,7 +26,7 @@ public interface IMochiView
     bool Enabled { get; set; }
 }
 
-/// <summary>Moods that drive the robot's headlight and reactions.</summary>
+/// <summary>Moods that drive the robot's face and reactions.</summary>
 public enum MochiMood
 {
     Happy,
