@@ -1064,10 +1064,10 @@ public partial class App : Application
 
     private void StartChat()
     {
-        var v = _settings.Values;
+        var values = _settings.Values;
         // Chat needs both the switch and a server URL; with either missing nothing is created, and
         // _chat stays null.
-        if (!v.ChatEnabled || string.IsNullOrEmpty(v.ChatServerUrl))
+        if (!values.ChatEnabled || string.IsNullOrEmpty(values.ChatServerUrl))
         {
             Log.Info("Chat tidak aktif (belum diatur)");
             return;
@@ -1079,7 +1079,7 @@ public partial class App : Application
             // runs again on the same provider.
             _chat.ConfigurationError -= OnChatConfigurationError;
             _chat.ConfigurationError += OnChatConfigurationError;
-            if (_chat.Start(v.ChatServerUrl, v.ChatToken))
+            if (_chat.Start(values.ChatServerUrl, values.ChatToken))
                 _overlay?.AttachChat(_chat);
         }
         catch (Exception ex)
@@ -1175,52 +1175,52 @@ public partial class App : Application
 
     // Menerapkan satu nilai settings ke semua permukaan. syncAutoStart=true saat
     // perubahan berasal dari TOMBOL (bukan saat startup: registry sudah benar).
-    private void ApplyToSurfaces(IslandSettings v, bool save, bool syncAutoStart)
+    private void ApplyToSurfaces(IslandSettings values, bool save, bool syncAutoStart)
     {
         if (_overlay is not null)
         {
-            _overlay.RobotEnabled = v.MochiEnabled;
-            _overlay.ReducedMotion = v.ReducedMotion;
-            _overlay.HoverEnabled = v.HoverToExpand;
-            _overlay.Density = v.Density;
-            _overlay.AllowLevelDrag = v.AllowLevelDrag;
-            _overlay.SetMochiPalette(PaletteOf(v.MochiPalette));
-            _overlay.SetLevelBarEnabled(v.ShowLevelOverlay);
-            _overlay.ApplySettings(v);
+            _overlay.RobotEnabled = values.MochiEnabled;
+            _overlay.ReducedMotion = values.ReducedMotion;
+            _overlay.HoverEnabled = values.HoverToExpand;
+            _overlay.Density = values.Density;
+            _overlay.AllowLevelDrag = values.AllowLevelDrag;
+            _overlay.SetMochiPalette(PaletteOf(values.MochiPalette));
+            _overlay.SetLevelBarEnabled(values.ShowLevelOverlay);
+            _overlay.ApplySettings(values);
             // Indikator akses penuh di bilah diperbarui dari mode yang berlaku.
-            _overlay.SetFullAccessIndicator(v.ChatAiFullAccess);
+            _overlay.SetFullAccessIndicator(values.ChatAiFullAccess);
         }
-        _fullscreen?.SetEnabled(v.HideOnFullscreen);
-        _providers?.SetClipboardCapacity(v.ClipboardCapacity);
+        _fullscreen?.SetEnabled(values.HideOnFullscreen);
+        _providers?.SetClipboardCapacity(values.ClipboardCapacity);
         // The taskbar styler is created on first use, so the first settings pass creates it.
         _taskbar ??= new TaskbarStyler();
-        _taskbar.Apply(v.TaskbarStyle);
+        _taskbar.Apply(values.TaskbarStyle);
         EnsureTeleprompter();
-        _teleprompter?.ApplySettings(v.Teleprompter);
+        _teleprompter?.ApplySettings(values.Teleprompter);
 
         // The registry is written only when it differs from the wanted value, so repeated applies
         // don't rewrite it.
-        if (syncAutoStart && v.AutoStart != AutoStart.IsEnabled())
+        if (syncAutoStart && values.AutoStart != AutoStart.IsEnabled())
         {
-            AutoStart.SetEnabled(v.AutoStart);
+            AutoStart.SetEnabled(values.AutoStart);
         }
 
         // Chat reconnects only when the URL, token or switch actually changed. The cached values
         // start empty, so the first change after startup always triggers a restart.
         if (syncAutoStart &&
-            (_chatServerUrl != v.ChatServerUrl || _chatToken != v.ChatToken ||
-             _chatEnabled != v.ChatEnabled))
+            (_chatServerUrl != values.ChatServerUrl || _chatToken != values.ChatToken ||
+             _chatEnabled != values.ChatEnabled))
         {
-            _chatServerUrl = v.ChatServerUrl;
-            _chatToken = v.ChatToken;
-            _chatEnabled = v.ChatEnabled;
-            RestartChat(v);
+            _chatServerUrl = values.ChatServerUrl;
+            _chatToken = values.ChatToken;
+            _chatEnabled = values.ChatEnabled;
+            RestartChat(values);
         }
 
-        ConfigureChatAi(v);
+        ConfigureChatAi(values);
     }
 
-    private void RestartChat(IslandSettings v)
+    private void RestartChat(IslandSettings values)
     {
         try
         {
@@ -1233,12 +1233,12 @@ public partial class App : Application
                 catch (Exception e)
                 { Services.Log.Warn("Dispose klien chat gagal: " + e.GetType().Name); }
             }
-            if (v.ChatEnabled && !string.IsNullOrEmpty(v.ChatServerUrl))
+            if (values.ChatEnabled && !string.IsNullOrEmpty(values.ChatServerUrl))
             {
                 // ??= reuses the provider that was just stopped rather than making a new one, so
                 // Start is called again on the same instance.
                 _chat ??= new ChatProvider(_bus);
-                if (_chat.Start(v.ChatServerUrl, v.ChatToken))
+                if (_chat.Start(values.ChatServerUrl, values.ChatToken))
                     _overlay?.AttachChat(_chat);
             }
         }
@@ -1303,15 +1303,15 @@ public partial class App : Application
         return _chatAi;
     }
 
-    private void ConfigureChatAi(IslandSettings v)
+    private void ConfigureChatAi(IslandSettings values)
     {
-        if (_overlay is not null) _overlay.ChatAiEnabled = v.ChatAiEnabled;
+        if (_overlay is not null) _overlay.ChatAiEnabled = values.ChatAiEnabled;
         var chatAi = EnsureChatAi();
         // Alamat/kunci/model tersimpan menang atas variabel lingkungan;
         // variabel lingkungan tetap dipakai sebagai fallback.
-        string gatewayUrl = v.AiGatewayUrl.Length > 0 ? v.AiGatewayUrl : _envGatewayUrl;
-        string gatewayKey = v.AiGatewayApiKey.Length > 0 ? v.AiGatewayApiKey : _envGatewayKey;
-        string gatewayModel = v.AiGatewayModel.Length > 0 ? v.AiGatewayModel : _envGatewayModel;
+        string gatewayUrl = values.AiGatewayUrl.Length > 0 ? values.AiGatewayUrl : _envGatewayUrl;
+        string gatewayKey = values.AiGatewayApiKey.Length > 0 ? values.AiGatewayApiKey : _envGatewayKey;
+        string gatewayModel = values.AiGatewayModel.Length > 0 ? values.AiGatewayModel : _envGatewayModel;
         // Alamat gateway harus lolos pemeriksaan yang sama dengan alamat server.
         if (!IslandSettings.IsSecureServerUrl(gatewayUrl))
         {
@@ -1328,14 +1328,14 @@ public partial class App : Application
             gatewayReady ? gatewayModel : string.Empty);
         // Server sign-in is skipped when Chat AI is off, the URL is empty, the URL fails the same
         // secure check, or it does not parse as absolute.
-        if (!v.ChatAiEnabled || string.IsNullOrEmpty(v.ChatServerUrl)) return;
-        if (!IslandSettings.IsSecureServerUrl(v.ChatServerUrl))
+        if (!values.ChatAiEnabled || string.IsNullOrEmpty(values.ChatServerUrl)) return;
+        if (!IslandSettings.IsSecureServerUrl(values.ChatServerUrl))
         {
             Log.Warn("Chat AI tidak diaktifkan: alamat server memakai HTTP dan bukan loopback");
             return;
         }
-        if (!Uri.TryCreate(v.ChatServerUrl, UriKind.Absolute, out var uri)) return;
-        chatAi.Configure(uri, v.ChatToken, v.InstallId);
+        if (!Uri.TryCreate(values.ChatServerUrl, UriKind.Absolute, out var uri)) return;
+        chatAi.Configure(uri, values.ChatToken, values.InstallId);
     }
 
     private void SyncTray()
