@@ -850,13 +850,13 @@ public partial class App : Application
         // --batterycheck: provider baterai + overlay.
         var provider = new BatteryProvider(_overlay);
         provider.Start();
-        var now = provider.Current;
-        Log.Info($"[BATTERY] tersedia={now.IsAvailable} persen={now.Percent} " +
-                 $"mengisi={now.IsCharging} sisa={now.SecondsRemaining} " +
-                 $"lemah={now.IsLow} kritis={now.IsCritical} " +
-                 $"notifikasi={provider.IsEventDriven} teks=\"{now.RemainingText}\"");
-        Console.WriteLine($"[BATTERY] tersedia={now.IsAvailable} persen={now.Percent} " +
-                          $"mengisi={now.IsCharging} sisa={now.SecondsRemaining} " +
+        var snapshot = provider.Current;
+        Log.Info($"[BATTERY] tersedia={snapshot.IsAvailable} persen={snapshot.Percent} " +
+                 $"mengisi={snapshot.IsCharging} sisa={snapshot.SecondsRemaining} " +
+                 $"lemah={snapshot.IsLow} kritis={snapshot.IsCritical} " +
+                 $"notifikasi={provider.IsEventDriven} teks=\"{snapshot.RemainingText}\"");
+        Console.WriteLine($"[BATTERY] tersedia={snapshot.IsAvailable} persen={snapshot.Percent} " +
+                          $"mengisi={snapshot.IsCharging} sisa={snapshot.SecondsRemaining} " +
                           $"notifikasi={provider.IsEventDriven}");
         provider.Dispose();
         Shutdown();
@@ -888,12 +888,12 @@ public partial class App : Application
             }
             // "zzz" is expected to return nothing and checks the empty-result path; results[0] is
             // read only when Count is above zero.
-            foreach (var q in new[] { "code", "notepad", "calc", "term", "zzz" })
+            foreach (var query in new[] { "code", "notepad", "calc", "term", "zzz" })
             {
                 var results = Core.Launcher.LauncherSearch.Search(
-                    _launcher.Catalog.Entries, q, limit: 20);
+                    _launcher.Catalog.Entries, query, limit: 20);
                 string top = results.Count == 0 ? "(tidak ada)" : results[0].Entry.CleanName;
-                Log.Info($"[LAUNCHCHECK] \"{q}\" -> {results.Count} hasil, teratas: {top}");
+                Log.Info($"[LAUNCHCHECK] \"{query}\" -> {results.Count} hasil, teratas: {top}");
             }
             // Satu uji luncurkan nyata (notepad) hanya bila --launch diberikan.
             if (Environment.GetCommandLineArgs()
@@ -955,7 +955,7 @@ public partial class App : Application
                      $"progress={_teleprompter.Player.Progress:P0} state={_teleprompter.State}");
             // Dengan --hold layar tetap hidup; tutup secara manual.
             if (Environment.GetCommandLineArgs()
-                .Any(e => e.Equals("--hold", StringComparison.OrdinalIgnoreCase)) || ticks < 20)
+                .Any(a => a.Equals("--hold", StringComparison.OrdinalIgnoreCase)) || ticks < 20)
             {
                 return;
             }
