@@ -61,9 +61,9 @@ public partial class App : Application
             a.Equals("--shapepng", StringComparison.OrdinalIgnoreCase) ||
             a.Equals("--mediacheck", StringComparison.OrdinalIgnoreCase) ||
             a.Equals("--autostart", StringComparison.OrdinalIgnoreCase));
-        // Test and probe modes skip the single-instance lock so they can run beside a live copy; a
-        // normal launch that loses the lock hands focus to the running instance and exits before
-        // any window or provider is created.
+        // The probe modes listed above skip the single-instance lock so they can run beside a live
+        // copy; a normal launch that loses the lock hands focus to the running instance and exits
+        // before any window or provider is created.
         if (!isProbe && !SingleInstance.TryAcquire())
         {
             SingleInstance.ActivateExisting();
@@ -923,7 +923,7 @@ public partial class App : Application
             Shutdown();
             return;
         }
-        // 40 copies of an 8-word sentence make a 320-word script; at 400 WPM that is about 48
+        // 40 copies of a 7-word sentence make a 280-word script; at 400 WPM that is about 42
         // seconds, longer than the 20-second check window.
         string sample = string.Join(' ', Enumerable.Repeat(
             "Ini adalah naskah contoh untuk menguji teleprompter.", 40));
