@@ -67,8 +67,7 @@ internal sealed class AgentConsentCheckRunner
             Report("berkas-ditulis", File.Exists(path), "");
             // grant is null only if the scope check above already failed; an exception then lands
             // in the catch below.
-            var revoked = AgentPermissionStore.Revoke(grant!);
-            Report("cabut-berhasil", revoked, "");
+            Report("cabut-berhasil", AgentPermissionStore.Revoke(grant!), "");
             Report("tidak-diizinkan-setelah-cabut", !AgentPermissionStore.Allows(search), "");
             AgentPermissionStore.ResetCache();
             Report("pencabutan-bertahan", !AgentPermissionStore.Allows(search), "");
