@@ -118,7 +118,7 @@ internal sealed class BehaviorCheckRunner
             _overlay.SelectPage(IslandPage.Music);
             return _overlay.CurrentPage == IslandPage.Music;
         }));
-        // Assumes Teleprompter directly follows Media in navigation order.
+        // Assumes Teleprompter directly follows Music in navigation order.
         _checks.Enqueue(("roda-maju-ke-teleprompter", () =>
         {
             _overlay.NavigatePages(1);
