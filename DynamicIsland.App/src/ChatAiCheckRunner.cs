@@ -76,7 +76,7 @@ internal sealed class ChatAiCheckRunner
             Record("window-foreground", IsOverlayForeground());
             Record("kotak-ketik-punya-fokus", _overlay.ChatAiInputHasFocus);
             _overlay.SetChatAiInputForVerification(string.Empty);
-            // Records the transcript length after clearing input, as the baseline the answer is
+            // Records the transcript after clearing input, as the baseline the answer is
             // compared against.
             _transcriptBefore = _overlay.ChatAiTranscriptForVerification;
         });
@@ -192,8 +192,7 @@ internal sealed class ChatAiCheckRunner
 
         _steps.Enqueue(() =>
         {
-            var id = _overlay.ConversationIdForVerification;
-            var folder = ChatAttachmentStore.FolderFor(id);
+            var folder = ChatAttachmentStore.FolderFor(_overlay.ConversationIdForVerification);
             _attachmentFolder = folder;
             Record("lampiran-disalin-ke-appdata", System.IO.Directory.Exists(folder), string.Empty);
 
@@ -348,7 +347,7 @@ internal sealed class ChatAiCheckRunner
             Marshal.SizeOf<INPUT>());
     }
 
-    private static INPUT KeyInput(char c, uint flags)
+    private static INPUT KeyInput(char character, uint flags)
     {
         return new INPUT
         {
@@ -358,7 +357,7 @@ internal sealed class ChatAiCheckRunner
                 ki = new KEYBDINPUT
                 {
                     wVk = 0,
-                    wScan = c,
+                    wScan = character,
                     dwFlags = flags,
                     time = 0,
                     dwExtraInfo = IntPtr.Zero,
@@ -391,8 +390,8 @@ internal sealed class ChatAiCheckRunner
     {
         // Any entry containing "FAIL" counts as failed, including a PASS entry whose name holds
         // that text.
-        var passed = _results.Count(r => r.Contains("FAIL", StringComparison.Ordinal) is false);
-        var failed = _results.Count(r => r.Contains("FAIL", StringComparison.Ordinal));
+        var passed = _results.Count(result => result.Contains("FAIL", StringComparison.Ordinal) is false);
+        var failed = _results.Count(result => result.Contains("FAIL", StringComparison.Ordinal));
         var report = string.Join(" ", _results);
 
         Log.Info("[AICHECK] " + report);
