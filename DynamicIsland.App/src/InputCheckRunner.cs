@@ -141,20 +141,20 @@ internal sealed class InputCheckRunner
     private static uint SendUnicode(string text)
     {
         var inputs = new List<NativeMethods.INPUT>();
-        foreach (char c in text)
+        foreach (char character in text)
         {
-            inputs.Add(KeyInput(c, NativeMethods.KEYEVENTF_UNICODE));
-            inputs.Add(KeyInput(c, NativeMethods.KEYEVENTF_UNICODE | NativeMethods.KEYEVENTF_KEYUP));
+            inputs.Add(KeyInput(character, NativeMethods.KEYEVENTF_UNICODE));
+            inputs.Add(KeyInput(character, NativeMethods.KEYEVENTF_UNICODE | NativeMethods.KEYEVENTF_KEYUP));
         }
         return NativeMethods.SendInput((uint)inputs.Count, inputs.ToArray(), Marshal.SizeOf<NativeMethods.INPUT>());
     }
 
-    private static NativeMethods.INPUT KeyInput(char c, uint flags) => new()
+    private static NativeMethods.INPUT KeyInput(char character, uint flags) => new()
     {
         type = NativeMethods.INPUT_KEYBOARD,
         u = new NativeMethods.INPUTUNION
         {
-            ki = new NativeMethods.KEYBDINPUT { wVk = 0, wScan = c, dwFlags = flags, dwExtraInfo = IntPtr.Zero }
+            ki = new NativeMethods.KEYBDINPUT { wVk = 0, wScan = character, dwFlags = flags, dwExtraInfo = IntPtr.Zero }
         }
     };
 
@@ -193,7 +193,7 @@ internal sealed class InputCheckRunner
     private void Finish()
     {
         // Each result ends in "=PASS" or "=FAIL", so the suffix alone gives the fail count.
-        int fails = _results.Count(r => r.EndsWith("FAIL", StringComparison.Ordinal));
+        int fails = _results.Count(result => result.EndsWith("FAIL", StringComparison.Ordinal));
         Log.Info("[INPUTCHECK] " + string.Join(" ", _results));
         Log.Info(string.Create(CultureInfo.InvariantCulture, $"[INPUTCHECK] selesai: {_results.Count - fails} lulus, {fails} gagal"));
         Console.WriteLine("[INPUTCHECK] " + string.Join(" ", _results));
