@@ -142,9 +142,9 @@ internal sealed class LayoutAuditRunner
         RunSelfTest();
         _overlay.IslandSize = Sizes[0];
         _activeSize = Sizes[0].ToString();
-        foreach (var p in AuditedPages)
+        foreach (var page in AuditedPages)
         {
-            _pages.Enqueue(($"{_activeSize}/{p}", p));
+            _pages.Enqueue(($"{_activeSize}/{page}", page));
         }
 
         _driver.Start();
@@ -159,9 +159,9 @@ internal sealed class LayoutAuditRunner
             {
                 _overlay.IslandSize = Sizes[_sizeIndex];
                 _activeSize = Sizes[_sizeIndex].ToString();
-                foreach (var p in AuditedPages)
+                foreach (var page in AuditedPages)
                 {
-                    _pages.Enqueue(($"{_activeSize}/{p}", p));
+                    _pages.Enqueue(($"{_activeSize}/{page}", page));
                 }
 
                 // After a size change, the first page waits 400 ms before it is opened, giving the
@@ -362,7 +362,7 @@ internal sealed class LayoutAuditRunner
     {
         var collisions = 0;
         var buttons = Descendants<Button>(page)
-            .Where(b => b.IsVisible && b.ActualWidth > 0 && b.ActualHeight > 0)
+            .Where(button => button.IsVisible && button.ActualWidth > 0 && button.ActualHeight > 0)
             .ToList();
         if (buttons.Count == 0)
         {
@@ -392,8 +392,8 @@ internal sealed class LayoutAuditRunner
                     continue;
                 }
 
-                var hit = BoundsOf(button, page);
-                var overlap = Rect.Intersect(label, hit);
+                var buttonBounds = BoundsOf(button, page);
+                var overlap = Rect.Intersect(label, buttonBounds);
                 // An overlap of 2 units or less in either direction is treated as edges touching
                 // and ignored.
                 if (overlap.IsEmpty || overlap.Width <= 2 || overlap.Height <= 2)
@@ -646,8 +646,8 @@ internal sealed class LayoutAuditRunner
     {
         return element switch
         {
-            TextBlock t => $"\"{Shorten(t.Text)}\"",
-            Button b => $"tombol \"{b.Content}\"",
+            TextBlock text => $"\"{Shorten(text.Text)}\"",
+            Button button => $"tombol \"{button.Content}\"",
             Border => "border",
             _ => element.GetType().Name,
         };
