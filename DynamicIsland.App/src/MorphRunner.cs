@@ -37,13 +37,13 @@ internal static class MorphRunner
         var stage = new Canvas { Width = width, Height = height };
         stage.Background = new SolidColorBrush(Color.FromRgb(14, 14, 18));
 
-        foreach (var (r, (from, to)) in rows.Select((x, i) => (i, x)))
+        foreach (var (row, (from, to)) in rows.Select((pair, index) => (index, pair)))
         {
-            for (var c = 0; c < FrameCount; c++)
+            for (var column = 0; column < FrameCount; column++)
             {
                 // With 5 frames, t takes the values 0, 0.25, 0.5, 0.75 and 1, so the first and
                 // last columns are the pure start and end moods.
-                var t = c / (double)(FrameCount - 1);
+                var t = column / (double)(FrameCount - 1);
                 var face = new MochiFaceView(96.0);
                 face.DrawMorphFrameForVerification(from, to, t);
 
@@ -53,8 +53,8 @@ internal static class MorphRunner
                     Width = CellWidth,
                     Height = CellHeight,
                 };
-                Canvas.SetLeft(cell, c * CellWidth);
-                Canvas.SetTop(cell, r * CellHeight);
+                Canvas.SetLeft(cell, column * CellWidth);
+                Canvas.SetTop(cell, row * CellHeight);
                 stage.Children.Add(cell);
             }
         }
