@@ -70,7 +70,7 @@ internal sealed class MotionCheckRunner
         _steps.Enqueue(new Step("back-home", TimeSpan.FromMilliseconds(1600), null));
 
         _steps.Enqueue(new Step("panel-setup", TimeSpan.FromMilliseconds(1200), () => _overlay.ExpandPanel()));
-        _steps.Enqueue(new Step("panel-drag", TimeSpan.FromMilliseconds(600), () => _overlay.SimulatePullStart(0), p => _overlay.SimulatePullTo(60 * p, 0)));
+        _steps.Enqueue(new Step("panel-drag", TimeSpan.FromMilliseconds(600), () => _overlay.SimulatePullStart(0), progress => _overlay.SimulatePullTo(60 * progress, 0)));
         _steps.Enqueue(new Step("panel-after-drag", TimeSpan.FromMilliseconds(500), () => _overlay.SimulateReleaseGesture(0, 0)));
         _steps.Enqueue(new Step("panel-close", TimeSpan.FromMilliseconds(900), () => _overlay.CollapsePanel()));
 
