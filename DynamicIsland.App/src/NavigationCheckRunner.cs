@@ -194,7 +194,7 @@ internal sealed class NavigationCheckRunner
             IslandPage pageBefore = _overlay.CurrentPage;
             // Choosing any primary page other than the current one makes the click a real change,
             // so a click that does nothing shows up as a failure.
-            IslandPage target = ExpandedDeck.PrimaryOrder.First(p => p != pageBefore);
+            IslandPage target = ExpandedDeck.PrimaryOrder.First(page => page != pageBefore);
 
             bool handled = _overlay.SimulateNavSlotClickForVerification(
                 System.Array.IndexOf(ExpandedDeck.PrimaryOrder, target));
@@ -245,7 +245,7 @@ internal sealed class NavigationCheckRunner
     {
         // Matching is done on the suffix only: a name that itself ends in "FAIL" with a PASS
         // result still ends in "PASS", so it is not counted as a failure.
-        int failures = _results.Count(r => r.EndsWith("FAIL", System.StringComparison.Ordinal));
+        int failures = _results.Count(result => result.EndsWith("FAIL", System.StringComparison.Ordinal));
         Log.Info("[NAVCHECK] " + string.Join(" ", _results));
         Log.Info(string.Create(CultureInfo.InvariantCulture,
             $"[NAVCHECK] selesai: {_results.Count - failures} lulus, {failures} gagal"));
