@@ -55,7 +55,7 @@ internal sealed class ObstructionCheckRunner
     {
         (double left, double top, double width, double height) = _overlay.IslandBoxPixelsForVerification;
         // Coordinates are physical screen pixels, the same space Cursor.Position uses.
-        int cx = (int)(left + width / 2);
+        int centerX = (int)(left + width / 2);
         int insideY = (int)top + 8;
 
         switch (_phase)
@@ -94,7 +94,7 @@ internal sealed class ObstructionCheckRunner
 
                 // Move far away.
                 System.Windows.Forms.Cursor.Position = new System.Drawing.Point(
-                    Math.Max(0, cx), Math.Min(900, (int)(top + height + 300)));
+                    Math.Max(0, centerX), Math.Min(900, (int)(top + height + 300)));
                 _phase = 3;
                 break;
 
@@ -109,7 +109,7 @@ internal sealed class ObstructionCheckRunner
 
                 System.Windows.Forms.Cursor.Position = _originalCursor;
                 _step.Stop();
-                int failures = _results.Count(r => r.Contains("=FAIL", StringComparison.Ordinal));
+                int failures = _results.Count(result => result.Contains("=FAIL", StringComparison.Ordinal));
                 System.Console.WriteLine("[OBSTRUCT] " + string.Join(' ', _results));
                 System.Console.WriteLine(
                     $"[OBSTRUCT] selesai lulus={_results.Count - failures} gagal={failures}");
