@@ -51,9 +51,9 @@ internal sealed class PageRenderRunner
 
         // The pages are listed here explicitly rather than taken from ExpandedDeck, so a page
         // added to the enum is not rendered until it is added to this list.
-        foreach (IslandPage p in new[] { IslandPage.Widgets, IslandPage.Music, IslandPage.ChatAi, IslandPage.Level, IslandPage.Settings, IslandPage.Clipboard, IslandPage.Notifications, IslandPage.Shelf })
+        foreach (IslandPage page in new[] { IslandPage.Widgets, IslandPage.Music, IslandPage.ChatAi, IslandPage.Level, IslandPage.Settings, IslandPage.Clipboard, IslandPage.Notifications, IslandPage.Shelf })
         {
-            _pages.Enqueue((p.ToString(), p));
+            _pages.Enqueue((page.ToString(), page));
         }
         _extras.Enqueue(("Agent", () => _overlay.ShowSampleAgentPanel()));
         _extras.Enqueue(("AgentWorking", () => _overlay.ShowSampleAgentWorkingPanel()));
