@@ -59,10 +59,8 @@ internal sealed class SettingsPopupCheckRunner
         _steps.Enqueue(("tombol-semua-pengaturan", () =>
         {
             // Shape is read before the press, to confirm the open panel had the island expanded.
-            var before = _overlay.ShapeForVerification == IslandShape.Expanded;
-            Record("island-sebelum-terbuka", before);
-            var allPressed = _overlay.PressAllSettingsForVerification();
-            Record("tombol-ditekan", allPressed);
+            Record("island-sebelum-terbuka", _overlay.ShapeForVerification == IslandShape.Expanded);
+            Record("tombol-ditekan", _overlay.PressAllSettingsForVerification());
             Record("panel-lengkap-terbuka", _settingsOpen());
             Record("island-mengecil",
                 _overlay.ShapeForVerification != IslandShape.Expanded);
@@ -71,8 +69,7 @@ internal sealed class SettingsPopupCheckRunner
         // cannot reopen it.
         _steps.Enqueue(("hover-tidak-membuka-lagi", () =>
         {
-            var holding = _overlay.HoldsCollapsedForVerification;
-            Record("penahan-hover-aktif", holding);
+            Record("penahan-hover-aktif", _overlay.HoldsCollapsedForVerification);
             Record("island-tetap-mengecil",
                 _overlay.ShapeForVerification != IslandShape.Expanded);
         }));
