@@ -41,8 +41,7 @@ internal sealed class TaskbarCheckRunner
 
     public void Start()
     {
-        OperatingSystem os = Environment.OSVersion;
-        AppLog.Info($"[TASKBARCHECK] build={os.Version}");
+        AppLog.Info($"[TASKBARCHECK] build={Environment.OSVersion.Version}");
         _timer.Start();
         // The first state is applied immediately; later states are applied by Pump once 1.5 s have
         // passed since the last Advance.
