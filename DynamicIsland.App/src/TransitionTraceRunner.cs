@@ -168,10 +168,10 @@ internal sealed class TransitionTraceRunner
 
     private void DumpFrames()
     {
-        foreach ((double h, double dt) in _overlay.FrameTrace)
+        foreach ((double height, double dt) in _overlay.FrameTrace)
         {
             Console.WriteLine(string.Create(CultureInfo.InvariantCulture,
-                $"[TRACE]   frame h={h:F1} dt={dt * 1000:F1}ms"));
+                $"[TRACE]   frame h={height:F1} dt={dt * 1000:F1}ms"));
         }
     }
 
@@ -226,10 +226,10 @@ internal sealed class TransitionTraceRunner
 
         if (Environment.GetEnvironmentVariable("LOKA_TRACE") == "1")
         {
-            foreach (var s in _samples)
+            foreach (var sample in _samples)
             {
                 Console.WriteLine(string.Create(CultureInfo.InvariantCulture,
-                    $"[TRACE]   h={s.Height:F1} m={s.MarginLeft:F1} o={s.ContentOpacity:F2}"));
+                    $"[TRACE]   h={sample.Height:F1} m={sample.MarginLeft:F1} o={sample.ContentOpacity:F2}"));
             }
         }
 
