@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace DynamicIsland.App.Services;
 
 /// <summary>
-/// Tracks one chat reply, from idle through waiting and streaming to done or failed.
+/// Tracks one chat reply, from ready through waiting and streaming back to ready, or to error.
 /// </summary>
 public enum ChatAiState
 {
