@@ -129,9 +129,9 @@ public sealed class TeleprompterHost : IDisposable
         // Tick never gets a non-positive step.
         if (delta <= 0) return;
 
-        var scroll = _player.Tick(delta);
+        var changed = _player.Tick(delta);
         // When the player stops itself at the end, the timer stops too, and Changed fires even
-        // though no scroll was reported.
+        // though Tick reported no change.
         if (_player.State == TeleprompterState.Idle)
         {
             // Pemutar berhenti sendiri: hentikan detak.
@@ -139,7 +139,7 @@ public sealed class TeleprompterHost : IDisposable
             Changed?.Invoke(this, EventArgs.Empty);
             return;
         }
-        if (scroll) Changed?.Invoke(this, EventArgs.Empty);
+        if (changed) Changed?.Invoke(this, EventArgs.Empty);
     }
 
     public void Dispose()
