@@ -57,8 +57,8 @@ public static class ChatHistoryStore
             var merged = new List<ChatHistoryItem> { item };
             merged.AddRange(file.Items.Where(old => !string.Equals(old.Id, item.Id, StringComparison.OrdinalIgnoreCase)));
             var kept = ChatHistoryFile.Trim(merged);
-            var keptIds = kept.Select(k => k.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-            var dropped = merged.Where(m => !keptIds.Contains(m.Id)).Select(m => m.Id).ToList();
+            var keptIds = kept.Select(conversation => conversation.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            var dropped = merged.Where(conversation => !keptIds.Contains(conversation.Id)).Select(conversation => conversation.Id).ToList();
             Write(new ChatHistoryFile(ChatHistoryFile.CurrentVersion, kept));
             return dropped;
         }
