@@ -108,11 +108,10 @@ public sealed class AiGatewayClient : IDisposable
             stream = true,
             max_tokens = AgentPrompt.MaxOutputTokens,
             temperature = AgentPrompt.Temperature,
-            messages = messages.Select(m => new { role = m.Role, content = m.Content })
+            messages = messages.Select(message => new { role = message.Role, content = message.Content })
         };
 
-        string payload = JsonSerializer.Serialize(body);
-        using var content = new StringContent(payload, Encoding.UTF8, "application/json");
+        using var content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         using var request = new HttpRequestMessage(HttpMethod.Post, RequestUri) { Content = content };
 
         HttpResponseMessage response;
