@@ -137,8 +137,8 @@ public sealed class AgentExecutor
             return AgentActionOutcome.Success("tidak ada aplikasi yang cocok", "Tidak ada aplikasi yang cocok dengan \"" + action.Target + "\".");
         }
 
-        var names = string.Join(", ", matches.Select(m => m.CleanName));
-        var detailed = string.Join("\n", matches.Select(m => $"- {m.CleanName} (target: {m.Target})"));
+        var names = string.Join(", ", matches.Select(entry => entry.CleanName));
+        var detailed = string.Join("\n", matches.Select(entry => $"- {entry.CleanName} (target: {entry.Target})"));
         return AgentActionOutcome.Success($"{matches.Count} aplikasi cocok: {names}", "Aplikasi yang cocok dengan \"" + action.Target + "\":\n" + detailed);
     }
 
@@ -207,8 +207,7 @@ public sealed class AgentExecutor
             return AgentActionOutcome.Failure("aplikasi \"" + action.Target + "\" tidak ditemukan di Start Menu");
         }
 
-        var opened = launcher.Launch(entry);
-        return opened
+        return launcher.Launch(entry)
             ? AgentActionOutcome.Success(entry.CleanName + " dibuka")
             : AgentActionOutcome.Failure(entry.CleanName + " gagal dibuka");
     }
@@ -230,7 +229,7 @@ public sealed class AgentExecutor
         // wins within a tier. For example, "note" would pick a prefix match before any substring
         // match.
         return LauncherSearch.Search(catalog.Entries, needle, limit: 1).FirstOrDefault()?.Entry
-            ?? catalog.Entries.FirstOrDefault(e => MatchesCommonAlias(e, needle));
+            ?? catalog.Entries.FirstOrDefault(entry => MatchesCommonAlias(entry, needle));
     }
 
     private static bool MatchesCommonAlias(LauncherEntry entry, string wanted)
