@@ -254,13 +254,13 @@ public sealed class MediaSessionProvider : IDisposable
     /// menghasilkan instance projection baru untuk identitas yang sama.
     /// AppUserModelId adalah identitas stabil sesi Windows.</summary>
     private static bool IsSameSession(
-        GlobalSystemMediaTransportControlsSession? a, GlobalSystemMediaTransportControlsSession? b)
+        GlobalSystemMediaTransportControlsSession? first, GlobalSystemMediaTransportControlsSession? second)
     {
         // Two nulls count as the same (no session), one null against a non-null does not.
-        if (a is null || b is null) return a is null && b is null;
+        if (first is null || second is null) return first is null && second is null;
         try
         {
-            return string.Equals(a.SourceAppUserModelId, b.SourceAppUserModelId, StringComparison.Ordinal);
+            return string.Equals(first.SourceAppUserModelId, second.SourceAppUserModelId, StringComparison.Ordinal);
         }
         catch (COMException)
         {
@@ -413,14 +413,14 @@ public sealed class MediaSessionProvider : IDisposable
         {
             var all = _manager.GetSessions();
             var current = _manager.GetCurrentSession();
-            var list = all.Count == 0 ? "(kosong)" : string.Join(", ", all.Select(s =>
+            var list = all.Count == 0 ? "(kosong)" : string.Join(", ", all.Select(session =>
             {
                 string status = "?";
                 // One session failing to report status shows "?" instead of failing the whole
                 // description.
-                try { status = s.GetPlaybackInfo()?.PlaybackStatus.ToString() ?? "?"; }
+                try { status = session.GetPlaybackInfo()?.PlaybackStatus.ToString() ?? "?"; }
                 catch (COMException) { }
-                return $"{s.SourceAppUserModelId}[{status}]";
+                return $"{session.SourceAppUserModelId}[{status}]";
             }));
             return $"sesi={all.Count} current={current?.SourceAppUserModelId ?? "(null)"} " +
                    $"daftar={list}";
