@@ -233,7 +233,7 @@ public sealed class NotificationProvider : IDisposable
             // The unit separator keeps text boundaries distinct, so "ab"+"c" and "a"+"bc" produce
             // different keys.
             var texts = string.Join("\u001F", binding.GetTextElements()
-                .Select(e => e.Text ?? string.Empty));
+                .Select(element => element.Text ?? string.Empty));
             // The key is only stored next to its id. New notifications are found by id, not by
             // comparing keys.
             return AppNameOf(notification) + "\u001F" + texts;
@@ -312,8 +312,7 @@ public sealed class NotificationProvider : IDisposable
 
     private static IslandEvent? ToIslandEvent(UserNotification notification)
     {
-        var read = ReadNotification(notification);
-        if (read is not { } content)
+        if (ReadNotification(notification) is not { } content)
         {
             return null;
         }
@@ -351,8 +350,8 @@ public sealed class NotificationProvider : IDisposable
             // Blank text elements are dropped here, unlike in BuildKey, so the title is the first
             // non-blank text.
             var texts = binding.GetTextElements()
-                .Select(e => e.Text ?? string.Empty)
-                .Where(t => !string.IsNullOrWhiteSpace(t))
+                .Select(element => element.Text ?? string.Empty)
+                .Where(text => !string.IsNullOrWhiteSpace(text))
                 .ToList();
 
             if (texts.Count == 0)
