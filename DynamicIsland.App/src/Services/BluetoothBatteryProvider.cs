@@ -46,7 +46,7 @@ public sealed class BluetoothBatteryProvider
             var found = new List<DeviceBattery>();
             foreach (var endpoint in endpoints)
             {
-                var connected = endpoint.Properties.TryGetValue(IsConnectedKey, out var c) && c is true;
+                var connected = endpoint.Properties.TryGetValue(IsConnectedKey, out var connectedValue) && connectedValue is true;
                 var percent = endpoint.Properties.TryGetValue(ContainerIdKey, out var container) && container is Guid id
                     ? await ReadBatteryAsync(id)
                     : -1;

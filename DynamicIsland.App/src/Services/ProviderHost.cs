@@ -243,11 +243,11 @@ public sealed class ProviderHost : IDisposable
             kind = IslandEventKind.MediaPaused;
         }
 
-        if (kind is { } k)
+        if (kind is { } eventKind)
         {
             _bus.Publish(new IslandEvent
             {
-                Kind = k,
+                Kind = eventKind,
                 Source = EventSource.Media,
                 Priority = EventPriority.Passive,
                 Title = media.Title,
