@@ -219,8 +219,7 @@ public sealed class ChatAiProvider : IDisposable
                 SetState(ChatAiState.Ready);
                 RaiseMessageChanged();
 
-                var answer = _conversation.Last?.Text ?? string.Empty;
-                RaiseReplyEvent(answer);
+                RaiseReplyEvent(_conversation.Last?.Text ?? string.Empty);
                 return true;
             }
 
