@@ -95,8 +95,8 @@ public partial class OverlayWindow : Window
         // The lookup fails when the button is missing or hidden. A zero-size button also returns
         // false, though the point is still filled.
         if (editButton == null || !editButton.IsVisible) return false;
-        var p = editButton.PointToScreen(new Point(editButton.ActualWidth / 2, editButton.ActualHeight / 2));
-        x = (int)Math.Round(p.X); y = (int)Math.Round(p.Y);
+        var center = editButton.PointToScreen(new Point(editButton.ActualWidth / 2, editButton.ActualHeight / 2));
+        x = (int)Math.Round(center.X); y = (int)Math.Round(center.Y);
         return editButton.ActualWidth > 0 && editButton.ActualHeight > 0;
     }
     /// <summary>Verifikasi: tampilkan halaman teleprompter dengan naskah contoh.</summary>
