@@ -70,8 +70,8 @@ public sealed partial class OverlayWindow
         }
 
         Log.Info("Chat server: " + (connected ? "tersambung" : "terputus"));
-        // Only refresh when the island is in the notifications shape and that page is actually
-        // showing; otherwise the page is rebuilt the next time it opens.
+        // Only refresh when the island is in the Expanded shape and the notifications page is
+        // actually showing; otherwise the page is rebuilt the next time it opens.
         if (_lastAppliedShape == IslandShape.Expanded
             && NotificationsPage.Visibility == Visibility.Visible)
             UpdateNotificationsPage();
