@@ -350,7 +350,7 @@ public partial class OverlayWindow : Window
     public bool AnyDeviceLow => _lowBattery;
 
     /// <summary>Evaluates the pet's battery sign for a given system battery level, then restores the state.
-    /// True when both the shown sign and the low flag match `p >= 0 && p < BatterySnapshot.LowPercent` (and not charging).</summary>
+    /// True when both the shown sign and the low flag match `percent >= 0 && percent < BatterySnapshot.LowPercent` (and not charging).</summary>
     public bool EvaluateLowBatteryIndicator(int percent) => EvaluateLowBatteryIndicator(percent, false);
 
     public bool EvaluateLowBatteryIndicator(int percent, bool charging)
@@ -367,7 +367,7 @@ public partial class OverlayWindow : Window
         _lowBattery = IsAnyDeviceLow();
         SmallLayerVisibility(IslandShape.Idle);
         UpdatePetIndicators();
-        var result = PetBatt.Visibility == Visibility.Visible;
+        var signShown = PetBatt.Visibility == Visibility.Visible;
         var backendDecision = _lowBattery;
 
         _batterySnapshot = snapshotBefore;
@@ -380,7 +380,7 @@ public partial class OverlayWindow : Window
         // The check passes only when the shown sign, the low flag and the expected rule all agree.
         // Bluetooth devices still feed into IsAnyDeviceLow, so a low Bluetooth device can make the
         // check fail for a high percent.
-        return result == backendDecision && result == (percent >= 0 && percent < BatterySnapshot.LowPercent && !charging);
+        return signShown == backendDecision && signShown == (percent >= 0 && percent < BatterySnapshot.LowPercent && !charging);
     }
 
     // MARK: Gaze tracking
