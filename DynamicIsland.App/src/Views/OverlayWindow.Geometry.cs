@@ -122,7 +122,7 @@ public partial class OverlayWindow
                 return;
             }
             _springAnimation = value;
-            // Live transitions pick up this flag via SetTarget's skipMorph argument.
+            // Live transitions pick up this flag via SetTarget's reducedMotion argument.
         }
     }
 
@@ -362,8 +362,7 @@ public partial class OverlayWindow
             RecordFrameTrace(dt);
         }
 
-        // Tab-strip slide is per-frame because its position depends on the
-        // button's actual on-screen location.
+        // The nav row's dots-to-icons run is stepped on the same frame clock.
         StepNavRow(dt);
 
         // The halo hugs the chat silhouette as it animates.
@@ -558,10 +557,8 @@ public partial class OverlayWindow
             return;
         }
 
-        double measuredWidth = IslandSurface.Width;
-        double islandWidth = Sanitize(measuredWidth, _morph.Current.Width);
-        double measuredHeight = IslandSurface.Height;
-        double islandHeight = Sanitize(measuredHeight, _morph.Current.Height);
+        double islandWidth = Sanitize(IslandSurface.Width, _morph.Current.Width);
+        double islandHeight = Sanitize(IslandSurface.Height, _morph.Current.Height);
         IslandGeometry window = _windowGeometry with
         {
             Width = Math.Max(Sanitize(_windowGeometry.Width, islandWidth), islandWidth),
@@ -688,8 +685,7 @@ public partial class OverlayWindow
         // origin.
         IslandSurface.Margin = new Thickness(Math.Max(0, freePillLeft - windowLeft), Math.Max(0, _floatingTop - monY), 0, 0);
 
-        IslandGeometry current = _morph.Current;
-        DrawGoo(anchorX - windowLeft, residueW, freePillLeft - windowLeft, _floatingTop - monY, IslandSurface.Width, current.Height);
+        DrawGoo(anchorX - windowLeft, residueW, freePillLeft - windowLeft, _floatingTop - monY, IslandSurface.Width, _morph.Current.Height);
         WindowStyler.SetTopmost(new System.Windows.Interop.WindowInteropHelper(this).Handle);
     }
 
@@ -718,16 +714,16 @@ public partial class OverlayWindow
 
         // Only up to two neck outlines are drawn. Any neck without points is collapsed, so a fully
         // torn bridge shows nothing.
-        var points = GooBridge.Neck(residueH, residueCenterX, residueWidth, residueH, pillTop, pillLeft + pillWidth / 2, pillWidth, _tearProgress);
+        var outlines = GooBridge.Neck(residueH, residueCenterX, residueWidth, residueH, pillTop, pillLeft + pillWidth / 2, pillWidth, _tearProgress);
         var necks = new[] { GooNeck1, GooNeck2 };
         for (int i = 0; i < necks.Length; i++)
         {
-            if (i >= points.Count)
+            if (i >= outlines.Count)
             {
                 necks[i].Visibility = Visibility.Collapsed;
                 continue;
             }
-            necks[i].Data = CreateOutline(points[i]);
+            necks[i].Data = CreateOutline(outlines[i]);
             necks[i].Visibility = Visibility.Visible;
         }
     }
