@@ -93,8 +93,7 @@ public partial class OverlayWindow : Window
         var thumb = track == LevelTrack.Volume ? VolumeThumb : BrightnessThumb;
         // The thumb width is passed along with the track width, so the percent is measured over
         // the range the thumb centre can actually travel.
-        var percent = LevelSliderMath.PercentFromPosition(position.X, bounds.ActualWidth, thumb.Width);
-        SetLevel(track, percent);
+        SetLevel(track, LevelSliderMath.PercentFromPosition(position.X, bounds.ActualWidth, thumb.Width));
     }
 
     private void SetLevel(LevelTrack track, int percent)
