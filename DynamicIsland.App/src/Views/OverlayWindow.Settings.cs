@@ -48,7 +48,7 @@ public partial class OverlayWindow
         var eyeBrush = new SolidColorBrush(eyeColor);
         if (PetEyeL is not null) PetEyeL.Background = eyeBrush;
         if (PetEyeR is not null) PetEyeR.Background = eyeBrush;
-        // Bernapas kecuali saat collapsed.
+        // Bernapas kecuali saat tersembunyi.
         _mochi?.SetBreathing(shape != IslandShape.Hidden);
     }
 
@@ -209,7 +209,7 @@ public partial class OverlayWindow
         AddServerNotification(message);
         if (_lastAppliedShape == IslandShape.Expanded && NotificationsPage.Visibility == Visibility.Visible)
             UpdateNotificationsPage();
-        // The alert appears only in compact shape. In expanded shape the message already shows on
+        // The alert appears only in the Idle shape. In expanded shape the message already shows on
         // the notifications page.
         if (!MessageAlertEnabled || _lastAppliedShape != IslandShape.Idle) return;
         ShowAlert(
@@ -461,13 +461,13 @@ public partial class OverlayWindow
     private void UpdateShelfPage()
     {
         var items = _shelf.Items;
-        ShelfList.ItemsSource = items.Select(i => new ShelfRow
+        ShelfList.ItemsSource = items.Select(item => new ShelfRow
         {
-            Title = i.Label,
-            Detail = i.Value,
-            Kind = i.Kind,
-            Label = i.Label,
-            Value = i.Value
+            Title = item.Label,
+            Detail = item.Value,
+            Kind = item.Kind,
+            Label = item.Label,
+            Value = item.Value
         }).ToList();
         // The displayed limit is the shelf's fixed capacity.
         ShelfCount.Text = $"{items.Count}/{ShelfBoard.MaxItems}";
@@ -545,7 +545,7 @@ public partial class OverlayWindow
 
     /// <summary>Uji jalan: daftar isi rak sekarang (kosong atau tidak).</summary>
     public string DescribeShelf()
-        => "shelf=" + (_shelf.Count == 0 ? "(kosong)" : string.Join(",", _shelf.Items.Select(i => $"{i.Label}:{i.Kind}")));
+        => "shelf=" + (_shelf.Count == 0 ? "(kosong)" : string.Join(",", _shelf.Items.Select(item => $"{item.Label}:{item.Kind}")));
 
     /// <summary>Uji jalan: segarkan halaman rak lalu tampilkan, mem-port klik manusia.</summary>
     public void ShowSampleShelfPanel()
