@@ -610,14 +610,14 @@ public partial class OverlayWindow : Window
         ShowAlert(title, detail, color, false);
     }
 
-    internal void ShowAlert(string title, string detail, Color? dot = null, bool autoHide = true)
+    internal void ShowAlert(string title, string detail, Color? dotColor = null, bool autoHide = true)
     {
         // Alerts are dropped while the island is hidden, so nothing becomes visible behind the
         // user's back.
         if (_state.IsHiddenBySystem || _lastAppliedShape == IslandShape.Hidden) return;
         AlertTitle.Text = title;
         AlertSub.Text = detail;
-        if (dot is Color color) AlertDot.Fill = new SolidColorBrush(color);
+        if (dotColor is Color color) AlertDot.Fill = new SolidColorBrush(color);
         ShowSmallView(SmallView.Alert);
         // Only the resting pill is promoted to the alert peek. An Expanded panel keeps its shape,
         // and only the small view underneath switches to the alert.
