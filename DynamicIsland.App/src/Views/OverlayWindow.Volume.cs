@@ -100,9 +100,9 @@ public partial class OverlayWindow
         fill.Width = Math.Max(0, (travel * fraction) + (thumbWidth / 2));
         thumb.RenderTransform = new TranslateTransform(travel * fraction, 0);
 
-        double dim = available ? 1 : 0.35;
-        fill.Opacity = dim;
-        thumb.Opacity = dim;
+        double opacity = available ? 1 : 0.35;
+        fill.Opacity = opacity;
+        thumb.Opacity = opacity;
         // An unavailable level ignores clicks and drags on its track.
         bar.IsHitTestVisible = available;
     }
