@@ -166,7 +166,7 @@ public partial class OverlayWindow
             if (live) _liveTurnIndex = -1;
             var session = _agentRunner.Session;
             // Success is judged from the session state and not from the await, because a cancelled
-            // or failed run still reaches this point. An idle phase with an empty draft shows no
+            // or failed run still reaches this point. A Ready phase with an empty draft shows no
             // badge at all.
             if (session.Phase == AgentPhase.Ready && session.Draft.Length > 0)
             {
@@ -558,13 +558,13 @@ public partial class OverlayWindow
         }
         // Append returns the ids of conversations the store dropped, and their attachments are
         // deleted along with them.
-        var purge = ChatHistoryStore.Append(new ChatHistoryItem(
+        var removedIds = ChatHistoryStore.Append(new ChatHistoryItem(
             _conversationId,
             ChatHistoryFile.TitleFrom(_turns[0].Request),
             _turns[0].At,
             _turns[^1].At,
             _turns.ToArray()));
-        foreach (var removedId in purge)
+        foreach (var removedId in removedIds)
         {
             ChatAttachmentStore.Delete(removedId);
         }
