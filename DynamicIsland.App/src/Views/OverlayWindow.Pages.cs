@@ -38,7 +38,7 @@ public partial class OverlayWindow
     private void SyncNotifCount(IReadOnlyList<NotificationEntry>? entries = null)
     {
         int unread = (entries ?? AllNotificationEntries)
-            .Count(e => !_readNotifications.Contains(KeyFor(e)));
+            .Count(entry => !_readNotifications.Contains(KeyFor(entry)));
         // With zero unread the text changes and the button is disabled and dimmed to 0.45 opacity.
         NotifCount.Text = unread > 0 ? $"{unread} belum dibaca" : "Semua sudah dibaca";
         NotifMarkReadBtn.IsEnabled = unread > 0;
@@ -260,8 +260,8 @@ public partial class OverlayWindow
         };
         // Every chip is reset to the off style before the clicked one is turned on, so only one
         // chip ever looks selected.
-        foreach (Button b in new[] { NotifChipAll, NotifChipDiscord, NotifChipTelegram })
-            b.Style = (Style)FindResource("ChipButton");
+        foreach (Button button in new[] { NotifChipAll, NotifChipDiscord, NotifChipTelegram })
+            button.Style = (Style)FindResource("ChipButton");
         chip.Style = (Style)FindResource("ChipButtonOn");
         UpdateNotificationsPage();
     }
@@ -299,7 +299,7 @@ public partial class OverlayWindow
     /// <summary>Jumlah notifikasi yang belum dibaca — untuk badge tray.</summary>
     public int UnreadNotificationCount
         => AllNotificationEntries
-            .Count(e => !_readNotifications.Contains(KeyFor(e)));
+            .Count(entry => !_readNotifications.Contains(KeyFor(entry)));
 
     public void ShowSampleNotificationPanel()
     {
@@ -363,7 +363,7 @@ public partial class OverlayWindow
     private IReadOnlyList<IslandPage> BuildAvailablePages()
     {
         var pages = new List<IslandPage>();
-        // Level is only offered when dragging or the level bar is on, and Shelf only when the
+        // Level is only offered when level dragging is allowed or the level bar is on, and Shelf only when the
         // shelf has items; Launcher and Widgets are always offered.
         if (_allowLevelDrag || _levelBarEnabled) pages.Add(IslandPage.Level);
         pages.Add(IslandPage.Launcher);
