@@ -367,7 +367,7 @@ public partial class OverlayWindow
         // host is dropped after being marked handled.
         if (sender is not Grid host) return;
         NavSlot? slot = null;
-        foreach (var s in _navSlots) if (ReferenceEquals(s.Host, host)) { slot = s; break; }
+        foreach (var candidate in _navSlots) if (ReferenceEquals(candidate.Host, host)) { slot = candidate; break; }
         if (slot is null) return;
         SelectPage(slot.Page);
         // A page button is local navigation. The surface continues as a non-pinned hover
@@ -644,17 +644,17 @@ public partial class OverlayWindow
         var now = DateTimeOffset.Now;
         // The platform is detected once from the source app + text, then every avatar/dot reads it.
         // Unread rows come first.
-        var rows = entries.Select(e => new NotifRow
+        var rows = entries.Select(entry => new NotifRow
         {
-            Platform = PlatformFor(e.App, e.Title, e.Detail),
-            Author = string.IsNullOrWhiteSpace(e.App) ? "Notifikasi" : e.App,
-            Chat = string.IsNullOrWhiteSpace(e.Detail) ? string.Empty : e.Detail,
-            Snippet = e.Title,
-            Time = e.AgeLabel(now),
-            Key = KeyFor(e),
-            Unread = !_readNotifications.Contains(KeyFor(e))
-        }).Where(r => _notifFilter is null || r.Platform == _notifFilter)
-          .OrderByDescending(r => r.Unread).ToList();
+            Platform = PlatformFor(entry.App, entry.Title, entry.Detail),
+            Author = string.IsNullOrWhiteSpace(entry.App) ? "Notifikasi" : entry.App,
+            Chat = string.IsNullOrWhiteSpace(entry.Detail) ? string.Empty : entry.Detail,
+            Snippet = entry.Title,
+            Time = entry.AgeLabel(now),
+            Key = KeyFor(entry),
+            Unread = !_readNotifications.Contains(KeyFor(entry))
+        }).Where(row => _notifFilter is null || row.Platform == _notifFilter)
+          .OrderByDescending(row => row.Unread).ToList();
         NotifList.Children.Clear();
         foreach (var row in rows) NotifList.Children.Add(CreateNotifRow(row));
         if (rows.Count == 0)
@@ -670,7 +670,7 @@ public partial class OverlayWindow
     }
 
     /// <summary>True while at least one notification is still unopened.</summary>
-    private bool HasUnreadNotifications => AllNotificationEntries.Any(e => !_readNotifications.Contains(KeyFor(e)));
+    private bool HasUnreadNotifications => AllNotificationEntries.Any(entry => !_readNotifications.Contains(KeyFor(entry)));
 
     /// <summary>
     /// Windows notifications and the chat server's messages of this session, newest first. A
@@ -678,9 +678,9 @@ public partial class OverlayWindow
     /// </summary>
     private IReadOnlyList<NotificationEntry> AllNotificationEntries =>
         (_chatServer?.Entries ?? Array.Empty<Core.Chat.ChatMessage>())
-            .Select(m => new NotificationEntry(m.Author, m.Text, m.PlatformLabel, m.SentAt))
+            .Select(message => new NotificationEntry(message.Author, message.Text, message.PlatformLabel, message.SentAt))
             .Concat(_providers?.NotificationEntries ?? Array.Empty<NotificationEntry>())
-            .OrderByDescending(e => e.ReceivedAt)
+            .OrderByDescending(entry => entry.ReceivedAt)
             .ToList();
     /// <summary>
     /// The read key joins App, Title and Detail with a unit separator, so field boundaries cannot
