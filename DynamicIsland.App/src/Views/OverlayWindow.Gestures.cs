@@ -247,8 +247,7 @@ public partial class OverlayWindow
     private void ReturnHome()
     {
         if (!IsFloating) return;
-        double topY = ScreenBoundsDip().topDip;
-        StartSettle(CenteredWindowLeft(), topY, reattach: true);
+        StartSettle(CenteredWindowLeft(), ScreenBoundsDip().topDip, reattach: true);
         Log.Info("[DETACH] kembali ke tepi atas");
     }
 
@@ -261,8 +260,7 @@ public partial class OverlayWindow
         // A pill that is not detached has nothing to reattach.
         if (_attachment == NotchAttachment.Attached) return;
         // The pill keeps the left where it settled; only its top is pinned to the edge.
-        double topY = ScreenBoundsDip().topDip;
-        _floatingTop = topY;
+        _floatingTop = ScreenBoundsDip().topDip;
         // Animasi kembali ke atas dihitung dari posisi pill saat ini.
         _tearOriginX = _floatingLeft + Width / 2;
 
