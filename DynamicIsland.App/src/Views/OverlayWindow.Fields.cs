@@ -146,7 +146,7 @@ public partial class OverlayWindow
     private bool _settingsLoading;
     private bool _seekDragging;
     private bool _lyricsSynced;
-    private bool _launcherCatalogReady;
+    private bool _launcherCatalogRequested;
 
     private readonly DispatcherTimer _clockTimer;
     private readonly DispatcherTimer _expiryTimer;

@@ -173,14 +173,14 @@ public partial class OverlayWindow
 
     public void EnsureLauncherCatalog()
     {
-        if (_launcher is null || _launcherCatalogReady)
+        if (_launcher is null || _launcherCatalogRequested)
         {
             return;
         }
 
         // The flag is set before Refresh, so a second call during a scan does not start another
         // one.
-        _launcherCatalogReady = true;
+        _launcherCatalogRequested = true;
         _launcher.Refresh();
     }
 
