@@ -123,7 +123,7 @@ public partial class OverlayWindow
     private bool _pinned;
     private bool _acceptsKeyboardInput;
     private bool _clickThroughApplied;
-    private bool _mediaWantsClickThrough;
+    private bool _hiddenShapeWantsClickThrough;
     private bool? _lastObstructionActive;
     private bool? _pointerInsideOverride;
 

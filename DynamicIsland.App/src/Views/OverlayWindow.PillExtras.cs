@@ -64,7 +64,7 @@ public partial class OverlayWindow
     /// </summary>
     private void SyncClickThrough(IslandShape shape)
     {
-        _mediaWantsClickThrough = shape == IslandShape.Hidden;
+        _hiddenShapeWantsClickThrough = shape == IslandShape.Hidden;
         RefreshClickThrough();
     }
 

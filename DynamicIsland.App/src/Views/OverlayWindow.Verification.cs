@@ -279,11 +279,11 @@ public partial class OverlayWindow : Window
         RefreshClickThrough();
     }
 
-    // One writer for WS_EX_TRANSPARENT: media and obstruction each state what they
+    // One writer for WS_EX_TRANSPARENT: the hidden shape and obstruction each state what they
     // want, and the window passes clicks through while either of them asks for it.
     private void RefreshClickThrough()
     {
-        var wantThrough = _mediaWantsClickThrough || _obstructionWantsClickThrough;
+        var wantThrough = _hiddenShapeWantsClickThrough || _obstructionWantsClickThrough;
         // Exits when the requested style is already applied. The applied flag is set only after a
         // window handle exists, so a request made before the handle exists is retried on the next
         // refresh.
