@@ -276,9 +276,9 @@ public sealed class MochiView : IMochiView
         double scale = Math.Max(0.1, regionWidthDip / MochiCatalog.CanvasWidth);
         _canvas.Width = MochiCatalog.CanvasWidth * scale;
         _canvas.Height = MochiCatalog.CanvasHeight * scale;
-        var tg = new TransformGroup();
-        tg.Children.Add(new ScaleTransform(scale, scale));
-        _canvas.RenderTransform = tg;
+        var transformGroup = new TransformGroup();
+        transformGroup.Children.Add(new ScaleTransform(scale, scale));
+        _canvas.RenderTransform = transformGroup;
         _canvas.RenderTransformOrigin = new Point(0, 0);
     }
 
@@ -290,12 +290,12 @@ public sealed class MochiView : IMochiView
         // The breath only LIFTS the body (never sinks): a gentle ~0.9 px lift, with the
         // motion channels stepped on the same tick.
         _breathPhase += 0.1;
-        // _breathPhase grows by 0.1 per 125 ms tick, so s grows by π/20 per tick. |sin| repeats
+        // _breathPhase grows by 0.1 per 125 ms tick, so angle grows by π/20 per tick. |sin| repeats
         // every π, which is 20 ticks, or one breath every 2.5 s.
-        double s = _breathPhase * (Math.PI / 2);
+        double angle = _breathPhase * (Math.PI / 2);
         // The offset stays between -0.9 and 0. Negative Y lifts the body, and it never sinks below
         // its rest position.
-        _bodyTranslate.Y = -Math.Abs(Math.Sin(s)) * 0.9;
+        _bodyTranslate.Y = -Math.Abs(Math.Sin(angle)) * 0.9;
         StepMotionOnly();
     }
 
@@ -350,18 +350,18 @@ public sealed class MochiView : IMochiView
                 {
                     // Dots and hearts read only the first point of the first segment, so Segments
                     // must hold at least one point. Size is the radius.
-                    double[] p = eye.Segments[0][0];
-                    // Size 2.5 gives a 5×5 dot centred on p.
+                    double[] center = eye.Segments[0][0];
+                    // Size 2.5 gives a 5×5 dot centred on that point.
                     var dot = new Ellipse { Width = eye.Size * 2, Height = eye.Size * 2, Fill = brush };
-                    Canvas.SetLeft(dot, p[0] - eye.Size);
-                    Canvas.SetTop(dot, p[1] - eye.Size);
+                    Canvas.SetLeft(dot, center[0] - eye.Size);
+                    Canvas.SetTop(dot, center[1] - eye.Size);
                     _faceLayer.Children.Add(dot);
                     break;
                 }
             case EyeShape.Heart:
                 {
-                    double[] p = eye.Segments[0][0];
-                    _faceLayer.Children.Add(CreateHeart(p[0], p[1], eye.Size, Brush(colors.Heart)));
+                    double[] center = eye.Segments[0][0];
+                    _faceLayer.Children.Add(CreateHeart(center[0], center[1], eye.Size, Brush(colors.Heart)));
                     break;
                 }
             case EyeShape.Polyline:
@@ -395,17 +395,17 @@ public sealed class MochiView : IMochiView
         // Small circle `o` mouth.
         if (mouth.Count == 2 && mouth[1].Length == 2 && mouth[1][0] > 0 && mouth[1][1] == 0)
         {
-            double r = mouth[1][0];
+            double radius = mouth[1][0];
             var ring = new Ellipse
             {
-                Width = r * 2,
-                Height = r * 2,
+                Width = radius * 2,
+                Height = radius * 2,
                 Stroke = brush,
                 StrokeThickness = thickness * 0.7,
                 Fill = Brushes.Transparent,
             };
-            Canvas.SetLeft(ring, mouth[0][0] - r);
-            Canvas.SetTop(ring, mouth[0][1] - r);
+            Canvas.SetLeft(ring, mouth[0][0] - radius);
+            Canvas.SetTop(ring, mouth[0][1] - radius);
             _faceLayer.Children.Add(ring);
             return;
         }
@@ -578,24 +578,24 @@ public sealed class MochiView : IMochiView
         // between 0.93 and 1.07. Sway moves 0.456 rad per tick, a tilt of about 1.7 s at ±5°.
         // Shake moves 1.68 rad per tick, a hop of about 0.47 s at ±0.9 px.
         _motionPhase += 0.08;
-        double t = _motionPhase;
+        double phase = _motionPhase;
         switch (motion)
         {
             case MochiMotion.Jitter:
-                _motionRotate.Angle = Math.Sin(t * 16.5) * 2.4;
+                _motionRotate.Angle = Math.Sin(phase * 16.5) * 2.4;
                 break;
             case MochiMotion.Pulse:
                 {
-                    double scale = 1.0 + Math.Sin(t * 7.9) * 0.07;
+                    double scale = 1.0 + Math.Sin(phase * 7.9) * 0.07;
                     _motionScale.ScaleX = scale;
                     _motionScale.ScaleY = scale;
                     break;
                 }
             case MochiMotion.Sway:
-                _motionRotate.Angle = Math.Sin(t * 5.7) * 5.0;
+                _motionRotate.Angle = Math.Sin(phase * 5.7) * 5.0;
                 break;
             case MochiMotion.Shake:
-                _motionTranslate.Y = Math.Sin(t * 21.0) * 0.9;
+                _motionTranslate.Y = Math.Sin(phase * 21.0) * 0.9;
                 break;
         }
     }
