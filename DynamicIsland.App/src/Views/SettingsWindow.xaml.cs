@@ -102,32 +102,32 @@ public partial class SettingsWindow : Window
         {
             // Controls are filled from the normalized copy, so out-of-range stored values never
             // reach a slider or radio group. _settings itself is left as passed in.
-            var s = settings.Normalized();
-            SizeSmall.IsChecked = s.IslandSize == IslandSizeChoice.Small;
-            SizeMedium.IsChecked = s.IslandSize == IslandSizeChoice.Medium;
-            SizeLarge.IsChecked = s.IslandSize == IslandSizeChoice.Large;
-            SpringToggle.IsChecked = s.SpringAnimation;
-            RimToggle.IsChecked = s.RimLight;
-            BlinkToggle.IsChecked = s.BlinkEyes;
-            MessageAlertToggle.IsChecked = s.MessageAlert;
-            NotificationSoundToggle.IsChecked = s.NotificationSound;
-            HomeMusic.IsChecked = s.HomePage == IslandHomePage.Music;
-            HomeChat.IsChecked = s.HomePage == IslandHomePage.Chat;
-            HomeNotifications.IsChecked = s.HomePage == IslandHomePage.Notifications;
-            Battery30.IsChecked = s.BatteryInterval == BatteryCheckInterval.Seconds30;
-            Battery1.IsChecked = s.BatteryInterval == BatteryCheckInterval.Minute1;
-            Battery5.IsChecked = s.BatteryInterval == BatteryCheckInterval.Minutes5;
-            BuildAccentSwatches(s.AccentColor);
-            MochiToggle.IsChecked = s.MochiEnabled;
-            ReducedMotionToggle.IsChecked = s.ReducedMotion;
-            LevelOverlayToggle.IsChecked = s.ShowLevelOverlay;
-            LevelDragToggle.IsChecked = s.AllowLevelDrag;
-            HoverToggle.IsChecked = s.HoverToExpand;
-            FullscreenToggle.IsChecked = s.HideOnFullscreen;
-            AutoUpdateToggle.IsChecked = s.AutoUpdateCheck;
-            ChatToggle.IsChecked = s.ChatEnabled;
-            ChatAiToggle.IsChecked = s.ChatAiEnabled;
-            ChatUrlBox.Text = s.ChatServerUrl;
+            var normalized = settings.Normalized();
+            SizeSmall.IsChecked = normalized.IslandSize == IslandSizeChoice.Small;
+            SizeMedium.IsChecked = normalized.IslandSize == IslandSizeChoice.Medium;
+            SizeLarge.IsChecked = normalized.IslandSize == IslandSizeChoice.Large;
+            SpringToggle.IsChecked = normalized.SpringAnimation;
+            RimToggle.IsChecked = normalized.RimLight;
+            BlinkToggle.IsChecked = normalized.BlinkEyes;
+            MessageAlertToggle.IsChecked = normalized.MessageAlert;
+            NotificationSoundToggle.IsChecked = normalized.NotificationSound;
+            HomeMusic.IsChecked = normalized.HomePage == IslandHomePage.Music;
+            HomeChat.IsChecked = normalized.HomePage == IslandHomePage.Chat;
+            HomeNotifications.IsChecked = normalized.HomePage == IslandHomePage.Notifications;
+            Battery30.IsChecked = normalized.BatteryInterval == BatteryCheckInterval.Seconds30;
+            Battery1.IsChecked = normalized.BatteryInterval == BatteryCheckInterval.Minute1;
+            Battery5.IsChecked = normalized.BatteryInterval == BatteryCheckInterval.Minutes5;
+            BuildAccentSwatches(normalized.AccentColor);
+            MochiToggle.IsChecked = normalized.MochiEnabled;
+            ReducedMotionToggle.IsChecked = normalized.ReducedMotion;
+            LevelOverlayToggle.IsChecked = normalized.ShowLevelOverlay;
+            LevelDragToggle.IsChecked = normalized.AllowLevelDrag;
+            HoverToggle.IsChecked = normalized.HoverToExpand;
+            FullscreenToggle.IsChecked = normalized.HideOnFullscreen;
+            AutoUpdateToggle.IsChecked = normalized.AutoUpdateCheck;
+            ChatToggle.IsChecked = normalized.ChatEnabled;
+            ChatAiToggle.IsChecked = normalized.ChatAiEnabled;
+            ChatUrlBox.Text = normalized.ChatServerUrl;
             // Every load hides the secret again. The hidden flag, the visible editor and the
             // button caption are reset together so they cannot disagree.
             _chatTokenVisible = false;
@@ -136,32 +136,32 @@ public partial class SettingsWindow : Window
             ChatTokenReveal.Content = "Lihat";
             // Both editors get the same value. Whichever one is visible later, ReadControls and
             // the reveal toggle read a consistent secret.
-            ChatTokenBox.Password = s.ChatToken;
-            ChatTokenPlain.Text = s.ChatToken;
-            UpdateChatHint(s.ChatEnabled, s.ChatServerUrl);
-            UpdateChatAiSettingsHint(s);
-            AiGatewayUrlBox.Text = s.AiGatewayUrl;
+            ChatTokenBox.Password = normalized.ChatToken;
+            ChatTokenPlain.Text = normalized.ChatToken;
+            UpdateChatHint(normalized.ChatEnabled, normalized.ChatServerUrl);
+            UpdateChatAiSettingsHint(normalized);
+            AiGatewayUrlBox.Text = normalized.AiGatewayUrl;
             _gatewayKeyVisible = false;
             AiGatewayKeyPlain.Visibility = Visibility.Collapsed;
             AiGatewayKeyBox.Visibility = Visibility.Visible;
             AiGatewayKeyReveal.Content = "Lihat";
-            AiGatewayKeyBox.Password = s.AiGatewayApiKey;
-            AiGatewayKeyPlain.Text = s.AiGatewayApiKey;
-            AiGatewayModelBox.Text = s.AiGatewayModel;
-            UpdateAiGatewayHint(s);
+            AiGatewayKeyBox.Password = normalized.AiGatewayApiKey;
+            AiGatewayKeyPlain.Text = normalized.AiGatewayApiKey;
+            AiGatewayModelBox.Text = normalized.AiGatewayModel;
+            UpdateAiGatewayHint(normalized);
             // Autostart is read from the system, not from the settings record, so the toggle shows
             // what the system actually has.
             AutoStartToggle.IsChecked = AutoStart.IsEnabled();
-            PaletteBlack.IsChecked = s.MochiPalette == MochiPaletteChoice.Black;
-            PaletteCream.IsChecked = s.MochiPalette == MochiPaletteChoice.Cream;
-            DensityCompact.IsChecked = s.Density == IslandDensity.Compact;
-            DensityComfortable.IsChecked = s.Density == IslandDensity.Comfortable;
-            DensityAired.IsChecked = s.Density == IslandDensity.Aired;
-            TaskbarDefault.IsChecked = s.TaskbarStyle == TaskbarStyleMode.Default;
-            TaskbarClear.IsChecked = s.TaskbarStyle == TaskbarStyleMode.Clear;
-            TaskbarBlur.IsChecked = s.TaskbarStyle == TaskbarStyleMode.Blur;
-            ClipboardSlider.Value = s.ClipboardCapacity;
-            ClipboardValue.Text = s.ClipboardCapacity.ToString();
+            PaletteBlack.IsChecked = normalized.MochiPalette == MochiPaletteChoice.Black;
+            PaletteCream.IsChecked = normalized.MochiPalette == MochiPaletteChoice.Cream;
+            DensityCompact.IsChecked = normalized.Density == IslandDensity.Compact;
+            DensityComfortable.IsChecked = normalized.Density == IslandDensity.Comfortable;
+            DensityAired.IsChecked = normalized.Density == IslandDensity.Aired;
+            TaskbarDefault.IsChecked = normalized.TaskbarStyle == TaskbarStyleMode.Default;
+            TaskbarClear.IsChecked = normalized.TaskbarStyle == TaskbarStyleMode.Clear;
+            TaskbarBlur.IsChecked = normalized.TaskbarStyle == TaskbarStyleMode.Blur;
+            ClipboardSlider.Value = normalized.ClipboardCapacity;
+            ClipboardValue.Text = normalized.ClipboardCapacity.ToString();
             ClipboardCountHint.Text = "Jumlah salinan yang disimpan (3–20).";
             UpdateAutoStartHint(AutoStart.IsEnabled());
             UpdateTaskbarHint();
@@ -169,8 +169,8 @@ public partial class SettingsWindow : Window
 
             // Setting this can raise Checked, and so OnFullAccessChecked. The loading guard keeps
             // the warning dialog from appearing during a load.
-            FullAccessToggle.IsChecked = s.ChatAiFullAccess;
-            FullAccessLockToggle.IsChecked = s.ChatAiFullAccessAskLock;
+            FullAccessToggle.IsChecked = normalized.ChatAiFullAccess;
+            FullAccessLockToggle.IsChecked = normalized.ChatAiFullAccessAskLock;
             // Called here as well as on activation, because the status text depends on the toggle
             // value just set.
             RefreshFullAccessUi();
@@ -210,7 +210,8 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// Starts from _settings with a with-expression. Fields that have no control in this method,
     /// such as the accent colour, the gateway fields and autostart, carry over unchanged. The ??
-    /// fallbacks only matter for an indeterminate check box and pick each option's default.
+    /// fallbacks only matter for an indeterminate check box; most pick the option's default, but
+    /// hover, level drag and the full-access lock fall back to off although they default to on.
     /// </summary>
     private IslandSettings ReadControls() =>
         _settings with
@@ -248,24 +249,24 @@ public partial class SettingsWindow : Window
     ///     Says where Chat AI gets its model from: the own gateway, the server, or
     ///     nowhere yet.
     /// </summary>
-    private void UpdateChatAiSettingsHint(IslandSettings s)
+    private void UpdateChatAiSettingsHint(IslandSettings settings)
     {
         if (ChatAiSettingsHint is null) return;
-        if (!s.ChatAiEnabled)
+        if (!settings.ChatAiEnabled)
         {
             ChatAiSettingsHint.Text = "Chat AI nonaktif.";
             return;
         }
         // Own gateway wins when all three fields are filled and the address is HTTPS (or
         // localhost); the agent ignores a plain HTTP gateway, as the gateway hint says.
-        if (s.AiGatewayUrl.Length > 0 && s.AiGatewayApiKey.Length > 0 && s.AiGatewayModel.Length > 0
-            && IslandSettings.IsSecureServerUrl(s.AiGatewayUrl))
+        if (settings.AiGatewayUrl.Length > 0 && settings.AiGatewayApiKey.Length > 0 && settings.AiGatewayModel.Length > 0
+            && IslandSettings.IsSecureServerUrl(settings.AiGatewayUrl))
         {
-            ChatAiSettingsHint.Text = "Memakai gateway sendiri: " + s.AiGatewayModel +
+            ChatAiSettingsHint.Text = "Memakai gateway sendiri: " + settings.AiGatewayModel +
                                       ". Klik Mochi saat island diam untuk membuka chat.";
             return;
         }
-        ChatAiSettingsHint.Text = string.IsNullOrEmpty(s.ChatServerUrl)
+        ChatAiSettingsHint.Text = string.IsNullOrEmpty(settings.ChatServerUrl)
             ? "Isi alamat server di bagian Chat, atau isi Base URL + API key + model di seksi AI Agent di bawah, lalu klik Mochi saat island diam."
             : "Kunci AI dan model diatur di server, kecuali seksi AI Agent di bawah diisi. Klik Mochi saat island diam untuk membuka chat.";
     }
@@ -448,42 +449,42 @@ public partial class SettingsWindow : Window
     /// "All three or none": a half-filled gateway names the missing field, and a
     /// gateway on a plain HTTP address is named as not in use.
     /// </summary>
-    private void UpdateAiGatewayHint(IslandSettings s)
+    private void UpdateAiGatewayHint(IslandSettings settings)
     {
         // The hint may be called while InitializeComponent is still creating named elements, when
         // this one can still be null.
         if (AiGatewayHint is null) return;
         // Checks run in a fixed order: all empty, then each missing field, then the HTTP check.
         // The HTTP warning only appears once all three fields are filled.
-        if (s.AiGatewayUrl.Length == 0 && s.AiGatewayApiKey.Length == 0 && s.AiGatewayModel.Length == 0)
+        if (settings.AiGatewayUrl.Length == 0 && settings.AiGatewayApiKey.Length == 0 && settings.AiGatewayModel.Length == 0)
         {
             AiGatewayHint.Text =
                 "Kosong: agent memakai server LOKA. Isi ketiganya untuk memakai gateway sendiri.";
             return;
         }
-        if (s.AiGatewayUrl.Length == 0)
+        if (settings.AiGatewayUrl.Length == 0)
         {
             AiGatewayHint.Text = "Base URL belum diisi.";
             return;
         }
-        if (s.AiGatewayApiKey.Length == 0)
+        if (settings.AiGatewayApiKey.Length == 0)
         {
             AiGatewayHint.Text = "API key belum diisi.";
             return;
         }
-        if (s.AiGatewayModel.Length == 0)
+        if (settings.AiGatewayModel.Length == 0)
         {
             AiGatewayHint.Text = "Model belum diisi.";
             return;
         }
-        if (!IslandSettings.IsSecureServerUrl(s.AiGatewayUrl))
+        if (!IslandSettings.IsSecureServerUrl(settings.AiGatewayUrl))
         {
             AiGatewayHint.Text =
                 "Base URL memakai HTTP, bukan HTTPS. API key bisa dibaca orang lain di jaringan. " +
                 "Agent tidak memakai gateway ini sampai alamatnya diganti HTTPS (atau localhost).";
             return;
         }
-        AiGatewayHint.Text = $"Siap: agent akan memakai {s.AiGatewayModel} di {s.AiGatewayUrl}.";
+        AiGatewayHint.Text = $"Siap: agent akan memakai {settings.AiGatewayModel} di {settings.AiGatewayUrl}.";
     }
 
     private void UpdateChatHint(bool enabled, string url)
@@ -908,12 +909,12 @@ public partial class SettingsWindow : Window
         }
     }
 
-    private static string DescribeSettings(IslandSettings s) =>
-        $"palette={s.MochiPalette} mochi={s.MochiEnabled} density={s.Density} " +
-        $"levelOverlay={s.ShowLevelOverlay} allowDrag={s.AllowLevelDrag} " +
-        $"reducedMotion={s.ReducedMotion} hover={s.HoverToExpand} " +
-        $"hideFullscreen={s.HideOnFullscreen} clipboard={s.ClipboardCapacity} " +
-        $"autoStart={s.AutoStart}";
+    private static string DescribeSettings(IslandSettings settings) =>
+        $"palette={settings.MochiPalette} mochi={settings.MochiEnabled} density={settings.Density} " +
+        $"levelOverlay={settings.ShowLevelOverlay} allowDrag={settings.AllowLevelDrag} " +
+        $"reducedMotion={settings.ReducedMotion} hover={settings.HoverToExpand} " +
+        $"hideFullscreen={settings.HideOnFullscreen} clipboard={settings.ClipboardCapacity} " +
+        $"autoStart={settings.AutoStart}";
 
     /// <summary>
     /// Pins the window to the work area of its own monitor — the full settings list is
