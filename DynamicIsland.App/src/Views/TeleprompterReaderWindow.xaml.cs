@@ -15,8 +15,8 @@ namespace DynamicIsland.App.Views;
 public partial class TeleprompterReaderWindow : Window
 {
     /// <summary>
-    /// Core TeleprompterHost owns play, pause, speed and scroll position; this window only renders
-    /// the offset and progress it reports.
+    /// TeleprompterHost, through the Core TeleprompterPlayer it holds, owns play, pause, speed and
+    /// scroll position; this window only renders the offset and progress it reports.
     /// </summary>
     private readonly TeleprompterHost _host;
     private readonly Action<TeleprompterSettings> _applySettings;
