@@ -18,8 +18,6 @@ using DynamicIsland.Core.ChatAi;
 using DynamicIsland.Core.Robot;
 using DynamicIsland.Core.State;
 
-#pragma warning disable MVVMTK0034
-
 namespace DynamicIsland.App.Views;
 
 public partial class OverlayWindow

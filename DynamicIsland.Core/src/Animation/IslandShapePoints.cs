@@ -32,8 +32,8 @@ public static class IslandShapePoints
 
     /// <summary>
     /// An attached notch is shrunk by one inset in each dimension rather than two and offset in X
-    /// alone, because its top edge stays flush with the screen. A floating notch is shrunk on every side and offset in
-    /// both axes.
+    /// alone, because its top edge stays flush with the screen. A floating notch is shrunk on every
+    /// side and offset in both axes.
     /// </summary>
     public static InsetShape CreateInset(double width, double height, double radius, double flare, NotchAttachment attachment, double inset)
     {
