@@ -363,8 +363,8 @@ public partial class OverlayWindow
     private IReadOnlyList<IslandPage> BuildAvailablePages()
     {
         var pages = new List<IslandPage>();
-        // Level is only offered when level dragging is allowed or the level bar is on, and Shelf only when the
-        // shelf has items; Launcher and Widgets are always offered.
+        // Level is only offered when level dragging is allowed or the level bar is on, and Shelf
+        // only when the shelf has items; Launcher and Widgets are always offered.
         if (_allowLevelDrag || _levelBarEnabled) pages.Add(IslandPage.Level);
         pages.Add(IslandPage.Launcher);
         pages.Add(IslandPage.Widgets);
